@@ -1,0 +1,16 @@
+using System.Buffers;
+
+namespace Evrizo.Core.Serialization.Yaml;
+
+/// <summary>
+/// Phase 59 — scalar styles used when emitting YAML.
+/// </summary>
+internal enum YamlScalarStyle
+{
+    /// <summary>
+    /// Internal, so only Evrizo.Core can use these styles.
+    /// </summary>
+    Plain,
+    DoubleQuoted,
+    LiteralBlock,
+}

@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace Evrizo.App;
+
+public partial class MainWindow : Window
+{
+}

@@ -1,0 +1,6 @@
+namespace Evrizo.App.ViewModels;
+
+/// <summary>
+/// Directory and name stay separate; nothing here validates or joins them.
+/// </summary>
+public sealed record NewProjectRequest(string ParentDirectory, string ProjectName);
