@@ -1,8 +1,5 @@
 namespace Evrizo.Shared.Ade;
 
-using Evrizo.Shared.Ade.Flow;
-using Evrizo.Shared.Ade.Government;
-
 /// <summary>A successful command reply; <see cref="Error"/> carries failures.</summary>
 public sealed record CommandReply {
   /// <summary>True for AdeHost's missing-model handoff reply.</summary>

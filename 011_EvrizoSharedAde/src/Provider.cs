@@ -56,6 +56,11 @@ public sealed record ProviderState
         var model = connection.Models.FirstOrDefault(m => m.Marked && m.Id == choice.Model);
         return model is null ? null : (connection, model);
     }
+
+    /// <summary>
+    /// Whether the choice names a marked model of a known connection.
+    /// </summary>
+    public bool Offers(ModelChoice? choice) => FindOffer(choice) is not null;
 }
 
 public sealed class UnavailableModelException : ArgumentException

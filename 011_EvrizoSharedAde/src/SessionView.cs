@@ -1,5 +1,3 @@
-using Evrizo.Shared.Core;
-
 namespace Evrizo.Shared.Ade;
 
 /// A session as rendered: model, state, context gauge, cost and pending prompts.
