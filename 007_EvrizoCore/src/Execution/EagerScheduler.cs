@@ -17,7 +17,7 @@ namespace Evrizo.Core.Execution;
 /// Event-driven: a node runs when its messages and DoP slot are available, not when a level
 /// gets there.
 /// </summary>
-internal sealed class EagerScheduler
+internal sealed partial class EagerScheduler
 {
     private readonly INodeRegistry _registry;
     private readonly ExecutionOptions _options;
@@ -140,6 +140,7 @@ internal sealed class EagerScheduler
         {
             var impl = _registry.Create(n.TypeId);
             if (impl is IFlowEntry) { _entryNodeId = n.Id; continue; }
+            if (impl is TriggerSourceNode) { _sourceNodeIds.Add(n.Id); continue; }
             if (impl is IFlowResult) _resultNodeId = n.Id;
             var policy = impl.ActivationFor(n.Inputs, n.Parameters);
             if (policy.Kind == ActivationKind.AnyOf && n.Inputs.Any(p => p.AcceptsBackEdge))
@@ -251,6 +252,7 @@ internal sealed class EagerScheduler
     public async Task<ExecutionResult> RunAsync(CancellationToken ct)
     {
         ct.ThrowIfCancellationRequested();
+        _ownerToken = ct;
         _runCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         var overall = System.Diagnostics.Stopwatch.StartNew();
         try
@@ -260,7 +262,7 @@ internal sealed class EagerScheduler
             // If seeding and the first admission pass launched nothing and no work is counted, no
             // event will ever arrive, so waiting on the mailbox would hang; the run finishes here
             // instead.
-            if (!_paused && _ledger.IsZero) return Complete(overall, ExecutionStatus.Success);
+            if (!_paused && _ledger.IsZero && !SessionContinues()) return _session ? SessionResult() : Complete(overall, ExecutionStatus.Success);
             while (await _mailbox.Reader.WaitToReadAsync(ct).ConfigureAwait(false))
             {
                 while (_mailbox.Reader.TryRead(out var ev))
@@ -274,7 +276,7 @@ internal sealed class EagerScheduler
                 // Admission runs once per drained batch, not per event. The loop ends only when
                 // the ledger reaches zero, meaning no queued, parked, in-flight, armed, retrying
                 // or open loop or gather work remains.
-                if (!_paused) { AdmitReadyActivations(); if (_ledger.IsZero) break; }
+                if (!_paused) { AdmitReadyActivations(); if (_ledger.IsZero && !SessionContinues()) break; }
             }
 
             // Scopes are drained before the step-cap check so that spawned processes are torn down
@@ -283,11 +285,13 @@ internal sealed class EagerScheduler
             // A cap trip latches the stop and lets the mailbox go quiet, and it surfaces as an
             // exception here rather than as a Failed result.
             if (_stepCapTripped) throw new StepCapExceededException(_options.StepCap);
+            if (_overloaded) throw new SessionOverloadException(MaxPendingFirings);
 
             // Bounded final wait so no teardown drain is still running when the scheduler returns.
             await AwaitPendingTeardownsAsync().ConfigureAwait(false);
             // On this path, any recorded failure makes the run Failed, even if the flow.result
             // resolved.
+            if (_session) return SessionResult();
             return Complete(overall, _outcomes.Failures.Count > 0 ? ExecutionStatus.Failed : ExecutionStatus.Success);
         }
         catch (ExactlyOneViolationException)
@@ -323,6 +327,7 @@ internal sealed class EagerScheduler
 
     private void AdmitReadyActivations()
     {
+        if (_session && !_runActive) return; // a session admits work only inside a logical run
         while (_retryReady.Count > 0)
         {
             if (_stopping) return;
@@ -360,6 +365,7 @@ internal sealed class EagerScheduler
         foreach (var node in _nodesById.Values)
         {
             if (node.Id == _entryNodeId) continue;                       // flow.input: its Start is the seeding step, never Body
+            if (_sourceNodeIds.Contains(node.Id)) continue;              // trigger source: seeded by its firings, never Body
             if (_looperNodeIds.Contains(node.Id)) continue;              // looper dispatch is inline, never LaunchNode
             if (_timerNodeIds.Contains(node.Id)) continue;               // owner-inline timer dispatch
             if (_nonBlockingMergeNodeIds.Contains(node.Id)) continue;    // merge evaluation is inline, never LaunchNode
@@ -571,7 +577,7 @@ internal sealed class EagerScheduler
 
         // The iteration is committed the moment loop fires: register and count a new instance
         // BEFORE any emission into feedback.
-        if (decision.Emit == LooperDecision.Loop)
+        if (decision.Emit == LooperLogic.LooperEmit.Loop)
         {
             // Only the first "loop" decision of a seed opens the instance in the ledger, so
             // feedback iterations do not count as new instances.
@@ -1020,6 +1026,10 @@ internal sealed class EagerScheduler
             case CommitProgressed progressed: OnCommitProgressed(progressed); break;
             case DebugResume resume: OnDebugResume(resume.Mode); break;
             case TimerFired fired: OnTimerFired(fired); break;
+            case TriggerEmitted emitted: OnTriggerEmitted(emitted); break;
+            case SourceCompleted done: OnSourceEnded(done.SourceNodeId, null); break;
+            case SourceFaulted faulted: OnSourceEnded(faulted.SourceNodeId, faulted.Error); break;
+            case StopRequested stop: OnStopRequested(stop.Graceful); break;
         }
     }
 
@@ -1109,6 +1119,7 @@ internal sealed class EagerScheduler
         var (filled, parked) = CommitOutputs(node, wrapped, flight.Mc);
         _ledger.Completed(filled, parked);
         _outcomes.Record(node.Id, flight.Ac, BranchOutcome.Produced, null);
+        RetireQueuedInputs(node.Id, flight.Ac); // inputs that arrived while it ran are never consumed
         _emit(new NodeCompleted(node.Id, wrapped, flight.Sw.ElapsedMilliseconds));
         // The spawned process resumes only after its scope is registered and its outputs
         // committed, so a teardown can always reach it.
@@ -1289,6 +1300,7 @@ internal sealed class EagerScheduler
         {
             case OnError.Continue:
                 _outcomes.Record(node.Id, ac, BranchOutcome.Failed, error);
+                RetireQueuedInputs(node.Id, ac);
                 _emit(new NodeFailed(node.Id, error, elapsedMs));
                 // Continue records a failure for this activation and makes every downstream input
                 // from it impossible, so dependents resolve instead of waiting.
@@ -1335,6 +1347,7 @@ internal sealed class EagerScheduler
         // An error route counts as a produced outcome. Downstream sees a normal message on
         // "error", and the other outputs are handled as empty.
         _outcomes.Record(node.Id, ac, BranchOutcome.Produced, null);
+        RetireQueuedInputs(node.Id, ac);
         var consumed = NodeInvocation.ConsumedMetadata(node, inputs, _store, ac, _loops);
         var wrapped = NodeInvocation.WrapResult(
             NodeResult.Of(new Dictionary<string, IReadOnlyList<Message>> { ["error"] = new[] { new Message(error, MessageMetadata.Empty) } }),

@@ -3,6 +3,12 @@ using Evrizo.Core.Abstractions;
 namespace Evrizo.Core.Execution;
 
 /// <summary>
+/// Base of every event a run publishes on <see cref="IGraphExecutor.Events"/> and
+/// <see cref="IFlowSession.Events"/>.
+/// </summary>
+public abstract record ExecutionEvent;
+
+/// <summary>
 /// A pull/native bridge opened a new activation for a node. Attempt is zero-based across retry activations of the
 /// same node visit.
 /// </summary>

@@ -28,7 +28,7 @@ public static class RunLogFormatter
         ScopeTeardownStarted s => [new RunLogRow("info", null, $"scope '{s.ScopeId}' teardown started ({s.Reason})")],
         ScopeTeardownCompleted c => [new RunLogRow("info", null, $"scope '{c.ScopeId}' teardown completed")],
         ScopeTeardownFailed f => [new RunLogRow("error", null, $"scope '{f.ScopeId}' teardown FAILED: {f.Error}")],
-        GraphCompleted g => [new RunLogRow("info", null, $"graph completed: {(g.Result.Status == RunStatusCode.Success ? "success" : "failed")} ({g.Result.ElapsedMs}ms)")],
+        GraphCompleted g => [new RunLogRow("info", null, $"graph completed: {(g.Result.Status == ExecutionStatus.Success ? "success" : "failed")} ({g.Result.ElapsedMs}ms)")],
         _ => []
     };
 

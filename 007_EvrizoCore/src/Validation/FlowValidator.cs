@@ -33,6 +33,14 @@ public sealed class FlowValidator : IFlowValidator
         var nodesById = graph.Nodes.ToDictionary(n => n.Id);
         var diagnostics = new List<FlowDiagnostic>();
 
+        // Hard-contract checks come first: the loop and scope passes create every node and follow
+        // every connection, so they run only when all types are known and all wiring is sound.
+        diagnostics.AddRange(ContractValidation.Validate(graph, _registry));
+        if (diagnostics.Any(d => d.Code is DiagnosticCodes.UnknownTypeId or DiagnosticCodes.ContractWiring))
+        {
+            return Sorted(diagnostics);
+        }
+
         // Loop diagnostics.
         diagnostics.AddRange(LoopValidation.Collect(graph, _registry));
 
@@ -74,12 +82,14 @@ public sealed class FlowValidator : IFlowValidator
             AddTemplateRefDiagnostics(node, nodesById, diagnostics);
         }
 
-        // Hard-contract checks.
-        diagnostics.AddRange(ContractValidation.Validate(graph, _registry));
+        return Sorted(diagnostics);
+    }
 
-        // Ordinal ordering on node, port, code and message gives the same output regardless of the
-        // order the passes ran in; a null node or port sorts as an empty string, before any named
-        // one.
+    // Ordinal ordering on node, port, code and message gives the same output regardless of the
+    // order the passes ran in; a null node or port sorts as an empty string, before any named
+    // one.
+    private static IReadOnlyList<FlowDiagnostic> Sorted(List<FlowDiagnostic> diagnostics)
+    {
         return diagnostics
             .OrderBy(d => d.NodeId ?? string.Empty, StringComparer.Ordinal)
             .ThenBy(d => d.Port ?? string.Empty, StringComparer.Ordinal)

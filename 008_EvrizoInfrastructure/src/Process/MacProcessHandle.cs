@@ -60,7 +60,7 @@ internal sealed class MacProcessHandle : IProcessHandle
             SignalGroup(SigTerm);
         }
 
-        if (strategy != KillStrategy.Forceful && grace > TimeSpan.Zero)
+        if (strategy != KillStrategy.Force && grace > TimeSpan.Zero)
         {
             await WaitForExitAsync(grace, ct).ConfigureAwait(false);
         }

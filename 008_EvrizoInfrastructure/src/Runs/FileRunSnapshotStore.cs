@@ -124,7 +124,7 @@ public sealed class FileRunSnapshotStore(IFileSystem fs, RunRecordSerializer ser
             .ToList();
     }
 
-    public async Task<IReadOnlyDictionary<(string NodeId, string Port), object?>?> GetPortValuesAsync(
+    public async Task<IReadOnlyDictionary<(string NodeId, string Pin), object?>?> GetPortValuesAsync(
         string runId, CancellationToken ct)
     {
         var record = await GetAsync(runId, ct).ConfigureAwait(false);
@@ -134,7 +134,7 @@ public sealed class FileRunSnapshotStore(IFileSystem fs, RunRecordSerializer ser
         }
 
         // A later entry with the same node and port overwrites an earlier one instead of throwing.
-        var values = new Dictionary<(string NodeId, string Port), object?>();
+        var values = new Dictionary<(string NodeId, string Pin), object?>();
         foreach (var entry in record.PortValues)
         {
             values[(entry.NodeId, entry.Port)] = entry.Value;

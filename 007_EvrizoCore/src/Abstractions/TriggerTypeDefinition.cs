@@ -1,0 +1,6 @@
+namespace Evrizo.Core.Abstractions;
+
+/// <summary>Declared metadata of an <see cref="ITriggerNode"/>.</summary>
+public sealed class TriggerTypeDefinition
+{
+}

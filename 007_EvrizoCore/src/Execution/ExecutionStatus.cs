@@ -1,0 +1,8 @@
+namespace Evrizo.Core.Execution;
+
+/// <summary>How a run ended.</summary>
+public enum ExecutionStatus
+{
+    Success,
+    Failed,
+}
