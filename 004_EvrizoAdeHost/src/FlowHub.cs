@@ -325,8 +325,8 @@ public sealed class FlowHub : IFlowHub, IAsyncDisposable
                     EmitNodeActivity = true,
                 };
                 result = await executor.ExecuteAsync(graph, invocation, exOpt, token).ConfigureAwait(false);
-                // Any status other than Succeeded is journalled as "failed".
-                status = result.Status == ExecutionStatus.Succeeded ? "succeeded" : "failed";
+                // Any status other than Success is journalled as "failed".
+                status = result.Status == ExecutionStatus.Success ? "succeeded" : "failed";
                 finalError = result.Error;
             }
             finally
