@@ -21,7 +21,7 @@ public sealed record AgentRun(
     /// <summary>Whether Key must replace any stored key.</summary>
     public bool RequiresStoredKey { get; init; }
     /// <summary>The version request using only the provider's model catalog inside pi.</summary>
-    public static AgentRun Catalog { get; } = new(new("ollama"));
+    public static AgentRun Catalog { get; } = new(new ProviderAccess("ollama"));
     /// <summary>ADE's digest of evrizo.pi, which every saved session records.</summary>
     public long Version { get; init; }
     /// <summary>The source used by inspection rounds not attached to a chat.</summary>

@@ -9,7 +9,7 @@ namespace Evrizo.Ade.Sessions;
 /// <summary>
 /// Failure carries the error when a command was not accepted.
 /// </summary>
-public sealed record SessionCommandResult(bool Accepted, Exception? Failure);
+public sealed record SessionCommandResult(bool Accepted, Exception? Failure = null);
 
 /// <summary>
 /// Stopping defaults to a token that is never cancelled.
