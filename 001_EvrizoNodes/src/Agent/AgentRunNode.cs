@@ -50,24 +50,24 @@ public sealed class AgentRunNode : INode
         this.credentials = credentials;
         Descriptor = new NodeDescriptor(
             Type: "agent.run",
-            Label: "Agent",
+            DisplayName: "Agent",
             Description: "Runs an autonomous AI agent in-process (Microsoft Agent Framework harness) with an optional confined shell and working-directory file access; outputs the final answer, parsed JSON when a schema is requested, and a step-by-step transcript.",
             Category: "Agent",
             Icon: "agent-run");
 
         Inputs = new PortDescriptor[]
         {
-            new("task", PortKind.String, false, 1, false, 0),
-            new("instructions", PortKind.String, false, 1, false, 0),
-            new("workingDirectory", PortKind.String, false, 1, false, 0)
+            new("task", PortKind.Text, false, 1, false, 0),
+            new("instructions", PortKind.Text, false, 1, false, 0),
+            new("workingDirectory", PortKind.Text, false, 1, false, 0)
         };
 
         Outputs = new PortDescriptor[]
         {
-            new("text", PortKind.String, true, 1, false, 1),
-            new("json", PortKind.Json, true, 1, false, 0),
+            new("text", PortKind.Text, true, 1, false, 1),
+            new("json", PortKind.Json, false, 1, false, 0),
             new("transcript", PortKind.Json, true, 1, false, 0),
-            new("error", PortKind.String, true, 1, false, 0)
+            new("error", PortKind.Text, true, 1, false, 0)
         };
 
         RoutingOutputs = ["text", "error"];
@@ -76,230 +76,234 @@ public sealed class AgentRunNode : INode
         {
             new(
                 Name: "provider",
-                Kind: PortKind.String,
+                Kind: PortKind.Text,
                 Required: true,
                 DefaultValue: "openai",
-                DisplayName: "Provider",
-                Help: "openai and anthropic are the hosted APIs; custom is any OpenAI-compatible endpoint reached by baseUrl.",
-                Editor: ParameterEditor.Select,
+                Label: "Provider",
+                Description: "openai and anthropic are the hosted APIs; custom is any OpenAI-compatible endpoint reached by baseUrl.",
+                Editor: ParameterEditor.Dropdown,
                 Options: ["openai", "anthropic", "custom"]),
             new(
                 Name: "model",
-                Kind: PortKind.String,
+                Kind: PortKind.Text,
                 Required: true,
-                DisplayName: "Model",
-                Help: "Model id, e.g. gpt-5.4-mini, claude-sonnet-4-6, deepseek-chat."),
+                Label: "Model",
+                Description: "Model id, e.g. gpt-5.4-mini, claude-sonnet-4-6, deepseek-chat."),
             new(
                 Name: "baseUrl",
-                Kind: PortKind.String,
+                Kind: PortKind.Text,
                 Required: false,
-                DisplayName: "Base URL",
-                Help: "Required for provider=custom; otherwise an optional override of the provider endpoint."),
+                Label: "Base URL",
+                Description: "Required for provider=custom; otherwise an optional override of the provider endpoint."),
             new(
                 Name: "task",
-                Kind: PortKind.String,
+                Kind: PortKind.Text,
                 Required: false,
-                DisplayName: "Task (used when the input port is unwired)",
-                Help: "What the agent should accomplish. Supports {{node.output}} and {{var.NAME}}.",
-                Editor: ParameterEditor.Template),
+                Label: "Task (used when the input port is unwired)",
+                Description: "What the agent should accomplish. Supports {{node.output}} and {{var.NAME}}.",
+                Editor: ParameterEditor.Multiline),
             new(
                 Name: "instructions",
-                Kind: PortKind.String,
+                Kind: PortKind.Text,
                 Required: false,
-                DisplayName: "Instructions",
-                Help: "Task-specific guidance (methodology, output style). Overridden by the instructions input port when wired.",
-                Editor: ParameterEditor.Template),
+                Label: "Instructions",
+                Description: "Task-specific guidance (methodology, output style). Overridden by the instructions input port when wired.",
+                Editor: ParameterEditor.Multiline),
             new(
                 Name: "harnessInstructions",
-                Kind: PortKind.String,
+                Kind: PortKind.Text,
                 Required: false,
-                DisplayName: "Harness instructions (advanced)",
-                Help: "Overrides the harness's default operating guidelines. Leave blank to keep them.",
-                Editor: ParameterEditor.Template),
+                Label: "Harness instructions (advanced)",
+                Description: "Overrides the harness's default operating guidelines. Leave blank to keep them.",
+                Editor: ParameterEditor.Multiline),
             new(
                 Name: "credentialRef",
-                Kind: PortKind.String,
+                Kind: PortKind.Text,
                 Required: false,
-                DisplayName: "Credential",
-                Help: "Stored credential name (or EVRIZO_CREDENTIAL_<NAME>). Required for openai and anthropic; optional for a keyless custom endpoint.",
+                Label: "Credential",
+                Description: "Stored credential name (or EVRIZO_CREDENTIAL_<NAME>). Required for openai and anthropic; optional for a keyless custom endpoint.",
                 Editor: ParameterEditor.Credential),
             new(
                 Name: "workingDirectory",
-                Kind: PortKind.String,
+                Kind: PortKind.Text,
                 Required: false,
-                DisplayName: "Working directory",
-                Help: "Root for file access and the shell. Required unless fileAccess=none and allowShell=false. Overridden by the input port when wired.",
+                Label: "Working directory",
+                Description: "Root for file access and the shell. Required unless fileAccess=none and allowShell=false. Overridden by the input port when wired.",
                 Editor: ParameterEditor.Directory),
             new(
                 Name: "fileAccess",
-                Kind: PortKind.String,
+                Kind: PortKind.Text,
                 Required: false,
                 DefaultValue: "read",
-                DisplayName: "File access",
-                Help: "none = no file tools; read = read/search within the working directory; write = also create and modify files.",
-                Editor: ParameterEditor.Select,
+                Label: "File access",
+                Description: "none = no file tools; read = read/search within the working directory; write = also create and modify files.",
+                Editor: ParameterEditor.Dropdown,
                 Options: ["none", "read", "write"]),
             new(
                 Name: "allowShell",
-                Kind: PortKind.String,
+                Kind: PortKind.Text,
                 Required: false,
                 DefaultValue: "false",
-                DisplayName: "Allow shell commands",
-                Help: "Lets the agent run commands in the working directory. Confinement and the deny list are accident guards, NOT a security boundary — use container.run for real isolation.",
-                Editor: ParameterEditor.Toggle),
+                Label: "Allow shell commands",
+                Description: "Lets the agent run commands in the working directory. Confinement and the deny list are accident guards, NOT a security boundary — use container.run for real isolation.",
+                Editor: ParameterEditor.Bool),
             new(
                 Name: "shellMode",
-                Kind: PortKind.String,
+                Kind: PortKind.Text,
                 Required: false,
                 DefaultValue: "stateless",
-                DisplayName: "Shell mode",
-                Help: "stateless spawns a fresh shell per command and bounds its output (recommended). persistent keeps one shell so cd and exported variables survive, but its stderr buffer is unbounded within a command — a runaway command can exhaust memory.",
-                Editor: ParameterEditor.Select,
+                Label: "Shell mode",
+                Description: "stateless spawns a fresh shell per command and bounds its output (recommended). persistent keeps one shell so cd and exported variables survive, but its stderr buffer is unbounded within a command — a runaway command can exhaust memory.",
+                Editor: ParameterEditor.Dropdown,
                 Options: ["stateless", "persistent"],
                 VisibleWhen: new VisibilityRule("allowShell", ["true"])),
             new(
                 Name: "shellDenyList",
-                Kind: PortKind.String,
+                Kind: PortKind.Text,
                 Required: false,
                 DefaultValue: DefaultDenyList,
-                DisplayName: "Shell deny list (one regex per line)",
-                Help: "Commands matching any pattern are refused. A guardrail against accidents, not a security boundary; clearing it removes the guard.",
-                Editor: ParameterEditor.Template,
+                Label: "Shell deny list (one regex per line)",
+                Description: "Commands matching any pattern are refused. A guardrail against accidents, not a security boundary; clearing it removes the guard.",
+                Editor: ParameterEditor.Multiline,
                 VisibleWhen: new VisibilityRule("allowShell", ["true"])),
             new(
                 Name: "shellTimeoutSeconds",
-                Kind: PortKind.String,
+                Kind: PortKind.Text,
                 Required: false,
                 DefaultValue: "120",
-                DisplayName: "Shell timeout (s, 0 = none)",
-                Help: "Per-command timeout. A timed-out command is killed with its process tree.",
+                Label: "Shell timeout (s, 0 = none)",
+                Description: "Per-command timeout. A timed-out command is killed with its process tree.",
                 Editor: ParameterEditor.Number,
                 VisibleWhen: new VisibilityRule("allowShell", ["true"])),
             new(
                 Name: "cleanShellEnvironment",
-                Kind: PortKind.String,
+                Kind: PortKind.Text,
                 Required: false,
                 DefaultValue: "false",
-                DisplayName: "Clean shell environment (hardened)",
-                Help: "Strips the inherited environment to PATH/HOME/USER/TEMP essentials. Hardens against env snooping but breaks toolchains needing PATHEXT, APPDATA, DOTNET_ROOT, etc.",
-                Editor: ParameterEditor.Toggle,
+                Label: "Clean shell environment (hardened)",
+                Description: "Strips the inherited environment to PATH/HOME/USER/TEMP essentials. Hardens against env snooping but breaks toolchains needing PATHEXT, APPDATA, DOTNET_ROOT, etc.",
+                Editor: ParameterEditor.Bool,
                 VisibleWhen: new VisibilityRule("allowShell", ["true"])),
             new(
                 Name: "env",
-                Kind: PortKind.String,
+                Kind: PortKind.Text,
                 Required: false,
-                DisplayName: "Shell environment (NAME=value per line)",
-                Editor: ParameterEditor.Template,
+                Label: "Shell environment (NAME=value per line)",
+                Editor: ParameterEditor.Multiline,
                 VisibleWhen: new VisibilityRule("allowShell", ["true"])),
             new(
                 Name: "secretEnv",
-                Kind: PortKind.String,
+                Kind: PortKind.Text,
                 Required: false,
-                DisplayName: "Shell secret env (NAME=secretRef per line)",
-                Help: "Resolved from the credential store into the shell's environment only. Never argv, never the flow file.",
-                Editor: ParameterEditor.Template,
+                Label: "Shell secret env (NAME=secretRef per line)",
+                Description: "Resolved from the credential store into the shell's environment only. Never argv, never the flow file.",
+                Editor: ParameterEditor.Multiline,
                 VisibleWhen: new VisibilityRule("allowShell", ["true"])),
             new(
                 Name: "maxIterations",
-                Kind: PortKind.String,
+                Kind: PortKind.Text,
                 Required: false,
                 DefaultValue: "40",
-                DisplayName: "Max tool iterations",
-                Help: "Bound on the tool-calling loop within one agent run.",
+                Label: "Max tool iterations",
+                Description: "Bound on the tool-calling loop within one agent run.",
                 Editor: ParameterEditor.Number),
             new(
                 Name: "loopUntilTodosDone",
-                Kind: PortKind.String,
+                Kind: PortKind.Text,
                 Required: false,
                 DefaultValue: "false",
-                DisplayName: "Loop until todos are done",
-                Help: "Re-invokes the agent while its todo list still has open items.",
-                Editor: ParameterEditor.Toggle),
+                Label: "Loop until todos are done",
+                Description: "Re-invokes the agent while its todo list still has open items.",
+                Editor: ParameterEditor.Bool),
             new(
                 Name: "maxLoops",
-                Kind: PortKind.String,
+                Kind: PortKind.Text,
                 Required: false,
                 DefaultValue: "5",
-                DisplayName: "Max loops",
-                Help: null,
+                Label: "Max loops",
+                Description: null,
                 Editor: ParameterEditor.Number,
                 VisibleWhen: new VisibilityRule("loopUntilTodosDone", ["true"])),
             new(
                 Name: "maxContextWindowTokens",
-                Kind: PortKind.String,
+                Kind: PortKind.Text,
                 Required: false,
                 DefaultValue: null,
-                DisplayName: "Max context window tokens",
-                Help: "Set together with maxOutputTokens to enable context compaction on long tool loops.",
+                Label: "Max context window tokens",
+                Description: "Set together with maxOutputTokens to enable context compaction on long tool loops.",
                 Editor: ParameterEditor.Number),
             new(
                 Name: "maxOutputTokens",
-                Kind: PortKind.String,
+                Kind: PortKind.Text,
                 Required: false,
                 DefaultValue: null,
-                DisplayName: "Max output tokens",
-                Help: "Set together with maxContextWindowTokens.",
+                Label: "Max output tokens",
+                Description: "Set together with maxContextWindowTokens.",
                 Editor: ParameterEditor.Number),
             new(
                 Name: "jsonSchema",
                 Kind: PortKind.Json,
                 Required: false,
                 DefaultValue: null,
-                DisplayName: "JSON schema",
-                Help: "Optional. Requests structured output and fills the json port.",
-                Editor: ParameterEditor.Template),
+                Label: "JSON schema",
+                Description: "Optional. Requests structured output and fills the json port.",
+                Editor: ParameterEditor.Multiline),
             new(
                 Name: "timeoutSeconds",
-                Kind: PortKind.String,
+                Kind: PortKind.Text,
                 Required: false,
                 DefaultValue: "600",
-                DisplayName: "Timeout (s, 0 = none)",
-                Help: null,
+                Label: "Timeout (s, 0 = none)",
+                Description: null,
                 Editor: ParameterEditor.Number),
             new(
                 Name: "failOnError",
-                Kind: PortKind.String,
+                Kind: PortKind.Text,
                 Required: false,
                 DefaultValue: "true",
-                DisplayName: "Fail on execution error (timeout / provider / approval)",
-                Help: null,
-                Editor: ParameterEditor.Toggle),
+                Label: "Fail on execution error (timeout / provider / approval)",
+                Description: null,
+                Editor: ParameterEditor.Bool),
             new(
                 Name: "errorOutput",
-                Kind: PortKind.String,
+                Kind: PortKind.Text,
                 Required: false,
                 DefaultValue: "false",
-                DisplayName: "Route tolerated failures to the error port",
-                Help: null,
-                Editor: ParameterEditor.Toggle),
+                Label: "Route tolerated failures to the error port",
+                Description: null,
+                Editor: ParameterEditor.Bool),
             new(
                 Name: "errorTailChars",
-                Kind: PortKind.String,
+                Kind: PortKind.Text,
                 Required: false,
                 DefaultValue: "2000",
-                DisplayName: "Error detail tail (chars)",
-                Help: null,
+                Label: "Error detail tail (chars)",
+                Description: null,
                 Editor: ParameterEditor.Number),
             new(
                 Name: "errorOutputMode",
-                Kind: PortKind.String,
+                Kind: PortKind.Text,
                 Required: false,
                 DefaultValue: "port",
-                DisplayName: "Error output mode",
-                Help: null,
-                Editor: ParameterEditor.Select,
+                Label: "Error output mode",
+                Description: null,
+                Editor: ParameterEditor.Dropdown,
                 Options: ["port", "inline"],
                 VisibleWhen: new VisibilityRule("errorOutput", ["true"])),
             new(
                 Name: "errorMarker",
-                Kind: PortKind.String,
+                Kind: PortKind.Text,
                 Required: false,
                 DefaultValue: "__AGENT_ERROR__",
-                DisplayName: "Inline error marker",
-                Help: null,
+                Label: "Inline error marker",
+                Description: null,
                 VisibleWhen: new VisibilityRule("errorOutputMode", ["inline"]))
         };
     }
+
+    private enum AgentProvider { OpenAI, Anthropic, Custom }
+
+    private enum AgentFileAccess { None, Read, Write }
 
     public NodeDescriptor Descriptor { get; }
 
@@ -316,7 +320,7 @@ public sealed class AgentRunNode : INode
         CancellationToken ct)
     {
         // `task` is the task port, falling back to the task parameter when unwired.
-        var taskRaw = input.Inputs.Get("task");
+        var taskRaw = input.Payload("task")?.ToString();
         if (string.IsNullOrWhiteSpace(taskRaw))
         {
             taskRaw = input.Config.Get("task");
@@ -350,7 +354,7 @@ public sealed class AgentRunNode : INode
         // ─── Shell, deny list, environment and execution bounds are validated before any
         //     harness construction: argument and file errors never depend on provider work.
 
-        var instructionsInput = input.Inputs.Get("instructions");
+        var instructionsInput = input.Payload("instructions")?.ToString();
         var instructions = !string.IsNullOrWhiteSpace(instructionsInput)
             ? instructionsInput
             : input.Config.Get("instructions");
@@ -479,10 +483,10 @@ public sealed class AgentRunNode : INode
             errorMarker = NonBlankOr(input.Config.Get("errorMarker"), "__AGENT_ERROR__");
         }
 
-        AgentWorkspace workspace;
+        string workspace;
         try
         {
-            var suppliedWorkingDirectory = input.Inputs.Get("workingDirectory");
+            var suppliedWorkingDirectory = input.Payload("workingDirectory")?.ToString();
             var hasInputWorkingDirectory = !string.IsNullOrWhiteSpace(suppliedWorkingDirectory);
             var configuredWorkingDirectory = input.Config.Get("workingDirectory");
             var workingDirectoryConfigued = hasInputWorkingDirectory || !string.IsNullOrWhiteSpace(configuredWorkingDirectory);
@@ -515,16 +519,16 @@ public sealed class AgentRunNode : INode
             // Symlink-or-reparse-target-directory aliasing is not rejected here — it is
             // harmless to add, but FullPath (the root canonicalisation this line applies)
             // does not normalise reparse points. Kept for faithfulness to the CLI shell node.
-            workspace = new AgentWorkspace(Path.GetFullPath(configuredRawRoot));
+            workspace = Path.GetFullPath(configuredRawRoot);
         }
         catch (ArgumentException ex)
         {
             return NodeResult.Failure(ex.Message);
         }
 
-        if (allowShell && !Directory.Exists(workspace.RootFullPath))
+        if (allowShell && !Directory.Exists(workspace))
         {
-            return NodeResult.Failure($"Configured workingDirectory does not exist as a directory: {workspace.RootFullPath}");
+            return NodeResult.Failure($"Configured workingDirectory does not exist as a directory: {workspace}");
         }
 
         var timeoutSeconds = 600;
@@ -572,11 +576,11 @@ public sealed class AgentRunNode : INode
                     return NodeResult.Failure($"Invalid 'secretEnv' reference for '{name}'.");
         
                 try {
-                    var value = await credentials.ResolveAsync(reference, ct);
+                    var value = credentials.Resolve(reference);
                     env[name] = value;
                     secretEnv[name] = value;
                 }
-                catch (KeyNotFoundException ex) {
+                catch (CredentialNotFoundException ex) {
                     return NodeResult.Failure($"Cannot resolve secretEnv '{name}': {ex.Message}");
                 }
             }
@@ -607,50 +611,43 @@ public sealed class AgentRunNode : INode
         
         string[] credentialSecrets = string.IsNullOrWhiteSpace(input.Config.Get("credentialRef"))
             ? []
-            : [await credentials.ResolveAsync(input.Config.Get("credentialRef"), ct)];
+            : [credentials.Resolve(input.Config.Get("credentialRef")!)];
         var redactionSecrets = credentialSecrets.Concat(secretEnv.Values).ToArray();
 
-        ResolvedAgentTools resolvedTools;
-
-        try {
-            resolvedTools = await runner.ResolveToolsAsync(
-                new AgentToolConfiguration(
-                    workspace,
-                    fileAccess,
-                    allowShell,
-                    shellMode,
-                    shellTimeoutSeconds,
-                    cleanShellEnvironment,
-                    env,
-                    secretEnv,
-                    shellDenyPatterns,
-                    redactionSecrets?.ToArray() ?? []),
-                ct);
-        }
-        catch (ArgumentException ex) {
-            return NodeResult.Failure(ex.Message);
-        }
-
-        var request = new AgentRunConfiguration(
-            provider,
-            model!,
-            baseUrl,
-            instructions,
-            harnessInstructions,
-            input.Config.Get("credentialRef"),
-            maxIterations,
-            maxContextWindowTokens,
-            maxOutputTokens,
-            jsonSchema,
-            resolvedTools.Tools,
-            loopUntilTodosDone,
-            maxLoops);
+        var request = new AgentRequest
+        {
+            Protocol = provider == AgentProvider.Anthropic ? AgentProtocol.Anthropic : AgentProtocol.OpenAi,
+            BaseUrl = NonBlankOr(baseUrl, provider == AgentProvider.Anthropic ? "https://api.anthropic.com" : "https://api.openai.com/v1"),
+            Model = model!,
+            ApiKey = credentialSecrets.FirstOrDefault(),
+            Task = taskRaw,
+            Instructions = NullIfBlank(instructions),
+            HarnessInstructions = NullIfBlank(harnessInstructions),
+            WorkingDirectory = workspace,
+            JsonSchema = NullIfBlank(jsonSchema),
+            MaxIterations = maxIterations,
+            LoopMaxIterations = loopUntilTodosDone ? maxLoops : null,
+            MaxContextWindowTokens = maxContextWindowTokens > 0 ? maxContextWindowTokens : null,
+            MaxOutputTokens = maxOutputTokens > 0 ? maxOutputTokens : null,
+            TimeoutMilliseconds = timeoutSeconds * 1000,
+            Files = new AgentFileOptions(fileAccess != AgentFileAccess.None, fileAccess == AgentFileAccess.Write),
+            Shell = !allowShell ? null : new AgentShellOptions
+            {
+                Mode = shellMode == "persistent" ? AgentShellMode.Persistent : AgentShellMode.Stateless,
+                CleanEnvironment = cleanShellEnvironment,
+                Environment = BuildShellEnvironment(env, cleanShellEnvironment)!,
+                TimeoutMilliseconds = shellTimeoutSeconds * 1000,
+                MaxOutputBytes = ShellMaxOutputBytes,
+                DenyList = shellDenyPatterns,
+            },
+            SensitiveValues = redactionSecrets,
+        };
 
         try
         {
-            var result = await runner.RunAsync(request, taskRaw, ct).ConfigureAwait(false);
+            var result = await runner.RunAsync(request, ct).ConfigureAwait(false);
 
-            if (!IsNormalFinish(result.FinishReason))
+            if (!IsNormalFinish(result.FinishReason ?? ""))
             {
                 var failureMessage = $"The agent run did not complete normally (finish reason: {result.FinishReason}).";
 
@@ -693,7 +690,7 @@ public sealed class AgentRunNode : INode
 
             return NodeResult.Of(outputs);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException or StackOverflowException or AccessViolationException)
+        catch (Exception ex) when (ex is not (OperationCanceledException or StackOverflowException or AccessViolationException))
         {
             var logReason = $"agent '{provider} {model}': {ex.GetType().Name}: {ex.Message}";
 

@@ -53,7 +53,7 @@ internal sealed class ContainerHandle : IProcessHandle
             {
                 var stop = new ProcessRequest(_runtime,
                     new[] { "stop", "-t", _graceSeconds.ToString(), _cid },
-                    TimeoutMs: _graceSeconds * 1000 + 30_000);
+                    TimeoutMilliseconds: _graceSeconds * 1000 + 30_000);
                 await _runner.RunAsync(stop, ct).ConfigureAwait(false);
             }
             catch { }

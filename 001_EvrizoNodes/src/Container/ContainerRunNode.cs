@@ -32,13 +32,13 @@ public sealed class ContainerRunNode(
         ambientEnv ?? Environment.GetEnvironmentVariable;
 
     public NodeDescriptor Descriptor { get; } = new(
-        Id: "container.run",
+        Type: "container.run",
         DisplayName: "Run Container Flow",
         Description:
             "Runs an entire .knodrflow inside an ephemeral, isolated container " +
             "(docker/podman) as a separate evrizo process and parses the inner run's JSON result.",
         Category: "Subflows",
-        Tags: new[] { "container" });
+        Icon: "container");
 
     public IReadOnlyList<PortDescriptor> Inputs { get; } = new[]
     {
@@ -55,16 +55,16 @@ public sealed class ContainerRunNode(
 
     public IReadOnlyList<ParameterDescriptor> Parameters { get; } = new[]
     {
-        new ParameterDescriptor("flow", PortKind.Text, true, null, "Inner flow", null, ParameterEditor.File, null, null, null, null, null, true),
-        new ParameterDescriptor("image", PortKind.Text, Required: true, DisplayName: "Image"),
-        new ParameterDescriptor("runtime", PortKind.Text, DefaultValue: "docker", DisplayName: "Runtime", Editor: ParameterEditor.Dropdown, Options: Runtimes),
-        new ParameterDescriptor("mounts", PortKind.Text, DefaultValue: "", DisplayName: "Mounts (host:container[:ro] per line)", Editor: ParameterEditor.MultiLine),
-        new ParameterDescriptor("workingDirectory", PortKind.Text, DefaultValue: "", DisplayName: "Working directory (in-container)", Editor: ParameterEditor.File),
-        new ParameterDescriptor("env", PortKind.Text, DefaultValue: "", DisplayName: "Environment (NAME=value per line)", Editor: ParameterEditor.MultiLine),
-        new ParameterDescriptor("secretEnv", PortKind.Text, DefaultValue: "", DisplayName: "Secret env (NAME=secretRef per line)", Editor: ParameterEditor.MultiLine),
-        new ParameterDescriptor("timeoutSeconds", PortKind.Text, DefaultValue: "0", DisplayName: "Timeout (s, 0 = none)", Editor: ParameterEditor.Number),
-        new ParameterDescriptor("failOnNonZeroExit", PortKind.Text, DefaultValue: "true", DisplayName: "Fail on non-zero exit", Editor: ParameterEditor.Toggle),
-        new ParameterDescriptor("maxDepth", PortKind.Text, DefaultValue: "3", DisplayName: "Max container depth", Editor: ParameterEditor.Number),
+        new ParameterDescriptor("flow", PortKind.Text, true, null, "Inner flow", null, ParameterEditor.FilePath, null, null, null, null, null, true),
+        new ParameterDescriptor("image", PortKind.Text, Required: true, Label: "Image"),
+        new ParameterDescriptor("runtime", PortKind.Text, DefaultValue: "docker", Label: "Runtime", Editor: ParameterEditor.Dropdown, Options: Runtimes),
+        new ParameterDescriptor("mounts", PortKind.Text, DefaultValue: "", Label: "Mounts (host:container[:ro] per line)", Editor: ParameterEditor.Multiline),
+        new ParameterDescriptor("workingDirectory", PortKind.Text, DefaultValue: "", Label: "Working directory (in-container)", Editor: ParameterEditor.FilePath),
+        new ParameterDescriptor("env", PortKind.Text, DefaultValue: "", Label: "Environment (NAME=value per line)", Editor: ParameterEditor.Multiline),
+        new ParameterDescriptor("secretEnv", PortKind.Text, DefaultValue: "", Label: "Secret env (NAME=secretRef per line)", Editor: ParameterEditor.Multiline),
+        new ParameterDescriptor("timeoutSeconds", PortKind.Text, DefaultValue: "0", Label: "Timeout (s, 0 = none)", Editor: ParameterEditor.Number),
+        new ParameterDescriptor("failOnNonZeroExit", PortKind.Text, DefaultValue: "true", Label: "Fail on non-zero exit", Editor: ParameterEditor.Bool),
+        new ParameterDescriptor("maxDepth", PortKind.Text, DefaultValue: "3", Label: "Max container depth", Editor: ParameterEditor.Number),
     };
 
     public async Task<NodeResult> ExecuteAsync(NodeExecutionInput input, CancellationToken ct)
@@ -182,7 +182,7 @@ public sealed class ContainerRunNode(
             List<string> argv = BuildArgv(name, cidFile, envFile, flowPath, volumes, workingDirectory, image);
 
             var request = new ProcessRequest(
-                Executable: runtime,
+                FileName: runtime,
                 Arguments: argv,
                 StandardInput: stdinText,
                 TimeoutMilliseconds: timeoutSeconds * 1000);

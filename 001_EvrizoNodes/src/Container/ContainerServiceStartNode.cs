@@ -56,58 +56,58 @@ public sealed class ContainerServiceStartNode : INode, INonReplayable
             "Containers",
             "container-service-start");
 
-        Inputs = new[] { new PortDescriptor("in", PortKind.Flow, IsMultiple: false, MaxConnections: 1) };
+        Inputs = new[] { new PortDescriptor("in", PortKind.Data, Required: false, MaxConnections: 1) };
         // The out port fires once per run with the container id.
-        Outputs = new[] { new PortDescriptor("out", PortKind.Flow, IsMultiple: true, MaxConnections: 1, false, 1) };
+        Outputs = new[] { new PortDescriptor("out", PortKind.Data, Required: true, MaxConnections: 1, false, 1) };
 
         Parameters = new[]
         {
-            new ParameterDescriptor("scopeId", PortKind.Flow, IsRequired: true, Label: "Scope id"),
+            new ParameterDescriptor("scopeId", PortKind.Data, Required: true, Label: "Scope id"),
             new ParameterDescriptor(
-                "runtime", PortKind.Flow, IsRequired: false, DefaultValue: "docker", Label: "Runtime",
+                "runtime", PortKind.Data, Required: false, DefaultValue: "docker", Label: "Runtime",
                 Editor: ParameterEditor.Dropdown, Options: Runtimes),
-            new ParameterDescriptor("image", PortKind.Flow, IsRequired: true, Label: "Image"),
-            new ParameterDescriptor("command", PortKind.Flow, IsRequired: false, DefaultValue: "", Label: "Command"),
+            new ParameterDescriptor("image", PortKind.Data, Required: true, Label: "Image"),
+            new ParameterDescriptor("command", PortKind.Data, Required: false, DefaultValue: "", Label: "Command"),
             new ParameterDescriptor(
-                "args", PortKind.Flow, IsRequired: false, DefaultValue: "", Label: "Arguments (one per line)",
+                "args", PortKind.Data, Required: false, DefaultValue: "", Label: "Arguments (one per line)",
                 Editor: ParameterEditor.Multiline),
             new ParameterDescriptor(
-                "ports", PortKind.Flow, IsRequired: false, DefaultValue: "", Label: "Ports (hostPort:containerPort[/proto] per line)",
+                "ports", PortKind.Data, Required: false, DefaultValue: "", Label: "Ports (hostPort:containerPort[/proto] per line)",
                 Editor: ParameterEditor.Multiline),
             new ParameterDescriptor(
-                "volumes", PortKind.Flow, IsRequired: false, DefaultValue: "", Label: "Volumes (host:container[:ro] per line)",
+                "volumes", PortKind.Data, Required: false, DefaultValue: "", Label: "Volumes (host:container[:ro] per line)",
                 Editor: ParameterEditor.Multiline),
             new ParameterDescriptor(
-                "env", PortKind.Flow, IsRequired: false, DefaultValue: "", Label: "Environment (NAME=value per line)",
+                "env", PortKind.Data, Required: false, DefaultValue: "", Label: "Environment (NAME=value per line)",
                 Editor: ParameterEditor.Multiline),
             new ParameterDescriptor(
-                "secretEnv", PortKind.Flow, IsRequired: false, DefaultValue: "", Label: "Secret env (NAME=secretRef per line)",
+                "secretEnv", PortKind.Data, Required: false, DefaultValue: "", Label: "Secret env (NAME=secretRef per line)",
                 Editor: ParameterEditor.Multiline),
-            new ParameterDescriptor("network", PortKind.Flow, IsRequired: false, DefaultValue: "", Label: "Network"),
+            new ParameterDescriptor("network", PortKind.Data, Required: false, DefaultValue: "", Label: "Network"),
             new ParameterDescriptor(
-                "workingDirectory", PortKind.Flow, IsRequired: false, DefaultValue: "",
-                Label: "Working directory (in-container)", Editor: ParameterEditor.Folder),
+                "workingDirectory", PortKind.Data, Required: false, DefaultValue: "",
+                Label: "Working directory (in-container)", Editor: ParameterEditor.Directory),
             new ParameterDescriptor(
-                "extraArgs", PortKind.Flow, IsRequired: false, DefaultValue: "", Label: "Extra docker/podman run args",
+                "extraArgs", PortKind.Data, Required: false, DefaultValue: "", Label: "Extra docker/podman run args",
                 Editor: ParameterEditor.Multiline),
             new ParameterDescriptor(
-                "readyProbe", PortKind.Flow, IsRequired: false, DefaultValue: "none", Label: "Ready probe",
+                "readyProbe", PortKind.Data, Required: false, DefaultValue: "none", Label: "Ready probe",
                 Editor: ParameterEditor.Dropdown, Options: ReadyProbes),
-            new ParameterDescriptor("readyTarget", PortKind.Flow, IsRequired: false, DefaultValue: "", Label: "Ready target"),
+            new ParameterDescriptor("readyTarget", PortKind.Data, Required: false, DefaultValue: "", Label: "Ready target"),
             new ParameterDescriptor(
-                "readyTimeoutSeconds", PortKind.Flow, IsRequired: false, DefaultValue: "60", Label: "Ready timeout (s)",
+                "readyTimeoutSeconds", PortKind.Data, Required: false, DefaultValue: "60", Label: "Ready timeout (s)",
                 Editor: ParameterEditor.Number),
             new ParameterDescriptor(
-                "readyIntervalSeconds", PortKind.Flow, IsRequired: false, DefaultValue: "1", Label: "Ready interval (s)",
+                "readyIntervalSeconds", PortKind.Data, Required: false, DefaultValue: "1", Label: "Ready interval (s)",
                 Editor: ParameterEditor.Number),
             new ParameterDescriptor(
-                "killStrategy", PortKind.Flow, IsRequired: false, DefaultValue: "graceful", Label: "Kill strategy",
+                "killStrategy", PortKind.Data, Required: false, DefaultValue: "graceful", Label: "Kill strategy",
                 Editor: ParameterEditor.Dropdown, Options: KillStrategies),
             new ParameterDescriptor(
-                "graceSeconds", PortKind.Flow, IsRequired: false, DefaultValue: "5", Label: "Grace (s)",
+                "graceSeconds", PortKind.Data, Required: false, DefaultValue: "5", Label: "Grace (s)",
                 Editor: ParameterEditor.Number),
             new ParameterDescriptor(
-                "startTimeoutSeconds", PortKind.Flow, IsRequired: false, DefaultValue: "30", Label: "Start timeout (s)",
+                "startTimeoutSeconds", PortKind.Data, Required: false, DefaultValue: "30", Label: "Start timeout (s)",
                 Editor: ParameterEditor.Number),
         };
     }

@@ -26,11 +26,11 @@ public sealed class AssertNode : INode
         new ParameterDescriptor("operator", PortKind.Text, false, "isNotEmpty", "Condition",
             Editor: ParameterEditor.Dropdown, Options: ConditionOperators.All),
         new ParameterDescriptor("compareTo", PortKind.Text, false, "", "Compare to",
-            Visibility: new VisibilityRule("operator", new[] { "equals", "notEquals", "contains" })),
+            VisibleWhen: new VisibilityRule("operator", new[] { "equals", "notEquals", "contains" })),
         new ParameterDescriptor("sense", PortKind.Text, false, "failWhen", "Sense",
             Editor: ParameterEditor.Dropdown, Options: new[] { "failWhen", "requireThat" }),
         new ParameterDescriptor("message", PortKind.Text, false, "", "Failure message",
-            "Used as the run-failure reason. {value} is replaced with the input.", ParameterEditor.MultilineText),
+            "Used as the run-failure reason. {value} is replaced with the input.", ParameterEditor.Multiline),
     };
 
     public Task<NodeResult> ExecuteAsync(NodeExecutionInput input, CancellationToken ct)

@@ -24,7 +24,7 @@ public sealed class IfNode : INode
         new ParameterDescriptor("operator", PortKind.Text, false, "isNotEmpty", "Condition",
             Editor: ParameterEditor.Dropdown, Options: ConditionOperators.All),
         new ParameterDescriptor("compareTo", PortKind.Text, false, "", "Compare to",
-            Visibility: new VisibilityRule("operator", new[] { "equals", "notEquals", "contains" })),
+            VisibleWhen: new VisibilityRule("operator", new[] { "equals", "notEquals", "contains" })),
     };
 
     public IReadOnlyList<string> RoutingOutputs { get; } = new[] { "true", "false" };

@@ -13,7 +13,7 @@ public sealed class LooperNode : INode
     public NodeDescriptor Descriptor { get; } = new(
         "control.loop", "Loop",
         "Repeats the body N times (bounded loop).",
-        "Logic", GlyphIcon: "loop");
+        "Logic", Icon: "loop");
 
     public IReadOnlyList<PortDescriptor> Inputs { get; } = new PortDescriptor[]
     {
@@ -32,7 +32,7 @@ public sealed class LooperNode : INode
     /// </summary>
     public IReadOnlyList<ParameterDescriptor> Parameters { get; } = new ParameterDescriptor[]
     {
-        new("n", PortKind.String, Default: "10", Label: "Iterations", Editor: ParameterEditor.Integer),
+        new("n", PortKind.Text, DefaultValue: "10", Label: "Iterations", Editor: ParameterEditor.Number),
     };
 
     /// <summary>

@@ -34,21 +34,21 @@ public sealed class MergeNode : INode, IDynamicPorts, IOwnerInlineMerge
         Descriptor = new NodeDescriptor(
             TypeId, "Merge",
             "Joins branches: blocking ordered list, non-blocking forward, or gather scattered parts.",
-            "Logic", GlyphIcon: "merge");
+            "Logic", Icon: "merge");
         Outputs = new PortDescriptor[]
         {
             new("out", PortKind.Json),
         };
         Parameters = new ParameterDescriptor[]
         {
-            new("inputCount", PortKind.String, false, "2", Label: "Inputs",
-                Editor: ParameterEditor.IntegerStepper,
+            new("inputCount", PortKind.Text, false, "2", Label: "Inputs",
+                Editor: ParameterEditor.Number,
                 VisibleWhen: new VisibilityRule("gatherBy", new[] { "ports" })),
-            new("policy", PortKind.String, false, "blocking", Label: "Policy",
-                Editor: ParameterEditor.Dropdown, EnumValues: new[] { "blocking", "nonBlocking" },
+            new("policy", PortKind.Text, false, "blocking", Label: "Policy",
+                Editor: ParameterEditor.Dropdown, Options: new[] { "blocking", "nonBlocking" },
                 VisibleWhen: new VisibilityRule("gatherBy", new[] { "ports" })),
-            new("gatherBy", PortKind.String, false, "ports", Label: "Gather by",
-                Editor: ParameterEditor.Dropdown, EnumValues: new[] { "ports", "parts" }),
+            new("gatherBy", PortKind.Text, false, "ports", Label: "Gather by",
+                Editor: ParameterEditor.Dropdown, Options: new[] { "ports", "parts" }),
         };
     }
 

@@ -10,7 +10,7 @@ public sealed class SplitNode : INode, IDynamicOutputs
 
     public NodeDescriptor Descriptor { get; } = new(
         TypeId, "Split", "Extracts configured JSONPath values to individual typed outputs.",
-        "Logic", GlyphIcon: "split");
+        "Logic", Icon: "split");
 
     public IReadOnlyList<PortDescriptor> Inputs { get; } =
     [
@@ -19,8 +19,8 @@ public sealed class SplitNode : INode, IDynamicOutputs
 
     public IReadOnlyList<ParameterDescriptor> Parameters { get; } =
     [
-        new("rule", PortKind.String, false, "by-json-array", Editor: ParameterEditor.Hidden, Required: true),
-        new("mappings", PortKind.String, false, "value:Json = $", Label: "Outputs",
+        new("rule", PortKind.Text, true, "by-json-array", Editor: ParameterEditor.Hidden),
+        new("mappings", PortKind.Text, false, "value:Json = $", Label: "Outputs",
             Description: "Name, JSONPath and type for each output (for example $.user.name).",
             Editor: ParameterEditor.Multiline),
     ];
@@ -44,7 +44,7 @@ public sealed class SplitNode : INode, IDynamicOutputs
             // fewer than the mapping lines.
             if (JsonPathPort.TryParse(line, out var mapping) && names.Add(mapping.Name))
             {
-                result.Add(new PortDescriptor(mapping.Name, mapping.Kind, true, MaxConnections: 1, Order: 1));
+                result.Add(new PortDescriptor(mapping.Name, mapping.Kind, true, MaxConnections: 1));
             }
         }
         return result;
@@ -126,7 +126,7 @@ public sealed class SplitNode : INode, IDynamicOutputs
                 // Clone detaches the element from the document that is disposed after execution.
                 value = element.Clone();
                 return true;
-            case PortKind.String:
+            case PortKind.Text:
             case PortKind.I64:
                 // JSON null becomes an empty string, and numbers, objects and arrays become their
                 // raw JSON text, for example 42 becomes "42".

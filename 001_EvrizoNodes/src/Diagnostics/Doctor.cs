@@ -4,7 +4,7 @@ namespace Evrizo.Nodes.Diagnostics;
 /// Deep-probe result.
 /// </summary>
 public sealed record DoctorCheck(
-    string Category, string Subject, string NodeId, DoctorStatus Status, string Detail);
+    string Category, string Subject, string? NodeId, DoctorStatus Status, string Detail);
 
 /// <summary>
 /// Options controlling the doctor run.

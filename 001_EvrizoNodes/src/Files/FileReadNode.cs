@@ -21,24 +21,24 @@ public sealed class FileReadNode : INode
     {
         _fs = fileSystem;
         Descriptor = new NodeDescriptor(
-            Id: "file.read", DisplayName: "Read File",
+            Type: "file.read", DisplayName: "Read File",
             Description: "Reads a file from disk and outputs its content as text (utf-8) or base64 (binary).",
             Category: "File", Icon: "file-read");
         Inputs = new List<PortDescriptor>
         {
-            new("path", PortKind.String, Required: false),
+            new("path", PortKind.Text, Required: false),
         };
         Outputs = new List<PortDescriptor>
         {
-            new("content", PortKind.String, true, 1, false, 1),
+            new("content", PortKind.Text, true, 1, false, 1),
         };
         Parameters = new List<ParameterDescriptor>
         {
-            new("path", PortKind.String, Required: false, DisplayName: "Path",
-                Tooltip: "Overridden by the path input port when wired.",
-                Editor: ParameterEditor.File),
-            new("encoding", PortKind.String, Required: false, DefaultValue: "utf-8",
-                DisplayName: "Encoding"),
+            new("path", PortKind.Text, Required: false, Label: "Path",
+                Description: "Overridden by the path input port when wired.",
+                Editor: ParameterEditor.FilePath),
+            new("encoding", PortKind.Text, Required: false, DefaultValue: "utf-8",
+                Label: "Encoding"),
         };
     }
 

@@ -20,30 +20,30 @@ public sealed class FileWriteNode : INode
     {
         _fs = fileSystem;
         Descriptor = new NodeDescriptor(
-            Id: "file.write", DisplayName: "Write File",
+            Type: "file.write", DisplayName: "Write File",
             Description: "Writes incoming content to a file (overwrite or append; utf-8 or base64). path='-' passes content through to the result instead of touching disk.",
             Category: "File", Icon: "file-write");
         Inputs = new List<PortDescriptor>
         {
-            new("content", PortKind.String, Required: true),
-            new("path", PortKind.String, Required: false),
+            new("content", PortKind.Text, Required: true),
+            new("path", PortKind.Text, Required: false),
         };
         Outputs = new List<PortDescriptor>
         {
-            new("path", PortKind.String),
-            new("content", PortKind.String),
+            new("path", PortKind.Text),
+            new("content", PortKind.Text),
         };
         Parameters = new List<ParameterDescriptor>
         {
-            new("path", PortKind.String, Required: true, DisplayName: "Path",
-                Tooltip: "Overridden by the path input port when wired.",
-                Editor: ParameterEditor.File),
-            new("append", PortKind.String, Required: false, DefaultValue: "false",
-                DisplayName: "Append", Editor: ParameterEditor.Toggle),
-            new("createDirectories", PortKind.String, Required: false, DefaultValue: "false",
-                DisplayName: "Create directories", Editor: ParameterEditor.Toggle),
-            new("encoding", PortKind.String, Required: false, DefaultValue: "utf-8",
-                DisplayName: "Encoding"),
+            new("path", PortKind.Text, Required: true, Label: "Path",
+                Description: "Overridden by the path input port when wired.",
+                Editor: ParameterEditor.FilePath),
+            new("append", PortKind.Text, Required: false, DefaultValue: "false",
+                Label: "Append", Editor: ParameterEditor.Bool),
+            new("createDirectories", PortKind.Text, Required: false, DefaultValue: "false",
+                Label: "Create directories", Editor: ParameterEditor.Bool),
+            new("encoding", PortKind.Text, Required: false, DefaultValue: "utf-8",
+                Label: "Encoding"),
         };
     }
 

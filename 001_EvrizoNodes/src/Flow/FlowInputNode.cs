@@ -27,7 +27,7 @@ public sealed class FlowInputNode : INode, IFlowEntry, IDynamicOutputs
     /// <inheritdoc />
     public IReadOnlyList<ParameterDescriptor> Parameters { get; } = [new(
         "artifacts", PortKind.Text, false, "request", "Variables",
-        "Named values exposed as individual output ports.", ParameterEditor.MultilineText)];
+        "Named values exposed as individual output ports.", ParameterEditor.Multiline)];
 
     /// <inheritdoc />
     public IReadOnlyList<PortDescriptor> ResolveOutputs(IReadOnlyDictionary<string, string> parameters)

@@ -24,13 +24,13 @@ public sealed class FlowResultNode : INode, IFlowResult, IDynamicPorts
     public NodeDescriptor Descriptor { get; } = new(TypeId, "Flow Result", "Aggregates the flow's single official result.", "Output", "output");
 
     /// <inheritdoc />
-    public IReadOnlyList<PortDescriptor> Outputs { get; } = [new("result", PortKind.Any, true, 1, false, 1)];
+    public IReadOnlyList<PortDescriptor> Outputs { get; } = [new("result", PortKind.Data, true, 1, false, 1)];
 
     /// <inheritdoc />
     public IReadOnlyList<ParameterDescriptor> Parameters { get; } = [
-        new("policy", PortKind.Text, false, "all", "Policy", Editor: ParameterEditor.SingleSelect, Options: ["all", "any"]),
+        new("policy", PortKind.Text, false, "all", "Policy", Editor: ParameterEditor.Dropdown, Options: ["all", "any"]),
         new("shape", PortKind.Text, false, "object", null, null, default, null, null, null, null, null, false, true, true),
-        new("fields", PortKind.Text, false, "value", "Parameters", "Named values accepted through individual typed input ports.", ParameterEditor.MultilineText, null, null, null, null, null, false, false, false),
+        new("fields", PortKind.Text, false, "value", "Parameters", "Named values accepted through individual typed input ports.", ParameterEditor.Multiline, null, null, null, null, null, false, false, false),
         new("inputCount", PortKind.Text, false, "2", null, null, default, null, null, null, null, null, false, true, true)];
 
     /// <inheritdoc />
@@ -44,7 +44,7 @@ public sealed class FlowResultNode : INode, IFlowResult, IDynamicPorts
         if (Shape(parameters) == "list")
         {
             // For example, inputCount "3" gives in1, in2, in3; values outside 1..64 are clamped.
-            return Enumerable.Range(1, InputCount(parameters)).Select(i => new PortDescriptor($"in{i}", PortKind.Any, true, 1, false, ArgumentOrder: 0)).ToList();
+            return Enumerable.Range(1, InputCount(parameters)).Select(i => new PortDescriptor($"in{i}", PortKind.Data, true, 1, false)).ToList();
         }
 
         var inputs = new List<PortDescriptor>();

@@ -34,7 +34,7 @@ public sealed class FlowRunNode : INode
     // result = the inner run's parsed JSON result; the raw output is also exposed via stdout/exitCode.
     public IReadOnlyList<PortDescriptor> Outputs { get; } =
     [
-        new PortDescriptor("result", PortKind.Any, true, 1, false, 0),
+        new PortDescriptor("result", PortKind.Data, true, 1, false, 0),
         new PortDescriptor("stdout", PortKind.Text, true, 1, false, 0),
         new PortDescriptor("stderr", PortKind.Text, true, 1, false, 0),
         new PortDescriptor("exitCode", PortKind.Text, true, 1, false, 0),
@@ -43,12 +43,12 @@ public sealed class FlowRunNode : INode
     /// <inheritdoc />
     public IReadOnlyList<ParameterDescriptor> Parameters { get; } =
     [
-        new ParameterDescriptor("flow", PortKind.Text, true, Multiline: true, DisplayName: "Inner flow", Editor: ParameterEditor.FilePath),
-        new ParameterDescriptor("evrizoPath", PortKind.Text, false, Default: "", DisplayName: "evrizo executable (blank = auto)", Editor: ParameterEditor.FilePath),
-        new ParameterDescriptor("workingDirectory", PortKind.Text, false, Default: "", DisplayName: "Working directory", Editor: ParameterEditor.FilePath),
-        new ParameterDescriptor("timeoutSeconds", PortKind.Text, false, Default: "0", DisplayName: "Timeout (s, 0 = none)", Editor: ParameterEditor.Int),
-        new ParameterDescriptor("failOnNonZeroExit", PortKind.Text, false, Default: "true", DisplayName: "Fail on non-zero exit", Editor: ParameterEditor.Bool),
-        new ParameterDescriptor("maxDepth", PortKind.Text, false, Default: "3", DisplayName: "Max subflow depth", Editor: ParameterEditor.Int),
+        new ParameterDescriptor("flow", PortKind.Text, true, Multiline: true, Label: "Inner flow", Editor: ParameterEditor.FilePath),
+        new ParameterDescriptor("evrizoPath", PortKind.Text, false, DefaultValue: "", Label: "evrizo executable (blank = auto)", Editor: ParameterEditor.FilePath),
+        new ParameterDescriptor("workingDirectory", PortKind.Text, false, DefaultValue: "", Label: "Working directory", Editor: ParameterEditor.FilePath),
+        new ParameterDescriptor("timeoutSeconds", PortKind.Text, false, DefaultValue: "0", Label: "Timeout (s, 0 = none)", Editor: ParameterEditor.Number),
+        new ParameterDescriptor("failOnNonZeroExit", PortKind.Text, false, DefaultValue: "true", Label: "Fail on non-zero exit", Editor: ParameterEditor.Bool),
+        new ParameterDescriptor("maxDepth", PortKind.Text, false, DefaultValue: "3", Label: "Max subflow depth", Editor: ParameterEditor.Number),
     ];
 
     // Reused empty exit-code set passed to InnerRunResult.Parse.
@@ -107,7 +107,7 @@ public sealed class FlowRunNode : INode
             FileName: executable,
             Arguments: ["run", fullFlow, "--output-format", "json"],
             WorkingDirectory: cwd,
-            EnvironmentVariables: new Dictionary<string, string>(env, StringComparer.Ordinal),
+            Environment: new Dictionary<string, string>(env, StringComparer.Ordinal),
             StandardInput: stdin,
             TimeoutMilliseconds: timeoutSeconds * 1000);
 
@@ -124,7 +124,7 @@ public sealed class FlowRunNode : INode
         }
 
         // timeoutSeconds is passed again, as seconds, so the timeout can be reported in seconds.
-        return InnerRunResult.Parse(result, failOnNonZeroExit, EmptyExitSet, owner: "subflow", outerTimeoutNoun: "subflow", outerTimeoutSeconds: timeoutSeconds);
+        return InnerRunResult.Parse(result, failOnNonZeroExit, EmptyExitSet, noun: "subflow", infraFailurePrefix: "subflow", timeoutSeconds: timeoutSeconds);
     }
 
     /// <summary>Explicit <c>evrizoPath</c> wins, then the running evrizo executable (<see cref="Environment.ProcessPath"/>), then PATH.</summary>

@@ -39,7 +39,7 @@ public sealed class GitOpNode : INode
         this.processRunner = processRunner;
 
         Descriptor = new NodeDescriptor(
-            TypeId: "git.op",
+            Type: "git.op",
             DisplayName: "Git Op",
             Description: "Runs a local git operation (status, diff, log, show, branch, rev-parse, add, commit) and captures stdout, stderr, and exit code.",
             Category: "Git",
@@ -47,7 +47,7 @@ public sealed class GitOpNode : INode
 
         // The single signal input only triggers the run. No input value is read in ExecuteAsync;
         // all behaviour comes from the parameters.
-        Inputs = [new PortDescriptor("in", PortKind.Signal, false, 1, false, 0)];
+        Inputs = [new PortDescriptor("in", PortKind.Execution, false, 1, false, 0)];
 
         Outputs =
         [
@@ -63,24 +63,24 @@ public sealed class GitOpNode : INode
                 Kind: PortKind.Text,
                 Required: false,
                 DefaultValue: "status",
-                DisplayName: "Operation",
-                Editor: ParameterEditor.Enum,
+                Label: "Operation",
+                Editor: ParameterEditor.Dropdown,
                 // `status` is read-only and therefore the safest default to drop a
                 // human into the dialog on.
-                OptionsBinding: Ops),
+                Options: Ops),
             new ParameterDescriptor(
                 Name: "repository",
                 Kind: PortKind.Text,
                 Required: false,
                 DefaultValue: "",
-                DisplayName: "Repository",
+                Label: "Repository",
                 Editor: ParameterEditor.FilePath),
             new ParameterDescriptor(
                 Name: "ref",
                 Kind: PortKind.Text,
                 Required: false,
                 DefaultValue: "",
-                DisplayName: "Ref (commit/branch/range)",
+                Label: "Ref (commit/branch/range)",
                 Editor: ParameterEditor.Text,
                 VisibleWhen: new VisibilityRule("operation", ["diff", "log", "show", "rev-parse"])),
             new ParameterDescriptor(
@@ -88,38 +88,38 @@ public sealed class GitOpNode : INode
                 Kind: PortKind.Text,
                 Required: false,
                 DefaultValue: "",
-                DisplayName: "Commit message",
-                Editor: ParameterEditor.MultilineText,
+                Label: "Commit message",
+                Editor: ParameterEditor.Multiline,
                 VisibleWhen: new VisibilityRule("operation", ["commit"])),
             new ParameterDescriptor(
                 Name: "paths",
                 Kind: PortKind.Text,
                 Required: false,
                 DefaultValue: "",
-                DisplayName: "Paths (one per line)",
-                Editor: ParameterEditor.MultilineText,
+                Label: "Paths (one per line)",
+                Editor: ParameterEditor.Multiline,
                 VisibleWhen: new VisibilityRule("operation", ["add", "diff", "log", "show"])),
             new ParameterDescriptor(
                 Name: "args",
                 Kind: PortKind.Text,
                 Required: false,
                 DefaultValue: "",
-                DisplayName: "Extra args (one token per line)",
-                Editor: ParameterEditor.MultilineText),
+                Label: "Extra args (one token per line)",
+                Editor: ParameterEditor.Multiline),
             new ParameterDescriptor(
                 Name: "timeoutSeconds",
                 Kind: PortKind.Text,
                 Required: false,
                 DefaultValue: "0",
-                DisplayName: "Timeout (s, 0 = none)",
-                Editor: ParameterEditor.Integer),
+                Label: "Timeout (s, 0 = none)",
+                Editor: ParameterEditor.Number),
             new ParameterDescriptor(
                 Name: "failOnNonZeroExit",
                 Kind: PortKind.Text,
                 Required: false,
                 DefaultValue: "true",
-                DisplayName: "Fail on non-zero exit",
-                Editor: ParameterEditor.Boolean),
+                Label: "Fail on non-zero exit",
+                Editor: ParameterEditor.Bool),
         ];
     }
 
@@ -205,14 +205,14 @@ public sealed class GitOpNode : INode
             FileName: "git",
             Arguments: argv,
             WorkingDirectory: repository,
-            EnvironmentVariables: new Dictionary<string, string>
+            Environment: new Dictionary<string, string>
             {
                 // A dialog that pops up is a frozen process: no prompting for
                 // credentials, and no pager — both re-declared defensively.
                 ["GIT_TERMINAL_PROMPT"] = "0",
                 ["GIT_PAGER"] = "cat",
             },
-            StdIn: "",
+            StandardInput: "",
             TimeoutMilliseconds: timeoutSeconds * 1000);
 
         ProcessResult result;

@@ -115,32 +115,32 @@ public sealed class GitRemoteNode : INode
         Parameters = new[]
         {
             new ParameterDescriptor("operation", PortKind.Data, false, "clone", "Operation",
-                Editor: ParameterEditor.Select, SelectOptions: Ops),
+                Editor: ParameterEditor.Dropdown, Options: Ops),
             new ParameterDescriptor("url", PortKind.Data, false, "", "Repository URL",
                 VisibleWhen: new VisibilityRule("operation", new[] { "clone" })),
             new ParameterDescriptor("repository", PortKind.Data, false, "", "Repository (clone target / existing repo)",
-                Editor: ParameterEditor.TrustedPath),
+                Editor: ParameterEditor.Directory),
             new ParameterDescriptor("remote", PortKind.Data, false, "origin", "Remote",
                 VisibleWhen: new VisibilityRule("operation", new[] { "fetch", "pull", "push" })),
             new ParameterDescriptor("ref", PortKind.Data, false, "", "Ref (branch/commit)",
                 VisibleWhen: new VisibilityRule("operation", new[] { "clone", "fetch", "pull", "push", "checkout", "worktree-add" })),
             new ParameterDescriptor("worktreePath", PortKind.Data, false, "", "Worktree path",
-                Editor: ParameterEditor.TrustedPath,
+                Editor: ParameterEditor.Directory,
                 VisibleWhen: new VisibilityRule("operation", new[] { "worktree-add", "worktree-remove" })),
             new ParameterDescriptor("credentialRef", PortKind.Data, false, "", "Credential (token secret name)",
-                Editor: ParameterEditor.CredentialPicker,
+                Editor: ParameterEditor.Credential,
                 VisibleWhen: new VisibilityRule("operation", new[] { "clone", "fetch", "pull", "push" })),
             new ParameterDescriptor("username", PortKind.Data, false, "x-access-token", "Auth username",
                 VisibleWhen: new VisibilityRule("operation", new[] { "clone", "fetch", "pull", "push" })),
             new ParameterDescriptor("depth", PortKind.Data, false, "0", "Shallow depth (0 = full)",
-                Editor: ParameterEditor.NumericWindow,
+                Editor: ParameterEditor.Number,
                 VisibleWhen: new VisibilityRule("operation", new[] { "clone", "fetch" })),
             new ParameterDescriptor("args", PortKind.Data, false, "", "Extra args (one token per line)",
-                Editor: ParameterEditor.MultilineText),
+                Editor: ParameterEditor.Multiline),
             new ParameterDescriptor("allowPush", PortKind.Data, false, "false", "Allow push",
                 Editor: ParameterEditor.Bool, VisibleWhen: new VisibilityRule("operation", new[] { "push" })),
             new ParameterDescriptor("timeoutSeconds", PortKind.Data, false, "0", "Timeout (s, 0 = none)",
-                Editor: ParameterEditor.NumericWindow),
+                Editor: ParameterEditor.Number),
             new ParameterDescriptor("failOnNonZeroExit", PortKind.Data, false, "true", "Fail on non-zero exit",
                 Editor: ParameterEditor.Bool),
         };
@@ -384,8 +384,7 @@ public sealed class GitRemoteNode : INode
             Environment: env!,
             StandardInput: "",
             TimeoutMilliseconds: timeoutSeconds * 1000,
-            StandardOutputLimit: 10 * 1024 * 1024,
-            DrainStderrOnError: true);
+            MaxOutputBytes: 10 * 1024 * 1024);
 
         ProcessResult result;
         try

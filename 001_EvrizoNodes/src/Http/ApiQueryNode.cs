@@ -59,47 +59,47 @@ public sealed class ApiQueryNode : INode
         Outputs = new[]
         {
             new PortDescriptor("result", PortKind.Text, true, 1, false, 1),
-            new PortDescriptor("json", PortKind.Structured, true),
+            new PortDescriptor("json", PortKind.Data, false),
             new PortDescriptor("status", PortKind.Text, true),
         };
 
         Parameters = new[]
         {
-            new ParameterDescriptor("url", PortKind.Text, required: true, label: "URL",
-                description: "Absolute http/https endpoint of the JSON API.",
-                editor: ParameterEditor.Text),
-            new ParameterDescriptor("method", PortKind.Text, label: "Method", defaultValue: "POST",
-                editor: ParameterEditor.Select, options: new[] { "POST", "PUT", "PATCH" }),
-            new ParameterDescriptor("query", PortKind.Text, required: false, label: "Query",
-                description: "Text substituted into the body template. Overridden by the query input port when wired.",
-                editor: ParameterEditor.TextArea),
-            new ParameterDescriptor("bodyTemplate", PortKind.Text, required: true, label: "Body template",
-                description: "JSON body; every {query} occurrence is replaced with the JSON-escaped query text and " +
+            new ParameterDescriptor("url", PortKind.Text, Required: true, Label: "URL",
+                Description: "Absolute http/https endpoint of the JSON API.",
+                Editor: ParameterEditor.Text),
+            new ParameterDescriptor("method", PortKind.Text, Label: "Method", DefaultValue: "POST",
+                Editor: ParameterEditor.Dropdown, Options: new[] { "POST", "PUT", "PATCH" }),
+            new ParameterDescriptor("query", PortKind.Text, Required: false, Label: "Query",
+                Description: "Text substituted into the body template. Overridden by the query input port when wired.",
+                Editor: ParameterEditor.Multiline),
+            new ParameterDescriptor("bodyTemplate", PortKind.Text, Required: true, Label: "Body template",
+                Description: "JSON body; every {query} occurrence is replaced with the JSON-escaped query text and " +
                     "must sit inside a JSON string, e.g. {\"query\": \"{query}\"}.",
-                editor: ParameterEditor.TextArea),
-            new ParameterDescriptor("extractPointer", PortKind.Text, label: "Extract (JSON Pointer)",
-                description: "RFC 6901 pointer into the JSON response, e.g. /response or /data/0/text. " +
+                Editor: ParameterEditor.Multiline),
+            new ParameterDescriptor("extractPointer", PortKind.Text, Label: "Extract (JSON Pointer)",
+                Description: "RFC 6901 pointer into the JSON response, e.g. /response or /data/0/text. " +
                     "Empty = the whole response body.",
-                editor: ParameterEditor.Text),
-            new ParameterDescriptor("headers", PortKind.Text, label: "Headers",
-                description: "Optional 'Name: Value' pairs, one per line. Non-secret headers only; " +
+                Editor: ParameterEditor.Text),
+            new ParameterDescriptor("headers", PortKind.Text, Label: "Headers",
+                Description: "Optional 'Name: Value' pairs, one per line. Non-secret headers only; " +
                     "secrets go via Auth header + Credential.",
-                editor: ParameterEditor.TextArea),
-            new ParameterDescriptor("authHeaderName", PortKind.Text, label: "Auth header",
-                description: "Header that carries the secret, e.g. X-API-Key or Authorization. Empty = no auth header.",
-                editor: ParameterEditor.Text),
-            new ParameterDescriptor("authPrefix", PortKind.Text, label: "Auth value prefix",
-                description: "Literal prefix before the secret, e.g. 'Bearer '.",
-                editor: ParameterEditor.Text),
-            new ParameterDescriptor("credentialRef", PortKind.Text, label: "Credential",
-                description: "Stored credential name (or EVRIZO_CREDENTIAL_<NAME>). Required when Auth header is set.",
-                editor: ParameterEditor.Credential),
-            new ParameterDescriptor("timeoutSeconds", PortKind.Text, label: "Timeout (s)", defaultValue: "0",
-                editor: ParameterEditor.Number),
-            new ParameterDescriptor("maxResponseMb", PortKind.Text, label: "Max response (MB)", defaultValue: "10",
-                editor: ParameterEditor.Number),
-            new ParameterDescriptor("failOnError", PortKind.Text, label: "Fail on error", defaultValue: "true",
-                editor: ParameterEditor.Toggle),
+                Editor: ParameterEditor.Multiline),
+            new ParameterDescriptor("authHeaderName", PortKind.Text, Label: "Auth header",
+                Description: "Header that carries the secret, e.g. X-API-Key or Authorization. Empty = no auth header.",
+                Editor: ParameterEditor.Text),
+            new ParameterDescriptor("authPrefix", PortKind.Text, Label: "Auth value prefix",
+                Description: "Literal prefix before the secret, e.g. 'Bearer '.",
+                Editor: ParameterEditor.Text),
+            new ParameterDescriptor("credentialRef", PortKind.Text, Label: "Credential",
+                Description: "Stored credential name (or EVRIZO_CREDENTIAL_<NAME>). Required when Auth header is set.",
+                Editor: ParameterEditor.Credential),
+            new ParameterDescriptor("timeoutSeconds", PortKind.Text, Label: "Timeout (s)", DefaultValue: "0",
+                Editor: ParameterEditor.Number),
+            new ParameterDescriptor("maxResponseMb", PortKind.Text, Label: "Max response (MB)", DefaultValue: "10",
+                Editor: ParameterEditor.Number),
+            new ParameterDescriptor("failOnError", PortKind.Text, Label: "Fail on error", DefaultValue: "true",
+                Editor: ParameterEditor.Bool),
         };
     }
 
@@ -264,7 +264,7 @@ public sealed class ApiQueryNode : INode
             return NodeResult.Failure(maxMbError!);
         }
 
-        if (!HttpSupport.TryParseBoolParam(input.Param("failOnError"), "failOnError", defaultValue: true, out var failOnError, out var failError))
+        if (!HttpSupport.TryParseBoolParam(input.Param("failOnError"), "failOnError", fallback: true, out var failOnError, out var failError))
         {
             return NodeResult.Failure(failError!);
         }

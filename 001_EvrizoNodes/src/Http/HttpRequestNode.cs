@@ -45,27 +45,27 @@ public sealed class HttpRequestNode : INode
             new PortDescriptor("status", PortKind.Data, true, 1, false, 0),
             new PortDescriptor("body", PortKind.Data, true, 1, false, 1),
             new PortDescriptor("headers", PortKind.Data, true, 1, false, 0),
-            new PortDescriptor("json", PortKind.Typed, true, 1, false, 0),
+            new PortDescriptor("json", PortKind.Data, false, 1, false, 0),
         ];
 
         Parameters =
         [
             new ParameterDescriptor("url", PortKind.Data, IsDataValueParameter: true,
-                DefaultValue: null, Label: "URL", Help: null, Editor: ParameterEditor.Text),
+                DefaultValue: null, Label: "URL", Description: null, Editor: ParameterEditor.Text),
             new ParameterDescriptor("method", PortKind.Data, IsDataValueParameter: false,
-                DefaultValue: "GET", Label: "Method", Help: null, Editor: ParameterEditor.Combo,
-                Choices: ["GET", "POST", "PUT", "DELETE", "PATCH"]),
+                DefaultValue: "GET", Label: "Method", Description: null, Editor: ParameterEditor.Dropdown,
+                Options: ["GET", "POST", "PUT", "DELETE", "PATCH"]),
             new ParameterDescriptor("query", PortKind.Data, IsDataValueParameter: false,
                 DefaultValue: null, Label: "Query parameters",
-                Help: "Optional 'name=value' pairs, one per line; URL-encoded and appended to the URL. Overridden by the query input port when wired.",
-                Editor: ParameterEditor.TextArea),
+                Description: "Optional 'name=value' pairs, one per line; URL-encoded and appended to the URL. Overridden by the query input port when wired.",
+                Editor: ParameterEditor.Multiline),
             new ParameterDescriptor("headers", PortKind.Data, IsDataValueParameter: false,
                 DefaultValue: null, Label: "Headers",
-                Editor: ParameterEditor.TextArea),
+                Editor: ParameterEditor.Multiline),
             new ParameterDescriptor("body", PortKind.Data, IsDataValueParameter: false,
                 DefaultValue: null, Label: "Body",
-                Help: "Optional request body. Overridden by the body input port when wired.",
-                Editor: ParameterEditor.TextArea),
+                Description: "Optional request body. Overridden by the body input port when wired.",
+                Editor: ParameterEditor.Multiline),
             new ParameterDescriptor("responseEncoding", PortKind.Data, IsDataValueParameter: false,
                 DefaultValue: "utf-8", Label: "Response encoding", Editor: ParameterEditor.Text),
             new ParameterDescriptor("timeoutSeconds", PortKind.Data, IsDataValueParameter: false,
@@ -73,7 +73,7 @@ public sealed class HttpRequestNode : INode
             new ParameterDescriptor("maxResponseMb", PortKind.Data, IsDataValueParameter: false,
                 DefaultValue: "10", Label: "Max response (MB)", Editor: ParameterEditor.Number),
             new ParameterDescriptor("failOnError", PortKind.Data, IsDataValueParameter: false,
-                DefaultValue: "true", Label: "Fail on error", Editor: ParameterEditor.Toggle),
+                DefaultValue: "true", Label: "Fail on error", Editor: ParameterEditor.Bool),
         ];
     }
 

@@ -17,14 +17,14 @@ public sealed class InputValueNode : INode
 
     public IReadOnlyList<PortDescriptor> Outputs { get; } = new[]
     {
-        new PortDescriptor("value", PortKind.Value, true, 1, false, 1),
+        new PortDescriptor("value", PortKind.Data, true, 1, false, 1),
     };
 
     public IReadOnlyList<ParameterDescriptor> Parameters { get; } = new[]
     {
-        new ParameterDescriptor("value", PortKind.Value, false, null, "Value", null, ParameterEditor.Multiline,
+        new ParameterDescriptor("value", PortKind.Data, false, null, "Value", null, ParameterEditor.Multiline,
             null, null, null, null, null, false, false, true),
-        new ParameterDescriptor("label", PortKind.Value, false, null, "Label", null, ParameterEditor.Text,
+        new ParameterDescriptor("label", PortKind.Data, false, null, "Label", null, ParameterEditor.Text,
             null, null, null, null, null, false, false, true),
     };
 

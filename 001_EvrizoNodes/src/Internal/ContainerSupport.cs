@@ -33,15 +33,13 @@ internal static class ContainerSupport
         try
         {
             var request = new ProcessRequest(
-                Runtime: runtime,
-                Args: new[] { "rm", "-f", target },
-                StdIn: null,
-                Env: null,
-                Cwd: "",
-                TimeoutMs: CleanupTimeoutMs,
-                MaxCaptureBytes: ProcessCapture.MaxCaptureBytes,
-                InheritEnv: true,
-                CorrelationRunId: null);
+                FileName: runtime,
+                Arguments: new[] { "rm", "-f", target },
+                StandardInput: null,
+                Environment: null,
+                WorkingDirectory: "",
+                TimeoutMilliseconds: CleanupTimeoutMs,
+                MaxOutputBytes: ProcessCapture.MaxCaptureBytes);
             // The caller's token is passed through, so a cancelled run also cancels the cleanup;
             // that exception is swallowed below like any other failure.
             await runner.RunAsync(request, ct).ConfigureAwait(false);

@@ -24,14 +24,14 @@ public sealed class JsonTextNode : INode
 
     public IReadOnlyList<PortDescriptor> Outputs { get; } = new[]
     {
-        new PortDescriptor("result", PortKind.String),
+        new PortDescriptor("result", PortKind.Text),
     };
 
     public IReadOnlyList<ParameterDescriptor> Parameters { get; } = new[]
     {
-        new ParameterDescriptor("extractPointer", PortKind.String, Required: false, Label: "Extract (JSON Pointer)",
+        new ParameterDescriptor("extractPointer", PortKind.Text, Required: false, Label: "Extract (JSON Pointer)",
             Description: "RFC 6901 pointer into the input, e.g. /data/0/text. Empty = the whole value."),
-        new ParameterDescriptor("render", PortKind.String, DefaultValue: "unwrap", Label: "Render", Editor: ParameterEditor.Options,
+        new ParameterDescriptor("render", PortKind.Text, DefaultValue: "unwrap", Label: "Render", Editor: ParameterEditor.Dropdown,
             Options: new[] { "unwrap", "compact", "pretty" },
             Description: "unwrap: strings unquoted, else raw JSON. compact: whitespace-free JSON. pretty: indented JSON."),
     };

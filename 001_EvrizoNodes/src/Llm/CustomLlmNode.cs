@@ -26,43 +26,43 @@ public sealed class CustomLlmNode : INode
             "Ai", "llm-custom");
         Inputs = new List<PortDescriptor>
         {
-            new("userPrompt", PortKind.String, Required: false),
-            new("systemPrompt", PortKind.String, Required: false),
+            new("userPrompt", PortKind.Text, Required: false),
+            new("systemPrompt", PortKind.Text, Required: false),
         };
         Outputs = new List<PortDescriptor>
         {
-            new("text", PortKind.String, Required: true, 1, false, 1),
-            new("json", PortKind.Json, Required: true),
+            new("text", PortKind.Text, Required: true, 1, false, 1),
+            new("json", PortKind.Json, Required: false),
         };
         Parameters = new List<ParameterDescriptor>
         {
-            new("baseUrl", PortKind.String, Required: true,
+            new("baseUrl", PortKind.Text, Required: true,
                 Label: "Base URL",
                 Description: "OpenAI-compatible API root, e.g. https://api.deepseek.com/v1 or http://localhost:8000/v1."),
-            new("model", PortKind.String, Required: true, Label: "Model",
+            new("model", PortKind.Text, Required: true, Label: "Model",
                 Description: "Model id."),
-            new("userPrompt", PortKind.String, Required: true, Label: "User prompt",
+            new("userPrompt", PortKind.Text, Required: true, Label: "User prompt",
                 Description: "Prompt sent to the model. Supports {{node.output}} and {{var.NAME}}. Overridden by the userPrompt input port when wired.",
                 Editor: ParameterEditor.Multiline),
-            new("systemPrompt", PortKind.String, Required: false, Label: "System prompt",
+            new("systemPrompt", PortKind.Text, Required: false, Label: "System prompt",
                 Description: "Optional system instructions. Overridden by the systemPrompt input port when wired.",
                 Editor: ParameterEditor.Multiline),
-            new("temperature", PortKind.String, Required: false, Default: "1", Label: "Temperature",
+            new("temperature", PortKind.Text, Required: false, DefaultValue: "1", Label: "Temperature",
                 Description: "0-2. Higher = more random.", Editor: ParameterEditor.Slider,
-                MinimumValue: 0, MaximumValue: 2, Step: 0.1),
-            new("maxTokens", PortKind.String, Required: false, Label: "Max tokens",
-                Description: "Optional output cap.", Editor: ParameterEditor.Numeric),
+                Min: 0, Max: 2, Step: 0.1),
+            new("maxTokens", PortKind.Text, Required: false, Label: "Max tokens",
+                Description: "Optional output cap.", Editor: ParameterEditor.Number),
             new("jsonSchema", PortKind.Json, Required: false, Label: "JSON schema",
                 Description: "Optional. Sent as response_format (only if the server supports it).",
                 Editor: ParameterEditor.Multiline),
-            new("headers", PortKind.String, Required: false, Label: "Extra headers",
+            new("headers", PortKind.Text, Required: false, Label: "Extra headers",
                 Description: "Non-secret 'Name: Value' lines. Never put a secret here (plaintext) - use Credential.",
                 Editor: ParameterEditor.Multiline),
-            new("credentialRef", PortKind.String, Required: false, Label: "Credential",
+            new("credentialRef", PortKind.Text, Required: false, Label: "Credential",
                 Description: "Optional. Sent as Authorization: Bearer. Stored credential name (or EVRIZO_CREDENTIAL_<NAME>).",
                 Editor: ParameterEditor.Credential),
-            new("timeoutSeconds", PortKind.String, Required: false, Default: "120",
-                Label: "Timeout (s)", Description: "0 = no timeout.", Editor: ParameterEditor.Numeric),
+            new("timeoutSeconds", PortKind.Text, Required: false, DefaultValue: "120",
+                Label: "Timeout (s)", Description: "0 = no timeout.", Editor: ParameterEditor.Number),
         };
     }
 
@@ -111,7 +111,7 @@ public sealed class CustomLlmNode : INode
             return NodeResult.Failure(credentialError!);
 
         var request = new LlmRequest(
-            LlmProtocol.OpenAi,
+            LlmProtocol.OpenAiChat,
             baseUrlNormalized,
             model!,
             systemPrompt,

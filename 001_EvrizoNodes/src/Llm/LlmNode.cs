@@ -25,64 +25,64 @@ public sealed class LlmNode : INode
             "Ai", "llm");
         Inputs = new[]
         {
-            new PortDescriptor("userPrompt", PortKind.String, Optional: false),
-            new PortDescriptor("systemPrompt", PortKind.String, Optional: false),
+            new PortDescriptor("userPrompt", PortKind.Text, Required: true),
+            new PortDescriptor("systemPrompt", PortKind.Text, Required: true),
         };
         Outputs = new[]
         {
-            new PortDescriptor("text", PortKind.String, true, 1, false, 1),
-            new PortDescriptor("json", PortKind.Json, Optional: true),
+            new PortDescriptor("text", PortKind.Text, true, 1, false, 1),
+            new PortDescriptor("json", PortKind.Json, Required: false),
         };
         Parameters = new[]
         {
             new ParameterDescriptor(
-                "provider", PortKind.String, Required: true, DefaultValue: "openai",
+                "provider", PortKind.Text, Required: true, DefaultValue: "openai",
                 Label: "Provider", Description: "Which LLM API to call.",
-                Editor: ParameterEditor.Options,
+                Editor: ParameterEditor.Dropdown,
                 Options: new[] { "openai", "anthropic", "ollama" }),
             new ParameterDescriptor(
-                "model", PortKind.String, Required: true, Label: "Model",
+                "model", PortKind.Text, Required: true, Label: "Model",
                 Description: "Model id, e.g. gpt-4o, claude-sonnet-4-6, llama3.2."),
             new ParameterDescriptor(
-                "userPrompt", PortKind.String, Required: true, Label: "User prompt",
+                "userPrompt", PortKind.Text, Required: true, Label: "User prompt",
                 Description: "Prompt sent to the model. Supports {{node.output}} and {{var.NAME}}. Overridden by the userPrompt input port when wired.",
-                Editor: ParameterEditor.MultilineText),
+                Editor: ParameterEditor.Multiline),
             new ParameterDescriptor(
-                "systemPrompt", PortKind.String, Label: "System prompt",
+                "systemPrompt", PortKind.Text, Label: "System prompt",
                 Description: "Optional system instructions. Overridden by the systemPrompt input port when wired.",
-                Editor: ParameterEditor.MultilineText),
+                Editor: ParameterEditor.Multiline),
             new ParameterDescriptor(
-                "temperature", PortKind.String, DefaultValue: "1", Label: "Temperature",
+                "temperature", PortKind.Text, DefaultValue: "1", Label: "Temperature",
                 Description: "0-2 (Anthropic 0-1). Higher = more random.",
-                Editor: ParameterEditor.Temperature, Min: 0, Max: 2, Step: 0.1),
+                Editor: ParameterEditor.Slider, Min: 0, Max: 2, Step: 0.1),
             new ParameterDescriptor(
-                "maxTokens", PortKind.String, Label: "Max tokens",
+                "maxTokens", PortKind.Text, Label: "Max tokens",
                 Description: "Optional output cap. Anthropic uses 4096 when blank.",
-                Editor: ParameterEditor.Integer),
+                Editor: ParameterEditor.Number),
             new ParameterDescriptor(
                 "jsonSchema", PortKind.Json, Label: "JSON schema",
                 Description: "Optional. Requests structured output (OpenAI/Ollama). Anthropic needs Allow text fallback.",
-                Editor: ParameterEditor.MultilineText),
+                Editor: ParameterEditor.Multiline),
             new ParameterDescriptor(
-                "allowTextFallback", PortKind.String, DefaultValue: "false",
+                "allowTextFallback", PortKind.Text, DefaultValue: "false",
                 Label: "Allow text fallback",
                 Description: "If the provider has no structured-output support, return raw text instead of failing.",
-                Editor: ParameterEditor.Boolean,
+                Editor: ParameterEditor.Bool,
                 VisibleWhen: new VisibilityRule("provider", new[] { "anthropic" })),
             new ParameterDescriptor(
-                "credentialRef", PortKind.String,
+                "credentialRef", PortKind.Text,
                 Label: "Credential",
                 Description: "Stored credential name (or EVRIZO_CREDENTIAL_<NAME>). Not used for Ollama.",
                 Editor: ParameterEditor.Credential,
                 VisibleWhen: new VisibilityRule("provider", new[] { "openai", "anthropic" })),
             new ParameterDescriptor(
-                "baseUrl", PortKind.String,
+                "baseUrl", PortKind.Text,
                 Label: "Base URL override",
                 Description: "Optional. Override the provider endpoint (remote Ollama / proxy)."),
             new ParameterDescriptor(
-                "timeoutSeconds", PortKind.String, DefaultValue: "120",
+                "timeoutSeconds", PortKind.Text, DefaultValue: "120",
                 Label: "Timeout (s)", Description: "0 = no timeout.",
-                Editor: ParameterEditor.Integer),
+                Editor: ParameterEditor.Number),
         };
     }
 

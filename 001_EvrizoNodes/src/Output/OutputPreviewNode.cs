@@ -18,7 +18,7 @@ public sealed class OutputPreviewNode : INode
 
     public IReadOnlyList<PortDescriptor> Inputs { get; } = new List<PortDescriptor>
     {
-        new("value", PortKind.Any, Required: true)
+        new("value", PortKind.Data, Required: true)
     };
 
     public IReadOnlyList<PortDescriptor> Outputs { get; } = System.Array.Empty<PortDescriptor>();

@@ -26,7 +26,7 @@ public sealed class ProcessKillNode : INode, INonReplayable
     };
     public IReadOnlyList<ParameterDescriptor> Parameters { get; } = new List<ParameterDescriptor>
     {
-        new("closesScope", PortKind.String, Required: true, Label: "Closes scope id")
+        new("closesScope", PortKind.Text, Required: true, Label: "Closes scope id")
     };
 
     /// <summary>

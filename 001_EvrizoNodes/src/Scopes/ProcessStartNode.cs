@@ -37,19 +37,19 @@ public sealed class ProcessStartNode : INode, INonReplayable
         };
         Parameters = new List<ParameterDescriptor>
         {
-            new ParameterDescriptor("scopeId", PortKind.String, Required: true, Label: "Scope id"),
-            new ParameterDescriptor("command", PortKind.String, Required: true,
+            new ParameterDescriptor("scopeId", PortKind.Text, Required: true, Label: "Scope id"),
+            new ParameterDescriptor("command", PortKind.Text, Required: true,
                 Label: "Command", Editor: ParameterEditor.Multiline),
-            new ParameterDescriptor("args", PortKind.String, Required: false, Default: "",
+            new ParameterDescriptor("args", PortKind.Text, Required: false, DefaultValue: "",
                 Label: "Arguments (one token per line)", Editor: ParameterEditor.Multiline),
-            new ParameterDescriptor("workingDirectory", PortKind.String, Required: false,
+            new ParameterDescriptor("workingDirectory", PortKind.Text, Required: false,
                 Label: "Working directory", Editor: ParameterEditor.Directory),
-            new ParameterDescriptor("killStrategy", PortKind.String, Required: false, Default: "graceful",
-                Label: "Kill strategy", Editor: ParameterEditor.Choice,
-                Choices: new[] { "graceful", "force", "terminate-only" }),
-            new ParameterDescriptor("graceSeconds", PortKind.String, Required: false, Default: "5",
-                Label: "Grace (s)", Editor: ParameterEditor.Numeric),
-            new ParameterDescriptor("label", PortKind.String, Required: false, Default: "",
+            new ParameterDescriptor("killStrategy", PortKind.Text, Required: false, DefaultValue: "graceful",
+                Label: "Kill strategy", Editor: ParameterEditor.Dropdown,
+                Options: new[] { "graceful", "force", "terminate-only" }),
+            new ParameterDescriptor("graceSeconds", PortKind.Text, Required: false, DefaultValue: "5",
+                Label: "Grace (s)", Editor: ParameterEditor.Number),
+            new ParameterDescriptor("label", PortKind.Text, Required: false, DefaultValue: "",
                 Label: "Label")
         };
     }

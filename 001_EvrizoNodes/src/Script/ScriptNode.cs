@@ -37,26 +37,26 @@ public sealed class ScriptNode : INode
             "script");
         Inputs =
         [
-            new PortDescriptor("stdin", PortKind.Object),
+            new PortDescriptor("stdin", PortKind.Data),
             // Overrides the workingDirectory parameter when wired.
-            new PortDescriptor("workingDirectory", PortKind.Object),
+            new PortDescriptor("workingDirectory", PortKind.Data),
         ];
         Outputs =
         [
-            new PortDescriptor("stdout", PortKind.Object, true, 1, false, 1),
-            new PortDescriptor("stderr", PortKind.Object, true, 1, false, 0),
-            new PortDescriptor("exitCode", PortKind.Object, true, 1, false, 0),
-            new PortDescriptor("json", PortKind.Json, true, 1, false, 0),
+            new PortDescriptor("stdout", PortKind.Data, true, 1, false, 1),
+            new PortDescriptor("stderr", PortKind.Data, true, 1, false, 0),
+            new PortDescriptor("exitCode", PortKind.Data, true, 1, false, 0),
+            new PortDescriptor("json", PortKind.Json, false, 1, false, 0),
         ];
         Parameters =
         [
-            new ParameterDescriptor("language", PortKind.Object, required: true, defaultValue: null, displayName: "Language", editor: ParameterEditor.Select, options: ["python", "node", "pwsh", "bash"]),
-            new ParameterDescriptor("code", PortKind.Object, required: true, defaultValue: null, displayName: "Code", editor: ParameterEditor.Multiline),
-            new ParameterDescriptor("workingDirectory", PortKind.Object, false, null, "Working directory", "Overridden by the working directory input port when wired.", ParameterEditor.Directory),
-            new ParameterDescriptor("env", PortKind.Object, false, null, "Environment (NAME=value per line)", null, ParameterEditor.Multiline),
-            new ParameterDescriptor("secretEnv", PortKind.Object, false, null, "Secret env (NAME=secretRef per line)", null, ParameterEditor.Multiline),
-            new ParameterDescriptor("timeoutSeconds", PortKind.Object, false, "0", "Timeout (s)", null, ParameterEditor.Number),
-            new ParameterDescriptor("failOnNonZeroExit", PortKind.Object, false, "true", "Fail on non-zero exit", null, ParameterEditor.Checkbox),
+            new ParameterDescriptor("language", PortKind.Data, Required: true, DefaultValue: null, Label: "Language", Editor: ParameterEditor.Dropdown, Options: ["python", "node", "pwsh", "bash"]),
+            new ParameterDescriptor("code", PortKind.Data, Required: true, DefaultValue: null, Label: "Code", Editor: ParameterEditor.Multiline),
+            new ParameterDescriptor("workingDirectory", PortKind.Data, false, null, "Working directory", "Overridden by the working directory input port when wired.", ParameterEditor.Directory),
+            new ParameterDescriptor("env", PortKind.Data, false, null, "Environment (NAME=value per line)", null, ParameterEditor.Multiline),
+            new ParameterDescriptor("secretEnv", PortKind.Data, false, null, "Secret env (NAME=secretRef per line)", null, ParameterEditor.Multiline),
+            new ParameterDescriptor("timeoutSeconds", PortKind.Data, false, "0", "Timeout (s)", null, ParameterEditor.Number),
+            new ParameterDescriptor("failOnNonZeroExit", PortKind.Data, false, "true", "Fail on non-zero exit", null, ParameterEditor.Bool),
         ];
     }
 

@@ -26,23 +26,23 @@ public sealed class ShellNode : INode
             "shell");
         Inputs =
         [
-            new PortDescriptor("stdin", PortKind.Object),
+            new PortDescriptor("stdin", PortKind.Data),
         ];
         Outputs =
         [
-            new PortDescriptor("stdout", PortKind.Object, true, 1, false, 1),
-            new PortDescriptor("stderr", PortKind.Object, true, 1, false, 0),
-            new PortDescriptor("exitCode", PortKind.Object, true, 1, false, 0),
+            new PortDescriptor("stdout", PortKind.Data, true, 1, false, 1),
+            new PortDescriptor("stderr", PortKind.Data, true, 1, false, 0),
+            new PortDescriptor("exitCode", PortKind.Data, true, 1, false, 0),
         ];
         Parameters =
         [
-            new ParameterDescriptor("command", PortKind.Object, required: true, defaultValue: null, displayName: "Command", editor: ParameterEditor.Multiline),
-            new ParameterDescriptor("args", PortKind.Object, false, "", "Arguments", null, ParameterEditor.Text),
-            new ParameterDescriptor("workingDirectory", PortKind.Object, false, null, "Working directory", null, ParameterEditor.Directory),
-            new ParameterDescriptor("env", PortKind.Object, false, null, "Environment (NAME=value per line)", null, ParameterEditor.Multiline),
-            new ParameterDescriptor("secretEnv", PortKind.Object, false, null, "Secret env (NAME=secretRef per line)", null, ParameterEditor.Multiline),
-            new ParameterDescriptor("timeoutSeconds", PortKind.Object, false, "0", "Timeout (s)", null, ParameterEditor.Number),
-            new ParameterDescriptor("failOnNonZeroExit", PortKind.Object, false, "true", "Fail on non-zero exit", null, ParameterEditor.Checkbox),
+            new ParameterDescriptor("command", PortKind.Data, Required: true, DefaultValue: null, Label: "Command", Editor: ParameterEditor.Multiline),
+            new ParameterDescriptor("args", PortKind.Data, false, "", "Arguments", null, ParameterEditor.Text),
+            new ParameterDescriptor("workingDirectory", PortKind.Data, false, null, "Working directory", null, ParameterEditor.Directory),
+            new ParameterDescriptor("env", PortKind.Data, false, null, "Environment (NAME=value per line)", null, ParameterEditor.Multiline),
+            new ParameterDescriptor("secretEnv", PortKind.Data, false, null, "Secret env (NAME=secretRef per line)", null, ParameterEditor.Multiline),
+            new ParameterDescriptor("timeoutSeconds", PortKind.Data, false, "0", "Timeout (s)", null, ParameterEditor.Number),
+            new ParameterDescriptor("failOnNonZeroExit", PortKind.Data, false, "true", "Fail on non-zero exit", null, ParameterEditor.Bool),
         ];
     }
 

@@ -15,16 +15,16 @@ public sealed class FileWatchNode : ITriggerSource, IAsyncDisposable
 
 	public IReadOnlyList<PortDescriptor> Outputs { get; } =
 	[
-		new PortDescriptor("path", PortKind.string_, Required: true),
+		new PortDescriptor("path", PortKind.Text, Required: true),
 	];
 
 	public IReadOnlyList<ParameterDescriptor> Parameters { get; } = new[]
 	{
-		new ParameterDescriptor("path", PortKind.string_, false, "", "Watch directory", null, ParameterEditor.Directory),
-		new ParameterDescriptor("filter", PortKind.string_, false, "*", "Filter", "Filename glob (e.g. *.json). * = all. Not a path."),
-		new ParameterDescriptor("recursive", PortKind.string_, false, "false", "Recursive", "Include subdirectories.", ParameterEditor.Bool),
-		new ParameterDescriptor("events", PortKind.string_, false, "created,changed,deleted", "Events", "Comma list of created/changed/deleted/renamed/all."),
-		new ParameterDescriptor("debounce", PortKind.string_, false, "200ms", "Debounce", "Per-path coalesce window (e.g. 200ms, 2s)."),
+		new ParameterDescriptor("path", PortKind.Text, false, "", "Watch directory", null, ParameterEditor.Directory),
+		new ParameterDescriptor("filter", PortKind.Text, false, "*", "Filter", "Filename glob (e.g. *.json). * = all. Not a path."),
+		new ParameterDescriptor("recursive", PortKind.Text, false, "false", "Recursive", "Include subdirectories.", ParameterEditor.Bool),
+		new ParameterDescriptor("events", PortKind.Text, false, "created,changed,deleted", "Events", "Comma list of created/changed/deleted/renamed/all."),
+		new ParameterDescriptor("debounce", PortKind.Text, false, "200ms", "Debounce", "Per-path coalesce window (e.g. 200ms, 2s)."),
 	};
 
 	/// <summary>The live OS watcher, published before subscription so <see cref="DisposeAsync"/> can detach + dispose it from another task during trigger stop/reload.</summary>

@@ -38,14 +38,14 @@ public sealed class GitTriggerNode : ITriggerSource
 
     public NodeDescriptor Descriptor { get; } = new(
         Type: "git.trigger",
-        Name: "Git Trigger",
+        DisplayName: "Git Trigger",
         Description: "Starts a fresh run when a git event happens in a watched repository (post-commit / post-merge / post-checkout) by installing a git hook that signals Evrizo over a loopback HTTP listener. Emits the git context {event, sha, ref, branch, changedFiles}. REACTS to git — it runs AFTER the event and CANNOT block/veto a commit or push (pre-commit/pre-push are not supported). Requires a shared token (credentialRef) sent as X-Evrizo-Token; binds 127.0.0.1 only. Avoid committing from a flow this watches (self-trigger loop).",
         Category: "Triggers",
         Icon: "git-trigger");
 
     public IReadOnlyList<PortDescriptor> Outputs { get; } =
     [
-        new PortDescriptor("context", PortKind.Json, Many: true, MinConnections: 1),
+        new PortDescriptor("context", PortKind.Json),
     ];
 
     public IReadOnlyList<ParameterDescriptor> Parameters { get; } = new ParameterDescriptor[]
@@ -57,7 +57,7 @@ public sealed class GitTriggerNode : ITriggerSource
             "",
             "Repository",
             null,
-            ParameterEditor.DirectoryPath),
+            ParameterEditor.Directory),
         new(
             "events",
             PortKind.Text,
@@ -65,7 +65,7 @@ public sealed class GitTriggerNode : ITriggerSource
             "post-commit",
             "Events",
             "Comma list of post-commit/post-merge/post-checkout/all.",
-            ParameterEditor.SinglelineText),
+            ParameterEditor.Text),
         new(
             "port",
             PortKind.Text,
@@ -73,7 +73,7 @@ public sealed class GitTriggerNode : ITriggerSource
             "0",
             "Port (0 = ephemeral)",
             null,
-            ParameterEditor.Port),
+            ParameterEditor.Number),
         new(
             "credentialRef",
             PortKind.Text,
@@ -81,7 +81,7 @@ public sealed class GitTriggerNode : ITriggerSource
             "",
             "Auth token (credentialRef)",
             "Required named secret compared as the X-Evrizo-Token header.",
-            ParameterEditor.CredentialRef),
+            ParameterEditor.Credential),
     };
 
     public async Task RunAsync(ITriggerSink sink, TriggerRunContext ctx, CancellationToken ct)

@@ -30,14 +30,14 @@ public sealed class HttpTriggerNode : ITriggerSource
 
     public NodeDescriptor Descriptor { get; } = new(
         Type: "trigger.http",
-        Name: "HTTP Trigger",
+        DisplayName: "HTTP Trigger",
         Description: "Hosts a local webhook: each incoming HTTP request starts a fresh run (202 Accepted, fire-and-forget). Plain HTTP only — for internet use, front it with a TLS-terminating tunnel (cloudflared/ngrok). A shared secret (credentialRef) is REQUIRED when bind=all and is sent as the X-Evrizo-Token header; use a generated high-entropy token (≥ 32 random chars).",
         Category: "Triggers",
         Icon: "http-in");
 
     public IReadOnlyList<PortDescriptor> Outputs { get; } =
     [
-        new PortDescriptor("request", PortKind.Text, Many: true, MinConnections: 1),
+        new PortDescriptor("request", PortKind.Text),
     ];
 
     public IReadOnlyList<ParameterDescriptor> Parameters { get; } = new ParameterDescriptor[]
@@ -49,7 +49,7 @@ public sealed class HttpTriggerNode : ITriggerSource
             "8080",
             "Port",
             null,
-            ParameterEditor.Port),
+            ParameterEditor.Number),
         new(
             "path",
             PortKind.Text,
@@ -57,7 +57,7 @@ public sealed class HttpTriggerNode : ITriggerSource
             "/",
             "Path",
             null,
-            ParameterEditor.SinglelineText),
+            ParameterEditor.Text),
         new(
             "method",
             PortKind.Text,
@@ -65,7 +65,7 @@ public sealed class HttpTriggerNode : ITriggerSource
             "POST",
             "Method",
             null,
-            ParameterEditor.SelectDropdown,
+            ParameterEditor.Dropdown,
             new[] { "GET", "POST", "PUT", "ANY" }),
         new(
             "bind",
@@ -74,7 +74,7 @@ public sealed class HttpTriggerNode : ITriggerSource
             "localhost",
             "Bind",
             "localhost = 127.0.0.1 only; all = every interface (requires a credentialRef).",
-            ParameterEditor.SelectDropdown,
+            ParameterEditor.Dropdown,
             new[] { "localhost", "all" }),
         new(
             "credentialRef",
@@ -83,7 +83,7 @@ public sealed class HttpTriggerNode : ITriggerSource
             "",
             "Auth token (credentialRef)",
             "Named secret compared (constant-time) against the X-Evrizo-Token header. Required when bind=all.",
-            ParameterEditor.CredentialRef),
+            ParameterEditor.Credential),
         new(
             "maxBodyBytes",
             PortKind.Text,
@@ -91,7 +91,7 @@ public sealed class HttpTriggerNode : ITriggerSource
             "1048576",
             "Max body (bytes)",
             null,
-            ParameterEditor.Port),
+            ParameterEditor.Number),
     };
 
     public async Task RunAsync(ITriggerSink sink, TriggerRunContext ctx, CancellationToken ct)

@@ -8,13 +8,13 @@ public sealed class ManualTriggerNode : ITriggerSource
         "Emits a value on a user/CLI signal.", "Triggers", "play");
 
     public IReadOnlyList<PortDescriptor> Outputs { get; } =
-        [new("value", PortKind.Main)];
+        [new("value", PortKind.Data)];
 
     public IReadOnlyList<ParameterDescriptor> Parameters { get; } =
     [
-        new("value", PortKind.Main, false, "", "Value",
+        new("value", PortKind.Data, false, "", "Value",
             Editor: ParameterEditor.Multiline),
-        new("label", PortKind.Main, false, "", "Label"),
+        new("label", PortKind.Data, false, "", "Label"),
     ];
 
     public async Task RunAsync(ITriggerSink sink, TriggerRunContext ctx, CancellationToken ct)

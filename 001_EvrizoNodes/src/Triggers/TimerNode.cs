@@ -10,14 +10,14 @@ public sealed class TimerNode : ITriggerSource
         "Emits on an interval or once after a delay.", "Triggers", "clock");
 
     public IReadOnlyList<PortDescriptor> Outputs { get; } =
-        [new("tick", PortKind.Main)];
+        [new("tick", PortKind.Data)];
 
     public IReadOnlyList<ParameterDescriptor> Parameters { get; } =
     [
-        new("interval", PortKind.Main, false, "5s", "Interval"),
-        new("mode", PortKind.Main, false, "interval", "Mode",
-            Editor: ParameterEditor.Select, Choices: ["interval", "once"]),
-        new("payload", PortKind.Main, false, "", "Payload"),
+        new("interval", PortKind.Data, false, "5s", "Interval"),
+        new("mode", PortKind.Data, false, "interval", "Mode",
+            Editor: ParameterEditor.Dropdown, Options: ["interval", "once"]),
+        new("payload", PortKind.Data, false, "", "Payload"),
     ];
 
     public async Task RunAsync(ITriggerSink sink, TriggerRunContext ctx, CancellationToken ct)
