@@ -11,4 +11,5 @@ keyrings=$(mktemp -d)
 trap 'rm -rf "$keyrings"' EXIT
 eval "$(echo pw | XDG_DATA_HOME="$keyrings" gnome-keyring-daemon --unlock --components=secrets)"
 export GNOME_KEYRING_CONTROL
-dotnet test Evrizo.slnx "$@"
+dotnet build Evrizo.slnx
+dotnet test Evrizo.slnx --no-build "$@"

@@ -1,4 +1,5 @@
 using Evrizo.Core.Abstractions;
+using Evrizo.Core.Automation;
 using Evrizo.Core.Registry;
 using Evrizo.Nodes.Agent;
 using Evrizo.Nodes.Container;
@@ -18,7 +19,7 @@ using Evrizo.Nodes.Shell;
 namespace Evrizo.Nodes;
 
 /// <summary>Fills a node registry with the built-in node types.</summary>
-public static partial class NodeRegistration
+public static class NodeRegistration
 {
     /// <summary>
     /// Registers every built-in node type. Nodes that need a service share the instances given
@@ -34,6 +35,7 @@ public static partial class NodeRegistration
         ILlmClient llm,
         IProcessHost? processHost = null,
         IExecutableResolver? executableResolver = null,
+        IAutomationRunner? automation = null,
         IAgentRunner? agent = null)
     {
         ArgumentNullException.ThrowIfNull(registry);

@@ -85,7 +85,7 @@ internal class Program
         using var cts2 = new CancellationTokenSource(Math.Max(1, req.TimeoutMs));
         try
         {
-            var interp = new FlaUiInterpreter(req);
+            var interp = new FlaUiInterpreter(req with { Vars = parsed.SeedVars(req.Vars) });
             var response = await interp.RunAsync(parsed.Commands, cts2.Token);
             Emit(response);
             return 0;

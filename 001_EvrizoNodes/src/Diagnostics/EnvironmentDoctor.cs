@@ -240,14 +240,13 @@ public sealed partial class EnvironmentDoctor
             foreach (var extension in extensions)
             {
                 var candidate = Path.Combine(directory.Trim('"'), program + extension);
-                if (File.Exists(candidate) && (OperatingSystem.IsWindows() || IsExecutable(candidate))) return candidate;
+                if (File.Exists(candidate) && (OperatingSystem.IsWindows()
+                        || (File.GetUnixFileMode(candidate) & (UnixFileMode.UserExecute | UnixFileMode.GroupExecute | UnixFileMode.OtherExecute)) != 0))
+                    return candidate;
             }
         }
         return null;
     }
-
-    private static bool IsExecutable(string path) =>
-        (File.GetUnixFileMode(path) & (UnixFileMode.UserExecute | UnixFileMode.GroupExecute | UnixFileMode.OtherExecute)) != 0;
 
     private static string? FirstLine(string text) =>
         text.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries).Select(l => l.Trim()).FirstOrDefault(l => l.Length > 0);

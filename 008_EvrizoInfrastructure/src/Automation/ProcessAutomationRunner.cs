@@ -22,7 +22,7 @@ public sealed class ProcessAutomationRunner : IAutomationRunner
     public const string PluginPathEnvVar = "EVRIZO_UIAUTOMATION_PLUGIN";
 
     private readonly IProcessRunner _processRunner;
-    private readonly Func<string> _resolvePluginPath;
+    private readonly Func<string?> _resolvePluginPath;
     private const int InspectTimeoutMs = 15_000;
 
     public ProcessAutomationRunner(IProcessRunner processRunner) : this(processRunner, DefaultResolvePluginPath)
@@ -33,7 +33,7 @@ public sealed class ProcessAutomationRunner : IAutomationRunner
     /// Lets tests supply the plugin path without touching the environment or the file system; a
     /// null return means no plugin was found.
     /// </summary>
-    internal ProcessAutomationRunner(IProcessRunner processRunner, Func<string> resolvePluginPath)
+    internal ProcessAutomationRunner(IProcessRunner processRunner, Func<string?> resolvePluginPath)
     {
         _processRunner = processRunner;
         _resolvePluginPath = resolvePluginPath;
@@ -60,10 +60,9 @@ public sealed class ProcessAutomationRunner : IAutomationRunner
             Array.Empty<string>(),
             WorkingDirectory: null,
             Environment: null,
-            StdInContent: stdin,
-            TimeoutMs: (int)Math.Min(int.MaxValue, request.TimeoutMs + GraceMilliseconds),
-            MaxResponseBytes: MaxResponseBytes,
-            HideWindow: true);
+            StandardInput: stdin,
+            TimeoutMilliseconds: (int)Math.Min(int.MaxValue, request.TimeoutMs + GraceMilliseconds),
+            MaxOutputBytes: MaxResponseBytes);
 
         ProcessResult processResult;
         try
@@ -131,10 +130,9 @@ public sealed class ProcessAutomationRunner : IAutomationRunner
             new[] { "inspect" },
             WorkingDirectory: null,
             Environment: null,
-            StdInContent: stdin,
-            TimeoutMs: InspectTimeoutMs + GraceMilliseconds,
-            MaxResponseBytes: MaxResponseBytes,
-            HideWindow: true);
+            StandardInput: stdin,
+            TimeoutMilliseconds: InspectTimeoutMs + GraceMilliseconds,
+            MaxOutputBytes: MaxResponseBytes);
 
         ProcessResult processResult;
         try

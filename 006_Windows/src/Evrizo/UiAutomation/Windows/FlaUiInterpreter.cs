@@ -78,7 +78,8 @@ internal sealed class FlaUiInterpreter
                 // cancellation. They end up here and are reported with the script line, not as
                 // "timed out".
                 traces.Add(new AutomationStepTrace(command.Line, command.Verb, false, ex.Message));
-                return AutomationResponse.Fail($"line {command.Line}: {ex.Message}", command.Line, traces);
+                return AutomationResponse.Fail($"line {command.Line}: {ex.Message}", command.Line, traces)
+                    with { FailureKind = ex is AutomationFailure ? FailureKind.Assertion : FailureKind.Infrastructure };
             }
         }
 
@@ -257,8 +258,8 @@ internal sealed class FlaUiInterpreter
                     return "matched";
                 }
 
-                // waitElement … state gone — poll until the element is absent.
-                if (we.State == WaitState.Gone)
+                // waitElement … state absent — poll until the element is gone.
+                if (we.State == WaitState.Absent)
                 {
                     await PollUntilAsync(
                         () => !session.ElementExistsNow(sel),
@@ -447,8 +448,9 @@ internal sealed class FlaUiInterpreter
     private (string Op, string Comparand) Operands(ElementProperty? prop, string? explicitOp, ScriptValue? compareTo)
     {
         // For the Boolean properties, the bare form means "equals true". For example, "assert …
-        // IsEnabled" checks IsEnabled equals "true".
-        var op = explicitOp ?? (prop is ElementProperty.IsOffscreen or ElementProperty.HasKeyboardFocus or ElementProperty.IsEnabled or ElementProperty.IsExpanded
+        // property: enabled" checks Enabled equals "true".
+        var op = explicitOp ?? (prop is ElementProperty.IsOffscreen or ElementProperty.HasKeyboardFocus or ElementProperty.Enabled or ElementProperty.IsExpanded
+            or ElementProperty.Checked or ElementProperty.Selected or ElementProperty.Exists
             ? "equals"
             : "isNotEmpty");
 

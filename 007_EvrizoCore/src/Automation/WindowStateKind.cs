@@ -1,0 +1,10 @@
+namespace Evrizo.Core.Automation;
+
+/// <summary>The window-state steps.</summary>
+public enum WindowStateKind
+{
+    Minimize,
+    Maximize,
+    Restore,
+    Close,
+}
