@@ -1,5 +1,3 @@
-using Evrizo.State.Capabilities.Mcp;
-
 namespace Evrizo.Mcp.Shared;
 
 /// <summary>

@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Evrizo.Cli.Output;
-using Evrizo.Core.Actions;
 using Evrizo.Infrastructure.Local;
 using Evrizo.Shared.Ade;
 using Serilog;

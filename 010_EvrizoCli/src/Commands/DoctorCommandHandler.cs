@@ -26,7 +26,7 @@ internal sealed class DoctorCommandHandler
             catch (Evrizo.Core.Serialization.FlowFormatException ex) { return Fail(io, format, ex.Message, 2); }
         }
 
-        Core.Abstractions.IVariableSource vars;
+        Core.Execution.IVariableSource vars;
         // The flow file's own variables form the base. With no file, the base is an empty
         // dictionary and only the command-line and vars-file inputs count.
         try { vars = VariableComposer.Compose(doc?.Variables ?? new Dictionary<string, string>(), var, varsFile); }

@@ -63,7 +63,7 @@ internal sealed class RunCommandHandler
             var inputResolution = _inputResolver.Resolve(doc.Graph, inputs.SingleOrDefault(), opts.InputFile, io.Stdin);
             switch (inputResolution.Outcome)
             {
-                case InputOutcome.Ambiguous: case InputOutcome.InvalidStart:
+                case InputOutcome.NodeAmbiguous: case InputOutcome.BothSourcesGiven:
                     RenderError(io, opts.Format, inputResolution.Message!); return ExitCodes.Invalid;
                 case InputOutcome.InputFileNotFound:
                     RenderError(io, opts.Format, inputResolution.Message!); return ExitCodes.UnknownFile;

@@ -3,16 +3,7 @@ using System.CommandLine.Parsing;
 using System.Reactive;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Autofac;
-using Evrizo.Core.Composition;
-using Evrizo.Core.Discovery;
 using Evrizo.Core.Execution;
-using Evrizo.Core.Expressions;
-using Evrizo.Core.Model;
-using Evrizo.Core.Contracts;
-using Evrizo.Infrastructure.Execution;
-using Evrizo.Infrastructure.Persistence;
-using Evrizo.Nodes.Composition;
 using Serilog;
 
 namespace Evrizo.Cli.Commands;
@@ -25,6 +16,6 @@ internal sealed record ServeOptions(
     string FilePath,
     OutputFormat Format,
     string[] Var,
-    string VarsFile,
+    string? VarsFile,
     int? MaxParallel,
     int? StepCap);

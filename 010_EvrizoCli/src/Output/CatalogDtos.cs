@@ -40,9 +40,9 @@ internal sealed record ParameterSchemaDto(
 
     public double? Step { get; init; }
 
-    public bool? Hidden { get; init; }
+    public bool? Hidden { get; set; }
 
-    public VisibilityRuleDto? VisibleWhen { get; init; }
+    public VisibilityRuleDto? VisibleWhen { get; set; }
 }
 
 /// <summary>

@@ -1,0 +1,82 @@
+using Evrizo.Cli.Commands;
+using Evrizo.Cli.Input;
+using Evrizo.Cli.IO;
+using Evrizo.Cli.Output;
+using Evrizo.Core.Abstractions;
+using Evrizo.Core.Execution;
+using Evrizo.Core.Registry;
+using Evrizo.Core.Serialization;
+using Evrizo.Core.Validation;
+using Evrizo.Infrastructure.Agent;
+using Evrizo.Infrastructure.FileSystem;
+using Evrizo.Infrastructure.Http;
+using Evrizo.Infrastructure.Llm;
+using Evrizo.Infrastructure.Process;
+using Evrizo.Nodes;
+using Evrizo.Nodes.Diagnostics;
+using Evrizo.Nodes.Scopes;
+using Evrizo.Secrets;
+using Serilog;
+
+namespace Evrizo.Cli;
+
+/// <summary>
+/// The real services behind the commands: the system runners and clients, the credential store
+/// over the platform secret store, the built-in node catalog, and the handlers built on them.
+/// </summary>
+internal sealed class CliComposition
+{
+    private readonly FlowLoader loader;
+    private readonly GraphSerializer serializer = new();
+
+    public CliComposition(ILogger log)
+    {
+        var processRunner = new SystemProcessRunner();
+        var credentials = new CredentialStore(PlatformSecretStore.Create((ex, message) => log.Warning(ex, message)));
+
+        // Process control is only there on Windows and macOS; elsewhere the host refuses it, and
+        // commands run as named.
+        IProcessHost processHost = OperatingSystem.IsWindows()
+            ? new SystemProcessHost()
+            : OperatingSystem.IsMacOS()
+                ? new MacProcessHost()
+                : new NotSupportedProcessHost();
+        IExecutableResolver executableResolver = OperatingSystem.IsWindows()
+            ? new WindowsExecutableResolver()
+            : new PassthroughExecutableResolver();
+
+        NodeRegistration.RegisterBuiltIns(
+            Registry, processRunner, new SystemFileSystem(), new SystemHttpClient(), credentials,
+            new SystemLlmClient(), processHost, executableResolver, agent: new AgentFrameworkRunner());
+
+        // Flows load against the node registry itself: only a registry lets the graph resolve the
+        // outputs that follow a node's parameters (flow.input, flow.split).
+        loader = new FlowLoader(Registry, serializer);
+        Doctor = new EnvironmentDoctor(new NodeDefinitionResolver(Registry, Sources), processRunner, credentials);
+    }
+
+    public NodeRegistry Registry { get; } = new();
+
+    public TriggerSourceRegistry Sources { get; } = new();
+
+    public EnvironmentDoctor Doctor { get; }
+
+    public RunCommandHandler Run() =>
+        new(loader, new InputResolver(), new ResultExtractor(), () => new GraphExecutor(Registry), Registry);
+
+    public ValidateCommandHandler Validate() => new(loader, new FlowValidator(Registry));
+
+    public ConvertCommandHandler Convert() => new(loader, serializer);
+
+    public ListNodesCommandHandler ListNodes() => new(Registry);
+
+    public DescribeNodeCommandHandler DescribeNode() => new(Registry);
+
+    public FlowsCommandHandler Flows() => new(loader, Registry);
+
+    public OrganizeCommandHandler Organize() => new(loader, serializer, Registry);
+
+    public DoctorCommandHandler DoctorCommand() => new(loader, Doctor);
+
+    public ServeCommandHandler Serve() => new(loader, Registry, Sources);
+}
