@@ -34,22 +34,12 @@ internal static class Echo
 
     /// <summary>
     /// The text the user's latest turn opens with: the first user message with text after the
-    /// last assistant message (agent harnesses append context messages behind it), else the
-    /// last user message with text.
+    /// last assistant message that calls no tool (agent harnesses append context messages behind
+    /// it), else the last user message with text.
     /// </summary>
     public static string LatestUserTurn(JsonArray messages)
     {
-        var start = 0;
-        for (var i = messages.Count - 1; i >= 0; i--)
-        {
-            if (Role(messages[i]) == "assistant")
-            {
-                start = i + 1;
-                break;
-            }
-        }
-
-        for (var i = start; i < messages.Count; i++)
+        for (var i = TurnStart(messages); i < messages.Count; i++)
         {
             if (Role(messages[i]) == "user" && ContentText(messages[i]?["content"]) is { Length: > 0 } text)
             {
@@ -67,6 +57,87 @@ internal static class Echo
 
         return "";
     }
+
+    /// <summary>
+    /// The tool the reply calls: when tools are offered and no tool result has come back in the
+    /// latest turn, the offered tool the turn's text names (the longest name if several), with
+    /// arguments built from its parameter schema as a structured reply is; otherwise null.
+    /// </summary>
+    public static (string Name, JsonNode Arguments)? ToolCall(
+        IEnumerable<(string Name, JsonNode? Schema)> tools, JsonArray messages, string model)
+    {
+        var text = LatestUserTurn(messages);
+        if (ToolResults(messages).Count > 0)
+        {
+            return null;
+        }
+
+        foreach (var (name, schema) in tools.OrderByDescending(t => t.Name.Length))
+        {
+            if (name.Length > 0 && text.Contains(name, StringComparison.Ordinal))
+            {
+                var arguments = schema is JsonObject root
+                    ? FromSchema(root, root, null, Sentence(model, text), text, 0)
+                    : null;
+                return (name, arguments ?? new JsonObject());
+            }
+        }
+
+        return null;
+    }
+
+    /// <summary>
+    /// The tool results that came back in the latest turn, as "name: result": OpenAI's
+    /// <c>tool</c> messages and Anthropic's <c>tool_result</c> parts, named by the call they answer.
+    /// </summary>
+    public static List<string> ToolResults(JsonArray messages)
+    {
+        var names = new Dictionary<string, string>(StringComparer.Ordinal);
+        var results = new List<string>();
+        for (var i = TurnStart(messages); i < messages.Count; i++)
+        {
+            var message = messages[i];
+            foreach (var call in (message?["tool_calls"] as JsonArray ?? []).Concat(Parts(message, "tool_use")))
+            {
+                names[Str(call?["id"]) ?? ""] = Str(call?["function"]?["name"]) ?? Str(call?["name"]) ?? "";
+            }
+
+            if (Role(message) == "tool")
+            {
+                results.Add($"{names.GetValueOrDefault(Str(message?["tool_call_id"]) ?? "")}: {ContentText(message?["content"])}");
+            }
+
+            foreach (var part in Parts(message, "tool_result"))
+            {
+                results.Add($"{names.GetValueOrDefault(Str(part?["tool_use_id"]) ?? "")}: {ContentText(part?["content"])}");
+            }
+        }
+
+        return results;
+    }
+
+    /// <summary>The reply once tool results are back: the sentence, then each result in brackets.</summary>
+    public static string ReplyAfterTools(string model, string text, List<string> results) =>
+        Sentence(model, text) + string.Concat(results.Select(r => $" [{r}]"));
+
+    /// <summary>Index just past the last assistant message that closes a turn, calling no tool.</summary>
+    private static int TurnStart(JsonArray messages)
+    {
+        for (var i = messages.Count - 1; i >= 0; i--)
+        {
+            if (Role(messages[i]) == "assistant"
+                && messages[i]?["tool_calls"] is not JsonArray { Count: > 0 }
+                && !Parts(messages[i], "tool_use").Any())
+            {
+                return i + 1;
+            }
+        }
+
+        return 0;
+    }
+
+    private static IEnumerable<JsonNode?> Parts(JsonNode? message, string type) =>
+        (message?["content"] as JsonArray ?? []).Where(p => Str(p?["type"]) == type);
 
     /// <summary>
     /// Text of a message's content: a plain string, or the <c>text</c> parts of a content-part

@@ -8,6 +8,10 @@
 // latest turn, or with a schema a JSON value built from the schema's properties (see Echo). A
 // request without a model, or (OpenAI, Anthropic) without an API key, gets the error that API
 // gives, in its error shape. Responses are whole; a streamed request is refused.
+//
+// With tools offered (OpenAI, Anthropic), a turn whose text names one of them gets a call to that
+// tool first, its arguments built from the tool's parameter schema; once the result is back, the
+// reply is the sentence followed by "[<tool>: <result>]".
 using System.Diagnostics;
 using System.Globalization;
 using System.Net;
@@ -67,9 +71,31 @@ static async Task<IResult> OpenAiChat(HttpRequest request)
 
     var format = body["response_format"];
     var schema = Echo.Str(format?["type"]) == "json_schema" ? format?["json_schema"]?["schema"] : null;
-    var reply = Echo.Reply(model, Echo.LatestUserTurn(messages), schema);
+    var tools = (body["tools"] as JsonArray ?? []).Select(t => (Echo.Str(t?["function"]?["name"]) ?? "", t?["function"]?["parameters"]));
+    var call = Echo.ToolCall(tools, messages, model);
+    var reply = call is null ? Answer(model, messages, schema) : null;
     var promptTokens = Echo.PromptWords(messages);
-    var completionTokens = Echo.Words(reply);
+    var completionTokens = Echo.Words(reply ?? call!.Value.Arguments.ToJsonString());
+    var message = new JsonObject
+    {
+        ["role"] = "assistant",
+        ["content"] = reply,
+        ["refusal"] = null,
+        ["annotations"] = new JsonArray(),
+    };
+    if (call is { } tool)
+    {
+        message["tool_calls"] = new JsonArray
+        {
+            new JsonObject
+            {
+                ["id"] = "call_" + Guid.NewGuid().ToString("N"),
+                ["type"] = "function",
+                ["function"] = new JsonObject { ["name"] = tool.Name, ["arguments"] = tool.Arguments.ToJsonString(Echo.Wire) },
+            },
+        };
+    }
+
     return Json(200, new JsonObject
     {
         ["id"] = "chatcmpl-" + Guid.NewGuid().ToString("N"),
@@ -81,15 +107,9 @@ static async Task<IResult> OpenAiChat(HttpRequest request)
             new JsonObject
             {
                 ["index"] = 0,
-                ["message"] = new JsonObject
-                {
-                    ["role"] = "assistant",
-                    ["content"] = reply,
-                    ["refusal"] = null,
-                    ["annotations"] = new JsonArray(),
-                },
+                ["message"] = message,
                 ["logprobs"] = null,
-                ["finish_reason"] = "stop",
+                ["finish_reason"] = call is null ? "stop" : "tool_calls",
             },
         },
         ["usage"] = new JsonObject
@@ -134,23 +154,25 @@ static async Task<IResult> AnthropicMessages(HttpRequest request)
     // Structured output comes as output_config.format, or as output_format in its beta form.
     var format = body["output_config"]?["format"] ?? body["output_format"];
     var schema = Echo.Str(format?["type"]) == "json_schema" ? format?["schema"] : null;
-    var reply = Echo.Reply(model, Echo.LatestUserTurn(messages), schema);
+    var tools = (body["tools"] as JsonArray ?? []).Select(t => (Echo.Str(t?["name"]) ?? "", t?["input_schema"]));
+    var call = Echo.ToolCall(tools, messages, model);
+    var reply = call is null ? Answer(model, messages, schema) : "";
+    JsonNode part = call is { } tool
+        ? new JsonObject { ["type"] = "tool_use", ["id"] = "toolu_" + Guid.NewGuid().ToString("N"), ["name"] = tool.Name, ["input"] = tool.Arguments }
+        : new JsonObject { ["type"] = "text", ["text"] = reply };
     return Json(200, new JsonObject
     {
         ["id"] = "msg_" + Guid.NewGuid().ToString("N"),
         ["type"] = "message",
         ["role"] = "assistant",
         ["model"] = model,
-        ["content"] = new JsonArray
-        {
-            new JsonObject { ["type"] = "text", ["text"] = reply },
-        },
-        ["stop_reason"] = "end_turn",
+        ["content"] = new JsonArray { part },
+        ["stop_reason"] = call is null ? "end_turn" : "tool_use",
         ["stop_sequence"] = null,
         ["usage"] = new JsonObject
         {
             ["input_tokens"] = Echo.PromptWords(messages, body["system"]),
-            ["output_tokens"] = Echo.Words(reply),
+            ["output_tokens"] = Echo.Words(call is null ? reply : part.ToJsonString()),
             ["cache_creation_input_tokens"] = 0,
             ["cache_read_input_tokens"] = 0,
         },
@@ -191,6 +213,15 @@ static async Task<IResult> OllamaChat(HttpRequest request)
         ["prompt_eval_count"] = Echo.PromptWords(messages),
         ["eval_count"] = Echo.Words(reply),
     });
+}
+
+// The reply to a turn: the sentence with the tool results that came back, or as Echo.Reply has it.
+static string Answer(string model, JsonArray messages, JsonNode? schema)
+{
+    var results = Echo.ToolResults(messages);
+    return schema is null && results.Count > 0
+        ? Echo.ReplyAfterTools(model, Echo.LatestUserTurn(messages), results)
+        : Echo.Reply(model, Echo.LatestUserTurn(messages), schema);
 }
 
 static bool TryParsePort(string[] args, out int port)

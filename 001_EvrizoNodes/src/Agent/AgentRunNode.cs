@@ -483,7 +483,7 @@ public sealed class AgentRunNode : INode
             errorMarker = NonBlankOr(input.Config.Get("errorMarker"), "__AGENT_ERROR__");
         }
 
-        string workspace;
+        string? workspace;
         try
         {
             var suppliedWorkingDirectory = input.Payload("workingDirectory")?.ToString();
@@ -506,12 +506,12 @@ public sealed class AgentRunNode : INode
                 ? suppliedWorkingDirectory!
                 : configuredWorkingDirectory!;
             
-            if (!Path.IsPathRooted(configuredRawRoot)) {
+            if (workingDirectoryConfigued && !Path.IsPathRooted(configuredRawRoot)) {
                 return NodeResult.Failure(
                     "The configured 'workingDirectory' must be an absolute path.");
             }
             
-            if (!Directory.Exists(configuredRawRoot)) {
+            if (workingDirectoryConfigued && !Directory.Exists(configuredRawRoot)) {
                 return NodeResult.Failure(
                     $"A configured 'workingDirectory' does not exist as a directory: {configuredRawRoot}.");
             }
@@ -519,7 +519,7 @@ public sealed class AgentRunNode : INode
             // Symlink-or-reparse-target-directory aliasing is not rejected here — it is
             // harmless to add, but FullPath (the root canonicalisation this line applies)
             // does not normalise reparse points. Kept for faithfulness to the CLI shell node.
-            workspace = Path.GetFullPath(configuredRawRoot);
+            workspace = workingDirectoryConfigued ? Path.GetFullPath(configuredRawRoot) : null;
         }
         catch (ArgumentException ex)
         {
@@ -680,7 +680,7 @@ public sealed class AgentRunNode : INode
             };
 
             // Registers as raw text port; schema validation and parsing belong to downstream nodes.
-            if (jsonSchema is not null)
+            if (!string.IsNullOrWhiteSpace(jsonSchema))
             {
                 outputs["json"] = new[]
                 {
