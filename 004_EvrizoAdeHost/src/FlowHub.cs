@@ -501,7 +501,7 @@ public sealed class FlowHub : IFlowHub, IAsyncDisposable
         var doc = new FlowDocument(
             new FlowMetadata(Guid.NewGuid().ToString("N"), Path.GetFileNameWithoutExtension(full), "", now, now),
             new GraphModel(runtime.Registry), new Dictionary<string, string>())
-        { Format = FlowFormat.Newest };
+        { Format = FlowFormat.Yaml };
         File.WriteAllText(full, runtime.Serializer.Serialize(doc));
         return new CommandReply { FlowPath = full };
     }

@@ -154,7 +154,7 @@ internal sealed class FlowRunHandle
                     any = true;
                     break;
                 case NodeOutputReceived o:
-                    AppendOutputLocked(o.Stream == OutputStream.Stderr ? stderr : stdout,
+                    AppendOutputLocked(o.Stream == OutputStream.StdErr ? stderr : stdout,
                         o.NodeId, o.Text);
                     outputRevision++;
                     any = true;
