@@ -16,22 +16,18 @@ using Evrizo.Infrastructure.FileSystem;
 using Evrizo.Infrastructure.Http;
 using Evrizo.Infrastructure.Llm;
 using Evrizo.Infrastructure.Process;
-using Evrizo.Infrastructure.Secrets;
 using Evrizo.Nodes;
 using Evrizo.Nodes.Scopes;
+using Evrizo.Secrets;
 using ReactiveUI.Avalonia;
 using ReactiveUI.Builder;
-using Splat.Autofac;
-using Splat.Serilog;
 using Serilog;
 
 namespace Evrizo.App;
 
 /// <summary>
-/// Composition root. Wires the app's dependencies together into an Autofac container
-/// and reuses the Autofac container as Splat's dependency resolver, so ReactiveUI's
-/// resolver lookups go through the same container as everything else instead of a
-/// parallel service locator.
+/// Composition root. Wires the app's dependencies together into an Autofac container.
+/// ReactiveUI runs on Splat's default resolver, through which nothing of the app is resolved.
 /// </summary>
 public static class Bootstrapper
 {
@@ -40,8 +36,7 @@ public static class Bootstrapper
 
     public static IContainer BuildContainer()
     {
-        // The logger is configured first because the Splat logger on the next lines and the
-        // secret-store warning callback both write to Log.
+        // The logger is configured first because the secret-store warning callback writes to Log.
         Log.Logger = new LoggerConfiguration()
             .MinimumLevel.Information()
             .WriteTo.Console()
@@ -50,13 +45,8 @@ public static class Bootstrapper
 
         var builder = new ContainerBuilder();
 
-        // Splat resolves through the same Autofac container, logs through Serilog, and
-        // ReactiveUI is initialised for Avalonia on top of it.
-        var resolver = builder.UseAutofacDependencyResolver();
-        resolver.UseSerilogFullLogger(Log.Logger);
-        // ReactiveUI registers its own services through the resolver, so this must run before
-        // builder.Build() while the builder still accepts registrations.
-        RxAppBuilder.CreateReactiveUIBuilder(resolver)
+        // ReactiveUI is initialised for Avalonia.
+        RxAppBuilder.CreateReactiveUIBuilder()
             .WithAvalonia()
             .BuildApp();
 
@@ -127,36 +117,7 @@ public static class Bootstrapper
         builder.RegisterType<ProjectManifestSerializer>().AsSelf().SingleInstance();
         builder.RegisterType<ProjectScaffold>().AsSelf().SingleInstance();
 
-        // The Project Explorer enumerates its tree through the artifact providers. SCRIPTS lists
-        // YAML files only; INPUTS lists every file of its folder.
-        builder.RegisterType<FlowProjectArtifactProvider>().As<IProjectArtifactProvider>().SingleInstance();
-        // Several providers share IProjectArtifactProvider; resolving
-        // IEnumerable<IProjectArtifactProvider> yields all four in registration order, while a
-        // single resolve yields only the last.
-        builder.RegisterType<OpaqueDeploymentArtifactProvider>().As<IProjectArtifactProvider>().SingleInstance();
-        // The factory captures the shared fileSystem instance rather than resolving IFileSystem.
-        builder.Register(_ => new DirectoryProjectArtifactProvider(
-                fileSystem,
-                declarationKind: "script",
-                locationFolder: "SCRIPTS",
-                categoryOrder: 300,
-                settingsFolder: "scripts",
-                path => path.EndsWith(".yaml", StringComparison.OrdinalIgnoreCase)
-                    || path.EndsWith(".yml", StringComparison.OrdinalIgnoreCase)))
-            .As<IProjectArtifactProvider>()
-            .SingleInstance();
-        builder.Register(_ => new DirectoryProjectArtifactProvider(
-                fileSystem,
-                declarationKind: "input",
-                locationFolder: "INPUTS",
-                categoryOrder: 400,
-                settingsFolder: "inputs",
-                null))
-            .As<IProjectArtifactProvider>()
-            .SingleInstance();
-
         builder.RegisterType<ProjectScanner>().AsSelf().SingleInstance();
-        builder.RegisterType<ProjectOperations>().As<IProjectOperations>().SingleInstance();
         builder.RegisterType<ProjectExplorerViewModel>().AsSelf().SingleInstance();
         builder.RegisterType<RunRecordSerializer>().AsSelf().SingleInstance();
         builder.RegisterType<RunRecorder>().AsSelf().SingleInstance();
@@ -179,9 +140,6 @@ public static class Bootstrapper
         builder.RegisterType<UpdateService>().AsSelf().SingleInstance();
 
         var container = builder.Build();
-        // Splat lookups have no container until this call, so ReactiveUI and view resolution only
-        // work after it. It must follow Build, because the container does not exist before.
-        resolver.SetLifetimeScope(container);
         // Disposing the container also disposes registered instances that implement IDisposable,
         // because RegisterInstance leaves them owned by it.
         return container;

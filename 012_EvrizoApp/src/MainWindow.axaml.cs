@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
@@ -8,6 +9,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Evrizo.App.ViewModels;
 using Evrizo.App.Views;
+using Nodify;
 using ReactiveUI;
 using System;
 using System.ComponentModel;
@@ -25,6 +27,13 @@ public partial class MainWindow : Window
 
 	public MainWindow()
 	{
+		// The connector themes and the badge and output-connector templates are built in code; the
+		// markup names them, so they are in place before it loads.
+		Resources[typeof(NodeInput)] = CreateNodeInputTheme();
+		Resources[typeof(NodeOutput)] = CreateNodeOutputTheme();
+		Resources["OutputConnectorTemplate"] = new FuncDataTemplate<ConnectorViewModel>((_, _) => BuildConnectorOutput(this));
+		Resources["BadgeTemplate"] = new FuncDataTemplate<ScopeBadgeViewModel>((_, _) => BuildScopeBadge());
+		Resources["BadgePanel"] = new FuncTemplate<Panel?>(() => (Panel)BuildHorizontalStack());
 		InitializeComponent();
 		DataContextChanged += OnDataContextChanged;
 		Closing += OnClosing;

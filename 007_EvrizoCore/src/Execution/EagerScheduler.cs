@@ -276,7 +276,7 @@ internal sealed partial class EagerScheduler
                 // Admission runs once per drained batch, not per event. The loop ends only when
                 // the ledger reaches zero, meaning no queued, parked, in-flight, armed, retrying
                 // or open loop or gather work remains.
-                if (!_paused) { AdmitReadyActivations(); if (_ledger.IsZero && !SessionContinues()) break; }
+                if (!_paused) { AdmitReadyActivations(); if (!_paused && _ledger.IsZero && !SessionContinues()) break; }
             }
 
             // Scopes are drained before the step-cap check so that spawned processes are torn down

@@ -130,6 +130,12 @@ public sealed class FlowDocumentViewModel : ReactiveObject, IDisposable
 
     public string Title => _title.Value;
 
+    /// <summary>The flow's header as the document holds it now.</summary>
+    public FlowMetadata Metadata => new(FlowId, Name, Description, CreatedAt, ModifiedAt);
+
+    /// <summary>The flow as it would be written now: its header, the editor's graph and variables, in the document's format.</summary>
+    public FlowDocument Snapshot() => new(Metadata, Editor.Graph, Editor.Variables) { Format = Format };
+
     public void MarkSaved(string path, DateTimeOffset modifiedAt)
     {
         CurrentPath = path;

@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Reactive;
 using System.Reactive.Disposables;
+using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Text.Json;
@@ -41,6 +42,97 @@ public sealed class GraphEditorViewModel : ReactiveObject, IDisposable
     private const string ClipboardFormat = "evrizo/graph-selection";
     private static readonly JsonSerializerOptions ClipboardJson = new(JsonSerializerDefaults.Web);
 
+    /// <summary>
+    /// An editor over <paramref name="graph"/>, which the caller hydrates. Each editor has its own
+    /// executor and debugger; their events are applied on the UI thread.
+    /// </summary>
+    public GraphEditorViewModel(GraphModel graph, INodeDefinitionProvider definitions, INodeRegistry registry,
+        IGraphExecutor executor, IDebugController debug)
+    {
+        Graph = graph;
+        _definitions = definitions;
+        _registry = registry;
+        _executor = executor;
+        _debug = debug;
+        ShowWizard = new();
+        ShowRunInputs = new();
+        ShowFlowRunInputs = new();
+        ConfirmScopeDelete = new();
+        ConfirmFlowContractDelete = new();
+
+        AddNodeCommand = ReactiveCommand.CreateFromTask<NodeDescriptor>(AddNodeAsync);
+        AddFlowContractCommand = ReactiveCommand.Create(AddFlowContract, this.WhenAnyValue(x => x.CanAddFlowContract));
+        AddScopeCommand = ReactiveCommand.Create(AddScope);
+        EditNodeCommand = ReactiveCommand.CreateFromTask<NodeViewModel>(EditNodeAsync);
+        RemoveSelectedNodesCommand = ReactiveCommand.CreateFromTask(RemoveSelectedNodesAsync);
+        SelectAllCommand = ReactiveCommand.Create(SelectAllNodes);
+        UndoCommand = ReactiveCommand.Create(Undo, this.WhenAnyValue(x => x.CanUndo));
+        RedoCommand = ReactiveCommand.Create(Redo, this.WhenAnyValue(x => x.CanRedo));
+        ConnectCommand = ReactiveCommand.Create<(object a, object b)>(Connect);
+        RemoveConnectionCommand = ReactiveCommand.Create<ConnectionViewModel>(RemoveConnection);
+        NodesDragCompletedCommand = ReactiveCommand.Create<object>(_ => SyncDraggedPositions());
+        ToggleBreakpointCommand = ReactiveCommand.Create<NodeViewModel>(ToggleBreakpoint);
+        RunNodeCommand = ReactiveCommand.CreateFromTask<NodeViewModel>(RunNodeAsync);
+        ReplayNodeCommand = ReactiveCommand.CreateFromTask<NodeViewModel>(ReplayNodeAsync);
+        var paused = this.WhenAnyValue(x => x.IsPaused);
+        ContinueCommand = ReactiveCommand.Create(_debug.Continue, paused);
+        StepCommand = ReactiveCommand.Create(_debug.StepOver, paused);
+        AbortCommand = ReactiveCommand.Create(_debug.Abort, paused);
+
+        // A run ends early when Cancel fires: leaving the run's subscription cancels its token.
+        var running = new BehaviorSubject<bool>(false);
+        CancelCommand = ReactiveCommand.Create(() => { }, running);
+        RunCommand = ReactiveCommand.CreateFromObservable(
+            () => Observable.StartAsync(RunAsync).TakeUntil(CancelCommand));
+        RunCommand.IsExecuting.Subscribe(running).DisposeWith(_disposables);
+        CancelCommand.Subscribe(_ => MarkCancelled()).DisposeWith(_disposables);
+        RunCommand.IsExecuting.Skip(1).Where(busy => !busy)
+            .Subscribe(_ => ClearLiveNodeState()).DisposeWith(_disposables);
+        _isBusy = RunCommand.IsExecuting.ToProperty(this, x => x.IsBusy);
+
+        // A declined flow-inputs prompt ends the run as cancelled; other failures are shown and
+        // logged rather than left to ReactiveUI's default handler, which would end the app.
+        RunCommand.ThrownExceptions.Subscribe(ex =>
+        {
+            MarkCancelled();
+            if (ex is OperationCanceledException) return;
+            RunStatus = "Failed: " + ex.Message;
+            Log.Error(ex, "Flow run failed");
+        }).DisposeWith(_disposables);
+        Observable.Merge(
+                AddNodeCommand.ThrownExceptions, AddFlowContractCommand.ThrownExceptions, AddScopeCommand.ThrownExceptions,
+                EditNodeCommand.ThrownExceptions, RemoveSelectedNodesCommand.ThrownExceptions, SelectAllCommand.ThrownExceptions,
+                UndoCommand.ThrownExceptions, RedoCommand.ThrownExceptions, ConnectCommand.ThrownExceptions,
+                RemoveConnectionCommand.ThrownExceptions, NodesDragCompletedCommand.ThrownExceptions,
+                CancelCommand.ThrownExceptions, ToggleBreakpointCommand.ThrownExceptions, RunNodeCommand.ThrownExceptions,
+                ReplayNodeCommand.ThrownExceptions, ContinueCommand.ThrownExceptions, StepCommand.ThrownExceptions,
+                AbortCommand.ThrownExceptions)
+            .Subscribe(ex =>
+            {
+                RunStatus = ex.Message;
+                Log.Error(ex, "Editor command failed");
+            }).DisposeWith(_disposables);
+
+        _executor.Events.Subscribe(ev => RxSchedulers.MainThreadScheduler.Schedule(() => OnExecutionEvent(ev)))
+            .DisposeWith(_disposables);
+        _debug.DebugEvents.Subscribe(ev => RxSchedulers.MainThreadScheduler.Schedule(() => OnDebugEvent(ev)))
+            .DisposeWith(_disposables);
+
+        // The inspector follows the most recently selected node, and the canvas containers follow
+        // the selection.
+        SelectedNodes.CollectionChanged += (_, _) =>
+        {
+            foreach (var node in Nodes) node.IsSelected = SelectedNodes.Contains(node);
+            SelectedNode = SelectedNodes.LastOrDefault();
+            RecomputeLastRunValues();
+        };
+        this.WhenAnyValue(x => x.LastResult).Subscribe(_ => RecomputeLastRunValues()).DisposeWith(_disposables);
+
+        Palette = new NodePaletteViewModel(registry, AddNodeCommand);
+        _currentSnapshot = CaptureSnapshot();
+        UpdateFlowContractAvailability();
+    }
+
     public NodePaletteViewModel Palette { get; }
     public Interaction<NodeWizardViewModel, bool> ShowWizard { get; }
     public Interaction<NodeRunInputsViewModel, bool> ShowRunInputs { get; }
@@ -72,6 +164,21 @@ public sealed class GraphEditorViewModel : ReactiveObject, IDisposable
         _variables.Clear();
         foreach (var (name, value) in variables) _variables[name] = value;
         ResetHistory();
+    }
+
+    /// <summary>
+    /// Replaces the whole graph and the variables with <paramref name="graph"/> and
+    /// <paramref name="variables"/>, as a restore from history does. The new contents become the
+    /// current state without an undo step of their own.
+    /// </summary>
+    public void LoadFromDocument(GraphModel graph, IReadOnlyDictionary<string, string> variables)
+    {
+        RestoreSnapshot(new EditorSnapshot(
+            graph.Nodes.Select(n => new SnapshotNode(n.Id, n.TypeId, n.X, n.Y, new Dictionary<string, string>(n.Parameters, StringComparer.Ordinal))).ToArray(),
+            graph.Connections.Select(c => new SnapshotConnection(c.Id, c.FromNode, c.FromPort, c.ToNode, c.ToPort, c.CapacityOverride)).ToArray(),
+            new Dictionary<string, string>(variables, StringComparer.Ordinal)));
+        _currentSnapshot = CaptureSnapshot();
+        PublishHistoryState();
     }
 
     public ObservableCollection<NodeViewModel> Nodes { get; } = [];
@@ -205,6 +312,75 @@ public sealed class GraphEditorViewModel : ReactiveObject, IDisposable
         var connections = Graph.Connections.Where(c => selectedIds.Contains(c.FromNode) && selectedIds.Contains(c.ToNode))
             .Select(c => new ClipboardConnection(c.FromNode, c.FromPort, c.ToNode, c.ToPort, c.CapacityOverride)).ToArray();
         return JsonSerializer.Serialize(new ClipboardPayload(ClipboardFormat, 1, nodes, connections), ClipboardJson);
+    }
+
+    /// <summary>
+    /// The reverse of <see cref="CopySelection"/>: adds the copied nodes under new ids, each paste
+    /// offset a further 40 units down and right, with the connections between them, and selects
+    /// them. Text that is not a selection in this format, or is over the size caps, is ignored.
+    /// Unknown node types are skipped, and so is a flow contract node while the graph has one. A
+    /// copied scope gets a new scope id, so the copy does not close or open the original's scope.
+    /// </summary>
+    public void PasteSelection(string? text)
+    {
+        if (string.IsNullOrWhiteSpace(text)) return;
+        ClipboardPayload? payload;
+        try { payload = JsonSerializer.Deserialize<ClipboardPayload>(text, ClipboardJson); }
+        catch (JsonException) { return; }
+        if (payload is not { Format: ClipboardFormat, Version: 1, Nodes: not null, Connections: not null }
+            || payload.Nodes.Count == 0
+            || payload.Nodes.Count > ClipboardNodeLimit || payload.Connections.Count > ClipboardConnectionLimit)
+            return;
+
+        var known = _registry.AvailableNodes.Select(d => d.TypeId).ToHashSet(StringComparer.Ordinal);
+        var hasContract = !CanAddFlowContract;
+        var offset = 40 * ++_pasteCount;
+        var ids = new Dictionary<string, string>(StringComparer.Ordinal);
+        var scopes = new Dictionary<string, string>(StringComparer.Ordinal);
+        var pasted = new List<NodeViewModel>();
+        foreach (var node in payload.Nodes)
+        {
+            if (!known.Contains(node.TypeId) || ids.ContainsKey(node.Id)) continue;
+            if (hasContract && (_registry.IsFlowEntry(node.TypeId) || _registry.IsFlowResult(node.TypeId))) continue;
+            var model = Graph.AddNode(node.TypeId, node.X + offset, node.Y + offset);
+            ids[node.Id] = model.Id;
+            foreach (var (name, value) in node.Parameters ?? new Dictionary<string, string>())
+            {
+                if (!model.Parameters.ContainsKey(name)) continue;
+                model.SetParameter(name, value);
+            }
+            if (Boundary(model, "scopeId") is { } scopeId) scopes[scopeId] = "scope_" + model.Id;
+        }
+        if (ids.Count == 0) return;
+
+        foreach (var id in ids.Values)
+        {
+            var model = Graph.Nodes.First(n => n.Id == id);
+            foreach (var key in new[] { "scopeId", "closesScope" })
+                if (Boundary(model, key) is { } scope && scopes.TryGetValue(scope, out var renamed))
+                    model.SetParameter(key, renamed);
+            Graph.ReconcileInputs(id);
+            Graph.ReconcileOutputs(id);
+            var vm = BuildNodeVm(model);
+            Nodes.Add(vm);
+            pasted.Add(vm);
+        }
+        foreach (var edge in payload.Connections)
+        {
+            if (!ids.TryGetValue(edge.FromNode, out var from) || !ids.TryGetValue(edge.ToNode, out var to)) continue;
+            if (!Graph.TryConnect(from, edge.FromPort, to, edge.ToPort, out var connection, out _, edge.CapacityOverride)) continue;
+            var source = FindConnector(from, edge.FromPort, PortDirection.Output);
+            var target = FindConnector(to, edge.ToPort, PortDirection.Input);
+            if (source is not null && target is not null)
+                Connections.Add(new ConnectionViewModel(connection!.Id, source, target, RemoveConnectionCommand));
+        }
+
+        SelectedNodes.Clear();
+        foreach (var vm in pasted) SelectedNodes.Add(vm);
+        RecomputeConnectedState();
+        InvalidateRun();
+        MarkChanged();
+        _canvasFocusRequested.OnNext(Unit.Default);
     }
 
     private void SelectAllNodes()
@@ -471,7 +647,7 @@ public sealed class GraphEditorViewModel : ReactiveObject, IDisposable
         var openInner = false;
         try
         {
-            var wizard = new NodeWizardViewModel(_definitions.GetDefinition(model.TypeId), model.Parameters, null, isNew: true);
+            var wizard = new NodeWizardViewModel(_definitions.GetDefinition(model.TypeId), model.Parameters, null, isAdding: true);
             var response = await ShowWizard.Handle(wizard);
             if (response)
             {
@@ -512,7 +688,7 @@ public sealed class GraphEditorViewModel : ReactiveObject, IDisposable
         // differently from free ports.
         var connected = new HashSet<string>(
             Graph.Connections.Where(c => c.ToNode == model.Id).Select(c => c.ToPort));
-        var wizard = new NodeWizardViewModel(_definitions.GetDefinition(model.TypeId), model.Parameters, connected, isNew: false);
+        var wizard = new NodeWizardViewModel(_definitions.GetDefinition(model.TypeId), model.Parameters, connected, isAdding: false);
         var response = await ShowWizard.Handle(wizard);
         if (response)
         {
@@ -622,13 +798,13 @@ public sealed class GraphEditorViewModel : ReactiveObject, IDisposable
             vm.Ports.Add(new PortRowViewModel(p.Name, PortDirection.Input, p.Kind));
         foreach (var p in model.Outputs)
             vm.Ports.Add(new PortRowViewModel(p.Name, PortDirection.Output, p.Kind));
-        // Hidden parameters get no editor row. Text editors are shown as multiline. Every
+        // Hidden parameters get no editor row. Secret editors are shown masked. Every
         // definition parameter must already exist in model.Parameters, or the indexer throws.
         foreach (var p in definition.Parameters)
         {
             if (p.Hidden) continue;
-            var multiline = ParameterEditorResolver.Resolve(p) == ParameterEditor.Text;
-            vm.Parameters.Add(new ParameterViewModel(p.Name, model.Parameters[p.Name], p.Label, multiline));
+            var secret = ParameterEditorResolver.Resolve(p) == ParameterEditor.Secret;
+            vm.Parameters.Add(new ParameterViewModel(p.Name, model.Parameters[p.Name], p.Label, secret));
         }
         return vm;
     }

@@ -41,9 +41,10 @@ public sealed class NodePaletteViewModel : ReactiveObject
         // WhenAnyValue emits the current value on subscribe. Skip(1) drops it because the
         // synchronous Rebuild call below fills Categories before the constructor returns, rather
         // than after a scheduler hop.
-        this.WhenAnyValue(x => x.SearchText)
-            .Skip(1) // initial state is set explicitly below
-            .ObserveOn(RxSchedulers.MainThreadScheduler)
+        ReactiveUI.Primitives.LinqExtensions.ObserveOn(
+                this.WhenAnyValue(x => x.SearchText)
+                    .Skip(1), // initial state is set explicitly below
+                RxSchedulers.MainThreadScheduler)
             .Subscribe(Rebuild);
         Rebuild(SearchText);
     }

@@ -23,7 +23,7 @@ public sealed class NodeWizardViewModel : ReactiveObject
             // A stored value wins over the parameter default, even when it is an empty string.
             var initial = values.TryGetValue(p.Name, out var v) ? v : p.Default;
             // Fields[^1] on the next line is the field this call just added.
-            Fields.Add(WizardFieldFactory.Create(p, initial, () => PickPath.Handle(Unit.Default).ToTask(), wiredInputPorts));
+            Fields.Add(WizardFieldFactory.Create(p, initial, () => PickPath.Handle(Unit.Default), wiredInputPorts));
             Fields[^1].IsVisible = !p.Hidden; // hidden parameters never show in the dialog
         }
 
@@ -71,7 +71,7 @@ public sealed class NodeWizardViewModel : ReactiveObject
         }
 
         // Only raises the flag; closing the dialog is left to the host.
-        OpenInnerFlow = ReactiveCommand.Create(() => InnerFlowRequested = true);
+        OpenInnerFlow = ReactiveCommand.Create(() => { InnerFlowRequested = true; });
         // Save/Cancel do nothing themselves; the dialog host reads the resulting state.
         Save = ReactiveCommand.Create(() => { });
         Cancel = ReactiveCommand.Create(() => { });

@@ -9,11 +9,11 @@ namespace Evrizo.App.ViewModels;
 public static class ParameterEditorResolver
 {
     /// <summary>
-    /// None means unspecified. E.g. None on a Path parameter yields FilePath, while an explicit
+    /// Auto means unspecified. E.g. Auto on a Path parameter yields FilePath, while an explicit
     /// Text editor on a Secret parameter stays Text.
     /// </summary>
     public static ParameterEditor Resolve(ParameterDescriptor p)
-        => p.Editor is not ParameterEditor.None
+        => p.Editor is not ParameterEditor.Auto
             ? p.Editor
             : p.Kind switch
             {

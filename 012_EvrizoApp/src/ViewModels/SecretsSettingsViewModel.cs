@@ -10,6 +10,7 @@ using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Evrizo.Core.Abstractions;
+using Evrizo.Secrets;
 using ReactiveUI;
 
 namespace Evrizo.App.ViewModels;
@@ -83,7 +84,7 @@ public sealed class SecretsSettingsViewModel : ReactiveObject, IActivatableViewM
         {
             // Deactivation cancels any in-flight refresh.
             var cts = new CancellationTokenSource();
-            Disposable.Create(() => { cts.Cancel(); cts.Dispose(); }).DisposeWith(disposables);
+            disposables(Disposable.Create(() => { cts.Cancel(); cts.Dispose(); }));
 
             // Refresh on activation: the keyring enumeration isn't free.
             _ = Task.Run(() => RefreshNamesAsync(cts.Token, markLoaded: true));
@@ -115,7 +116,7 @@ public sealed class SecretsSettingsViewModel : ReactiveObject, IActivatableViewM
         {
             try
             {
-                await _store.SetAsync(name, value, ct);
+                await _store.StoreAsync(name, value, ct);
                 // Propagate cancellation instead of mutating the (replaced) view-model. The token
                 // fires on UI-thread ViewModel switch (Settings close/reopen), so this is load-bearing.
                 if (ct.IsCancellationRequested) { return; }

@@ -140,13 +140,12 @@ public sealed partial class ShellViewModel : ReactiveObject, IDisposable
             return;
         }
 
-        if (artifact.Capability == ProjectArtifactCapability.RuntimeManaged)
+        if (artifact.Capability == ProjectArtifactCapability.RuntimeRequired)
         {
-            // The interaction's result is ignored; both handlers are empty so an unhandled or
-            // failing interaction raises nothing from this event callback.
-            ShowError.Handle(
-                $"{artifact.Name} is a deployment document. Install Evrizo Runtime to open and manage it.")
-                .Subscribe(_ => { }, _ => { });
+            // The interaction's task is discarded, so an unhandled or failing interaction raises
+            // nothing from this event callback.
+            _ = ShowError.Handle(
+                $"{artifact.Name} is a deployment document. Install Evrizo Runtime to open and manage it.");
         }
     }
 
@@ -160,7 +159,7 @@ public sealed partial class ShellViewModel : ReactiveObject, IDisposable
         if (request is null) return;
 
         var result = await _projectScaffold.ScaffoldAsync(
-            request.Name, request.Description, request.Template, request.SafetyConfirmed);
+            request.ParentDirectory, request.Name, request.Description, request.Template, request.SafetyConfirmed);
         if (!string.IsNullOrWhiteSpace(result.Error))
         {
             await ShowError.Handle(result.Error);
@@ -259,9 +258,8 @@ public sealed partial class ShellViewModel : ReactiveObject, IDisposable
 
         // When a flow node's Configure fires while this document is active,
         // the new inner flow is opened in its own tab.
-        var d7 = doc.WhenAnyValue(d => d.Editor)
-            .Select(e => e.OpenInnerFlowRequested)
-            .Switch()
+        var d7 = Observable.Switch(doc.WhenAnyValue(d => d.Editor)
+                .Select(e => e.OpenInnerFlowRequested))
             .Subscribe(nodeId => _ = HandleOpenInnerFlowAsync(doc, nodeId));
 
         // Assigning to the SerialDisposable disposes the previous tab's subscriptions, so only the
@@ -303,7 +301,7 @@ public sealed partial class ShellViewModel : ReactiveObject, IDisposable
         }
 
         FlowDocument loaded;
-        try { loaded = await _files.LoadAsync(path); }
+        try { loaded = await _files.LoadAsync(path, _definitions); }
         catch (Exception ex)
         {
             await ShowError.Handle($"Couldn't open {path}: {ex.Message}");
@@ -316,7 +314,7 @@ public sealed partial class ShellViewModel : ReactiveObject, IDisposable
         var (graph, variables) = loaded.Graph.FlattenWithVariables(
             new FlowDocument(loaded.Metadata, loaded.Graph, loaded.Variables),
             path);
-        loaded = new FlowDocument(loaded.Metadata, graph, variables);
+        loaded = new FlowDocument(loaded.Metadata, graph, variables, loaded.Format);
 
         AddDocument(CreateDocument(loaded.Graph, loaded.Variables, loaded.Metadata, path, loaded.Format));
     }
@@ -390,7 +388,7 @@ public sealed partial class ShellViewModel : ReactiveObject, IDisposable
     {
         var doc = new FlowDocument(new FlowMetadata(
             "f_" + Ulid.NewId(), null, "", _clock.GetUtcNow(), _clock.GetUtcNow()),
-            new GraphModel(_definitions), EmptyVariables, FlowFormat.Flow);
+            new GraphModel(_definitions), EmptyVariables, FlowFormat.Yaml);
         try
         {
             await _files.SaveAsync(path, doc);
@@ -475,11 +473,12 @@ public sealed partial class ShellViewModel : ReactiveObject, IDisposable
         FlowDocument parsed;
         bool flowNodes;
         string? lossError;
-        if (!_source.TryParse(doc.Code.Text!, doc.Format, out parsed, out flowNodes, out lossError))
+        if (!_source.TryParse(doc.Code.Text!, doc.Format, out parsed, out _, out lossError))
         {
             doc.Code.SetError(lossError);
             return false;
         }
+        flowNodes = parsed.Graph.HasFlowNodes;
 
         // A graph mentioning any flow node can hold inner flows. Prove the
         // whole graph-and-inner bundle can save before swapping the model.
@@ -639,7 +638,7 @@ public sealed partial class ShellViewModel : ReactiveObject, IDisposable
     /// </summary>
     private FlowDocumentViewModel CreateDocument(GraphModel graph,
         IReadOnlyDictionary<string, string> variables, FlowMetadata meta, string? path,
-        FlowFormat format = FlowFormat.Fdf)
+        FlowFormat format = FlowFormat.Yaml)
     {
         // Each call produces an Owned instance, which the tab holds, so disposing the tab releases
         // its own editor scope.
@@ -654,6 +653,21 @@ public sealed partial class ShellViewModel : ReactiveObject, IDisposable
         // Adding a tab always makes it active, which re-targets the shell proxies to it.
         Documents.Add(doc);
         ActiveDocument = doc;
+    }
+
+    /// <summary>
+    /// The inner-flow file for a node, beside its caller: <c>&lt;dir&gt;/&lt;nodeId&gt;.knodrflow</c>.
+    /// False when the node id cannot be a file name.
+    /// </summary>
+    private static bool TryResolveBeside(string dir, string nodeId, out string path)
+    {
+        path = "";
+        if (string.IsNullOrWhiteSpace(nodeId) || nodeId is "." or ".."
+            || nodeId.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0
+            || nodeId.Contains('/') || nodeId.Contains('\\'))
+            return false;
+        path = Path.Combine(dir, nodeId + ".knodrflow");
+        return true;
     }
 
     private static string NormalizePath(string path)
@@ -697,7 +711,7 @@ public sealed partial class ShellViewModel : ReactiveObject, IDisposable
             return false;
         }
         // On failure Stamp is skipped, so the document keeps its old path and dirty state.
-        doc.Stamp(path, now, DateTimeOffset.Now);
+        doc.MarkSaved(path, now);
         return true;
     }
 

@@ -17,7 +17,7 @@ public partial class SecretsSettingsView : ReactiveUserControl<SecretsSettingsVi
 
 		// Registering activation, even empty, lets an activatable view model run its own
 		// activation hooks.
-		this.WhenActivated(disposables =>
+		this.WhenActivated((Action<IDisposable> disposables) =>
 		{
 		});
 	}

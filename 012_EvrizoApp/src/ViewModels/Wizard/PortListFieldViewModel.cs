@@ -24,7 +24,7 @@ public sealed class PortListFieldViewModel : WizardFieldViewModel
         // Without a wired set every port past the minimum may be removed.
         _wiredPorts = wiredPorts ?? new HashSet<string>();
 
-        Add = ReactiveCommand.Create(() => Count += 1);
+        Add = ReactiveCommand.Create(() => { Count += 1; });
         // The command ignores the call when CanRemove is false.
         Remove = ReactiveCommand.Create(() => { if (CanRemove) Count -= 1; });
 

@@ -102,6 +102,14 @@ public sealed class PathFieldViewModel : WizardFieldViewModel
 /// <summary>A numeric slider bounded by min/max with a step.</summary>
 public sealed partial class SliderFieldViewModel : WizardFieldViewModel
 {
+    public SliderFieldViewModel(string name, string label, string description, bool required, string? value, double min, double max, double step)
+        : base(name, label, description, required, value)
+    {
+        Min = min;
+        Max = max;
+        Step = step;
+    }
+
     public double Min { get; }
     public double Max { get; }
     public double Step { get; }
@@ -151,7 +159,7 @@ public static class WizardFieldFactory
         // plain text field.
         var editor = ParameterEditorResolver.Resolve(p);
 
-        // Multiline, Path, Secret and Text fields take the value without falling back to the
+        // Multiline, FilePath, Secret and Text fields take the value without falling back to the
         // descriptor default, so a null value leaves them empty.
         return editor switch
         {
@@ -162,8 +170,8 @@ public static class WizardFieldFactory
             ParameterEditor.Multiline => new MultilineFieldViewModel(p.Name, p.Label, p.Description, p.Required, value),
             ParameterEditor.Number => new NumberFieldViewModel(p.Name, p.Label, p.Description, p.Required, value ?? p.Default),
             ParameterEditor.Bool => new BoolFieldViewModel(p.Name, p.Label, p.Description, p.Required, value ?? p.Default),
-            ParameterEditor.Choice => new ChoiceFieldViewModel(p.Name, p.Label, p.Description, p.Required, value ?? p.Default, p.Choices),
-            ParameterEditor.Path => new PathFieldViewModel(
+            ParameterEditor.Dropdown => new ChoiceFieldViewModel(p.Name, p.Label, p.Description, p.Required, value ?? p.Default, p.Choices),
+            ParameterEditor.FilePath => new PathFieldViewModel(
                 p.Name, p.Label, p.Description, p.Required, value,
                 pickPath ?? (() => Task.FromResult<string?>(null))),
             ParameterEditor.Slider => new SliderFieldViewModel(
