@@ -38,7 +38,10 @@ internal static class CliApplication
             return ExitCodes.Invalid;
         }
 
-        return await parse.InvokeAsync(new InvocationConfiguration { Output = output, Error = error }, ct);
+        // Ctrl-C cancels the command's token and waits for the command to end, so `serve` drains
+        // its in-flight run and exits with its own code.
+        return await parse.InvokeAsync(
+            new InvocationConfiguration { Output = output, Error = error, ProcessTerminationTimeout = Timeout.InfiniteTimeSpan }, ct);
     }
 
     /// <summary>

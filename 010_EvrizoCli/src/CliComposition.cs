@@ -15,6 +15,7 @@ using Evrizo.Infrastructure.Process;
 using Evrizo.Nodes;
 using Evrizo.Nodes.Diagnostics;
 using Evrizo.Nodes.Scopes;
+using Evrizo.Nodes.Triggers;
 using Evrizo.Secrets;
 using Serilog;
 
@@ -27,6 +28,8 @@ namespace Evrizo.Cli;
 internal sealed class CliComposition
 {
     private readonly FlowLoader loader;
+    private readonly FlowLoader serveLoader;
+    private readonly SessionNodeRegistry sessionRegistry;
     private readonly GraphSerializer serializer = new();
 
     public CliComposition(ILogger log)
@@ -49,9 +52,19 @@ internal sealed class CliComposition
             Registry, processRunner, new SystemFileSystem(), new SystemHttpClient(), credentials,
             new SystemLlmClient(), processHost, executableResolver, agent: new AgentFrameworkRunner());
 
+        Sources.Register(new TimerSourceFactory());
+        Sources.Register(new ManualTriggerSourceFactory());
+        Sources.Register(new FileWatchSourceFactory());
+        Sources.Register(new HttpTriggerSourceFactory(credentials));
+        Sources.Register(new GitTriggerSourceFactory(credentials, processRunner));
+
         // Flows load against the node registry itself: only a registry lets the graph resolve the
-        // outputs that follow a node's parameters (flow.input, flow.split).
+        // outputs that follow a node's parameters (flow.input, flow.split). A served flow loads
+        // against the session's view of it, where trigger-source types are nodes too; so do the
+        // commands that read or check a flow without running it.
         loader = new FlowLoader(Registry, serializer);
+        sessionRegistry = new SessionNodeRegistry(Registry, Sources);
+        serveLoader = new FlowLoader(sessionRegistry, serializer);
         Doctor = new EnvironmentDoctor(new NodeDefinitionResolver(Registry, Sources), processRunner, credentials);
     }
 
@@ -64,9 +77,9 @@ internal sealed class CliComposition
     public RunCommandHandler Run() =>
         new(loader, new InputResolver(), new ResultExtractor(), () => new GraphExecutor(Registry), Registry);
 
-    public ValidateCommandHandler Validate() => new(loader, new FlowValidator(Registry));
+    public ValidateCommandHandler Validate() => new(serveLoader, new FlowValidator(sessionRegistry));
 
-    public ConvertCommandHandler Convert() => new(loader, serializer);
+    public ConvertCommandHandler Convert() => new(serveLoader, serializer);
 
     public ListNodesCommandHandler ListNodes() => new(Registry);
 
@@ -74,9 +87,9 @@ internal sealed class CliComposition
 
     public FlowsCommandHandler Flows() => new(loader, Registry);
 
-    public OrganizeCommandHandler Organize() => new(loader, serializer, Registry);
+    public OrganizeCommandHandler Organize() => new(serveLoader, serializer, sessionRegistry);
 
-    public DoctorCommandHandler DoctorCommand() => new(loader, Doctor);
+    public DoctorCommandHandler DoctorCommand() => new(serveLoader, Doctor);
 
-    public ServeCommandHandler Serve() => new(loader, Registry, Sources);
+    public ServeCommandHandler Serve() => new(serveLoader, Registry, Sources);
 }
