@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using Avalonia;
 using System.IO;
 using System.Linq;
 using System.Reactive;
@@ -8,7 +9,6 @@ using Evrizo.Core.Abstractions;
 using Evrizo.Core.Graph;
 using Evrizo.Shared.Ade;
 using ReactiveUI;
-using ReactiveUI.Reactive;
 
 namespace Evrizo.Ade;
 
@@ -257,7 +257,7 @@ public sealed partial class FlowTabViewModel
         }
 
         // 回到画布：解析当前正文。
-        if (!Canvas.LoadFromText(SourceText, Path.GetFileNameWithoutExtension(FlowPath), layout: true))
+        if (!Canvas.LoadFromText(SourceText, Path.GetFileNameWithoutExtension(FlowPath)))
         {
             Fault = Canvas.ParseError;
             return;
@@ -307,7 +307,7 @@ public sealed partial class FlowTabViewModel
     private void Organize()
     {
         // 代码模式下 yaml 权威：先应用源码。
-        if (IsCodeMode && !Canvas.LoadFromText(SourceText, Path.GetFileNameWithoutExtension(FlowPath), layout: true))
+        if (IsCodeMode && !Canvas.LoadFromText(SourceText, Path.GetFileNameWithoutExtension(FlowPath)))
         {
             Fault = Canvas.ParseError;
             return;
@@ -625,7 +625,7 @@ public sealed partial class FlowTabViewModel
         SetSourceSilent(next);//加载磁盘文本
         // Layout is recomputed from the text on every clean load. A parse failure here only leaves
         // the canvas flagged; SourceText still holds the disk text.
-        Canvas.LoadFromText(next, Path.GetFileNameWithoutExtension(FlowPath), layout: true);
+        Canvas.LoadFromText(next, Path.GetFileNameWithoutExtension(FlowPath));
         Canvas.ApplyRun(Run, breakpoints);
         RefreshInspector();
     }

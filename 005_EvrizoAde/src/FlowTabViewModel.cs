@@ -6,7 +6,6 @@ using Evrizo.Core.Abstractions;
 using Evrizo.Core.Graph;
 using Evrizo.Shared.Ade;
 using ReactiveUI;
-using ReactiveUI.Reactive;
 
 namespace Evrizo.Ade;
 

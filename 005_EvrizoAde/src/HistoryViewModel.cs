@@ -7,7 +7,7 @@ using DynamicData.Binding;
 
 using Evrizo.Shared.Ade;
 
-using ReactiveUI.Reactive;
+using ReactiveUI;
 
 namespace Evrizo.Ade;
 

@@ -68,7 +68,8 @@ internal sealed class NestedStrongSpans : IMdAvPlugin
     public void Setup(SetupInfo info)
         => info.Register(new StrongParser(this.prefix, this.contents));
 
-    private sealed class StrongParser(string prefix, List<string> contents) : InlineParser(prefix)
+    private sealed class StrongParser(string prefix, List<string> contents)
+        : InlineParser(new Regex(Regex.Escape(prefix) + @"(\d+)\uE001"), "NestedStrong")
     {
         public override IEnumerable<CInline> Convert(
             string text,

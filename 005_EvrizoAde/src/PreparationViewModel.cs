@@ -1,4 +1,4 @@
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using Serilog;
 
 namespace Evrizo.Ade;
@@ -33,7 +33,7 @@ public sealed class PreparationViewModel : ReactiveObject
     public event Action? Finished;
 
     public Task<bool> MotionAllowed { get; }
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> Retry { get; }
+    public ReactiveCommand<Unit, Unit> Retry { get; }
 
     /// <summary>
     /// Retry calls this too. Each attempt resets the failure state first, so a previous error

@@ -1,9 +1,8 @@
 using Autofac;
 using Avalonia;
 using Evrizo.Infrastructure.Local;
-using ReactiveUI.Avalonia.Reactive;
-using ReactiveUI.Reactive.Builder;
-using Splat.Autofac;
+using ReactiveUI.Avalonia;
+using ReactiveUI.Builder;
 
 namespace Evrizo.Ade;
 
@@ -63,11 +62,9 @@ internal static class Program
         builder.RegisterInstance(workspace).As<IWorkspaceStore>();
         // The logger is disposed by Main's using, not by the container.
         builder.RegisterInstance(log).As<Serilog.ILogger>().ExternallyOwned();
-        var resolver = builder.UseAutofacDependencyResolver();
 
-        // The ReactiveUI app is built against the resolver before the remaining registrations.
-        // Everything must be registered before Build.
-        resolver.CreateReactiveUIBuilder().WithAvalonia().BuildApp();
+        // ReactiveUI runs on Splat's default resolver; nothing of the desktop is resolved through it.
+        RxAppBuilder.CreateReactiveUIBuilder().WithAvalonia().BuildApp();
         builder.RegisterType<Infrastructure.Process.SystemProcessRunner>().As<Core.Abstractions.IProcessRunner>();
         builder.RegisterType<StartupMotion>();
         builder.RegisterInstance(paths);
@@ -75,8 +72,6 @@ internal static class Program
         builder.RegisterInstance(instance).ExternallyOwned();
         builder.RegisterInstance(options);
         using var services = builder.Build();
-        // The resolver has to see the built scope before App resolves anything through it.
-        resolver.SetLifetimeScope(services);
         var exit = AppBuilder
             .Configure<App>(() => new App(services))
             .UsePlatformDetect()

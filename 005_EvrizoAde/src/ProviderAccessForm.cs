@@ -1,5 +1,5 @@
 // Builds a provider's form from its description.
-using ReactiveUI.Reactive;
+using ReactiveUI;
 
 namespace Evrizo.Ade;
 

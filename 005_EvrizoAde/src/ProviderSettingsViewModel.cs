@@ -4,7 +4,7 @@ using System.Collections.ObjectModel;
 using System.Reactive.Disposables;
 using DynamicData;
 using Evrizo.Shared.Ade;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using ProviderFunc =
     System.Func<
         Evrizo.Shared.Ade.AdeCommand,
@@ -12,7 +12,7 @@ using ProviderFunc =
         System.Threading.Tasks.Task<Evrizo.Shared.Ade.CommandReply>
     >;
 
-public sealed class ProviderSettingsViewModel : ReactiveUI.Reactive.ReactiveObject, IDisposable
+public sealed class ProviderSettingsViewModel : ReactiveUI.ReactiveObject, IDisposable
 {
     private readonly ProviderFunc send;
     private readonly SourceList<ModelItem> models = new();

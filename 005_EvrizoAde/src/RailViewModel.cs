@@ -1,5 +1,4 @@
 using ReactiveUI;
-using ReactiveUI.Reactive;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -316,10 +315,11 @@ public sealed class RailViewModel : ReactiveObject, IDisposable
             var source = catalog = new(root);
             // Bursts of file events are collapsed: the refresh runs 80 ms after the last event and
             // is marshalled to the main thread, because the refresh edits bound collections.
-            changes = Observable.FromEvent(h => source.Changed += h, h => source.Changed -= h)
-                .Throttle(TimeSpan.FromMilliseconds(80))
-                .ObserveOn(RxSchedulers.MainThreadScheduler)
-                .Subscribe(_ => _ = Refresh(source));
+            changes = ReactiveUI.Primitives.LinqExtensions.ObserveOn(
+                    Observable.FromEvent(h => source.Changed += h, h => source.Changed -= h)
+                        .Throttle(TimeSpan.FromMilliseconds(80)),
+                    RxSchedulers.MainThreadScheduler)
+                .Subscribe(__ => _ = Refresh(source));
             _ = Refresh(source);
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException)

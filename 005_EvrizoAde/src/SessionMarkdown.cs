@@ -66,7 +66,8 @@ public sealed partial class SessionMarkdown : MarkdownScrollViewer
     }
 
     static string LinkAt(CTextBlock block, Avalonia.Point position)
-        => block.HitTestInline(position)?.FindLogicalAncestorOfType<CHyperlink>(true)?.CommandParameter as string;
+        => block.CalcuatePointerFrom(position.X, position.Y) is PhysicalTextPointer { Index: var index }
+            && LinkIn(block.Content, null, ref index, out var target) ? target : null;
 
     Task<bool> LaunchUriAsync(Uri uri) => TopLevel.GetTopLevel(this)?.Launcher.LaunchUriAsync(uri)
         ?? Task.FromResult(false);

@@ -135,7 +135,7 @@ public sealed partial class SessionPanel : UserControl
     private async Task PasteAsync(SessionTabViewModel session, IClipboard clipboard)
     {
         var data = await clipboard.TryGetDataAsync();
-        var files = await data.TryGetStorageFilesAsync();
+        var files = await data.TryGetFilesAsync();
         // A null result means no files on the clipboard; that and an empty set both fall through
         // to the image path.
         var items = files?.ToArray();
@@ -166,7 +166,7 @@ public sealed partial class SessionPanel : UserControl
             using var memory = new MemoryStream();
             bitmap.Save(memory);
             await session.AddFileAsync(
-                AdeText.Get("ClipboardImagePng", DateTime.Now.ToString("yyyyMMdd-HHmmss")),
+                AdeText.Format("ClipboardImagePng", DateTime.Now.ToString("yyyyMMdd-HHmmss")),
                 new MemoryStream(memory.ToArray()));
         }
         catch (Exception fault)
@@ -203,7 +203,7 @@ public sealed partial class SessionPanel : UserControl
         }
         // Enter is swallowed even when Submit cannot run, so it never inserts a newline.
         args.Handled = true;
-        if (tab?.Submit is { } submit && submit.CanExecute(null))
+        if (tab?.Submit is System.Windows.Input.ICommand submit && submit.CanExecute(null))
         {
             submit.Execute(null);
         }

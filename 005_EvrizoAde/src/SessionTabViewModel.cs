@@ -3,7 +3,6 @@ using System.Reactive;
 using System.Reactive.Linq;
 using Evrizo.Shared.Ade;
 using ReactiveUI;
-using ReactiveUI.Reactive;
 
 namespace Evrizo.Ade;
 
@@ -206,7 +205,7 @@ public sealed class SessionTabViewModel : TabViewModel
             x => x.Draft, x => x.Attachments.Count, (text, count) =>
             count > 0 || !string.IsNullOrWhiteSpace(text)));
         Cancel = ReactiveCommand.CreateFromTask(async () =>
-            await Run(Command("cancel")), this.WhenAnyValue(x => x.CanCancel));
+            { await Run(Command("cancel")); }, this.WhenAnyValue(x => x.CanCancel));
         Retry = ReactiveCommand.CreateFromTask<string>(async key =>
             await Run(Command("retry") with { Key = key }));
         ProvidersPage = ReactiveCommand.CreateFromTask(() => OpenProviders(null));

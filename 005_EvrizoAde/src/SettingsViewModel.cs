@@ -2,7 +2,7 @@ using System.Collections.ObjectModel;
 using System.Reactive;
 using Evrizo.Infrastructure.Local;
 using Evrizo.Shared.Ade;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 
 namespace Evrizo.Ade;
 

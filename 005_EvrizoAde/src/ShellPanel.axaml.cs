@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Avalonia;
 using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -8,6 +9,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
+using Avalonia.VisualTree;
 using Evrizo.Shared.Ade;
 
 namespace Evrizo.Ade;
@@ -32,6 +34,12 @@ public sealed partial class ShellPanel : UserControl
             (_, _) => TabScroller.Classes.Remove("dragging"),
             RoutingStrategies.Direct | RoutingStrategies.Bubble,
             handledEventsToo: true);
+
+        // Tabs are reordered by dragging one onto another; handledEventsToo because the tab's
+        // button marks the pointer events it sees handled.
+        TabScroller.AddHandler(PointerPressedEvent, TabPressed, RoutingStrategies.Tunnel, handledEventsToo: true);
+        TabScroller.AddHandler(PointerMovedEvent, TabMoved, RoutingStrategies.Tunnel, handledEventsToo: true);
+        TabScroller.AddHandler(PointerReleasedEvent, TabReleased, RoutingStrategies.Tunnel, handledEventsToo: true);
 
         // Adaptive pane widths: the shell grows, the tabs keep the room. The rail
         // breathes in first, then quietly steps back toward its minimum on a narrow
@@ -74,5 +82,52 @@ public sealed partial class ShellPanel : UserControl
         var confirmed = await new DeleteSessionDialog { DataContext = item }.ShowDialog<bool>(window);
         if (confirmed)
             await shell.DeleteSessionAsync(project, item.Tab);
+    }
+
+    private TabHeader? dragged;
+    private TabHeader? dropTarget;
+    private Point dragStart;
+    private bool dragging;
+
+    private void TabPressed(object? sender, PointerPressedEventArgs args)
+    {
+        if (!args.GetCurrentPoint(TabScroller).Properties.IsLeftButtonPressed)
+            return;
+        dragged = (args.Source as Visual)?.FindAncestorOfType<TabHeader>(includeSelf: true);
+        dragStart = args.GetPosition(TabScroller);
+        dragging = false;
+    }
+
+    private void TabMoved(object? sender, PointerEventArgs args)
+    {
+        if (dragged is null)
+            return;
+        var point = args.GetPosition(TabScroller);
+        // A few pixels of travel make a press a drag, so a click still only selects the tab.
+        if (!dragging && Math.Abs(point.X - dragStart.X) < 6)
+            return;
+        dragging = true;
+        var target = TabScroller.GetVisualDescendants().OfType<TabHeader>()
+            .FirstOrDefault(header => header.TranslatePoint(default, TabScroller) is { } origin
+                && point.X >= origin.X && point.X < origin.X + header.Bounds.Width);
+        if (dropTarget is not null && dropTarget != target)
+            dropTarget.DropIndicator = default;
+        dropTarget = target == dragged ? null : target;
+        if (dropTarget is null || DataContext is not ShellViewModel shell)
+            return;
+        // The line shows on the side the dragged tab will land: before a tab to its left, after one to its right.
+        var before = shell.Tabs.IndexOf((TabViewModel)dropTarget.DataContext!) < shell.Tabs.IndexOf((TabViewModel)dragged.DataContext!);
+        dropTarget.DropIndicator = before ? new Thickness(2, 0, 0, 0) : new Thickness(0, 0, 2, 0);
+    }
+
+    private void TabReleased(object? sender, PointerReleasedEventArgs args)
+    {
+        if (dragging && dragged?.DataContext is TabViewModel source && dropTarget?.DataContext is TabViewModel target
+            && DataContext is ShellViewModel shell)
+            shell.MoveTab(source, target);
+        if (dropTarget is not null)
+            dropTarget.DropIndicator = default;
+        dragged = dropTarget = null;
+        dragging = false;
     }
 }

@@ -5,7 +5,7 @@ using Evrizo.Ade.Coordinator;
 using Evrizo.Ade.Flows;
 using Evrizo.Infrastructure.Local;
 using Evrizo.Shared.Ade;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using Serilog;
 
 namespace Evrizo.Ade;

@@ -1,6 +1,6 @@
 using System.Reactive.Linq;
 using Evrizo.Shared.Ade;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 
 namespace Evrizo.Ade;
 
@@ -25,8 +25,8 @@ internal sealed class SnapshotBatch(Action<ProjectView> deliver) : IDisposable
             latest = view;
             // Only the first Post in a window starts the 32 ms timer. Later Posts just replace
             // latest, so a burst yields one delivery.
-            scheduled ??= Observable.Timer(TimeSpan.FromMilliseconds(32))
-                .ObserveOn(RxSchedulers.MainThreadScheduler)
+            scheduled ??= ReactiveUI.Primitives.LinqExtensions.ObserveOn(
+                    Observable.Timer(TimeSpan.FromMilliseconds(32)), RxSchedulers.MainThreadScheduler)
                 .Subscribe(_ => Flush());
         }
     }

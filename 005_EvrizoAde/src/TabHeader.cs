@@ -38,6 +38,6 @@ public sealed class TabHeader : Grid
 	{
 		// The state may have flipped back before the post runs, so it is checked again.
 		if (IsActive)
-			BringIntoView();
+			this.BringIntoView();
 	}
 }

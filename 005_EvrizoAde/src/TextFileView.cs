@@ -13,6 +13,8 @@ public sealed class TextFileTabViewModel : TabViewModel
 {
 	private ILogger log;
 
+	public TextFileTabViewModel(TabKey key, ILogger log) : base(key, Path.GetFileName(key.Id)) => this.log = log;
+
 	internal void ReportOpenFailure(Exception error) =>
 		log.Error("ADE file preview failed for {FilePath} ({ErrorType}, HRESULT {HResult:X8}): {Reason}", Key.Id, error.GetType().FullName, error.HResult, error is InvalidDataException ? error.Message : error.GetType().Name);
 

@@ -1,6 +1,6 @@
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 using Evrizo.Shared.Ade;
 
 namespace Evrizo.Ade;
@@ -9,7 +9,7 @@ namespace Evrizo.Ade;
 public sealed record WorkActivity(string AccessibleName, DateTimeOffset LastStepUtc)
 {
 	public IObservable<string> Elapsed =>
-		ObserveElapsed(TaskPoolScheduler.Default).ObserveOn(RxSchedulers.MainThreadScheduler);
+		ReactiveUI.Primitives.LinqExtensions.ObserveOn(ObserveElapsed(TaskPoolScheduler.Default), RxSchedulers.MainThreadScheduler);
 
 	internal IObservable<string> ObserveElapsed(IScheduler clock)
 	{

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Reactive;
 using System.Threading.Tasks;
 using Evrizo.Shared.Ade;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 
 namespace Evrizo.Ade.Coordinator;
 

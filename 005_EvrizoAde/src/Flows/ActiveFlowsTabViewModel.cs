@@ -1,8 +1,7 @@
 using System.Collections.ObjectModel;
 using Evrizo.Infrastructure.Local;
 using Evrizo.Shared.Ade;
-using ReactiveUI.Reactive;
-using Unit = System.Reactive.Unit;
+using ReactiveUI;
 
 namespace Evrizo.Ade.Flows;
 

@@ -7,7 +7,6 @@ using Evrizo.Core.Layout;
 using Evrizo.Core.Serialization;
 using Evrizo.Shared.Ade;
 using ReactiveUI;
-using ReactiveUI.Reactive;
 
 namespace Evrizo.Ade.Flows;
 

@@ -5,7 +5,7 @@ using System.Linq;
 using Evrizo.Core.Abstractions;
 using Evrizo.Core.Graph;
 using Evrizo.Shared.Ade;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 
 namespace Evrizo.Ade.Flows;
 

@@ -7,7 +7,7 @@ using Avalonia.Media;
 using Evrizo.Core.Abstractions;
 using Evrizo.Core.Graph;
 using Evrizo.Shared.Ade;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 
 namespace Evrizo.Ade.Flows;
 
@@ -47,7 +47,7 @@ public sealed class FlowNodeViewModel : ReactiveObject
     public string? Description { get; }
     public ObservableCollection<FlowConnectorViewModel> Input { get; } = new();
     public ObservableCollection<FlowConnectorViewModel> Output { get; } = new();
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> ToggleBreakpointCommand { get; }
+    public ReactiveCommand<Unit, Unit> ToggleBreakpointCommand { get; }
 
     public Point Location
     {

@@ -2,7 +2,6 @@ using System.Windows.Input;
 using Avalonia;
 using Evrizo.Core.Abstractions;
 using ReactiveUI;
-using ReactiveUI.Reactive;
 
 namespace Evrizo.Ade.Flows;
 

@@ -10,7 +10,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media.Immutable;
 using Evrizo.Shared;
-using Evrizo.Shared.Persistence.State;
 using Evrizo.Nodes;
 using Avalonia.Styling;
 using Avalonia.Media;

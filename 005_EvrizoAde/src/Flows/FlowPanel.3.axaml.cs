@@ -8,7 +8,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using Evrizo.Ade.Actions;
 using Evrizo.Nodes;
 using Nodify;
 

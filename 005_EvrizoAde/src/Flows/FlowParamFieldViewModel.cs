@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Evrizo.Core.Abstractions;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 
 namespace Evrizo.Ade.Flows;
 
@@ -36,7 +36,7 @@ public sealed class FlowParamFieldViewModel : ReactiveObject
     public IReadOnlyList<string> Choices { get; }
 
     public bool IsBool => Editor == ParameterEditor.Bool;
-    public bool IsChoice => Editor == ParameterEditor.Choice && Choices.Count > 0;
+    public bool IsChoice => Editor == ParameterEditor.Dropdown && Choices.Count > 0;
     public bool IsMultiline => Editor == ParameterEditor.Multiline;
     /// <summary>
     /// A Choice editor with no choices falls back to a text box.
@@ -97,7 +97,7 @@ public sealed class FlowParamFieldViewModel : ReactiveObject
         if (p.Editor != ParameterEditor.Auto)
             return p.Editor;
         if (p.Choices is { Count: > 0 })
-            return ParameterEditor.Choice;
-        return p.Kind == PortKind.Secret ? ParameterEditor.Credential : ParameterEditor.Plain;
+            return ParameterEditor.Dropdown;
+        return p.Kind == PortKind.Secret ? ParameterEditor.Credential : ParameterEditor.Text;
     }
 }

@@ -2,7 +2,7 @@ using System.Collections.ObjectModel;
 using System.Reactive;
 using Avalonia;
 using Evrizo.Core.Abstractions;
-using ReactiveUI.Reactive;
+using ReactiveUI;
 
 namespace Evrizo.Ade.Flows;
 

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.IO.Pipes;
 using System.Net.Http.Json;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Evrizo.Shared.Ade;
 
@@ -69,6 +70,31 @@ public sealed class AdeHostClient : IDisposable
         using var response = await http.PostAsJsonAsync("stop", new StopRequest(onlyIdle, project), Json, ct)
             .ConfigureAwait(false);
         response.EnsureSuccessStatusCode();
+    }
+
+    /// <summary>
+    /// Follows the host's view of <paramref name="project"/> (a full path): the current view
+    /// first, then each newer one, until the host ends the stream or <paramref name="ct"/> is
+    /// cancelled. <paramref name="client"/> names this watcher, whose focus the host drops when
+    /// the stream ends.
+    /// </summary>
+    public async IAsyncEnumerable<ProjectView> EventsAsync(
+        string project, string client, [EnumeratorCancellation] CancellationToken ct)
+    {
+        var query = "events?project=" + Uri.EscapeDataString(project) + "&client=" + Uri.EscapeDataString(client);
+        using var response = await http.GetAsync(query, HttpCompletionOption.ResponseHeadersRead, ct)
+            .ConfigureAwait(false);
+        response.EnsureSuccessStatusCode();
+        await using var stream = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
+        using var reader = new StreamReader(stream);
+        // One JSON view per line.
+        while (await reader.ReadLineAsync(ct).ConfigureAwait(false) is { } line)
+        {
+            if (line.Length > 0 && JsonSerializer.Deserialize<ProjectView>(line, Json) is { } view)
+            {
+                yield return view;
+            }
+        }
     }
 
     public void Dispose() => http.Dispose();
