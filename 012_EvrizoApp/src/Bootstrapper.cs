@@ -117,7 +117,36 @@ public static class Bootstrapper
         builder.RegisterType<ProjectManifestSerializer>().AsSelf().SingleInstance();
         builder.RegisterType<ProjectScaffold>().AsSelf().SingleInstance();
 
+        // The Project Explorer enumerates its tree through the artifact providers. SCRIPTS lists
+        // YAML files only; INPUTS lists every file of its folder.
+        builder.RegisterType<FlowProjectArtifactProvider>().As<IProjectArtifactProvider>().SingleInstance();
+        // Several providers share IProjectArtifactProvider; resolving
+        // IEnumerable<IProjectArtifactProvider> yields all four in registration order, while a
+        // single resolve yields only the last.
+        builder.RegisterType<OpaqueDeploymentArtifactProvider>().As<IProjectArtifactProvider>().SingleInstance();
+        // The factory captures the shared fileSystem instance rather than resolving IFileSystem.
+        builder.Register(_ => new DirectoryProjectArtifactProvider(
+                fileSystem,
+                declarationKind: "script",
+                locationFolder: "SCRIPTS",
+                categoryOrder: 300,
+                settingsFolder: "scripts",
+                path => path.EndsWith(".yaml", StringComparison.OrdinalIgnoreCase)
+                    || path.EndsWith(".yml", StringComparison.OrdinalIgnoreCase)))
+            .As<IProjectArtifactProvider>()
+            .SingleInstance();
+        builder.Register(_ => new DirectoryProjectArtifactProvider(
+                fileSystem,
+                declarationKind: "input",
+                locationFolder: "INPUTS",
+                categoryOrder: 400,
+                settingsFolder: "inputs",
+                null))
+            .As<IProjectArtifactProvider>()
+            .SingleInstance();
+
         builder.RegisterType<ProjectScanner>().AsSelf().SingleInstance();
+        builder.RegisterType<ProjectOperations>().As<IProjectOperations>().SingleInstance();
         builder.RegisterType<ProjectExplorerViewModel>().AsSelf().SingleInstance();
         builder.RegisterType<RunRecordSerializer>().AsSelf().SingleInstance();
         builder.RegisterType<RunRecorder>().AsSelf().SingleInstance();

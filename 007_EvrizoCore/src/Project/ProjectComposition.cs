@@ -56,7 +56,7 @@ public sealed class ProjectComposition
                 nodes.Add(byPath.ContainsKey(child)
                     ? Node(child, below)
                     : new FlowTreeNode(
-                        new ProjectArtifact(FlowKind, Path.GetFileName(child), child, null, ProjectArtifactCapability.Available, "File not found."),
+                        new ProjectArtifact(FlowKind, Path.GetFileNameWithoutExtension(child), child, null, ProjectArtifactCapability.Available, "File not found."),
                         [], CycleCut: false, Missing: true));
             }
             return new FlowTreeNode(artifact, nodes, CycleCut: false, Missing: false);

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace Evrizo.Core.Project;
 
@@ -7,7 +8,11 @@ public sealed class ProjectManifestSerializer
 {
     public const string FileName = "evrizo.project.json";
 
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { WriteIndented = true };
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
+    {
+        WriteIndented = true,
+        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+    };
 
     /// <summary>The manifest of the project at <paramref name="root"/>; null when it has none.
     /// Throws <see cref="JsonException"/> for a manifest that is not valid JSON.</summary>
@@ -15,9 +20,11 @@ public sealed class ProjectManifestSerializer
     {
         var path = Path.Combine(root, FileName);
         if (!File.Exists(path)) return null;
-        await using var stream = File.OpenRead(path);
-        return await JsonSerializer.DeserializeAsync<ProjectManifest>(stream, Json, ct);
+        return Parse(await File.ReadAllBytesAsync(path, ct));
     }
+
+    /// <summary>A manifest from the bytes of its file.</summary>
+    public static ProjectManifest? Parse(byte[] json) => JsonSerializer.Deserialize<ProjectManifest>(json, Json);
 
     public async Task WriteAsync(string root, ProjectManifest manifest, CancellationToken ct)
     {

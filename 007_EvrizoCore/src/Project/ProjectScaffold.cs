@@ -1,7 +1,4 @@
 using Evrizo.Core.Abstractions;
-using Evrizo.Core.Graph;
-using Evrizo.Core.Ids;
-using Evrizo.Core.Serialization;
 
 namespace Evrizo.Core.Project;
 
@@ -20,14 +17,12 @@ public sealed record ScaffoldResult(string? ProjectFolder, string? Error);
 /// <summary>Creates a new project folder: its manifest, its folders and, per template, a first flow.</summary>
 public sealed class ProjectScaffold
 {
-    private readonly GraphSerializer _serializer;
-    private readonly INodeDefinitionProvider _definitions;
+    private readonly IProjectOperations _operations;
     private readonly ProjectManifestSerializer _manifests;
 
-    public ProjectScaffold(GraphSerializer serializer, INodeDefinitionProvider definitions, ProjectManifestSerializer manifests)
+    public ProjectScaffold(IProjectOperations operations, ProjectManifestSerializer manifests)
     {
-        _serializer = serializer;
-        _definitions = definitions;
+        _operations = operations;
         _manifests = manifests;
     }
 
@@ -59,14 +54,9 @@ public sealed class ProjectScaffold
             Directory.CreateDirectory(Path.Combine(folder, "INPUTS"));
             await _manifests.WriteAsync(folder, new ProjectManifest(name, description ?? ""), ct);
             if (template == ProjectTemplate.Starter)
-            {
-                var now = DateTimeOffset.UtcNow;
-                var flow = new FlowDocument(new FlowMetadata("f_" + Ulid.NewId(), "main", "", now, now),
-                    new GraphModel(_definitions), new Dictionary<string, string>(), FlowFormat.Yaml);
-                await File.WriteAllTextAsync(Path.Combine(folder, "main.knodrflow"), _serializer.Serialize(flow), ct);
-            }
+                await _operations.CreateFlowAsync(folder, "main", ct);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or FileAccessException)
         {
             return new ScaffoldResult(null, ex.Message);
         }

@@ -1,4 +1,4 @@
-namespace Evrizo.Core.Abstractions;
+namespace Evrizo.Secrets;
 
 /// <summary>A secret name the store cannot hold.</summary>
 public sealed class InvalidSecretNameException : Exception

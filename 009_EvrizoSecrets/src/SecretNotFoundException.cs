@@ -1,4 +1,4 @@
-namespace Evrizo.Core.Abstractions;
+namespace Evrizo.Secrets;
 
 /// <summary>A secret is to be changed or removed under a name the store does not hold.</summary>
 public sealed class SecretNotFoundException : Exception
