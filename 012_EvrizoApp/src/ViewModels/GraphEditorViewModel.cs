@@ -72,18 +72,21 @@ public sealed class GraphEditorViewModel : ReactiveObject, IDisposable
         RemoveConnectionCommand = ReactiveCommand.Create<ConnectionViewModel>(RemoveConnection);
         NodesDragCompletedCommand = ReactiveCommand.Create<object>(_ => SyncDraggedPositions());
         ToggleBreakpointCommand = ReactiveCommand.Create<NodeViewModel>(ToggleBreakpoint);
-        RunNodeCommand = ReactiveCommand.CreateFromTask<NodeViewModel>(RunNodeAsync);
-        ReplayNodeCommand = ReactiveCommand.CreateFromTask<NodeViewModel>(ReplayNodeAsync);
+        // A single-node run and a flow run share the debugger, so neither starts while the other runs.
+        var running = new BehaviorSubject<bool>(false);
+        var idle = running.Select(busy => !busy);
+        RunNodeCommand = ReactiveCommand.CreateFromTask<NodeViewModel>(RunNodeAsync, idle);
+        ReplayNodeCommand = ReactiveCommand.CreateFromTask<NodeViewModel>(ReplayNodeAsync, idle);
         var paused = this.WhenAnyValue(x => x.IsPaused);
         ContinueCommand = ReactiveCommand.Create(_debug.Continue, paused);
         StepCommand = ReactiveCommand.Create(_debug.StepOver, paused);
         AbortCommand = ReactiveCommand.Create(_debug.Abort, paused);
 
         // A run ends early when Cancel fires: leaving the run's subscription cancels its token.
-        var running = new BehaviorSubject<bool>(false);
         CancelCommand = ReactiveCommand.Create(() => { }, running);
         RunCommand = ReactiveCommand.CreateFromObservable(
-            () => Observable.StartAsync(RunAsync).TakeUntil(CancelCommand));
+            () => Observable.StartAsync(RunAsync).TakeUntil(CancelCommand),
+            RunNodeCommand.IsExecuting.CombineLatest(ReplayNodeCommand.IsExecuting, (single, replay) => !single && !replay));
         RunCommand.IsExecuting.Subscribe(running).DisposeWith(_disposables);
         CancelCommand.Subscribe(_ => MarkCancelled()).DisposeWith(_disposables);
         RunCommand.IsExecuting.Skip(1).Where(busy => !busy)
