@@ -95,5 +95,5 @@ public sealed partial class FlowPanel : UserControl
         };
 
     private static IDataTemplate CreateParamFieldTemplate(IServiceProvider serviceProvider) =>
-        new FuncDataTemplate<FlowParamFieldViewModel>((_, _) => CreateParamField(serviceProvider));
+        new FuncDataTemplate<FlowParamFieldViewModel>((_, _) => BuildInputEditor());
 }

@@ -43,7 +43,7 @@ public sealed partial class FlowPanel : UserControl
             InputElement.PointerPressedEvent,
             OnCanvasPointerPressed,
             Avalonia.Interactivity.RoutingStrategies.Bubble,
-            handledEventsToo: false);
+            handledEventsToo: true);
         CanvasEditor.AddHandler(
             InputElement.KeyDownEvent,
             OnCanvasKeyDown,

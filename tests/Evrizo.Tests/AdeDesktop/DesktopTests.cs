@@ -17,13 +17,13 @@ namespace Evrizo.Tests.AdeDesktop;
 /// The desktop's shell view-model on a temporary state root: its link starts the host from a
 /// bundle laid out like the desktop's own (host/, agent/, cli/), and it is driven as the views do.
 /// </summary>
-public sealed class DesktopTests : IDisposable
+public abstract class DesktopShell : IDisposable
 {
     private readonly string root = Directory.CreateTempSubdirectory("ade-desktop-").FullName;
-    private readonly string project = Directory.CreateTempSubdirectory("ade-project-").FullName;
-    private readonly ShellViewModel shell;
+    protected readonly string project = Directory.CreateTempSubdirectory("ade-project-").FullName;
+    protected readonly ShellViewModel shell;
 
-    public DesktopTests()
+    protected DesktopShell()
     {
         // Each test has a UI dispatcher of its own.
         RxSchedulers.MainThreadScheduler = AvaloniaScheduler.For(Dispatcher.UIThread);
@@ -52,7 +52,7 @@ public sealed class DesktopTests : IDisposable
         Directory.Delete(project, true);
     }
 
-    private static async Task UntilAsync(Func<bool> done)
+    protected static async Task UntilAsync(Func<bool> done)
     {
         for (var waited = 0; !done(); waited += 50)
         {
@@ -62,13 +62,16 @@ public sealed class DesktopTests : IDisposable
     }
 
     /// <summary>Opens the project, whose first connection starts the host and a new session.</summary>
-    private async Task<SessionTabViewModel> OpenProjectAsync()
+    protected async Task<SessionTabViewModel> OpenProjectAsync()
     {
         shell.Start(project);
         await UntilAsync(() => shell.ActiveTab is SessionTabViewModel && shell.Rail.Sessions.Count == 1);
         return (SessionTabViewModel)shell.ActiveTab;
     }
+}
 
+public sealed class DesktopTests : DesktopShell
+{
     [AvaloniaFact]
     public async Task OpeningAProjectStartsTheHostAndListsItsSessions()
     {
