@@ -97,8 +97,14 @@ public sealed class GraphEditorViewModel : ReactiveObject, IDisposable
         // logged rather than left to ReactiveUI's default handler, which would end the app.
         RunCommand.ThrownExceptions.Subscribe(ex =>
         {
+            var aborted = RunStatus == "Aborted";
             MarkCancelled();
-            if (ex is OperationCanceledException) return;
+            if (ex is OperationCanceledException)
+            {
+                // An abort from the debugger ends the run through the same cancellation.
+                if (aborted) RunStatus = "Aborted";
+                return;
+            }
             RunStatus = "Failed: " + ex.Message;
             Log.Error(ex, "Flow run failed");
         }).DisposeWith(_disposables);
