@@ -1,45 +1,20 @@
 using System.Reactive.Linq;
-using System.Runtime.CompilerServices;
 using System.Reactive.Threading.Tasks;
 using Autofac;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
-using Evrizo.App;
 using Evrizo.App.ViewModels;
 using Evrizo.Core.Execution;
 using Evrizo.Core.Abstractions;
 using Evrizo.Core.Serialization;
 using ReactiveUI;
-using ReactiveUI.Primitives.Concurrency;
 using Xunit;
 
 namespace Evrizo.Tests.App;
 
-public sealed class EditorTests : IDisposable
+public sealed class EditorTests : AppTestBase
 {
-    // The app's updater needs Velopack's start-up step, as Program.Main runs it.
-    static EditorTests() => Velopack.VelopackApp.Build().Run();
-
-    private readonly IContainer _container = Bootstrapper.BuildContainer();
-    private readonly ShellViewModel _shell;
-    private readonly string _dir = Directory.CreateTempSubdirectory("evrizo-app-").FullName;
-
-    public EditorTests()
-    {
-        // Each test has a UI dispatcher of its own, while ReactiveUI keeps the scheduler it was
-        // first set up with.
-        RxSchedulers.MainThreadScheduler = AvaloniaScheduler.For(Dispatcher.UIThread);
-        _shell = _container.Resolve<ShellViewModel>();
-    }
-
-    public void Dispose()
-    {
-        _container.Dispose();
-        Directory.Delete(_dir, true);
-    }
-
-    private static string Example(string name, [CallerFilePath] string here = "") =>
-        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "../../../examples", name));
+    public EditorTests() : base("evrizo-app-") { }
 
     private async Task<GraphEditorViewModel> OpenAsync(string name)
     {

@@ -1,42 +1,19 @@
 using System.Reactive.Linq;
-using System.Runtime.CompilerServices;
 using Autofac;
 using Avalonia.Headless.XUnit;
-using Avalonia.Threading;
-using Evrizo.App;
 using Evrizo.App.ViewModels;
 using Evrizo.App.ViewModels.Wizard;
 using Evrizo.Core.Project;
 using Evrizo.Secrets;
 using ReactiveUI;
-using ReactiveUI.Primitives.Concurrency;
 using Xunit;
 
 namespace Evrizo.Tests.App;
 
 /// <summary>The editor's project explorer, new project, node wizard, secrets sheet and code view.</summary>
-public sealed class ProjectTests : IDisposable
+public sealed class ProjectTests : AppTestBase
 {
-    static ProjectTests() => Velopack.VelopackApp.Build().Run();
-
-    private readonly IContainer _container = Bootstrapper.BuildContainer();
-    private readonly ShellViewModel _shell;
-    private readonly string _dir = Directory.CreateTempSubdirectory("evrizo-project-").FullName;
-
-    public ProjectTests()
-    {
-        RxSchedulers.MainThreadScheduler = AvaloniaScheduler.For(Dispatcher.UIThread);
-        _shell = _container.Resolve<ShellViewModel>();
-    }
-
-    public void Dispose()
-    {
-        _container.Dispose();
-        Directory.Delete(_dir, true);
-    }
-
-    private static string Example(string name, [CallerFilePath] string here = "") =>
-        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "../../../examples", name));
+    public ProjectTests() : base("evrizo-project-") { }
 
     private static async Task Until(Func<bool> done)
     {
