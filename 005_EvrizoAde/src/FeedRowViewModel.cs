@@ -58,11 +58,7 @@ public sealed class FeedRowViewModel : ReactiveObject
 
     public bool HasOutput => !string.IsNullOrEmpty(Value.Output);
 
-    public bool FailedHere { get; private set; }
-
     public bool NeedsRepair { get; private set; }
-
-    public bool Repaired { get; private set; }
 
     public string? Provider { get; private set; }
 
@@ -89,16 +85,15 @@ public sealed class FeedRowViewModel : ReactiveObject
         this.RaisePropertyChanged(nameof(HasOutput));
     }
 
+    /// <summary>The recovery the row offers: Fix while its connection needs repair, Retry with
+    /// <paramref name="retryKey"/>. Whether the failure was here and is repaired is already
+    /// folded into those two.</summary>
     public void SetRecovery(bool failedHere, bool needsRepair, bool repaired, string? provider, string? retryKey)
     {
-        FailedHere = failedHere;
         NeedsRepair = needsRepair;
-        Repaired = repaired;
         Provider = provider;
         RetryKey = retryKey;
-        this.RaisePropertyChanged(nameof(FailedHere));
         this.RaisePropertyChanged(nameof(NeedsRepair));
-        this.RaisePropertyChanged(nameof(Repaired));
         this.RaisePropertyChanged(nameof(Provider));
         this.RaisePropertyChanged(nameof(RetryKey));
         this.RaisePropertyChanged(nameof(OfferRetry));

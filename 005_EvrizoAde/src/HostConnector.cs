@@ -18,7 +18,7 @@ public sealed class HostConnector(AdePaths paths, string bundle)
     public HostInstance? Running => HostInstance.Find(paths.Root);
 
     /// <summary>The bundle's host program, <c>&lt;bundle&gt;/host/Evrizo.Ade.Host</c>.</summary>
-    public string Executable => Path.Combine(bundle, "host", AdePaths.Binary("Evrizo.Ade.Host"));
+    private string Executable => Path.Combine(bundle, "host", AdePaths.Binary("Evrizo.Ade.Host"));
 
     /// <summary>A client of the running host, starting one first when none runs. Throws
     /// <see cref="IOException"/> when the host cannot be started or does not come up within

@@ -1,13 +1,4 @@
 namespace Evrizo.Secrets;
 
 /// <summary>A secret is to be added under a name the store already holds.</summary>
-public sealed class SecretAlreadyExistsException : Exception
-{
-    public SecretAlreadyExistsException(string name)
-        : base($"A secret named '{name}' already exists.")
-    {
-        Name = name;
-    }
-
-    public string Name { get; }
-}
+public sealed class SecretAlreadyExistsException : Exception;

@@ -270,7 +270,7 @@ internal static class CliApplication
         return option;
     }
 
-    private static TimeSpan? ParseDuration(ArgumentResult result)
+    internal static TimeSpan? ParseDuration(ArgumentResult result)
     {
         string text = result.Tokens.Count > 0 ? result.Tokens[0].Value : "";
         if (DurationParser.TryParse(text, out TimeSpan duration) && duration > TimeSpan.Zero)

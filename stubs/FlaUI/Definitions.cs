@@ -7,7 +7,6 @@ namespace FlaUI.Core.Definitions
     {
         Off,
         On,
-        Indeterminate,
     }
 
     public enum ExpandCollapseState

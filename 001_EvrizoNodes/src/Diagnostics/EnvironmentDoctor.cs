@@ -3,6 +3,7 @@ using Evrizo.Core.Abstractions;
 using Evrizo.Core.Execution;
 using Evrizo.Core.Serialization;
 using Evrizo.Nodes.Agent;
+using Evrizo.Nodes.Script;
 
 namespace Evrizo.Nodes.Diagnostics;
 
@@ -18,24 +19,15 @@ public sealed partial class EnvironmentDoctor
     private static readonly string[] KnownPrograms =
         ["git", "bash", "python", "node", "pwsh", "docker", "podman", "codex", "claude", "aider", "opencode", "gemini"];
 
-    private static readonly IReadOnlyDictionary<string, string> Interpreters = new Dictionary<string, string>(StringComparer.Ordinal)
-    {
-        ["python"] = "python", ["node"] = "node", ["pwsh"] = "pwsh", ["bash"] = "bash",
-    };
-
     private readonly INodeDefinitionProvider _definitions;
     private readonly IProcessRunner _runner;
     private readonly ICredentialStore _credentials;
-    private readonly Func<string, string?> _env;
 
-    public EnvironmentDoctor(
-        INodeDefinitionProvider definitions, IProcessRunner runner, ICredentialStore credentials,
-        Func<string, string?>? env = null)
+    public EnvironmentDoctor(INodeDefinitionProvider definitions, IProcessRunner runner, ICredentialStore credentials)
     {
         _definitions = definitions;
         _runner = runner;
         _credentials = credentials;
-        _env = env ?? Environment.GetEnvironmentVariable;
     }
 
     public async Task<IReadOnlyList<DoctorCheck>> RunAsync(
@@ -120,8 +112,8 @@ public sealed partial class EnvironmentDoctor
         {
             case "script.run":
                 // An unknown language is the node's own error, reported when it runs.
-                if (Interpreters.TryGetValue((param("language") ?? "").Trim().ToLowerInvariant(), out var interpreter))
-                    yield return interpreter;
+                if (ScriptNode.Interpreters.TryGetValue((param("language") ?? "").Trim().ToLowerInvariant(), out var interpreter))
+                    yield return interpreter.Exe;
                 break;
             case "shell.run":
                 if (!string.IsNullOrWhiteSpace(param("command"))) yield return param("command")!.Trim();
@@ -227,15 +219,15 @@ public sealed partial class EnvironmentDoctor
     }
 
     /// <summary>A path as given when it names a file; otherwise the first match on PATH.</summary>
-    private string? Locate(string program)
+    private static string? Locate(string program)
     {
         if (program.IndexOfAny(['/', '\\']) >= 0 || Path.IsPathRooted(program))
             return File.Exists(program) ? Path.GetFullPath(program) : null;
 
         var extensions = OperatingSystem.IsWindows() && !Path.HasExtension(program)
-            ? (_env("PATHEXT") ?? ".COM;.EXE;.BAT;.CMD").Split(';', StringSplitOptions.RemoveEmptyEntries)
+            ? (Environment.GetEnvironmentVariable("PATHEXT") ?? ".COM;.EXE;.BAT;.CMD").Split(';', StringSplitOptions.RemoveEmptyEntries)
             : [""];
-        foreach (var directory in (_env("PATH") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries))
+        foreach (var directory in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries))
         {
             foreach (var extension in extensions)
             {

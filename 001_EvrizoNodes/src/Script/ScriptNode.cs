@@ -13,7 +13,7 @@ namespace Evrizo.Nodes.Script;
 public sealed class ScriptNode : INode
 {
     // language -> (interpreter executable, flag that takes the code as its next argv element)
-    private static readonly IReadOnlyDictionary<string, (string Exe, string CodeFlag)> Interpreters =
+    internal static readonly IReadOnlyDictionary<string, (string Exe, string CodeFlag)> Interpreters =
         new Dictionary<string, (string, string)>(StringComparer.Ordinal)
         {
             ["python"] = ("python", "-c"),

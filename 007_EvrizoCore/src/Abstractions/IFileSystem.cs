@@ -27,6 +27,9 @@ public interface IFileSystem
     /// <summary>Creates or replaces the file, or appends to it when <paramref name="append"/> is set.</summary>
     Task WriteAllBytesAsync(string path, byte[] bytes, bool append, CancellationToken ct);
 
-    /// <summary>Creates the file; fails when it already exists.</summary>
+    /// <summary>
+    /// Writes the whole file beside its destination and moves it into place, so a reader never sees a
+    /// part of it; an existing file is replaced.
+    /// </summary>
     Task WriteNewFileAsync(string path, byte[] bytes, CancellationToken ct);
 }

@@ -59,7 +59,7 @@ public static class ScopeAnalysis
             findings.Add(new ScopeFinding(ScopeFindingKind.UnpairedScopeEnd, ScopeFindingTier.PairShape, id, nodes,
                 $"Node '{nodes[0]}' closes scope '{id}', which no node opens."));
 
-        var forward = ForwardEdges(graph);
+        var forward = ForwardEdges(graph, loops);
         var membership = new Dictionary<string, HashSet<string>>(StringComparer.Ordinal);
         var regions = new Dictionary<string, HashSet<string>>(StringComparer.Ordinal);
         foreach (var (id, beginNodes) in begins)
@@ -139,7 +139,7 @@ public static class ScopeAnalysis
     }
 
     /// <summary>Data edges except those into back-edge inputs, plus template references.</summary>
-    private static (Dictionary<string, List<string>> Successors, Dictionary<string, List<string>> Predecessors) ForwardEdges(GraphModel graph)
+    private static (Dictionary<string, List<string>> Successors, Dictionary<string, List<string>> Predecessors) ForwardEdges(GraphModel graph, LoopAnalysisResult loops)
     {
         var byId = new Dictionary<string, NodeModel>(StringComparer.Ordinal);
         foreach (var n in graph.Nodes) byId.TryAdd(n.Id, n);
@@ -156,11 +156,9 @@ public static class ScopeAnalysis
             if (byId.TryGetValue(c.ToNode, out var to) && to.Inputs.Any(p => p.Name == c.ToPort && p.AcceptsBackEdge)) continue;
             Edge(c.FromNode, c.ToNode);
         }
-        foreach (var node in graph.Nodes)
-            foreach (var value in node.Parameters.Values)
-                if (value is not null)
-                    foreach (var (refNode, _) in TemplateResolver.ExtractReferences(value))
-                        Edge(refNode, node.Id);
+        foreach (var (consumer, refs) in loops.TemplateRefs)
+            foreach (var (refNode, _) in refs)
+                Edge(refNode, consumer);
         return (successors, predecessors);
     }
 

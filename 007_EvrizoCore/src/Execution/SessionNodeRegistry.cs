@@ -11,17 +11,18 @@ internal sealed class SessionNodeRegistry : INodeRegistry
 {
     private readonly INodeRegistry _nodes;
     private readonly ITriggerSourceRegistry _sources;
+    private readonly NodeDefinitionResolver _definitions;
 
     public SessionNodeRegistry(INodeRegistry nodes, ITriggerSourceRegistry sources)
     {
         _nodes = nodes;
         _sources = sources;
+        _definitions = new NodeDefinitionResolver(nodes, sources);
     }
 
     public IReadOnlyList<NodeDefinition> AvailableNodes => _nodes.AvailableNodes.Concat(_sources.AvailableSources).ToList();
 
-    public NodeDefinition GetDefinition(string typeId) =>
-        _sources.IsSource(typeId) ? _sources.GetDefinition(typeId) : _nodes.GetDefinition(typeId);
+    public NodeDefinition GetDefinition(string typeId) => _definitions.GetDefinition(typeId);
 
     public INode Create(string typeId) =>
         _sources.IsSource(typeId) ? new TriggerSourceNode(_sources.GetDefinition(typeId)) : _nodes.Create(typeId);
@@ -31,7 +32,7 @@ internal sealed class SessionNodeRegistry : INodeRegistry
     public bool IsFlowResult(string typeId) => !_sources.IsSource(typeId) && _nodes.IsFlowResult(typeId);
 
     public IReadOnlyList<PortDescriptor> ResolveInputs(string typeId, IReadOnlyDictionary<string, string> parameters) =>
-        _sources.IsSource(typeId) ? _sources.GetDefinition(typeId).Inputs : _nodes.ResolveInputs(typeId, parameters);
+        _definitions.ResolveInputs(typeId, parameters);
 }
 
 /// <summary>

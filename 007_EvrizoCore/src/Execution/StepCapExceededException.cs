@@ -6,8 +6,5 @@ public sealed class StepCapExceededException : Exception
     public StepCapExceededException(int cap)
         : base("Step cap of " + cap + " activations exceeded.")
     {
-        Cap = cap;
     }
-
-    public int Cap { get; }
 }

@@ -19,13 +19,13 @@ public static class LayeredLayout
     public const double DefaultHeight = 120;
 
     /// <summary>Left and top edge of the placed graph.</summary>
-    public const double Origin = 40;
+    private const double Origin = 40;
 
     /// <summary>Space between layers.</summary>
-    public const double LayerGap = 80;
+    private const double LayerGap = 80;
 
     /// <summary>Space between nodes of one layer.</summary>
-    public const double NodeGap = 40;
+    private const double NodeGap = 40;
 
     private const int OrderingSweeps = 8;
 

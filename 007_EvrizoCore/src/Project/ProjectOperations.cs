@@ -36,6 +36,8 @@ public sealed class ProjectOperations : IProjectOperations
     public async Task<string> CreateFlowAsync(string root, string name, CancellationToken ct)
     {
         var path = Path.Combine(Path.GetFullPath(root), FileName(name));
+        if (_fileSystem.FileExists(path))
+            throw new IOException($"A flow named '{name}' already exists.");
         var now = DateTimeOffset.UtcNow;
         var flow = new FlowDocument(new FlowMetadata("f_" + Ulid.NewId(), name, "", now, now),
             new GraphModel(_definitions), new Dictionary<string, string>(), FlowFormat.Yaml);
@@ -81,9 +83,13 @@ public sealed class ProjectOperations : IProjectOperations
         name = name.Trim();
         if (name.EndsWith(FlowProjectArtifactProvider.FlowExtension, StringComparison.OrdinalIgnoreCase))
             name = name[..^FlowProjectArtifactProvider.FlowExtension.Length];
-        if (name.Length == 0 || name is "." or ".." || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0
-            || name.Contains('/') || name.Contains('\\'))
+        if (!IsPlainName(name))
             throw new ArgumentException($"'{name}' can't be a flow file name.", nameof(name));
         return name + FlowProjectArtifactProvider.FlowExtension;
     }
+
+    /// <summary>A name that stands for one entry of its folder: not blank, not a dot entry, no separator.</summary>
+    internal static bool IsPlainName(string name)
+        => name.Length > 0 && name is not ("." or "..") && name.IndexOfAny(Path.GetInvalidFileNameChars()) < 0
+            && !name.Contains('/') && !name.Contains('\\');
 }

@@ -38,8 +38,7 @@ public sealed class ProjectScaffold
         name = name?.Trim() ?? "";
         if (!safetyConfirmed)
             return new ScaffoldResult(null, "Confirm that this project's flows may run programs on this computer.");
-        if (name.Length == 0 || name is "." or ".." || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0
-            || name.Contains('/') || name.Contains('\\'))
+        if (!ProjectOperations.IsPlainName(name))
             return new ScaffoldResult(null, $"'{name}' can't be a folder name.");
         if (string.IsNullOrWhiteSpace(parentDirectory) || !Directory.Exists(parentDirectory))
             return new ScaffoldResult(null, $"The folder '{parentDirectory}' does not exist.");

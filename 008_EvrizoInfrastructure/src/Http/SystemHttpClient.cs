@@ -21,14 +21,6 @@ public sealed class SystemHttpClient : IHttpClient
         Timeout = Timeout.InfiniteTimeSpan,
     };
 
-    private readonly HttpClient _client;
-
-    public SystemHttpClient() : this(Shared)
-    {
-    }
-
-    internal SystemHttpClient(HttpClient client) => _client = client;
-
     public async Task<HttpResponse> SendAsync(HttpRequest request, CancellationToken ct)
     {
         using var timeout = request.TimeoutMs > 0
@@ -54,7 +46,7 @@ public sealed class SystemHttpClient : IHttpClient
 
         try
         {
-            using var response = await _client
+            using var response = await Shared
                 .SendAsync(message, HttpCompletionOption.ResponseHeadersRead, linked.Token)
                 .ConfigureAwait(false);
             var (body, truncated) = await ReadCappedAsync(response, request.MaxResponseBytes, linked.Token)

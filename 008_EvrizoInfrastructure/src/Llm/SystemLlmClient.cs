@@ -29,14 +29,6 @@ public sealed class SystemLlmClient : ILlmClient
         MaxResponseContentBufferSize = 16 * 1024 * 1024,
     };
 
-    private readonly HttpClient _client;
-
-    public SystemLlmClient() : this(Shared)
-    {
-    }
-
-    internal SystemLlmClient(HttpClient client) => _client = client;
-
     public async Task<LlmResponse> CompleteAsync(LlmRequest request, CancellationToken ct)
     {
         using var timeout = request.TimeoutMs > 0
@@ -46,7 +38,7 @@ public sealed class SystemLlmClient : ILlmClient
         using var message = Build(request);
         try
         {
-            using var response = await _client.SendAsync(message, linked.Token).ConfigureAwait(false);
+            using var response = await Shared.SendAsync(message, linked.Token).ConfigureAwait(false);
             var body = await response.Content.ReadAsStringAsync(linked.Token).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
             {

@@ -91,10 +91,10 @@ public static class DetachedProcessLauncher
     [SupportedOSPlatform("windows")]
     private static DetachedProcess StartWindows(string executable, List<string> arguments, string workingDirectory)
     {
-        var commandLine = new StringBuilder(Quote(executable));
+        var commandLine = new StringBuilder(SystemProcessHost.CrtQuote(executable));
         foreach (var argument in arguments)
         {
-            commandLine.Append(' ').Append(Quote(argument));
+            commandLine.Append(' ').Append(SystemProcessHost.CrtQuote(argument));
         }
 
         // Breaking away fails when the starter's job forbids it; the child then starts inside
@@ -133,30 +133,5 @@ public static class DetachedProcessLauncher
         pid = (int)information.dwProcessId;
         error = 0;
         return true;
-    }
-
-    /// <summary>CRT quoting: backslashes are doubled only before a quote or the closing quote.</summary>
-    private static string Quote(string argument)
-    {
-        if (argument.Length > 0 && argument.IndexOfAny([' ', '\t', '\n', '\v', '"']) < 0)
-        {
-            return argument;
-        }
-
-        var builder = new StringBuilder("\"");
-        var backslashes = 0;
-        foreach (var c in argument)
-        {
-            if (c == '\\')
-            {
-                backslashes++;
-                continue;
-            }
-
-            builder.Append('\\', c == '"' ? backslashes * 2 + 1 : backslashes).Append(c);
-            backslashes = 0;
-        }
-
-        return builder.Append('\\', backslashes * 2).Append('"').ToString();
     }
 }

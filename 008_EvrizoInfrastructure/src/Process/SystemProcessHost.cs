@@ -189,7 +189,7 @@ public sealed class SystemProcessHost : IProcessHost
     /// backslashes only when they immediately precede a quote or the closing quote of the
     /// wrapping pair.
     /// </remarks>
-    private static string CrtQuote(string arg, bool forceQuote = false)
+    internal static string CrtQuote(string arg, bool forceQuote = false)
     {
         // An empty argument must be quoted, because an unquoted empty string would vanish from the
         // command line.

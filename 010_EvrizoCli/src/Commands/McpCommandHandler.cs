@@ -1,5 +1,4 @@
 using System.CommandLine;
-using System.CommandLine.Parsing;
 using Evrizo.Core.Abstractions;
 using Evrizo.Infrastructure.Local;
 using Evrizo.Mcp;
@@ -36,7 +35,7 @@ internal static class McpCommandHandler
         var idleTimeout = new Option<TimeSpan?>("--idle-timeout")
         {
             Description = "With --http: stop after this long without a request (e.g. 30m, 2h)",
-            CustomParser = ParseDuration,
+            CustomParser = CliApplication.ParseDuration,
         };
         var logFile = new Option<string?>("--log-file") { Description = "Write the server's log here instead of stderr" };
 
@@ -118,16 +117,4 @@ internal static class McpCommandHandler
 
     private static string StateDir(string? given) =>
         given is null ? McpStatePaths.DefaultDirectory() : Path.GetFullPath(given);
-
-    private static TimeSpan? ParseDuration(ArgumentResult result)
-    {
-        string text = result.Tokens.Count > 0 ? result.Tokens[0].Value : "";
-        if (DurationParser.TryParse(text, out TimeSpan duration) && duration > TimeSpan.Zero)
-        {
-            return duration;
-        }
-
-        result.AddError($"invalid duration '{text}': expected e.g. 30m or 2h.");
-        return null;
-    }
 }

@@ -1,9 +1,6 @@
 using System.Diagnostics;
 using System.Net.Http.Json;
-using System.Net.Sockets;
-using System.Reflection;
 using System.Text.Json;
-using Evrizo.Infrastructure.Local;
 using Evrizo.Shared.Ade;
 using Xunit;
 
@@ -17,41 +14,22 @@ public sealed class AdeHostFlowFixture : IAsyncLifetime
 {
     public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     public readonly string Root = Directory.CreateTempSubdirectory("ade-host-").FullName;
-    public readonly string HostPath = typeof(AdeHostFlowFixture).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "AdeHost").Value!;
-    private Process? host;
-    public HttpClient Http = null!;
-    public string Token = "";
+    private AdeHostProcess host = null!;
+    public HttpClient Http => host.Http;
 
     public async ValueTask InitializeAsync()
     {
-        host = Process.Start(Path.ChangeExtension(HostPath, OperatingSystem.IsWindows() ? ".exe" : null), ["--state-dir", Root, "--isolated"]);
+        host = new AdeHostProcess(Root);
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-        HostInstance? instance;
-        while ((instance = HostInstance.Find(Root)) is null) await Task.Delay(50, timeout.Token);
-        Token = instance.Token;
-        Http = new HttpClient(new SocketsHttpHandler
-        {
-            ConnectCallback = async (_, ct) =>
-            {
-                var socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
-                await socket.ConnectAsync(new UnixDomainSocketEndPoint(instance.Address), ct);
-                return new NetworkStream(socket, ownsSocket: true);
-            },
-        }) { BaseAddress = new Uri("http://localhost/") };
-        Http.DefaultRequestHeaders.Authorization = new("Bearer", Token);
+        await host.ConnectAsync(timeout.Token);
+        Http.DefaultRequestHeaders.Authorization = new("Bearer", host.Token);
         using var response = await Http.PostAsJsonAsync("command", new AdeCommand(Root, "provider-check") { Access = new("ollama") { Address = "http://127.0.0.1:11434/v1" } }, Json, timeout.Token);
         Assert.Null((await response.Content.ReadFromJsonAsync<CommandReply>(Json, timeout.Token))!.Error);
     }
 
     public async ValueTask DisposeAsync()
     {
-        Http?.Dispose();
-        if (host is { HasExited: false })
-        {
-            host.Kill(entireProcessTree: true);
-            await host.WaitForExitAsync();
-        }
-        host?.Dispose();
+        if (host is not null) await host.DisposeAsync();
         Directory.Delete(Root, true);
     }
 }
@@ -97,7 +75,7 @@ public sealed class AdeHostFlowTests : IClassFixture<AdeHostFlowFixture>, IDispo
     /// <summary>Runs the CLI laid out beside the host with the environment the host gives its agents.</summary>
     private async Task<(int Exit, string Out)> EvrizoAsync(string source, params string[] args)
     {
-        var start = new ProcessStartInfo(Path.Combine(Path.GetDirectoryName(host.HostPath)!, "..", "cli", OperatingSystem.IsWindows() ? "evrizo.exe" : "evrizo"), args)
+        var start = new ProcessStartInfo(Path.Combine(Path.GetDirectoryName(AdeHostProcess.Program)!, "..", "cli", OperatingSystem.IsWindows() ? "evrizo.exe" : "evrizo"), args)
         { WorkingDirectory = project, RedirectStandardOutput = true, RedirectStandardError = true };
         start.Environment["EVRIZO_ADE_STATE_DIR"] = host.Root;
         start.Environment["EVRIZO_ADE_PROJECT"] = project;

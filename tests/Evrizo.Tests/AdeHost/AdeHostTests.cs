@@ -1,10 +1,6 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
-using System.Reflection;
 using System.Text.Json;
-using Evrizo.Infrastructure.Local;
 using Evrizo.Shared.Ade;
 using Xunit;
 
@@ -20,49 +16,28 @@ public sealed class AdeHostTests : IAsyncDisposable
     private readonly string root = Directory.CreateTempSubdirectory("ade-host-").FullName;
     private readonly string project = Directory.CreateTempSubdirectory("ade-project-").FullName;
     private readonly CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(TestContext.Current.CancellationToken);
-    private Process? host;
-    private HttpClient http = null!;
-    private string token = "";
+    private AdeHostProcess host = null!;
 
     public AdeHostTests() => timeout.CancelAfter(TimeSpan.FromSeconds(90));
 
     public async ValueTask DisposeAsync()
     {
-        http?.Dispose();
-        if (host is { HasExited: false })
-        {
-            host.Kill(entireProcessTree: true);
-            await host.WaitForExitAsync();
-        }
-        host?.Dispose();
+        if (host is not null) await host.DisposeAsync();
         Directory.Delete(root, true);
         Directory.Delete(project, true);
     }
 
     private async Task StartAsync()
     {
-        var assembly = typeof(AdeHostTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "AdeHost").Value!;
-        host = Process.Start(Path.ChangeExtension(assembly, OperatingSystem.IsWindows() ? ".exe" : null), ["--state-dir", root, "--isolated"]);
-        HostInstance? instance;
-        while ((instance = HostInstance.Find(root)) is null) await Task.Delay(50, timeout.Token);
-        token = instance.Token;
-        var handler = new SocketsHttpHandler
-        {
-            ConnectCallback = async (_, ct) =>
-            {
-                var socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
-                await socket.ConnectAsync(new UnixDomainSocketEndPoint(instance.Address), ct);
-                return new NetworkStream(socket, ownsSocket: true);
-            },
-        };
-        http = new HttpClient(handler) { BaseAddress = new Uri("http://localhost/") };
+        host = new AdeHostProcess(root);
+        await host.ConnectAsync(timeout.Token);
     }
 
     private Task<HttpResponseMessage> PostAsync(string path, object body, bool withToken = true)
     {
         var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = JsonContent.Create(body, options: Json) };
-        if (withToken) request.Headers.Authorization = new("Bearer", token);
-        return http.SendAsync(request, timeout.Token);
+        if (withToken) request.Headers.Authorization = new("Bearer", host.Token);
+        return host.Http.SendAsync(request, timeout.Token);
     }
 
     private async Task<CommandReply> CommandAsync(AdeCommand command)
@@ -83,8 +58,8 @@ public sealed class AdeHostTests : IAsyncDisposable
     private async Task<SessionView> UntilAsync(string session, Func<SessionView, bool> done)
     {
         using var request = new HttpRequestMessage(HttpMethod.Get, $"events?project={Uri.EscapeDataString(project)}&client=test");
-        request.Headers.Authorization = new("Bearer", token);
-        using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
+        request.Headers.Authorization = new("Bearer", host.Token);
+        using var response = await host.Http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
         using var reader = new StreamReader(await response.Content.ReadAsStreamAsync(timeout.Token));
         while (await reader.ReadLineAsync(timeout.Token) is { } line)
             if (JsonSerializer.Deserialize<ProjectView>(line, Json)!.Sessions.FirstOrDefault(s => s.Id == session) is { } view && done(view))
@@ -99,9 +74,9 @@ public sealed class AdeHostTests : IAsyncDisposable
 
         using var anonymous = await PostAsync("command", new AdeCommand(project, "new"), withToken: false);
         var browser = new HttpRequestMessage(HttpMethod.Post, "command") { Content = JsonContent.Create(new AdeCommand(project, "new"), options: Json) };
-        browser.Headers.Authorization = new("Bearer", token);
+        browser.Headers.Authorization = new("Bearer", host.Token);
         browser.Headers.Add("Origin", "http://localhost");
-        using var forged = await http.SendAsync(browser, timeout.Token);
+        using var forged = await host.Http.SendAsync(browser, timeout.Token);
 
         Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, forged.StatusCode);
@@ -136,12 +111,12 @@ public sealed class AdeHostTests : IAsyncDisposable
         await CommandAsync(new(project, "cancel") { Session = session });
         var ended = await UntilAsync(session, s => s.Finished is not null);
         using var idle = await PostAsync("stop", new { OnlyIdle = true, Project = project });
-        await host!.WaitForExitAsync(timeout.Token);
+        await host.Process.WaitForExitAsync(timeout.Token);
 
         Assert.Equal(HttpStatusCode.Conflict, busy.StatusCode);
         Assert.Equal("cancelled", ended.Finished!.Reason);
         Assert.Equal(HttpStatusCode.Accepted, idle.StatusCode);
-        Assert.Equal(0, host.ExitCode);
+        Assert.Equal(0, host.Process.ExitCode);
         Assert.False(File.Exists(Path.Combine(root, "host.json")));
     }
 }
