@@ -107,6 +107,7 @@ public sealed partial class ShellPanel : UserControl
         if (!dragging && Math.Abs(point.X - dragStart.X) < 6)
             return;
         dragging = true;
+        TabScroller.Classes.Set("dragging", true);
         var target = TabScroller.GetVisualDescendants().OfType<TabHeader>()
             .FirstOrDefault(header => header.TranslatePoint(default, TabScroller) is { } origin
                 && point.X >= origin.X && point.X < origin.X + header.Bounds.Width);
@@ -129,5 +130,6 @@ public sealed partial class ShellPanel : UserControl
             dropTarget.DropIndicator = default;
         dragged = dropTarget = null;
         dragging = false;
+        TabScroller.Classes.Set("dragging", false);
     }
 }
