@@ -7,5 +7,12 @@ public sealed class SystemClock : IClock
 
     public DateTimeOffset UtcNow => DateTimeOffset.UtcNow;
 
-    public Task Delay(TimeSpan duration, CancellationToken ct) => Task.Delay(duration, ct);
+    /// <summary>Completes once <see cref="UtcNow"/> has reached the time it was asked to wait for;
+    /// Task.Delay runs on another clock and can end a few milliseconds early.</summary>
+    public async Task Delay(TimeSpan duration, CancellationToken ct)
+    {
+        var due = UtcNow + duration;
+        await Task.Delay(duration, ct);
+        while (UtcNow < due) await Task.Delay(1, ct);
+    }
 }

@@ -6,7 +6,7 @@ namespace Evrizo.Tests.Execution;
 /// <summary>
 /// Small nodes for engine tests: t.const (emits its "value"), t.upper (upper-cases "in"),
 /// t.branch (routes "in" to "yes" when it is "yes", else to "no"), t.fail, t.wait (waits until
-/// cancelled), t.loop (a looper over "n" iterations) and the trigger source t.manual.
+/// cancelled), t.loop (a looper over "n" iterations), the built-in delay and the trigger source t.manual.
 /// </summary>
 internal static class ExecutionTestNodes
 {
@@ -19,6 +19,7 @@ internal static class ExecutionTestNodes
         Add(registry, "t.wait", ["in"], ["out"], (_, ct) => { Task.Delay(Timeout.Infinite, ct).Wait(ct); return NodeResult.None; });
         registry.Register(new Factory(() => new BranchNode()));
         registry.Register(new Factory(() => new LoopNode()));
+        registry.Register(new Factory(() => new Evrizo.Nodes.Control.DelayNode()));
         return registry;
     }
 

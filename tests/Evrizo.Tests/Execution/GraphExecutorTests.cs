@@ -17,7 +17,7 @@ public class GraphExecutorTests
         foreach (var spec in nodes.Select(n => n.Split(':')))
         {
             var node = graph.AddNode(spec[1], 0, 0, spec[0]);
-            if (spec.Length > 2) node.SetParameter(spec[1] == "t.loop" ? "n" : "value", spec[2]);
+            if (spec.Length > 2) node.SetParameter(spec[1] switch { "t.loop" => "n", "delay" => "duration", _ => "value" }, spec[2]);
         }
         foreach (var c in connections.Select(c => c.Split('>', '.')))
             Assert.NotNull(graph.Connect(c[0], c[1], c[2], c[3]));
@@ -41,6 +41,18 @@ public class GraphExecutorTests
         Assert.Equal(ExecutionStatus.Success, result.Status);
         Assert.Equal("HI", result.PortValues[("b", "out")]);
         Assert.IsType<GraphCompleted>(events[^1]);
+    }
+
+    [Fact]
+    public async Task EveryDelayReleasesItsMessage()
+    {
+        // On the real clock a timer can wake a moment before UtcNow reaches its deadline; the
+        // delay must still fire then, or the run never ends.
+        var delays = Enumerable.Range(0, 40).Select(i => $"d{i}:delay:{1 + i}ms").ToArray();
+        var (result, _) = await Run(Graph(["a:t.const:hi", .. delays], delays.Select(d => $"a.out>{d[..d.IndexOf(':')]}.in").ToArray()));
+
+        Assert.Equal(ExecutionStatus.Success, result.Status);
+        Assert.Equal(40, result.PortValues.Keys.Count(k => k.Item2 == "out" && k.Item1.StartsWith('d')));
     }
 
     [Fact]
