@@ -54,12 +54,16 @@ string? Variable(string? name) => name is null ? null : Environment.GetEnvironme
 var parameter = Variable(preset?.ParameterVariable) ?? Variable(preset?.AlternateParameterVariable);
 if (preset?.ParameterVariable is { } needed && parameter is null) return Refuse($"Set {needed}.");
 var address = values.GetValueOrDefault("--base-url") ?? (preset?.ParameterIsAddress == true ? parameter : preset?.BaseUrl);
-if (address is null) return Refuse("Give the API address with --base-url.");
-Uri endpoint;
-try { endpoint = ModelEndpoint.Root(address, allowHttp: true); }
-catch (ArgumentException ex) { return Refuse(ex.Message); }
-if (ModelEndpoint.NeedsConsent(endpoint) && !switches.Contains("--allow-http"))
-    return Refuse($"Plain http to {endpoint.Host} needs --allow-http.");
+// A login preset's service is reached through its sign-in, so it needs no address.
+if (address is null && preset?.UsesLogin != true) return Refuse("Give the API address with --base-url.");
+if (address is not null)
+{
+    Uri endpoint;
+    try { endpoint = ModelEndpoint.Root(address, allowHttp: true); }
+    catch (ArgumentException ex) { return Refuse(ex.Message); }
+    if (ModelEndpoint.NeedsConsent(endpoint) && !switches.Contains("--allow-http"))
+        return Refuse($"Plain http to {endpoint.Host} needs --allow-http.");
+}
 
 // What the provider would refuse: a key preset without a key, a login preset signed out.
 var key = values.TryGetValue("--api-key-env", out var keyVariable)

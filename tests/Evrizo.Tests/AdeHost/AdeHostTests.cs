@@ -100,6 +100,19 @@ public sealed class AdeHostTests : IAsyncDisposable
     }
 
     [Fact]
+    public async Task TheCodexPresetIsRefusedSignedOutAndConnectsAfterItsLogin()
+    {
+        await StartAsync();
+
+        var signedOut = await CommandAsync(new(project, "provider-check") { Access = new("codex") });
+        var login = await CommandAsync(new(project, "provider-login") { Access = new("codex") });
+
+        Assert.Equal("key-rejected", signedOut.Outcome);
+        Assert.Null(login.Error);
+        Assert.Equal(["gpt-5-codex", "gpt-5"], login.Connections!.Connections.Single().Models.Select(m => m.Id));
+    }
+
+    [Fact]
     public async Task CancelEndsTheRoundAndOnlyAnIdleHostStops()
     {
         await StartAsync();
