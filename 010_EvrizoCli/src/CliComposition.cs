@@ -61,7 +61,7 @@ internal sealed class CliComposition
         // Flows load against the node registry itself: only a registry lets the graph resolve the
         // outputs that follow a node's parameters (flow.input, flow.split). A served flow loads
         // against the session's view of it, where trigger-source types are nodes too; so do the
-        // commands that read or check a flow without running it.
+        // commands that read or check a flow without running it, and list-nodes and describe-node.
         loader = new FlowLoader(Registry, serializer);
         sessionRegistry = new SessionNodeRegistry(Registry, Sources);
         serveLoader = new FlowLoader(sessionRegistry, serializer);
@@ -81,9 +81,9 @@ internal sealed class CliComposition
 
     public ConvertCommandHandler Convert() => new(serveLoader, serializer);
 
-    public ListNodesCommandHandler ListNodes() => new(Registry);
+    public ListNodesCommandHandler ListNodes() => new(sessionRegistry);
 
-    public DescribeNodeCommandHandler DescribeNode() => new(Registry);
+    public DescribeNodeCommandHandler DescribeNode() => new(sessionRegistry);
 
     public FlowsCommandHandler Flows() => new(loader, Registry);
 

@@ -131,6 +131,8 @@ public sealed class CliTests : IDisposable
         Assert.Equal(["flow.input", "input.manual", "input.value"], list.Select(l => l.Split(' ')[0]));
 
         Assert.StartsWith("input.manual — Manual Input [Input]", (await Run("describe-node", "input.manual")).Out);
+        Assert.Contains("  - port (Text, optional, default=8080)", (await Run("describe-node", "trigger.http")).Out);
+        Assert.Contains("trigger.timer  Timer  [Triggers]", (await Run("list-nodes", "--category", "triggers")).Out);
         var unknown = await Run("describe-node", "no.such");
         Assert.Equal(1, unknown.Code);
         Assert.Contains("Unknown node type 'no.such'", unknown.Err);
