@@ -5,6 +5,7 @@ using Evrizo.Core.Registry;
 using Evrizo.Core.Serialization;
 using Evrizo.Core.Validation;
 using Evrizo.Nodes;
+using Evrizo.Infrastructure.Agent;
 using Evrizo.Infrastructure.Automation;
 using Evrizo.Infrastructure.FileSystem;
 using Evrizo.Infrastructure.Http;
@@ -67,7 +68,7 @@ public sealed class FlowRuntimeFactory
         var registry = new NodeRegistry();
         NodeRegistration.RegisterBuiltIns(
             registry, processRunner, fileSystem, http, credentials, llm, processHost,
-            executableResolver, automation);
+            executableResolver, automation, new AgentFrameworkRunner());
         return new FlowRuntimeFactory(registry);
     }
 

@@ -152,7 +152,7 @@ public sealed class AgentCliNode : INode
         {
             // The path is made absolute before the existence check, so the failure message shows
             // the resolved path rather than the raw input.
-            workingDirectory = Path.GetFullPath(wiredWorkingDirectory);
+            workingDirectory = ProjectPath.Full(_processRunner, wiredWorkingDirectory);
             if (!Directory.Exists(workingDirectory))
                 return NodeResult.Failure($"working directory not found: {workingDirectory}");
         }

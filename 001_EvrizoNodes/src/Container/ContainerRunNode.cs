@@ -87,7 +87,7 @@ public sealed class ContainerRunNode(
             return NodeResult.Failure("flow is required");
         }
 
-        string flowPath = Path.GetFullPath(flowArg);
+        string flowPath = ProjectPath.Full(runner, flowArg);
         if (!File.Exists(flowPath))
         {
             return NodeResult.Failure("flow not found: " + flowPath);

@@ -59,7 +59,7 @@ public sealed class FileReadNode : INode
         if (encoding != "utf-8" && encoding != "base64")
             return NodeResult.Failure($"encoding must be 'utf-8' or 'base64', got '{encoding}'");
 
-        var path = System.IO.Path.GetFullPath(pathInput);
+        var path = ProjectPath.Full(_fs, pathInput);
         // This runs before the existence check so a directory path gets its own message instead of
         // "file not found".
         if (_fs.DirectoryExists(path))

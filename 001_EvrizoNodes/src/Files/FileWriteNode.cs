@@ -101,9 +101,9 @@ public sealed class FileWriteNode : INode
                 ["content"] = contentStr,
             });
 
-        // Relative paths resolve against the current directory, and the resolved form is the path
-        // output.
-        var path = System.IO.Path.GetFullPath(pathInput);
+        // Relative paths resolve against the project (in the ADE host) or the current directory,
+        // and the resolved form is the path output.
+        var path = ProjectPath.Full(_fs, pathInput);
 
         if (_fs.DirectoryExists(path))
             return NodeResult.Failure($"path is a directory: {path}");

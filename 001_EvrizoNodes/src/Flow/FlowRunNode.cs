@@ -57,8 +57,8 @@ public sealed class FlowRunNode : INode
     /// <inheritdoc />
     public async Task<NodeResult> ExecuteAsync(NodeExecutionInput input, CancellationToken ct)
     {
-        // The flow path is resolved against the current directory, and must exist, before any
-        // process starts.
+        // The flow path is resolved against the project (in the ADE host) or the current directory,
+        // and must exist, before any process starts.
         var flowPath = input.Param("flow");
         if (string.IsNullOrWhiteSpace(flowPath))
         {
@@ -66,7 +66,7 @@ public sealed class FlowRunNode : INode
         }
 
         string fullFlow;
-        try { fullFlow = Path.GetFullPath(flowPath); }
+        try { fullFlow = ProjectPath.Full(_processRunner, flowPath); }
         catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException) { return NodeResult.Failure($"invalid flow path: {flowPath}"); }
         if (!File.Exists(fullFlow)) { return NodeResult.Failure($"flow not found: {fullFlow}"); }
 
@@ -75,7 +75,7 @@ public sealed class FlowRunNode : INode
         // A blank working directory leaves cwd null, so the runner's default directory applies.
         if (working.Length > 0)
         {
-            try { cwd = Path.GetFullPath(working); }
+            try { cwd = ProjectPath.Full(_processRunner, working); }
             catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException) { return NodeResult.Failure($"invalid working directory: {working}"); }
             if (!Directory.Exists(cwd)) { return NodeResult.Failure($"working directory not found: {cwd}"); }
         }

@@ -190,10 +190,10 @@ public sealed class GitOpNode : INode
         var repositoryRaw = input.Param("repository");
         if (!string.IsNullOrWhiteSpace(repositoryRaw))
         {
-            // A relative path resolves against this process's current directory, not the
-            // workflow's. When the repository is blank, WorkingDirectory stays null and the
+            // A relative path resolves against the project (in the ADE host) or this process's
+            // current directory. When the repository is blank, WorkingDirectory stays null and the
             // runner's default directory applies.
-            repository = Path.GetFullPath(repositoryRaw);
+            repository = ProjectPath.Full(processRunner, repositoryRaw);
             if (!Directory.Exists(repository))
             {
                 return NodeResult.Failure($"repository not found: {repository}");

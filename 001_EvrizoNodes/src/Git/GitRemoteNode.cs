@@ -259,7 +259,7 @@ public sealed class GitRemoteNode : INode
         }
 
         // Canonicalize to an absolute path before the existence check and before it reaches git.
-        var repository = Path.GetFullPath(repositoryText);
+        var repository = ProjectPath.Full(processRunner, repositoryText);
         if (operation != "clone" && !Directory.Exists(repository))
         {
             return NodeResult.Failure($"repository not found: {repository}");
@@ -269,7 +269,7 @@ public sealed class GitRemoteNode : INode
         {
             // The path is canonicalized for both worktree operations. Only remove requires it to
             // exist; add expects git to create it.
-            worktreePath = Path.GetFullPath(worktreePath);
+            worktreePath = ProjectPath.Full(processRunner, worktreePath);
             if (operation == "worktree-remove" && !Directory.Exists(worktreePath))
             {
                 return NodeResult.Failure($"git.remote worktree-remove: worktree path not found: {worktreePath}");

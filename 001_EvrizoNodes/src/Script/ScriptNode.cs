@@ -119,7 +119,7 @@ public sealed class ScriptNode : INode
         string? workingDirectoryRaw = input.WiredOrParam("workingDirectory");
         if (!string.IsNullOrWhiteSpace(workingDirectoryRaw))
         {
-            workingDirectory = Path.GetFullPath(workingDirectoryRaw);
+            workingDirectory = ProjectPath.Full(_runner, workingDirectoryRaw);
             if (!Directory.Exists(workingDirectory))
             {
                 return NodeResult.Failure($"working directory not found: {workingDirectory}");

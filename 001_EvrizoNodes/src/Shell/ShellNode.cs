@@ -90,9 +90,8 @@ public sealed class ShellNode : INode
         string? workingDirectoryRaw = input.Param("workingDirectory");
         if (!string.IsNullOrWhiteSpace(workingDirectoryRaw))
         {
-            // Resolved against this process's current directory, so a relative path depends on
-            // where the host was started, not on the workflow.
-            workingDirectory = Path.GetFullPath(workingDirectoryRaw);
+            // Resolved against the project (in the ADE host) or this process's current directory.
+            workingDirectory = ProjectPath.Full(_runner, workingDirectoryRaw);
             if (!Directory.Exists(workingDirectory))
             {
                 return NodeResult.Failure($"working directory not found: {workingDirectory}");

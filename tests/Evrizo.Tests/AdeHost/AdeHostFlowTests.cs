@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Evrizo.Shared.Ade;
+using Evrizo.Tests.LlmNodes;
 using Xunit;
 
 namespace Evrizo.Tests.AdeHost;
@@ -19,6 +20,7 @@ public sealed class AdeHostFlowFixture : IAsyncLifetime
 
     public async ValueTask InitializeAsync()
     {
+        Environment.SetEnvironmentVariable("EVRIZO_CREDENTIAL_LLM", "test-key");
         host = new AdeHostProcess(Root);
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
         await host.ConnectAsync(timeout.Token);
@@ -184,6 +186,44 @@ public sealed class AdeHostFlowTests : IClassFixture<AdeHostFlowFixture>, IDispo
         Assert.Equal(0, exit);
         Assert.Equal("""{"headline":"[low] Disk full","priority":"low"}""", output.Trim());
         Assert.Equal("agent", (await CommandAsync(new(project, "flow-recent"))).FlowRuns!.Single().TriggerSource);
+    }
+
+    [Fact]
+    public async Task RelativeFilePathsInAFlowResolveAgainstTheProject()
+    {
+        File.WriteAllText(Path.Combine(project, "todo.txt"), "buy milk");
+        File.WriteAllText(Path.Combine(project, "flows", "copy.knodrflow"), """
+            schemaVersion: "0.1"
+            id: copy
+            nodes:
+              - id: read
+                typeId: file.read
+                parameters: { path: todo.txt }
+              - id: write
+                typeId: file.write
+                parameters: { path: notes/out.txt, createDirectories: "true" }
+            connections:
+              - { id: c1, fromNode: read, fromPort: content, toNode: write, toPort: content }
+            """);
+
+        var run = (await CommandAsync(new(project, "flow-run") { FlowPath = "flows/copy.knodrflow", Wait = true })).FlowRun!;
+
+        Assert.Equal("succeeded", run.State);
+        Assert.Equal("buy milk", File.ReadAllText(Path.Combine(project, "notes", "out.txt")));
+    }
+
+    [Fact]
+    public async Task AnAgentRunInAHostFlowReturnsTheModelsAnswer()
+    {
+        using var server = new LlmServerFixture();
+        var flow = Path.Combine(project, "flows", "agent-run.knodrflow");
+        File.WriteAllText(flow, File.ReadAllText(flow).Replace("typeId: input.manual", "typeId: input.manual\n    parameters: { value: Say hi }"));
+
+        var run = (await CommandAsync(new(project, "flow-run")
+        { FlowPath = "flows/agent-run.knodrflow", Wait = true, Variables = new() { ["BASE_URL"] = server.Url + "/v1" } })).FlowRun!;
+
+        Assert.Equal("succeeded", run.State);
+        Assert.Contains("[gpt-5.4-mini] you said: Say hi", run.ResultJson);
     }
 
     [Fact]
