@@ -12,6 +12,7 @@ using Anthropic.Core;
 using Anthropic.Exceptions;
 using Evrizo.Core.Abstractions;
 using Microsoft.Agents.AI;
+using Microsoft.Agents.AI.Tools.Shell;
 using Microsoft.Extensions.AI;
 using OpenAI;
 

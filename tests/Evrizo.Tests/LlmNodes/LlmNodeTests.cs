@@ -92,6 +92,21 @@ public sealed class LlmNodeTests(LlmServerFixture server) : IClassFixture<LlmSer
     }
 
     [Fact]
+    public async Task AnAgentRunWithAPersistentShellRunsTheCommandInPowerShell()
+    {
+        var flow = Edited("agent-run", "fileAccess: none",
+            $"fileAccess: none\n      allowShell: true\n      shellMode: persistent\n      workingDirectory: {dir}");
+
+        var run = await Run("run", flow, "--input", "Use run_shell", "--output-format", "json",
+            "--var", "MODEL=m1", "--var", $"BASE_URL={server.Url}/v1");
+
+        // The stand-in's command is its sentence "[m1] you said: Use run_shell", which PowerShell's parser refuses.
+        var result = JsonDocument.Parse(Port(run.Out, "transcript")).RootElement.GetProperty("Steps")[1].GetProperty("Detail").GetString();
+        Assert.Equal("exit code: 1\nstdout:\n\nstderr:\nInvoke-Expression: Unexpected token 'you' in expression or statement.\n",
+            JsonSerializer.Deserialize<string>(result!));
+    }
+
+    [Fact]
     public async Task AnAgentCliRunsTheStandInProgramAndReturnsItsOutput()
     {
         Assert.SkipWhen(OperatingSystem.IsWindows(), "the codex stand-in is a POSIX shell script");

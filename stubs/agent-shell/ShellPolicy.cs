@@ -1,12 +1,14 @@
+// Stands in for ShellPolicy, ShellRequest and ShellPolicyOutcome of Microsoft.Agents.AI.Tools.Shell
+// (the agent framework's shell tool), which no registry here serves.
 using System.Text.RegularExpressions;
 
-namespace Evrizo.Infrastructure.Agent;
+namespace Microsoft.Agents.AI.Tools.Shell;
 
 /// <summary>A command the agent asked the shell tool to run.</summary>
-internal sealed record ShellRequest(string Command);
+public sealed record ShellRequest(string Command);
 
 /// <summary>A policy's verdict on a command; only denials are expressed.</summary>
-internal sealed record ShellPolicyOutcome(string Reason)
+public sealed record ShellPolicyOutcome(string Reason)
 {
     public static ShellPolicyOutcome Deny(string reason) => new(reason);
 }
@@ -16,7 +18,7 @@ internal sealed record ShellPolicyOutcome(string Reason)
 /// list is given, a command must match one of its patterns; then the custom check may refuse it.
 /// Patterns are case-insensitive regular expressions.
 /// </summary>
-internal sealed class ShellPolicy
+public sealed class ShellPolicy
 {
     private static readonly TimeSpan MatchTimeout = TimeSpan.FromSeconds(1);
 

@@ -1,7 +1,10 @@
-namespace Evrizo.Infrastructure.Agent;
+// Stands in for LocalShellExecutorOptions and ShellMode of Microsoft.Agents.AI.Tools.Shell (the agent
+// framework's shell tool), which no registry here serves.
+
+namespace Microsoft.Agents.AI.Tools.Shell;
 
 /// <summary>How the agent's shell tool runs commands.</summary>
-internal enum ShellMode
+public enum ShellMode
 {
     /// <summary>A fresh shell per command.</summary>
     Stateless,
@@ -10,14 +13,14 @@ internal enum ShellMode
     PersistentPowerShell,
 }
 
-internal sealed class LocalShellExecutorOptions
+public sealed class LocalShellExecutorOptions
 {
     public ShellMode Mode { get; init; }
 
     /// <summary>The directory every command starts in.</summary>
     public string? WorkingDirectory { get; init; }
 
-    /// <summary>Requires a working directory, and starts every command there.</summary>
+    /// <summary>Requires a working directory, and starts every command (in persistent mode, the session) there.</summary>
     public bool ConfineWorkingDirectory { get; init; }
 
     /// <summary>Starts commands with only the basic variables (PATH, HOME, temp and system

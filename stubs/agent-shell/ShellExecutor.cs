@@ -1,12 +1,14 @@
+// Stands in for ShellExecutor and ShellResult of Microsoft.Agents.AI.Tools.Shell (the agent
+// framework's shell tool), which no registry here serves.
 using System.ComponentModel;
 using System.Globalization;
 using System.Text;
 using Microsoft.Extensions.AI;
 
-namespace Evrizo.Infrastructure.Agent;
+namespace Microsoft.Agents.AI.Tools.Shell;
 
 /// <summary>The outcome of one shell command as the agent sees it.</summary>
-internal sealed record ShellResult(int ExitCode, string StdOut, string StdErr, bool TimedOut, string? Denied = null)
+public sealed record ShellResult(int ExitCode, string StdOut, string StdErr, bool TimedOut, string? Denied = null)
 {
     public override string ToString()
     {
@@ -28,7 +30,7 @@ internal sealed record ShellResult(int ExitCode, string StdOut, string StdErr, b
 }
 
 /// <summary>Runs shell commands for an agent and offers itself as a tool.</summary>
-internal abstract class ShellExecutor : IAsyncDisposable
+public abstract class ShellExecutor : IAsyncDisposable
 {
     /// <summary>Prepares the shell before the first command; a missing shell fails here.</summary>
     public virtual Task InitializeAsync(CancellationToken cancellationToken) => Task.CompletedTask;
