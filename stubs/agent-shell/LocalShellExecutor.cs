@@ -108,8 +108,8 @@ public sealed class LocalShellExecutor : ShellExecutor
         var stdout = new HeadTailBuffer(_options.MaxOutputBytes);
         var stderr = new HeadTailBuffer(_options.MaxOutputBytes);
         var readers = Task.WhenAll(
-            CaptureAsync(process.StandardOutput, stdout),
-            CaptureAsync(process.StandardError, stderr));
+            ReadToMarkerAsync(process.StandardOutput, stdout),
+            ReadToMarkerAsync(process.StandardError, stderr));
 
         using var timeout = _options.Timeout is { } limit ? new CancellationTokenSource(limit) : new CancellationTokenSource();
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeout.Token);
@@ -222,7 +222,8 @@ public sealed class LocalShellExecutor : ShellExecutor
         _session = System.Diagnostics.Process.Start(startInfo);
     }
 
-    /// <summary>Copies the stream to the buffer up to the marker line; the exit code on it, or null at the end.</summary>
+    /// <summary>Copies the stream to the buffer up to the marker line (to its end where no marker
+    /// comes, as in stateless mode); the exit code on the marker line, or null at the end.</summary>
     private async Task<int?> ReadToMarkerAsync(StreamReader reader, HeadTailBuffer buffer)
     {
         var chunk = new char[4096];
@@ -312,19 +313,6 @@ public sealed class LocalShellExecutor : ShellExecutor
             else
             {
                 environment[key] = value;
-            }
-        }
-    }
-
-    private static async Task CaptureAsync(StreamReader reader, HeadTailBuffer buffer)
-    {
-        var chunk = new char[4096];
-        int read;
-        while ((read = await reader.ReadAsync(chunk).ConfigureAwait(false)) > 0)
-        {
-            lock (buffer)
-            {
-                buffer.Append(chunk.AsSpan(0, read));
             }
         }
     }
