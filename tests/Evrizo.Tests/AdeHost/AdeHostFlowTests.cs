@@ -116,12 +116,12 @@ public sealed class AdeHostFlowTests : IClassFixture<AdeHostFlowFixture>, IDispo
     {
         var run = (await CommandAsync(new(project, "flow-run") { FlowPath = "flows/greet.knodrflow", Breakpoints = ["message"] })).FlowRun!;
 
-        var paused = await UntilAsync(v => v.Flows.Any(f => f.RunId == run.RunId && f.State == "paused"));
+        // The view reads the attentions before the runs, so one view can show the pause without its attention.
+        var paused = await UntilAsync(v => v.Flows.Any(f => f.RunId == run.RunId && f.State == "paused") && v.Waiting.Any(a => a.Reason == "flow_paused"));
         await CommandAsync(new(project, "flow-debug-continue") { RunId = run.RunId });
         var finished = await UntilAsync(v => v.Flows.Any(f => f.RunId == run.RunId && f.State != "paused" && f.State != "running"));
 
         Assert.Equal("message", paused.Flows.Single().PausedNodeId);
-        Assert.Contains(paused.Waiting, a => a.Reason == "flow_paused");
         Assert.Equal("succeeded", finished.Flows.Single().State);
         Assert.Contains("Hello, world!", finished.Flows.Single().ResultJson);
     }
