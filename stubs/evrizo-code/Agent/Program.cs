@@ -1,7 +1,8 @@
 // Stands in for the ADE's agent program evrizo-code, which is not available here. It keeps the
 // program's command line and its stdio protocol; a reply is computed from the prompt, not asked of
 // a model:
-//   evrizo-code models [provider options]     prints the preset's model listing as JSON
+//   evrizo-code models [provider options]     prints the preset's model listing as JSON (a local or
+//                                              custom server's once its address answers at all)
 //   evrizo-code login [--active] | logout      the sign-in of login presets, kept as a file
 //   evrizo-code acp [provider options] [--model M] [--effort E] [--context N] [--log-level L]
 //               [--ade-sessions DIR]          session mode: JSON-RPC 2.0 on stdin/stdout (AcpAgent)
@@ -76,8 +77,10 @@ var denied = preset is null ? null
 
 if (args[0] == "models")
 {
-    // A custom endpoint's models can't be listed without its server; a refused access lists none.
-    var (status, models) = preset is null ? ("no-list", Array.Empty<string>())
+    // A local or custom server is asked first; one that doesn't answer has nothing to list. A
+    // custom endpoint's models can't be listed without its server; a refused access lists none.
+    var (status, models) = (preset is null || preset.Local) && !await AnswersAsync(address!) ? ("unreachable", Array.Empty<string>())
+        : preset is null ? ("no-list", [])
         : denied is not null ? ("key-rejected", [])
         : ("ok", preset.Models.ToArray());
     Console.WriteLine(new JsonObject
@@ -95,6 +98,18 @@ var settings = new Settings(values.GetValueOrDefault("--model") ?? "", context, 
     values.GetValueOrDefault("--ade-sessions"), values.GetValueOrDefault("--log-level") ?? "Information");
 await new AcpAgent(settings).RunAsync();
 return 0;
+
+// Any HTTP reply within a short time counts as a server at the address.
+static async Task<bool> AnswersAsync(string address)
+{
+    using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(3) };
+    try
+    {
+        (await http.GetAsync(ModelEndpoint.Root(address, allowHttp: true))).Dispose();
+        return true;
+    }
+    catch (Exception e) when (e is HttpRequestException or TaskCanceledException) { return false; }
+}
 
 static int Refuse(string message)
 {

@@ -6,6 +6,7 @@ using Avalonia.Threading;
 using Evrizo.Ade;
 using Evrizo.Infrastructure.Local;
 using Evrizo.Shared.Ade;
+using Evrizo.Tests.LlmNodes;
 using ReactiveUI;
 using ReactiveUI.Primitives.Concurrency;
 using Serilog;
@@ -86,7 +87,8 @@ public sealed class DesktopTests : DesktopShell
     public async Task APromptGetsTheAgentsReplyAndHistoryFindsTheSession()
     {
         var session = await OpenProjectAsync();
-        var connect = new AdeCommand(project, "provider-check") { Access = new("ollama") { Address = "http://127.0.0.1:11434/v1" } };
+        using var ollama = new LlmServerFixture();
+        var connect = new AdeCommand(project, "provider-check") { Access = new("ollama") { Address = ollama.Url + "/v1" } };
         Assert.Null((await shell.ProviderCommand(connect, CancellationToken.None)).Error);
         await UntilAsync(() => !session.NeedsProvider);
 

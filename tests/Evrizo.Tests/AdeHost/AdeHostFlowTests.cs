@@ -8,7 +8,8 @@ using Xunit;
 namespace Evrizo.Tests.AdeHost;
 
 /// <summary>
-/// One host on a temporary state root, with the agent stand-in's ollama preset connected, shared by
+/// One host on a temporary state root, with the agent stand-in's ollama preset connected (at the LLM
+/// stand-in's address), shared by
 /// the flow tests; each test works in its own project.
 /// </summary>
 public sealed class AdeHostFlowFixture : IAsyncLifetime
@@ -16,6 +17,7 @@ public sealed class AdeHostFlowFixture : IAsyncLifetime
     public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     public readonly string Root = Directory.CreateTempSubdirectory("ade-host-").FullName;
     private AdeHostProcess host = null!;
+    private readonly LlmServerFixture ollama = new();
     public HttpClient Http => host.Http;
 
     public async ValueTask InitializeAsync()
@@ -25,13 +27,14 @@ public sealed class AdeHostFlowFixture : IAsyncLifetime
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
         await host.ConnectAsync(timeout.Token);
         Http.DefaultRequestHeaders.Authorization = new("Bearer", host.Token);
-        using var response = await Http.PostAsJsonAsync("command", new AdeCommand(Root, "provider-check") { Access = new("ollama") { Address = "http://127.0.0.1:11434/v1" } }, Json, timeout.Token);
+        using var response = await Http.PostAsJsonAsync("command", new AdeCommand(Root, "provider-check") { Access = new("ollama") { Address = ollama.Url + "/v1" } }, Json, timeout.Token);
         Assert.Null((await response.Content.ReadFromJsonAsync<CommandReply>(Json, timeout.Token))!.Error);
     }
 
     public async ValueTask DisposeAsync()
     {
         if (host is not null) await host.DisposeAsync();
+        ollama.Dispose();
         Directory.Delete(Root, true);
     }
 }

@@ -1,7 +1,9 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Net.Sockets;
 using System.Text.Json;
 using Evrizo.Shared.Ade;
+using Evrizo.Tests.LlmNodes;
 using Xunit;
 
 namespace Evrizo.Tests.AdeHost;
@@ -17,12 +19,14 @@ public sealed class AdeHostTests : IAsyncDisposable
     private readonly string project = Directory.CreateTempSubdirectory("ade-project-").FullName;
     private readonly CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(TestContext.Current.CancellationToken);
     private AdeHostProcess host = null!;
+    private readonly LlmServerFixture ollama = new();
 
     public AdeHostTests() => timeout.CancelAfter(TimeSpan.FromSeconds(90));
 
     public async ValueTask DisposeAsync()
     {
         if (host is not null) await host.DisposeAsync();
+        ollama.Dispose();
         Directory.Delete(root, true);
         Directory.Delete(project, true);
     }
@@ -50,7 +54,7 @@ public sealed class AdeHostTests : IAsyncDisposable
     /// <summary>Connects the stand-in's ollama preset and opens a new session in the project.</summary>
     private async Task<string> NewSessionAsync()
     {
-        Assert.Null((await CommandAsync(new(project, "provider-check") { Access = new("ollama") { Address = "http://127.0.0.1:11434/v1" } })).Error);
+        Assert.Null((await CommandAsync(new(project, "provider-check") { Access = new("ollama") { Address = ollama.Url + "/v1" } })).Error);
         return (await CommandAsync(new(project, "new"))).Id!;
     }
 
@@ -110,6 +114,21 @@ public sealed class AdeHostTests : IAsyncDisposable
         Assert.Equal("key-rejected", signedOut.Outcome);
         Assert.Null(login.Error);
         Assert.Equal(["gpt-5-codex", "gpt-5"], login.Connections!.Connections.Single().Models.Select(m => m.Id));
+    }
+
+    [Fact]
+    public async Task AnOllamaAddressWhereNothingListensConnectsNoModels()
+    {
+        await StartAsync();
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+
+        var reply = await CommandAsync(new(project, "provider-check") { Access = new("ollama") { Address = $"http://127.0.0.1:{port}/v1" } });
+
+        Assert.Equal("unreachable", reply.Outcome);
+        Assert.Equal(AdeText.Get("TheServerIsNotResponding"), reply.Error);
     }
 
     [Fact]
