@@ -9,8 +9,7 @@ namespace Evrizo.Tests.AdeHost;
 
 /// <summary>
 /// One host on a temporary state root, with the agent stand-in's ollama preset connected (at the LLM
-/// stand-in's address), shared by
-/// the flow tests; each test works in its own project.
+/// stand-in's address), shared by the flow tests; each test works in its own project.
 /// </summary>
 public sealed class AdeHostFlowFixture : IAsyncLifetime
 {
