@@ -401,7 +401,7 @@ public sealed class AgentRunNode : INode
 
         var shellDenyList = input.Config.Get("shellDenyList") ?? DefaultDenyList;
 
-        if (!TryParsePositiveInt(input.Config.Get("shellTimeoutSeconds"), "shellTimeoutSeconds", 120, out var shellTimeoutSeconds, out var shellTimeoutError))
+        if (!TryParseNonNegativeInt(input.Config.Get("shellTimeoutSeconds"), "shellTimeoutSeconds", 120, out var shellTimeoutSeconds, out var shellTimeoutError))
         {
             return NodeResult.Failure(shellTimeoutError);
         }
@@ -414,7 +414,8 @@ public sealed class AgentRunNode : INode
         var loopUntilTodosDone = false;
         var loopUntilTodosDoneError = "";
         var loopUntilTodosDoneRaw = input.Config.Get("loopUntilTodosDone");
-        if (!TryParseBoolDefaultTrue(loopUntilTodosDoneRaw, "loopUntilTodosDone", out loopUntilTodosDone, out loopUntilTodosDoneError))
+        if (!string.IsNullOrWhiteSpace(loopUntilTodosDoneRaw)
+            && !TryParseBoolDefaultTrue(loopUntilTodosDoneRaw, "loopUntilTodosDone", out loopUntilTodosDone, out loopUntilTodosDoneError))
         {
             return NodeResult.Failure(loopUntilTodosDoneError);
         }
@@ -451,7 +452,8 @@ public sealed class AgentRunNode : INode
         var errorOutput = false;
         var errorOutputError = "";
         var errorOutputRaw = input.Config.Get("errorOutput");
-        if (!TryParseBoolDefaultTrue(errorOutputRaw, "errorOutput", out errorOutput, out errorOutputError))
+        if (!string.IsNullOrWhiteSpace(errorOutputRaw)
+            && !TryParseBoolDefaultTrue(errorOutputRaw, "errorOutput", out errorOutput, out errorOutputError))
         {
             return NodeResult.Failure(errorOutputError);
         }
