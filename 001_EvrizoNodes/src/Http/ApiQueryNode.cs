@@ -323,7 +323,7 @@ public sealed class ApiQueryNode : INode
         if (jsonParsed)
         {
             // Present even for Extract = ""; "result" alone is the Extract value.
-            outputs["json"] = jsonText;
+            outputs["json"] = responseSucceeded ? jsonText : CredentialSupport.Redact(jsonText!, secret);
         }
 
         // With failOnError off, a non-2xx response still succeeds with an empty result and a

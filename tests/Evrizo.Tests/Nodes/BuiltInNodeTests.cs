@@ -26,15 +26,16 @@ public class BuiltInNodeTests
     ];
 
     private readonly SystemProcessRunner runner = new();
-    private readonly NoCredentials credentials = new();
+    private readonly ApiCredential credentials = new();
     private readonly NodeRegistry registry = new();
 
     public BuiltInNodeTests() => NodeRegistration.RegisterBuiltIns(
         registry, runner, new SystemFileSystem(), new SystemHttpClient(), credentials, new SystemLlmClient());
 
-    private sealed class NoCredentials : ICredentialStore
+    /// <summary>Holds one credential, "api".</summary>
+    private sealed class ApiCredential : ICredentialStore
     {
-        public string Resolve(string name) => throw new CredentialNotFoundException(name);
+        public string Resolve(string name) => name == "api" ? "s3cret-token" : throw new CredentialNotFoundException(name);
     }
 
     /// <summary>Nodes as "id type name=value|name=value", connections as "from.port>to.port".</summary>
@@ -143,6 +144,19 @@ public class BuiltInNodeTests
         Assert.Equal("200", result.PortValues[("h", "status")]);
         Assert.Equal(reply.Replace("ping", "POST hello"), result.PortValues[("h", "body")]);
         if (echoed is not null) Assert.Contains("POST hello", result.PortValues[("h", "json")]!.ToString());
+    }
+
+    [Fact]
+    public async Task ApiQueryKeepsTheCredentialOutOfAnErrorBody()
+    {
+        using var server = new LoopbackServer((request, _) =>
+            Task.FromResult((401, $"{{\"error\":\"bad key {request.Headers["X-API-Key"]}\"}}")));
+
+        var result = await Run(Graph([$"q api.query url={server.Url}|query=q|bodyTemplate={{}}|authHeaderName=X-API-Key|credentialRef=api|failOnError=false"]));
+
+        AssertSucceeded(result);
+        Assert.Equal("401", result.PortValues[("q", "status")]);
+        Assert.Equal("{\"error\":\"bad key ***\"}", result.PortValues[("q", "json")]);
     }
 
     [Fact]
