@@ -160,16 +160,17 @@ public sealed class HttpTriggerNode : ITriggerSource
 
         // Kept in a field so DisposeAsync can stop a server whose RunAsync is still waiting in the
         // accept loop.
-        _server = new HttpTriggerServer(prefix, normalizedPath, method, maxBodyBytes, token, sink);
+        var server = new HttpTriggerServer(prefix, normalizedPath, method, maxBodyBytes, token, sink);
+        _server = server;
 
         try
         {
-            _server.Start();
-            await _server.AcceptLoopAsync(ct).ConfigureAwait(false);
+            server.Start();
+            await server.AcceptLoopAsync(ct).ConfigureAwait(false);
         }
         finally
         {
-            _server.Dispose();
+            server.Dispose();
         }
     }
 
