@@ -726,6 +726,7 @@ public sealed class SessionRuntime
             if (View.AgentId is not null)
                 await old.Client.Request("session/close", Parameters()).Reply.WaitAsync(TimeSpan.FromSeconds(8));
         }
+        catch (Exception) { }
         finally
         {
             lock (gate)
