@@ -60,7 +60,7 @@ internal sealed class AdeFlowProcessRunner : IProcessRunner, IProjectPathResolve
         // current project.
         var workingDirectory = string.IsNullOrWhiteSpace(request.WorkingDirectory)
             ? AdeFlowScope.CurrentProject
-            : request.WorkingDirectory;
+            : AdeFlowScope.ResolvePath(request.WorkingDirectory);
         return _inner.RunAsync(
             request with { WorkingDirectory = workingDirectory, EnvironmentOverlay = normalized }, ct);
     }
