@@ -187,7 +187,14 @@ public sealed class AutomationEngine : IAsyncDisposable
             // a second late.
             while (await timer.WaitForNextTickAsync(ct).ConfigureAwait(false))
             {
-                Tick(DateTimeOffset.UtcNow);
+                try
+                {
+                    Tick(DateTimeOffset.UtcNow);
+                }
+                catch (Exception error)
+                {
+                    failure?.Invoke("scheduler-tick", error);
+                }
             }
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
