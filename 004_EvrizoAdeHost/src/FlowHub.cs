@@ -133,6 +133,7 @@ public sealed class FlowHub : IFlowHub, IAsyncDisposable
             Inputs = inputs,
             TriggerSource = request.Source,
             TriggerId = request.TriggerId,
+            Session = request.Session,
         };
         return StartFlowInternal(project, command, out _);
     }
@@ -419,7 +420,7 @@ public sealed class FlowHub : IFlowHub, IAsyncDisposable
             breakpoints[path] = ids;
             // This matches on flow path only, so active runs of that path are updated across every
             // project.
-            foreach (var handle in byRunId.Values.Where(h => h.IsActive && AdePaths.PathComparer.Equals(h.FlowPath, path)))
+            foreach (var handle in byRunId.Values.Where(h => h.IsActive && h.TriggerSource == "manual" && AdePaths.PathComparer.Equals(h.FlowPath, path)))
             {
                 // The breakpoints are copied first because the loop changes the controller's set
                 // while walking it.
