@@ -73,13 +73,21 @@ public sealed partial class FlowTabViewModel
         }
         catch (IOException error)
         {
-            // An unreadable file is loaded as its error message text rather than throwing into the
+            // An unreadable file is reported through Fault rather than throwing into the
             // caller.
-            next = error.Message;
+            if (current == readVersion)
+            {
+                Fault = error.Message;
+            }
+            return;
         }
         catch (UnauthorizedAccessException error)
         {
-            next = error.Message;
+            if (current == readVersion)
+            {
+                Fault = error.Message;
+            }
+            return;
         }
 
         if (current != readVersion)
