@@ -10,4 +10,9 @@ namespace FlaUI.Core.Exceptions
         {
         }
     }
+
+    /// <summary>The element is no longer available (it went stale).</summary>
+    public class ElementNotAvailableException : Exception
+    {
+    }
 }
