@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Reactive;
+using System.Reactive.Linq;
 using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
@@ -52,7 +53,15 @@ public partial class MainWindow : Window
 
         if (save is { } saveNow && saveNow)
         {
-            vm.SaveCommand.Execute().Subscribe();
+            try
+            {
+                await vm.SaveCommand.Execute();
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "Save before closing failed");
+                return;
+            }
             // Set before Close() so the re-entered OnClosing returns early instead of asking
             // again.
             _closeConfirmed = true;
