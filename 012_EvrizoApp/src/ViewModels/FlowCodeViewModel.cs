@@ -50,7 +50,12 @@ public sealed class FlowCodeViewModel : ReactiveObject, IDisposable
     public string Baseline
     {
         get => _baseline;
-        private set => this.RaiseAndSetIfChanged(ref _baseline, value);
+        private set
+        {
+            this.RaiseAndSetIfChanged(ref _baseline, value);
+            // IsModified is also derived from Baseline.
+            this.RaisePropertyChanged(nameof(IsModified));
+        }
     }
 
     /// <summary>True when the buffer holds content the document has not applied.</summary>
