@@ -1,5 +1,5 @@
 // Stands in for the Nodify node-editor library for Avalonia (not served here): only the members
-// that the flow editor (012) and the ADE flow canvas (005) use.
+// that the flow editor (Evrizo.App) and the ADE flow canvas (Evrizo.Ade) use.
 using Avalonia;
 using Avalonia.Media;
 

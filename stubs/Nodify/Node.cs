@@ -1,6 +1,6 @@
 // Stands in for the Nodify node-editor library for Avalonia (not served here): only the members
-// that the flow editor (012) and the ADE flow canvas (005) use. The rest of Node is
-// 013_CompiledAvaloniaXaml/src/Nodify/Node.axaml.cs, with its theme Node.axaml.
+// that the flow editor (Evrizo.App) and the ADE flow canvas (Evrizo.Ade) use. The rest of Node is
+// CompiledAvaloniaXaml/src/Nodify/Node.axaml.cs, with its theme Node.axaml.
 using System.Collections;
 using Avalonia;
 using Avalonia.Controls;
