@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 namespace Evrizo.Core.Abstractions;
 
 /// <summary>
-/// A trigger node (chain entry point) — design §4.5. It produces the rows and constraints that
+/// A trigger node (chain entry point). It produces the rows and constraints that
 /// downstream core nodes and mappers consume.
 ///
 /// <para>Correctness-first: the engine gathers every trigger's rows and passes the full set to all
@@ -19,16 +19,16 @@ namespace Evrizo.Core.Abstractions;
 /// </summary>
 public interface ITriggerNode
 {
-    /// <summary>Static, selector/engine-only metadata (design §4.2) — the same shape a column or
+    /// <summary>Static, selector/engine-only metadata — the same shape a column or
     /// value-pair mapper node uses. The built-in trigger <c>OutputType</c>s
     /// (<see cref="TriggerTypes.TableOutputType"/>, <see cref="TriggerTypes.CustomOutputType"/>) are
-    /// defined on <see cref="Nodes.TriggerTypeDefinition"/>. They are <b>declared, never inferred</b>
-    /// (design §5): the engine does not sample a trigger's output to discover these.</summary>
+    /// defined on <see cref="Nodes.TriggerTypeDefinition"/>. They are <b>declared, never inferred</b>:
+    /// the engine does not sample a trigger's output to discover these.</summary>
     TriggerTypeDefinition Metadata { get; }
 
     /// <summary>
     /// Runs the trigger and returns its output rows. <paramref name="inputRows"/> is
-    /// a <b>declared</b> input type only (design §5) — the built-in triggers never query for input rows
+    /// a <b>declared</b> input type only — the built-in triggers never query for input rows
     /// themselves and ignore the argument. The engine always passes an empty collection
     /// (<see cref="TableData.Empty"/>) — there is no producer that supplies real input rows yet.
     /// </summary>

@@ -3,7 +3,7 @@ namespace Evrizo.Core.Automation;
 /// <summary>
 /// <c>attach</c> a running process by its executable name (<c>name:</c>). Emitted by the parser,
 /// executed by the automation client. The client rejects the empty name and any name that is not a
-/// plain file name (spec §3.3): validation is the client's concern, not the grammar's, so this
+/// plain file name: validation is the client's concern, not the grammar's, so this
 /// type carries no invariants of its own.
 /// </summary>
 public sealed record AttachByNameCommand(string Name) : AutomationCommand

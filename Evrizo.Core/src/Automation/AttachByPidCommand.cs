@@ -2,7 +2,7 @@ namespace Evrizo.Core.Automation;
 
 /// <summary>
 /// <c>attach</c> a running process by its PID (<c>pid:</c>). Emitted by the parser, executed by the
-/// automation client. The client rejects a non-positive and an out-of-range PID (spec §3.3):
+/// automation client. The client rejects a non-positive and an out-of-range PID:
 /// validation is the client's concern, not the grammar's, so this type carries no invariants of its
 /// own.
 /// </summary>

@@ -3,8 +3,8 @@ using Evrizo.Core.Abstractions;
 namespace Evrizo.Core.Execution;
 
 /// <summary>
-/// Stage 5 result of §1.11 analysis. The per-node input and output looper-id sets
-/// are exposed separately so the control-value formation (Stage 7b) can look up
+/// Result of the loop analysis. The per-node input and output looper-id sets
+/// are exposed separately so the control-value formation can look up
 /// the output-side set on the producer and the input-side set on the receiver,
 /// deriving the emit-set as their intersection.
 ///
@@ -61,8 +61,8 @@ internal sealed class LoopAnalysisResult
     internal bool Cyclic { get; }
 
     /// <summary>Per-node list of output ports whose payload contains {{node.port}}
-    /// template references. Drives the per-invocation re-render path in
-    /// Stage 7a. Empty list means the node has no template-referenced outputs
+    /// template references. Drives the per-invocation re-render path.
+    /// Empty list means the node has no template-referenced outputs
     /// and may cache the rendered delta.</summary>
     internal IReadOnlyDictionary<string, IReadOnlyList<(string NodeId, string PortName)>> TemplateRefs { get; }
 

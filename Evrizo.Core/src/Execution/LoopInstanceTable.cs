@@ -3,14 +3,14 @@ using Evrizo.Core.Abstractions;
 namespace Evrizo.Core.Execution;
 
 /// <summary>
-/// Bookkeeping for the loop nodes' per-instance frames (spec §1.9). Each looper saw-in
+/// Bookkeeping for the loop nodes' per-instance frames. Each looper saw-in
 /// connection is one instance with a stable minted id; this table records the
-/// instance->outer-correlation map the looper resolves at Stop (Phases 2a/2b/3), plus
-/// the instances actually still live when an outer barrier flushes (Phase 4), plus the
-/// unfinished instances that carried an outstanding iteration body (Phase 2c).
+/// instance->outer-correlation map the looper resolves at Stop, plus
+/// the instances actually still live when an outer barrier flushes, plus the
+/// unfinished instances that carried an outstanding iteration body.
 ///
 /// Owned by the looper core's executor; mutated only on that executor's synchronous
-/// dispatch — the single-writer guarantee (spec §1.9) makes it lock-free.
+/// dispatch — the single-writer guarantee makes it lock-free.
 /// </summary>
 internal sealed class LoopInstanceTable
 {
@@ -60,7 +60,7 @@ internal sealed class LoopInstanceTable
         _liveByOuter.ContainsValue(instanceId);
 
     /// <summary>Register a live looper instance (on saw-in), enabling its
-    /// participation in the Phase 4 control-frame clear and Phase 3 lookup.
+    /// participation in the control-frame clear and lookup.
     /// Private-by-convention — the looper Execute Core is the only intended caller.</summary>
     public void Register(string instanceId)
     {
@@ -71,7 +71,7 @@ internal sealed class LoopInstanceTable
     }
 
     /// <summary>Retire a live looper instance, removing it from subsequent
-    /// participation in Phase 4 and Phase 3 lookup.
+    /// participation in the control-frame clear and lookup.
     /// Private-by-convention — the looper Execute Core is the only intended caller.</summary>
     public void Retire(string instanceId)
     {
@@ -94,22 +94,22 @@ internal sealed class LoopInstanceTable
     public bool TryGetOuter(string instanceId, out Correlation outer) =>
         _outerByInstance.TryGetValue(instanceId, out outer);
 
-    /// <summary>Phase 2c: record (on connect) that <paramref name="instanceId"/> is
+    /// <summary>Record (on connect) that <paramref name="instanceId"/> is
     /// waiting on the iteration body for <paramref name="iteration"/>.</summary>
     public void SetOutstanding(string instanceId, int iteration) =>
         _outstanding[instanceId] = iteration;
 
-    /// <summary>Phase 2c: did this instance carry an outstanding iteration body?</summary>
+    /// <summary>Did this instance carry an outstanding iteration body?</summary>
     public bool TryGetOutstanding(string instanceId, out int iteration) =>
         _outstanding.TryGetValue(instanceId, out iteration);
 
-    /// <summary>Phase 3: the iteration body ended without emitting on "done", so the
+    /// <summary>The iteration body ended without emitting on "done", so the
     /// instance is not actually waiting. Drop it so a teardown-abandon stop doesn't
     /// falsely re-deliver a body.</summary>
     public void ClearOutstanding(string instanceId) =>
         _outstanding.Remove(instanceId);
 
-    /// <summary>Phase 4: the live instances to clear, regardless of whether the barrier
+    /// <summary>The live instances to clear, regardless of whether the barrier
     /// is an outer Stop or a Teardown (independent mechanism). Pure membership — whether
     /// a given barrier clears a given instance is decided elsewhere, not by which method
     /// is called.</summary>

@@ -8,11 +8,11 @@ using Evrizo.Core.Validation;
 namespace Evrizo.Core.Execution;
 
 /// <summary>
-/// Validation §3: back-edge classification, the acyclicity check that runs *after* it,
+/// Loop validation: back-edge classification, the acyclicity check that runs *after* it,
 /// the Looper return-path check, the multi-message fan-out guard, a per-port loop-scope
 /// computation plus a cross-check, and the scatter/gather span check.
 ///
-/// Loop scope (§3.8): per output port, the set of Loopers enclosing it. A Looper's `loop`
+/// Loop scope: per output port, the set of Loopers enclosing it. A Looper's `loop`
 /// output carries the input set ∪ {Looper}; its `done` output carries the input set itself.
 /// Every other node takes the scope of its first inbound data edge, reports inbound edges
 /// that disagree, and passes the scope on to all its outputs. The cross-check verifies
@@ -20,7 +20,7 @@ namespace Evrizo.Core.Execution;
 ///   * a wired data edge must match the consumer's scope exactly (loop-invariant inputs
 ///     to a body must use a template ref);
 ///   * a back-edge into a Looper's feedback/break must match the Looper's body
-///     scope exactly (§3.9 row 3: exactly one traversal of the Looper per iteration);
+///     scope exactly (exactly one traversal of the Looper per iteration);
 ///   * a template-ref source must be same-scope or shallower (broadcast).
 /// </summary>
 public sealed class LoopValidation
@@ -41,7 +41,7 @@ public sealed class LoopValidation
 
     private static readonly IReadOnlySet<string> Empty = new HashSet<string>();
 
-    /// <summary>Throwing mode — keeps the v1 fail-fast contract for the engine.</summary>
+    /// <summary>Throwing mode — keeps the fail-fast contract for the engine.</summary>
     public LoopValidation(GraphModel graph, INodeRegistry registry)
         : this(graph, registry, new ThrowingSink(), collect: false) { }
 
@@ -70,7 +70,7 @@ public sealed class LoopValidation
         RunChecks();
     }
 
-    /// <summary>Full loop analysis for §11.1 — computed even when checks fail collectingly.</summary>
+    /// <summary>Full loop analysis — computed even when checks fail collectingly.</summary>
     internal static LoopAnalysisResult Analyze(GraphModel graph, INodeRegistry registry)
     {
         // This is always collecting mode, so scopes are returned even when checks failed. The
@@ -145,7 +145,7 @@ public sealed class LoopValidation
     internal IReadOnlySet<string> OutputLoopSet(string nodeId, string port) =>
         _outputLoopSet.TryGetValue((nodeId, port), out var s) ? s : InputLoopSet(nodeId);
 
-    /// <summary>Step 1/2: split directed edges into forward edges and back-edges.</summary>
+    /// <summary>Split directed edges into forward edges and back-edges.</summary>
     private void ClassifyEdges()
     {
         foreach (var c in _graph.Connections)
@@ -200,7 +200,7 @@ public sealed class LoopValidation
 
     private static bool IsAfterPort(string nodeId, string port) => false;
 
-    // ---- Step 3: acyclicity after back-edge removal (§11.3) --------------
+    // ---- Acyclicity after back-edge removal --------------
 
     private void CheckAcyclicMinusBackEdges()
     {
@@ -217,7 +217,7 @@ public sealed class LoopValidation
         GraphTopology.Sort(_nodesById.Keys, edges);
     }
 
-    // ---- Step 4: multi-message fan-out guard -----------------------------
+    // ---- Multi-message fan-out guard -----------------------------
 
     private void CheckNoMultiMessageFanOut()
     {
@@ -237,7 +237,7 @@ public sealed class LoopValidation
         }
     }
 
-    // ---- Loop scope: topo pass + cross-check (§3.8) ----------------------
+    // ---- Loop scope: topo pass + cross-check ----------------------
 
     private void ComputeScopeFixpoint()
     {
@@ -252,7 +252,7 @@ public sealed class LoopValidation
         var inboundForward = new Dictionary<string, List<ConnectionModel>>();
         foreach (var c in _forwardConnections)
         {
-            if (IsAfterPort(c.ToNode, c.ToPort)) continue; // after wires carry no data (§3.2)
+            if (IsAfterPort(c.ToNode, c.ToPort)) continue; // after wires carry no data
             if (!inboundForward.TryGetValue(c.ToNode, out var list))
                 inboundForward[c.ToNode] = list = new List<ConnectionModel>();
             list.Add(c);

@@ -3,12 +3,12 @@ using Evrizo.Core.Abstractions;
 namespace Evrizo.Core.Execution;
 
 /// <summary>
-/// Static, side-effect-free evaluation of the §1.9 looper contract: given a single
+/// Static, side-effect-free evaluation of the looper contract: given a single
 /// trigger on a looper node's declared port, decide what to emit on which output.
 /// No I/O, no concurrency, no state — extracted out of the node so the rule can be
 /// unit-tested without standing up the executor pipeline.
 ///
-/// The §1.9 execution core calls <see cref="Step"/> once per port-fire, emits the
+/// The execution core calls <see cref="Step"/> once per port-fire, emits the
 /// returned <see cref="LoopFrame"/> when <see cref="LooperEmit.Loop"/> is returned,
 /// and forwards <see cref="LooperEmit.Done"/>'s accompanying (un-framed) payload
 /// on the "done" port.
@@ -32,7 +32,7 @@ internal static class LooperLogic
     internal readonly record struct Decision(LooperEmit Emit, LoopFrame? Frame);
 
     /// <summary>
-    /// Single-iteration evaluation of the §1.9 contract.
+    /// Single-iteration evaluation of the looper contract.
     /// </summary>
     /// <remarks>
     /// Rules:

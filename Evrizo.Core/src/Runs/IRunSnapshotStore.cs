@@ -1,7 +1,7 @@
 namespace Evrizo.Core.Runs;
 
 /// <summary>
-/// Phase 67 — local persistence of run records + logs.
+/// Local persistence of run records + logs.
 /// Both the Bridge proxy (writing spoke-local runs) and the Desktop
 /// (caching hub-fanout runs it has observed) use this seam. v1 ships
 /// the flat-file implementation; SQLite is a future swap if measured
@@ -39,7 +39,7 @@ public interface IRunSnapshotStore
     Task<IReadOnlyList<LogLine>> GetLogsAsync(string runId, long sinceSeq, CancellationToken ct);
 
     /// <summary>
-    /// Phase 68 — Roll-call panel data fetch: parse the run's logs into
+    /// Roll-call panel data fetch: parse the run's logs into
     /// per-(nodeId, pin) outgoing port values, most-recent-write-wins
     /// per pair. Each entry's value is the post-redaction DataValue
     /// (matching the live PortValueBadge render). Empty dict when the

@@ -11,14 +11,14 @@ using System.Threading.Tasks;
 namespace Evrizo.Core.Runs
 {
     /// <summary>
-    /// Adapts ONE graph run onto the event-driven envelope (RunRecordSchema.md §9.1): executes the
+    /// Adapts ONE graph run onto the event-driven envelope: executes the
     /// graph, consolidates its node lifecycle, status and scope teardown events into an ordered
-    /// RunLogSchema.md §3.2 stream, derives the summary from ExecutionResult, and saves it
+    /// log stream, derives the summary from ExecutionResult, and saves it
     /// via the supplied IRunSnapshotStore. The consumer supplies the IRunSnapshotStore — production
-    /// uses RunSnapshotStore (RunRecordSchema.md §2); tests use a fake.
+    /// uses RunSnapshotStore; tests use a fake.
     /// </summary>
     /// <remarks>
-    /// This adapter is the sole DESIGN.md §5 exception to "RunRecord is not part of the Graph Execution
+    /// This adapter is the sole exception to "RunRecord is not part of the Graph Execution
     /// API": it consumes IGraphExecutor.Events from the outside, instead of being inserted into the
     /// execution core.
     /// </remarks>
@@ -34,7 +34,7 @@ namespace Evrizo.Core.Runs
         /// <param name="executor">The core's per-run execution object.</param>
         /// <param name="graph">The graph to execute — the same GRF the terminal has open.</param>
         /// <param name="options">
-        /// Run-start options forwarded to the core (KN-STR-18). The recorder never constructs
+        /// Run-start options forwarded to the core. The recorder never constructs
         /// ExecutionOptions itself: an ambient implementation stays the right default when the
         /// caller passes null.
         /// </param>
@@ -47,7 +47,7 @@ namespace Evrizo.Core.Runs
             ExecutionOptions? options, RunInfo info,
             IRunSnapshotStore store, CancellationToken ct)
         {
-            // ---- event subscription (the event API is the recorder's only fan-in, DESIGN.md §11) ----
+            // ---- event subscription (the event API is the recorder's only fan-in) ----
             var logs = new List<LogLine>();
             var gate = new object();
             long seq = 0;
@@ -178,7 +178,7 @@ namespace Evrizo.Core.Runs
                 Result: result?.Result,
                 HasResult: result?.HasResult == true);
 
-            // A run that HAS a terminal outcome must leave a snapshot (SDD §6.7.3), so the save
+            // A run that HAS a terminal outcome must leave a snapshot, so the save
             // is deliberately uncancellable: cancelling `ct` after the graph stops must not
             // orphan a finished result. Only failures of the save itself propagate.
             await store.SaveAsync(record, captured, CancellationToken.None).ConfigureAwait(false);

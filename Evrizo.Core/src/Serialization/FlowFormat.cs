@@ -1,7 +1,7 @@
 namespace Evrizo.Core.Serialization;
 
 /// <summary>
-/// Phase 57 — explicit on-disk format selector for flow files.
+/// Explicit on-disk format selector for flow files.
 /// </summary>
 public enum FlowFormat
 {

@@ -1,18 +1,18 @@
 namespace Evrizo.Core.Validation;
 
 /// <summary>
-/// Phase 74 Phase 28 (doctrine v3 + v4 + v5) — scope-pairing analysis
+/// Scope-pairing analysis
 /// findings. Distinct from format-family <c>FlowDiagnosticCode.GraphScopePair*</c>
 /// which fires on paired-code JSON safety (orphan closesScope / capability
-/// missing). Scope-pair analysis is data-flow + lexical, doc-flagged for
-/// Phase 29 to promote to <c>GraphScopePair*</c> shared codes once the
+/// missing). Scope-pair analysis is data-flow + lexical, doc-flagged
+/// to be promoted to <c>GraphScopePair*</c> shared codes once the
 /// analysis has stability across a release cycle.
 ///
-/// Tier alignment per Theme 05:
-///   - Pair-shape findings (T4 narrow-waist — agent can fix without reading
+/// Tier alignment:
+///   - Pair-shape findings (agent can fix without reading
 ///     doctrine): UnpairedScopeBegin, UnpairedScopeEnd, ScopeIdCollision,
 ///     DuplicateScopeEnd
-///   - Structural findings (T5 0.5-reaction — agent MAY need doctrine context):
+///   - Structural findings (agent MAY need doctrine context):
 ///     ScopeRegionNotAllOf, ScopeRegionUnguaranteedOutput, ScopeRegionEscapes,
 ///     ScopeRegionExternalInput, ScopeRegionUnsafePolicy, ScopeEndNotReached
 /// </summary>
@@ -27,7 +27,7 @@ public enum ScopeFindingKind
     /// <summary>Two scope-begin nodes share scopeId.</summary>
     ScopeIdCollision = 2,
 
-    /// <summary>Two scope-end nodes reference the same scopeId. Error per Phase 28 charter.</summary>
+    /// <summary>Two scope-end nodes reference the same scopeId. Error.</summary>
     DuplicateScopeEnd = 3,
 
     /// <summary>Region contains non-AllOf member nodes (scope is AllOf-only).</summary>
@@ -48,24 +48,21 @@ public enum ScopeFindingKind
     /// <summary>Public semantic finding for GraphScopePairClosesMissing when scope-end consumers returns 0.</summary>
     ScopeEndNotReached = 9,
 
-    // Phase 29 commit 2 — three tightenings added at T4/T5 halfway point per Phase 28 inventory.
-    // Refs: graph-validation.md#invariant-list, graph-disposition.md#what-is-banned
-
-    /// <summary>T4 — scope-begin node sits inside a YF iterate/loop body. Source-level prohibitive: producing scopeId per-iteration + the close-on-disposition wave-not-consumed gate compose poorly. WireError on begin and end.</summary>
+    /// <summary>scope-begin node sits inside a YF iterate/loop body. Source-level prohibitive: producing scopeId per-iteration + the close-on-disposition wave-not-consumed gate compose poorly. WireError on begin and end.</summary>
     ScopeBeginInLoop = 10,
 
-    /// <summary>T4 — scope-end node sits inside a YF iterate/loop body. Same prohibitive as ScopeBeginInLoop; error fires on the closure node.</summary>
+    /// <summary>scope-end node sits inside a YF iterate/loop body. Same prohibitive as ScopeBeginInLoop; error fires on the closure node.</summary>
     ScopeEndInLoop = 11,
 
-    /// <summary>T4 — scope-begin node is downstream of a YF If node whose predicate is non-constant (data-dependent). Begin may not execute on every path; WaveDrainPolicy semantics for exactly-once disposition are not guaranteed.</summary>
+    /// <summary>scope-begin node is downstream of a YF If node whose predicate is non-constant (data-dependent). Begin may not execute on every path; WaveDrainPolicy semantics for exactly-once disposition are not guaranteed.</summary>
     ScopeBeginInBranch = 12,
 
-    /// <summary>T4 — scope-end node is downstream of a YF If non-constant predicate. Same as ScopeBeginInBranch but at the closure node.</summary>
+    /// <summary>scope-end node is downstream of a YF If non-constant predicate. Same as ScopeBeginInBranch but at the closure node.</summary>
     ScopeEndInBranch = 13,
 
-    /// <summary>T5 — scope region may not cross a loop-back-edge boundary. Data-flow check: AllOf member is reachable from both inside AND outside the loop region (cross-iteration dataflow).</summary>
+    /// <summary>scope region may not cross a loop-back-edge boundary. Data-flow check: AllOf member is reachable from both inside AND outside the loop region (cross-iteration dataflow).</summary>
     ScopeBoundaryCrossesLoop = 14,
 
-    /// <summary>T5 — scope-end closes a begin from a different dominating branch context (improper Ferrante-style nesting). Fires when two scope-pairs have interleaved member sets, or when scope-end's predecessor frontier includes nodes unreachable from scope-begin via the AllOf-edge subgraph.</summary>
+    /// <summary>scope-end closes a begin from a different dominating branch context (improper Ferrante-style nesting). Fires when two scope-pairs have interleaved member sets, or when scope-end's predecessor frontier includes nodes unreachable from scope-begin via the AllOf-edge subgraph.</summary>
     ScopeImproperNesting = 15,
 }

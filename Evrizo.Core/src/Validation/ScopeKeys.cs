@@ -1,7 +1,7 @@
 namespace Evrizo.Core.Validation;
 
 /// <summary>
-/// Phase 74 Phase 28 wiring — reserved data keys for graph-scope-pair semantics.
+/// Reserved data keys for graph-scope-pair semantics.
 ///
 /// Two roles:
 ///   1. <b>Scope-begin marker</b> — nodes with key <c>scopeId</c> present ARE scope-begin.
@@ -14,8 +14,6 @@ namespace Evrizo.Core.Validation;
 ///   - Nodes carrying <c>scopeId</c> MUST declare AllOf join strategy (enforced in <see cref="GraphScopePairRule"/>).
 ///   - Same scopeId may not be carried by two scope-begin nodes (collision → error).
 ///   - Each scopeId must have exactly one matching scope-end (orphan/dup → error).
-///
-/// Refs: architecture.md#sdk-linq-observe-fluent-api, Phase 28 charter (commit f4c395fb).
 /// </summary>
 public static class ScopeKeys
 {

@@ -3,7 +3,7 @@ using System.Buffers;
 namespace Evrizo.Core.Serialization.Yaml;
 
 /// <summary>
-/// Phase 59 — scalar styles used when emitting YAML.
+/// Scalar styles used when emitting YAML.
 /// </summary>
 internal enum YamlScalarStyle
 {
