@@ -16,7 +16,7 @@ internal static class YamlFlowReader
     {
         // The document is UTF-8; checking the .NET string's UTF-16 length would
         // accept documents well past the byte limit.
-        if (System.Text.Encoding.UTF8.GetByteCount(text) > 8 * 1024 * 1024)
+        if (System.Text.Encoding.UTF8.GetByteCount(text) > FlowErrors.MaxDocumentBytes)
         {
             throw FlowErrors.DocumentTooLarge();
         }

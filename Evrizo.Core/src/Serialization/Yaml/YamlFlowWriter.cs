@@ -115,7 +115,7 @@ internal static class YamlFlowWriter
 
         // Enforce the reader's size limit on write too, so Write never emits a
         // document the reader would reject.
-        if (Encoding.UTF8.GetByteCount(text) > 8 * 1024 * 1024)
+        if (Encoding.UTF8.GetByteCount(text) > FlowErrors.MaxDocumentBytes)
         {
             throw FlowErrors.DocumentTooLarge();
         }
