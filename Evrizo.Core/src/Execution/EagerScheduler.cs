@@ -152,8 +152,8 @@ internal sealed partial class EagerScheduler
             if (impl.Timer is { } ts) { _timerNodeIds.Add(n.Id); _timerSpecs[n.Id] = ts; }
             foreach (var rp in impl.RoutingOutputs) _routingOutputs.Add((n.Id, rp));
             foreach (var sp in impl.ScatterOutputs) _scatterOutputs.Add((n.Id, sp));
-            if (impl is IOwnerInlineMerge o0)
-                switch (o0.ResolveMergeMode(n.Parameters))
+            if (impl is IOwnerInlineMerge inlineMerge)
+                switch (inlineMerge.ResolveMergeMode(n.Parameters))
                 {
                     case MergeMode.NonBlocking:
                         _nonBlockingMergeNodeIds.Add(n.Id);
