@@ -90,7 +90,7 @@ public sealed class AgentCliNode : INode
     /// </summary>
     public async Task<NodeResult> ExecuteAsync(NodeExecutionInput input, CancellationToken ct)
     {
-        // 1. Template (the tool) — or a user-supplied custom command — plus validation.
+        // Template (the tool) — or a user-supplied custom command — plus validation.
         var toolName = (input.Param("tool") ?? "codex").Trim();
         AgentCliTemplate template;
         if (toolName == "custom")

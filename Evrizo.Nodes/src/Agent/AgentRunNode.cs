@@ -491,12 +491,12 @@ public sealed class AgentRunNode : INode
             var suppliedWorkingDirectory = input.Payload("workingDirectory")?.ToString();
             var hasInputWorkingDirectory = !string.IsNullOrWhiteSpace(suppliedWorkingDirectory);
             var configuredWorkingDirectory = input.Config.Get("workingDirectory");
-            var workingDirectoryConfigued = hasInputWorkingDirectory || !string.IsNullOrWhiteSpace(configuredWorkingDirectory);
+            var workingDirectoryConfigured = hasInputWorkingDirectory || !string.IsNullOrWhiteSpace(configuredWorkingDirectory);
             
             // A directory is needed whenever an agent tool can use it: the confined shell
             // working directory, or the confined file tools (any fileAccess above none).
             var needsDirectory = allowShell || fileAccess != AgentFileAccess.None;
-            if (needsDirectory && !workingDirectoryConfigued) {
+            if (needsDirectory && !workingDirectoryConfigured) {
                 return NodeResult.Failure(
                     "A working directory is required: the 'workingDirectory' parameter or workingDirectory input " +
                     "(needed for file access or the shell).");
@@ -508,12 +508,12 @@ public sealed class AgentRunNode : INode
                 ? suppliedWorkingDirectory!
                 : configuredWorkingDirectory!;
             
-            if (workingDirectoryConfigued && !Path.IsPathRooted(configuredRawRoot)) {
+            if (workingDirectoryConfigured && !Path.IsPathRooted(configuredRawRoot)) {
                 return NodeResult.Failure(
                     "The configured 'workingDirectory' must be an absolute path.");
             }
             
-            if (workingDirectoryConfigued && !Directory.Exists(configuredRawRoot)) {
+            if (workingDirectoryConfigured && !Directory.Exists(configuredRawRoot)) {
                 return NodeResult.Failure(
                     $"A configured 'workingDirectory' does not exist as a directory: {configuredRawRoot}.");
             }
@@ -521,7 +521,7 @@ public sealed class AgentRunNode : INode
             // Symlink-or-reparse-target-directory aliasing is not rejected here — it is
             // harmless to add, but FullPath (the root canonicalisation this line applies)
             // does not normalise reparse points. Kept for faithfulness to the CLI shell node.
-            workspace = workingDirectoryConfigued ? Path.GetFullPath(configuredRawRoot) : null;
+            workspace = workingDirectoryConfigured ? Path.GetFullPath(configuredRawRoot) : null;
         }
         catch (ArgumentException ex)
         {
@@ -763,9 +763,7 @@ public sealed class AgentRunNode : INode
             };
         }
 
-        var output = NodeResult.Of(outputs);
-
-        return output with
+        return NodeResult.Of(outputs) with
         {
             Warnings = [logReason]
         };

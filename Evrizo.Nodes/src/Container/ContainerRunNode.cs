@@ -112,10 +112,10 @@ public sealed class ContainerRunNode(
             return NodeResult.Failure($"timeoutSeconds too large (max {2_147_483})");
         }
 
-        string foeText = (input.Param("failOnNonZeroExit") ?? "true").Trim();
-        if (!bool.TryParse(foeText, out bool failOnNonZeroExit))
+        string failOnNonZeroExitText = (input.Param("failOnNonZeroExit") ?? "true").Trim();
+        if (!bool.TryParse(failOnNonZeroExitText, out bool failOnNonZeroExit))
         {
-            return NodeResult.Failure("failOnNonZeroExit must be 'true' or 'false', got '" + foeText + "'");
+            return NodeResult.Failure("failOnNonZeroExit must be 'true' or 'false', got '" + failOnNonZeroExitText + "'");
         }
 
         if (!TryParsePositiveInt(input.Param("maxDepth") ?? "3", "maxDepth", out int maxDepth, out string depthError))
@@ -233,7 +233,7 @@ public sealed class ContainerRunNode(
             "--name", name,
             "--cidfile", cidFile,
             "--env-file", envFile,
-            "-v", flowPath + ":/flow/inner.knodrflow:ro",
+            "-v", flowPath + ":" + InnerFlowMount + ":ro",
         };
 
         foreach ((string host, string container, bool readOnly) in mounts)

@@ -8,7 +8,7 @@ using Evrizo.Nodes.Internal;
 /// <summary>
 /// Starts a docker/podman ANCHOR container whose teardown is guaranteed by the paired
 /// container.service.stop node: the live handle is bound to the scope and released on every
-/// frame exit path (normal / error / halt) by the executor. Emits the container id on out. P32 pack.
+/// frame exit path (normal / error / halt) by the executor. Emits the container id on out.
 /// </summary>
 public sealed class ContainerServiceStartNode : INode, INonReplayable
 {
@@ -22,7 +22,7 @@ public sealed class ContainerServiceStartNode : INode, INonReplayable
     private static readonly IReadOnlyList<string> ReadyProbes = new[] { "none", "healthcheck", "tcp", "http", "command" };
     private static readonly IReadOnlyList<string> KillStrategies = new[] { "graceful", "force" };
 
-    // Evrizo-owned flags that cannot be smuggled through extraArgs (ADR-0008 CM-7).
+    // Evrizo-owned flags that cannot be smuggled through extraArgs.
     private static readonly IReadOnlySet<string> ReservedFlags =
         new HashSet<string>(StringComparer.Ordinal)
         {
@@ -137,23 +137,23 @@ public sealed class ContainerServiceStartNode : INode, INonReplayable
         if (!KillStrategies.Contains(killStrategy))
             return NodeResult.Failure($"killStrategy must be 'graceful' or 'force', got '{killStrategy}'");
 
-        if (!TryParseNonNegativeInt(input.Param("graceSeconds"), "graceSeconds", out var graceSeconds, out var gerr))
-            return NodeResult.Failure(gerr);
+        if (!TryParseNonNegativeInt(input.Param("graceSeconds"), "graceSeconds", out var graceSeconds, out var graceError))
+            return NodeResult.Failure(graceError);
         if (graceSeconds > MaxSeconds)
             return NodeResult.Failure($"graceSeconds too large (max {MaxSeconds})");
 
-        if (!TryParseNonNegativeInt(input.Param("readyTimeoutSeconds"), "readyTimeoutSeconds", out var readyTimeoutSeconds, out var rterr))
-            return NodeResult.Failure(rterr);
+        if (!TryParseNonNegativeInt(input.Param("readyTimeoutSeconds"), "readyTimeoutSeconds", out var readyTimeoutSeconds, out var readyTimeoutError))
+            return NodeResult.Failure(readyTimeoutError);
         if (readyTimeoutSeconds > MaxSeconds)
             return NodeResult.Failure($"readyTimeoutSeconds too large (max {MaxSeconds})");
 
-        if (!TryParseNonNegativeInt(input.Param("readyIntervalSeconds"), "readyIntervalSeconds", out var readyIntervalSeconds, out var riterr))
-            return NodeResult.Failure(riterr);
+        if (!TryParseNonNegativeInt(input.Param("readyIntervalSeconds"), "readyIntervalSeconds", out var readyIntervalSeconds, out var readyIntervalError))
+            return NodeResult.Failure(readyIntervalError);
         if (readyIntervalSeconds > MaxSeconds)
             return NodeResult.Failure($"readyIntervalSeconds too large (max {MaxSeconds})");
 
-        if (!TryParseNonNegativeInt(input.Param("startTimeoutSeconds"), "startTimeoutSeconds", out var startTimeoutSeconds, out var sterr))
-            return NodeResult.Failure(sterr);
+        if (!TryParseNonNegativeInt(input.Param("startTimeoutSeconds"), "startTimeoutSeconds", out var startTimeoutSeconds, out var startTimeoutError))
+            return NodeResult.Failure(startTimeoutError);
         if (startTimeoutSeconds > MaxSeconds)
             return NodeResult.Failure($"startTimeoutSeconds too large (max {MaxSeconds})");
 
@@ -199,7 +199,7 @@ public sealed class ContainerServiceStartNode : INode, INonReplayable
             : new Dictionary<string, string>(envMap, StringComparer.Ordinal);
 
         // Env entries flow into a line-based --env-file, so a newline/control character in a name
-        // or resolved secret value would split into an unintended KEY=value (CM-2/CM-4). Reject it
+        // or resolved secret value would split into an unintended KEY=value. Reject it
         // naming the KEY only -- never the value (a secret must not surface through the error).
         foreach (var (envKey, envVal) in env)
         {
@@ -245,7 +245,7 @@ public sealed class ContainerServiceStartNode : INode, INonReplayable
                 network, workingDirectory, extraArgs, image, command, commandArgs);
             var request = new ProcessRequest(runtime, argv, Environment: null, WorkingDirectory: "",
                 TimeoutMilliseconds: startTimeoutSecondsLocal * 1000,
-                MaxOutputBytes: 10 * 1024 * 1024);
+                MaxOutputBytes: ProcessCapture.MaxCaptureBytes);
 
             ProcessResult result;
             try
@@ -284,7 +284,7 @@ public sealed class ContainerServiceStartNode : INode, INonReplayable
                     var inspect = new ProcessRequest(runtime,
                         new[] { "inspect", "-f", "{{.Id}}", name }, Environment: null, WorkingDirectory: "",
                         TimeoutMilliseconds: startTimeoutSecondsLocal * 1000,
-                        MaxOutputBytes: 10 * 1024 * 1024);
+                        MaxOutputBytes: ProcessCapture.MaxCaptureBytes);
                     var inspectResult = await _runner.RunAsync(inspect, ct).ConfigureAwait(false);
                     // A non-zero inspect exit is treated as empty output, so it fails
                     // IsContainerId and yields "container id not recorded".
@@ -342,7 +342,7 @@ public sealed class ContainerServiceStartNode : INode, INonReplayable
             // no-op. On any failure path, do a best-effort graceful stop + rm -f ourselves so an id
             // we captured from a successful `run -d` (or the inspect recovery) never leaks a live
             // container. Idempotent: a repeat of whichever teardown won (e.g. stop already released
-            // it) is just a 'no such container' that ReapAsync swallows (VS9).
+            // it) is just a 'no such container' that ReapAsync swallows.
             if (!started)
                 await ContainerSupport.ReapAsync(runtime, containerId, name, _runner, CancellationToken.None).ConfigureAwait(false);
 

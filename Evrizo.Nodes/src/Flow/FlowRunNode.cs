@@ -130,8 +130,8 @@ public sealed class FlowRunNode : INode
     /// <summary>Explicit <c>evrizoPath</c> wins, then the running evrizo executable (<see cref="Environment.ProcessPath"/>), then PATH.</summary>
     private string ResolveExecutable(string? evrizoPath)
     {
-        var explicit_ = (evrizoPath ?? "").Trim();
-        if (explicit_.Length > 0) { return explicit_; }
+        var explicitPath = (evrizoPath ?? "").Trim();
+        if (explicitPath.Length > 0) { return explicitPath; }
         var self = _processPath();
         if (!string.IsNullOrEmpty(self))
         {

@@ -384,7 +384,7 @@ public sealed class GitRemoteNode : INode
             Environment: env!,
             StandardInput: "",
             TimeoutMilliseconds: timeoutSeconds * 1000,
-            MaxOutputBytes: 10 * 1024 * 1024);
+            MaxOutputBytes: ProcessCapture.MaxCaptureBytes);
 
         ProcessResult result;
         try

@@ -42,11 +42,11 @@ internal static class SubflowDepth
         if (!TryReadDepth(ambientEnv, ownDepthVar, out var ownCurrent, out error))
             return false;
         // A cap of zero is allowed and makes the check below fail immediately.
-        if (!TryReadOptionalDepth(ambientEnv, ownMaxDepthVar, out var ambientdValue, out error))
+        if (!TryReadOptionalDepth(ambientEnv, ownMaxDepthVar, out var ownAmbientMax, out error))
             return false;
         if (!TryReadDepth(ambientEnv, otherDepthVar, out var otherCurrent, out error))
             return false;
-        if (!TryReadOptionalDepth(ambientEnv, otherMaxDepthVar, out var otherAmbientdValue, out error))
+        if (!TryReadOptionalDepth(ambientEnv, otherMaxDepthVar, out var otherAmbientMax, out error))
             return false;
 
         // A mixed-kind chain is bounded by whichever kind is more deeply nested — not the sum — so it
@@ -54,7 +54,7 @@ internal static class SubflowDepth
         var deepest = Math.Max(ownCurrent, otherCurrent);
         // Clamp rather than override — otherwise a nested level (which always receives the ambient cap)
         // could raise the limit above what the outermost caller asked for.
-        var maxDepth = ambientdValue is { } a ? Math.Min(maxDepthParam, a) : maxDepthParam;
+        var maxDepth = ownAmbientMax is { } a ? Math.Min(maxDepthParam, a) : maxDepthParam;
 
         // ">=" means a cap of N allows depths 0 through N-1 to spawn a child; the child receives
         // depth+1.
@@ -77,7 +77,7 @@ internal static class SubflowDepth
             entries[otherDepthVar] = otherCurrent.ToString(CultureInfo.InvariantCulture);
         // No min/max clamp here, unlike this kind's own cap above (which this node may
         // tighten) — this only propagates a value already ambient, never revised upward.
-        if (otherAmbientdValue is { } o)
+        if (otherAmbientMax is { } o)
             entries[otherMaxDepthVar] = o.ToString(CultureInfo.InvariantCulture);
 
         propagated = entries;

@@ -111,7 +111,7 @@ public sealed class LlmNode : INode
         // Upper temperature bound for this provider, passed to TryParseTemperature as maxBound: 2
         // for OpenAI and Ollama, 1 for Anthropic. A blank temperature still yields null, leaving
         // the choice to the provider.
-        double defaultTemperature;
+        double maxTemperature;
         switch (providerName)
         {
             case "openai":
@@ -119,21 +119,21 @@ public sealed class LlmNode : INode
                 defaultBaseUrl = "https://api.openai.com/v1";
                 needsKey = true;
                 supportsStructuredOutput = true;
-                defaultTemperature = 2;
+                maxTemperature = 2;
                 break;
             case "anthropic":
                 protocol = LlmProtocol.AnthropicMessages;
                 defaultBaseUrl = "https://api.anthropic.com/v1";
                 needsKey = true;
                 supportsStructuredOutput = false;
-                defaultTemperature = 1;
+                maxTemperature = 1;
                 break;
             case "ollama":
                 protocol = LlmProtocol.OllamaChat;
                 defaultBaseUrl = "http://localhost:11434";
                 needsKey = false;
                 supportsStructuredOutput = true;
-                defaultTemperature = 2;
+                maxTemperature = 2;
                 break;
             default:
                 // Reports the normalized name, so " OpenAI2 " is shown as 'openai2'.
@@ -156,7 +156,7 @@ public sealed class LlmNode : INode
         // May be null or blank; unlike userPrompt it is not required.
         var systemPrompt = LlmSupport.PromptInput(input, "systemPrompt");
 
-        if (!LlmSupport.TryParseTemperature(input.Param("temperature"), defaultTemperature, out var temperature, out var tempError))
+        if (!LlmSupport.TryParseTemperature(input.Param("temperature"), maxTemperature, out var temperature, out var tempError))
         {
             return NodeResult.Failure(tempError);
         }

@@ -143,7 +143,7 @@ public sealed class ScriptNode : INode
             Environment: environment,
             StandardInput: stdin,
             TimeoutMilliseconds: timeoutSeconds * 1000,
-            MaxOutputBytes: 10 * 1024 * 1024,
+            MaxOutputBytes: ProcessCapture.MaxCaptureBytes,
             TreatCancellationAsSuccess: true);
 
         ProcessResult result;

@@ -118,7 +118,7 @@ public sealed class ShellNode : INode
             Environment: environment,
             StandardInput: stdin,
             TimeoutMilliseconds: timeoutSeconds * 1000,
-            MaxOutputBytes: 10 * 1024 * 1024,
+            MaxOutputBytes: ProcessCapture.MaxCaptureBytes,
             TreatCancellationAsSuccess: true);
 
         ProcessResult result;

@@ -124,8 +124,7 @@ public sealed class GitTriggerNode : ITriggerSource
 
         // A fresh install id per run lets Uninstall remove only the hooks this run placed, even
         // when the same node id runs again.
-        var instance = Guid.NewGuid();
-        var installId = instance.ToString();
+        var installId = Guid.NewGuid().ToString();
 
         // Port 0 = OS-chosen ephemeral. To know the number to embed in hooks we
         // bind a throwaway listener (which reveals it), close it, then bind the
