@@ -39,23 +39,23 @@ public sealed class DebugTools
     [Description("Execute one node in isolation with the supplied input-port values; returns its outputs/error.")]
     public async Task<NodeResultDto> RunNode([Description("Path to a .knodrflow; relative paths resolve against the base directory, absolute paths may be anywhere.")] string path, [Description("The node id to run.")] string nodeId, [Description("Optional input-port values: { port: value }.")] IReadOnlyDictionary<string, string>? inputs = null, CancellationToken ct = default(CancellationToken))
     {
-        var s = await this._flows.LoadAsync(path, ct);
-        var result = s.Document;
-        var diag = s.Diagnostic;
-        if (result == null)
+        var loaded = await this._flows.LoadAsync(path, ct);
+        var doc = loaded.Document;
+        var diag = loaded.Diagnostic;
+        if (doc == null)
         {
             throw new McpException(diag.Message);
         }
 
         // Missing inputs mean an empty map, so the node runs with no supplied port values.
         Dictionary<string, object?> inputDict = ((inputs != null) ? inputs.ToDictionary((KeyValuePair<string, string> kv) => kv.Key, (KeyValuePair<string, string> kv) => (object?)kv.Value) : new Dictionary<string, object?>());
-        ExecutionOptions options2 = ExecutionOptions.Default with
+        ExecutionOptions options = ExecutionOptions.Default with
         {
-            Variables = new DictionaryVariableSource(result.Variables)
+            Variables = new DictionaryVariableSource(doc.Variables)
         };
         try
         {
-            var r = await this._debug.RunSingleAsync(nodeId, result.Graph, options2, inputDict, ct);
+            var r = await this._debug.RunSingleAsync(nodeId, doc.Graph, options, inputDict, ct);
             return this.Map(r);
         }
         catch (Exception ex) when (ex is not OperationCanceledException && ex is not McpException)
