@@ -8,17 +8,17 @@ namespace Evrizo.Cli;
 
 /// <summary>
 /// The CLI's concrete <see cref="ISharedServerLauncher"/>: spawns a resident
-/// daemon by re-invoking the SAME Evrizo build in <c>mcp --http</c> mode (ADR-0034). Because
+/// daemon by re-invoking the SAME Evrizo build in <c>mcp --http</c> mode. Because
 /// the child is this assembly, it serves the identical tool surface an MCP client sees —
 /// one implementation, not a second server. The detach mechanics live in
 /// <see cref="DetachedProcessLauncher"/> (shared with the desktop, which reuses this same
-/// <c>mcp --http</c> daemon rather than serving HTTP itself — ADR-0043). This type owns
+/// <c>mcp --http</c> daemon rather than serving HTTP itself). This type owns
 /// only the CLI-specific argument assembly.
 /// </summary>
 internal sealed class EvrizoServerLauncher : ISharedServerLauncher
 {
     /// <summary>
-    /// The daemon's idle auto-shutdown window (ADR-0034 G5) — "2h", passed to the child as
+    /// The daemon's idle auto-shutdown window — "2h", passed to the child as
     /// <c>--idle-timeout</c> so an unused daemon ends itself.
     /// </summary>
     public const string IdleTimeout = "2h";

@@ -4,7 +4,7 @@ using Evrizo.Core.Serialization;
 namespace Evrizo.Cli.IO;
 
 /// <summary>
-/// Reads a flow file from disk and deserializes it (contract 000a §3.1). File existence is an exit-3 concern checked by the
+/// Reads a flow file from disk and deserializes it. File existence is an exit-3 concern checked by the
 /// command itself; this throws <see cref="FlowFormatException"/> for content the graph serializer rejects.
 /// </summary>
 internal sealed class FlowLoader

@@ -4,7 +4,7 @@ namespace Evrizo.Cli.Output;
 
 /// <summary>
 /// Wire DTOs for the <c>node catalog</c> / <c>node manifest</c> commands' <c>--json</c>
-/// output (ADR-0027 §3). Each mirrors the corresponding <c>App.Contracts.Api.NodeSchemaDto</c>
+/// output. Each mirrors the corresponding <c>App.Contracts.Api.NodeSchemaDto</c>
 /// etc. property-for-property so the parity test can prove the CLI's vocabulary matches the
 /// desktop's <c>GET /v1/nodes</c> shape — bounded local duplication (~30 lines), named so a
 /// change to either surface is an obvious hand-edit of both, exactly like
