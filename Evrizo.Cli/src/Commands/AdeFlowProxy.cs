@@ -108,14 +108,14 @@ internal static class AdeFlowProxy
             if (!string.IsNullOrEmpty(reply.Error))
             {
                 WriteError(io, opts.Format, reply.Error);
-                return 1;
+                return ExitCodes.RuntimeError;
             }
 
             FlowRunView? run = reply.FlowRun;
             if (run is null)
             {
                 WriteError(io, opts.Format, "Empty flow run reply from ADE host.");
-                return 1;
+                return ExitCodes.RuntimeError;
             }
 
             return RenderRun(io, opts.Format, run, opts.Async);
@@ -128,7 +128,7 @@ internal static class AdeFlowProxy
                 ? "execution timed out"
                 : "execution aborted";
             WriteError(io, opts.Format, message);
-            return 1;
+            return ExitCodes.RuntimeError;
         }
         catch (Exception ex) when (ex is HttpRequestException or IOException)
         {
@@ -151,7 +151,7 @@ internal static class AdeFlowProxy
                 io.Out.WriteLine($"started {run.RunId} ({run.FlowName})");
             }
 
-            return 0;
+            return ExitCodes.Success;
         }
 
         // Only the exact state "succeeded" counts as success; any other state exits with 1.
@@ -182,7 +182,7 @@ internal static class AdeFlowProxy
                 null,
                 result);
             io.Out.Write(CliJson.Serialize(dto));
-            return succeeded ? 0 : 1;
+            return succeeded ? ExitCodes.Success : ExitCodes.RuntimeError;
         }
 
         if (succeeded)
@@ -195,11 +195,11 @@ internal static class AdeFlowProxy
             // The result goes to stdout and the status line to the log, keeping stdout limited to
             // the flow result.
             io.Log.Information("✓ {FlowName} ({ElapsedMs}ms, via ADE host)", run.FlowName, run.ElapsedMs ?? 0);
-            return 0;
+            return ExitCodes.Success;
         }
 
         io.Error.WriteLine($"✗ {run.FailedNodeId}: {run.Error}");
-        return 1;
+        return ExitCodes.RuntimeError;
     }
 
     private static void WriteError(CliIo io, OutputFormat format, string message)

@@ -6,7 +6,7 @@ using Evrizo.Core.Serialization;
 namespace Evrizo.Cli.Commands;
 
 /// <summary>
-/// `evrizo convert` (contract 000l §5.16): converts a flow file between JSON and YAML (R2), preserving the
+/// `evrizo convert`: converts a flow file between JSON and YAML, preserving the
 /// document — every node's `contract`/`generated` node-block pins and the whole nodeLibrary survive the
 /// round-trip (the graph serializer keeps the bag verbatim). The write goes through a sibling temp file then
 /// an atomic move, so a crash can't leave a half-written flow behind. Same-format conversion is a no-op.
@@ -34,7 +34,7 @@ internal sealed class ConvertCommandHandler
         if (!File.Exists(filePath))
         {
             Report(io, format, converted: false, from: null, target, error: $"file not found: {filePath}");
-            return 3;
+            return ExitCodes.UnknownFile;
         }
 
         FlowDocument document;
@@ -45,14 +45,14 @@ internal sealed class ConvertCommandHandler
         catch (FlowFormatException exception)
         {
             Report(io, format, converted: false, from: null, target, error: exception.Message);
-            return 2;
+            return ExitCodes.Invalid;
         }
 
         // The file is left untouched when it already has the target format.
         if (document.Format == target)
         {
             Report(io, format, converted: false, document.Format, target, error: null);
-            return 0;
+            return ExitCodes.Success;
         }
 
         var bytes = Utf8NoBom.GetBytes(serializer.Serialize(document with { Format = target }));
@@ -78,7 +78,7 @@ internal sealed class ConvertCommandHandler
         }
 
         Report(io, format, converted: true, document.Format, target, error: null);
-        return 0;
+        return ExitCodes.Success;
     }
 
     private static void Report(CliIo io, OutputFormat format, bool converted, FlowFormat? from, FlowFormat target, string? error)

@@ -21,17 +21,17 @@ internal sealed class DoctorCommandHandler
         if (filePath is not null)
         {
             // A missing file exits 3 and a malformed file exits 2, so callers can tell them apart.
-            if (!File.Exists(filePath)) return Fail(io, format, "file not found: " + filePath, 3);
+            if (!File.Exists(filePath)) return Fail(io, format, "file not found: " + filePath, ExitCodes.UnknownFile);
             try { doc = _loader.Load(filePath); }
-            catch (Evrizo.Core.Serialization.FlowFormatException ex) { return Fail(io, format, ex.Message, 2); }
+            catch (Evrizo.Core.Serialization.FlowFormatException ex) { return Fail(io, format, ex.Message, ExitCodes.Invalid); }
         }
 
         Core.Execution.IVariableSource vars;
         // The flow file's own variables form the base. With no file, the base is an empty
         // dictionary and only the command-line and vars-file inputs count.
         try { vars = VariableComposer.Compose(doc?.Variables ?? new Dictionary<string, string>(), var, varsFile); }
-        catch (FileNotFoundException) { return Fail(io, format, "vars file not found: " + varsFile, 3); }
-        catch (Input.VariableParseException ex) { return Fail(io, format, ex.Message, 2); }
+        catch (FileNotFoundException) { return Fail(io, format, "vars file not found: " + varsFile, ExitCodes.UnknownFile); }
+        catch (Input.VariableParseException ex) { return Fail(io, format, ex.Message, ExitCodes.Invalid); }
 
         // Timeout and the deep flag are passed to the doctor as they are. Cancellation surfaces as
         // an exception from here, not as an exit code.
@@ -60,8 +60,8 @@ internal sealed class DoctorCommandHandler
             string node = c.NodeId is null ? "" : " [" + c.NodeId + "]";
             io.Error.WriteLine($"{Glyph(c.Status)} {c.Category} {c.Subject}{node}: {c.Detail}");
         }
-        int ok0 = checks.Count(c => c.Status == DoctorStatus.Ok), w = checks.Count(c => c.Status == DoctorStatus.Warning), f = checks.Count(c => c.Status == DoctorStatus.Failed);
-        io.Out.WriteLine($"doctor: {ok0} ok, {w} warning, {f} failed");
+        int okCount = checks.Count(c => c.Status == DoctorStatus.Ok), w = checks.Count(c => c.Status == DoctorStatus.Warning), f = checks.Count(c => c.Status == DoctorStatus.Failed);
+        io.Out.WriteLine($"doctor: {okCount} ok, {w} warning, {f} failed");
     }
 
     /// <summary>

@@ -4,7 +4,7 @@ using Evrizo.Core.Abstractions;
 namespace Evrizo.Cli.Commands;
 
 /// <summary>
-/// The <c>evrizo flows</c> command (T31) — project flow discovery and single-flow contracts.
+/// The <c>evrizo flows</c> command — project flow discovery and single-flow contracts.
 /// Lets an agent CWD at a project repo discover runnable flows and their inputs without reading YAML.
 /// </summary>
 internal sealed class FlowsCommandHandler
@@ -110,7 +110,7 @@ connections:
         if (showSchema)
         {
             io.Out.WriteLine(YamlSchemaReference);
-            return 0;
+            return ExitCodes.Success;
         }
 
         if (!string.IsNullOrWhiteSpace(filePath))
@@ -129,7 +129,7 @@ connections:
             io.Error.WriteLine("project directory not found: " + error);
             // Exit code 3 means a missing directory or file, 2 means a flow that could not be
             // parsed, and 0 means success.
-            return 3;
+            return ExitCodes.UnknownFile;
         }
 
         var flows = ScanFlows(root).Select(path => Summarize(root, path)).ToList();
@@ -138,13 +138,13 @@ connections:
         if (format == OutputFormat.Json)
         {
             io.Out.Write(CliJson.Serialize(flows));
-            return 0;
+            return ExitCodes.Success;
         }
 
         if (flows.Count == 0)
         {
             io.Out.WriteLine("No project flows found.");
-            return 0;
+            return ExitCodes.Success;
         }
 
         foreach (var flow in flows)
@@ -157,7 +157,7 @@ connections:
             io.Out.WriteLine($"{flow.Path}{description}{inputs}{invalid}");
         }
 
-        return 0;
+        return ExitCodes.Success;
     }
 
     private int ExecuteDescribe(string filePath, string? projectRoot, OutputFormat format, CliIo io)
@@ -166,7 +166,7 @@ connections:
         if (error is not null)
         {
             io.Error.WriteLine("project directory not found: " + error);
-            return 3;
+            return ExitCodes.UnknownFile;
         }
 
         // Same resolution rule as run/validate: relative to the project root, not the process CWD.
@@ -174,7 +174,7 @@ connections:
         if (!System.IO.File.Exists(resolved))
         {
             io.Error.WriteLine("file not found: " + filePath);
-            return 3;
+            return ExitCodes.UnknownFile;
         }
 
         Evrizo.Core.Serialization.FlowDocument document;
@@ -187,7 +187,7 @@ connections:
             io.Error.WriteLine(ex.Message);
             // Only format errors are caught here. An IO failure while loading propagates, unlike
             // in the listing path.
-            return 2;
+            return ExitCodes.Invalid;
         }
 
         var displayPath = DisplayPath(root, resolved, filePath);
@@ -195,11 +195,11 @@ connections:
         if (format == OutputFormat.Json)
         {
             io.Out.Write(CliJson.Serialize(contract));
-            return 0;
+            return ExitCodes.Success;
         }
 
         WriteHumanContract(contract, io.Out);
-        return 0;
+        return ExitCodes.Success;
     }
 
     private FlowSummaryDto Summarize(string root, string fullPath)

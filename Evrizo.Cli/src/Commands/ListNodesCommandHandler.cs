@@ -29,6 +29,6 @@ internal sealed class ListNodesCommandHandler
         }
         // Always 0, even when no node matches. An empty match gives an empty JSON list or no text
         // lines.
-        return 0;
+        return ExitCodes.Success;
     }
 }

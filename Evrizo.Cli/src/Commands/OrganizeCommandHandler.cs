@@ -22,10 +22,10 @@ internal sealed class OrganizeCommandHandler
 
     public int Execute(string filePath, OutputFormat format, CliIo io)
     {
-        if (!File.Exists(filePath)) { Report(io, format, false, null, "file not found: " + filePath); return 3; }
+        if (!File.Exists(filePath)) { Report(io, format, false, null, "file not found: " + filePath); return ExitCodes.UnknownFile; }
         FlowDocument doc;
         try { doc = _loader.Load(filePath); }
-        catch (FlowFormatException ex) { Report(io, format, false, null, ex.Message); return 2; }
+        catch (FlowFormatException ex) { Report(io, format, false, null, ex.Message); return ExitCodes.Invalid; }
 
         // Moves nodes in place on doc.Graph. The record copy below shares that same Graph, so the
         // serialized output carries the new positions.
@@ -36,7 +36,7 @@ internal sealed class OrganizeCommandHandler
         FlowDocument updated = doc with { Metadata = doc.Metadata with { ModifiedAt = DateTimeOffset.UtcNow } };
         File.WriteAllBytes(filePath, Utf8NoBom.GetBytes(_serializer.Serialize(updated)));
         Report(io, format, true, doc.Graph.Nodes.Count, null);
-        return 0;
+        return ExitCodes.Success;
     }
 
     private static void Report(CliIo io, OutputFormat format, bool organized, int? nodes, string? error)

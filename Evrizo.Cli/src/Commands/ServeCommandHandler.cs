@@ -31,7 +31,7 @@ internal sealed class ServeCommandHandler
             RenderError(io, opts.Format, $"file not found: {opts.FilePath}");
             // Exit codes: 3 for a missing file, 2 for malformed flow or variable input, 1 for I/O,
             // permission or runtime failures, 0 on a normal finish.
-            return 3;
+            return ExitCodes.UnknownFile;
         }
 
         FlowDocument document;
@@ -42,17 +42,17 @@ internal sealed class ServeCommandHandler
         catch (FlowFormatException ex)
         {
             RenderError(io, opts.Format, ex.Message);
-            return 2;
+            return ExitCodes.Invalid;
         }
         catch (InvalidGraphException ex)
         {
             RenderError(io, opts.Format, ex.Message);
-            return 2;
+            return ExitCodes.Invalid;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             RenderError(io, opts.Format, ex.Message);
-            return 1;
+            return ExitCodes.RuntimeError;
         }
 
         IVariableSource variables;
@@ -63,19 +63,19 @@ internal sealed class ServeCommandHandler
         catch (VariableParseException ex)
         {
             RenderError(io, opts.Format, ex.Message);
-            return 2;
+            return ExitCodes.Invalid;
         }
         catch (FileNotFoundException)
         {
             // ComposeVariables throws FileNotFoundException only for the vars file, because the
             // flow file's existence was already checked above.
             RenderError(io, opts.Format, $"vars file not found: {opts.VarsFile}");
-            return 3;
+            return ExitCodes.UnknownFile;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             RenderError(io, opts.Format, ex.Message);
-            return 1;
+            return ExitCodes.RuntimeError;
         }
 
         var hasSources = document.Graph.Nodes.Any(n => _sources.IsSource(n.TypeId));
@@ -105,14 +105,14 @@ internal sealed class ServeCommandHandler
             catch (Exception ex)
             {
                 RenderError(io, opts.Format, ex.Message);
-                return 1;
+                return ExitCodes.RuntimeError;
             }
 
             // With no sources there is nothing to keep the session alive: just drain.
             if (!hasSources)
             {
                 await session.DrainAsync();
-                return 0;
+                return ExitCodes.Success;
             }
 
             // Keep serving until Ctrl-C, or until the session completes on its own.
@@ -140,14 +140,14 @@ internal sealed class ServeCommandHandler
                         // process exits 1 only after in-flight work has settled.
                         await session.DrainAsync();
                         RenderError(io, opts.Format, ex.Message);
-                        return 1;
+                        return ExitCodes.RuntimeError;
                     }
                 }
             }
 
             // Graceful shutdown: drain before disposing.
             await session.DrainAsync();
-            return 0;
+            return ExitCodes.Success;
         }
         finally
         {

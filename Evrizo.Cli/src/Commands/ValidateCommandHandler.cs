@@ -33,7 +33,7 @@ internal sealed class ValidateCommandHandler
         {
             Report(io, format, valid: false, nodes: null, connections: null,
                 [new FlowDiagnostic(DiagnosticSeverity.Error, "LoadError", null, null, $"file not found: {filePath}")]);
-            return 3;
+            return ExitCodes.UnknownFile;
         }
 
         FlowDocument doc;
@@ -46,14 +46,14 @@ internal sealed class ValidateCommandHandler
         {
             Report(io, format, valid: false, nodes: null, connections: null,
                 [new FlowDiagnostic(DiagnosticSeverity.Error, "LoadError", null, null, ex.Message)]);
-            return 2;
+            return ExitCodes.Invalid;
         }
 
         IReadOnlyList<FlowDiagnostic> findings = validator.Validate(doc);
         // Warnings alone never make the file invalid; an empty findings list counts as valid.
         bool valid = !findings.Any(d => d.Severity == DiagnosticSeverity.Error);
         Report(io, format, valid, doc.Graph.Nodes.Count, doc.Graph.Connections.Count, findings);
-        return valid ? 0 : 2;
+        return valid ? ExitCodes.Success : ExitCodes.Invalid;
     }
 
     // `nodes`/`connections` are null when loading failed: no graph exists, and a consumer
