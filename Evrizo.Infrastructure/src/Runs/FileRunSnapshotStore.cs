@@ -9,7 +9,7 @@ namespace Evrizo.Infrastructure.Runs;
 /// </summary>
 public sealed class FileRunSnapshotStore(IFileSystem fs, RunRecordSerializer serializer, string runsRoot) : IRunSnapshotStore
 {
-    /// <summary>Reject any caller-supplied id that could escape the runs root before path combination (C4).</summary>
+    /// <summary>Reject any caller-supplied id that could escape the runs root before path combination.</summary>
     private static string SafeRunId(string runId)
     {
         // Rejects empty, dot segments, separators of both platforms, drive colons, rooted and

@@ -3,7 +3,7 @@ using Evrizo.Core.Abstractions;
 
 namespace Evrizo.Infrastructure.Secrets;
 
-/// <summary>Cross-process lock for secret read-modify-write operations (SC-008).</summary>
+/// <summary>Cross-process lock for secret read-modify-write operations.</summary>
 public sealed class SecretMutationLock : ISecretMutationLock
 {
     /// <summary>
@@ -48,7 +48,7 @@ public sealed class SecretMutationLock : ISecretMutationLock
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
-                // Reusing an existing vault directory is ACCEPTABLE: the SC-008 lock still
+                // Reusing an existing vault directory is ACCEPTABLE: the lock still
                 // serialises within the process, and the lock file below is mode 600.
             }
         }
@@ -76,7 +76,7 @@ public sealed class SecretMutationLock : ISecretMutationLock
                 {
                     // The flock handle's OWN fd mode (the kernel permission check is on the
                     // file's mode; a pre-existing file with broader permissions would
-                    // otherwise keep them - R8-002).
+                    // otherwise keep them).
                     try
                     {
                         File.SetUnixFileMode(_lockPath, UnixFileMode.UserRead | UnixFileMode.UserWrite);
@@ -112,7 +112,7 @@ public sealed class SecretMutationLock : ISecretMutationLock
 
     // A root-run install could leave the lock directory root-owned, failing every later
     // non-root acquisition; verify ownership and return ONE clear, actionable error - NEVER
-    // widen permissions implicitly (R8-002, FR-011 fail-safety).
+    // widen permissions implicitly (fail-safety).
     private static readonly string StatToolPath = ResolveTool("stat");
     /// <summary>
     /// Tools are resolved once to absolute paths where present, so PATH is consulted only when
