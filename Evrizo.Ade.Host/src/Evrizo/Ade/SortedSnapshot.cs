@@ -4,7 +4,7 @@ using DynamicData.Binding;
 
 namespace Evrizo.Ade;
 
-/// <summary>Materialize an already-sorted snapshot without exposing a live Evrizo collection to API serialization.</summary>
+/// <summary>Materialize an already-sorted snapshot without exposing a live DynamicData collection to API serialization.</summary>
 internal static class SortedSnapshot
 {
     public static T[] By<T, TKey>(IEnumerable<T> items, Func<T, TKey> key, IComparer<TKey> comparer)
@@ -13,7 +13,7 @@ internal static class SortedSnapshot
         using SourceList<(T Item, TKey Key, int Index)> sourceItems = new();
         // The key is computed once per item and stored with it.
         sourceItems.AddRange(items.Select((item, index) => (item, key(item), index)));
-        var comparer01 = Comparer<(T Item, TKey Key, int Index)>.Create((left, right) =>
+        var entryComparer = Comparer<(T Item, TKey Key, int Index)>.Create((left, right) =>
         {
             var comparison = comparer.Compare(left.Key, right.Key);
             // Ties on the key fall back to the input position, so items with equal keys keep their
@@ -22,7 +22,7 @@ internal static class SortedSnapshot
         });
         // Bind fills sortedItems when Subscribe runs, so it can be copied right after; the copy
         // into a new array happens before the subscription and source list are disposed.
-        using var subscription = sourceItems.Connect().Sort(comparer01).Bind(out var sortedItems).Subscribe();
+        using var subscription = sourceItems.Connect().Sort(entryComparer).Bind(out var sortedItems).Subscribe();
         return sortedItems.Select(entry => entry.Item).ToArray();
     }
 }
