@@ -192,7 +192,7 @@ public sealed partial class ConnectionDirectory : ISessionProviders
 
     private static ProviderModel[] Merge(ProviderModel[] previous, ModelListing listing, string defaultModel)
     {
-        var marked = previous.ToDictionary(m => m.Id);
+        var known = previous.ToDictionary(m => m.Id);
         var result = new List<ProviderModel>();
         // Duplicate ids in a listing are collapsed with ordinal comparison, so "Model" and "model"
         // stay separate entries.
@@ -200,13 +200,13 @@ public sealed partial class ConnectionDirectory : ISessionProviders
         {
             // A model seen for the first time is marked only when it is the kind's default model;
             // models already known keep their marks.
-            if (!marked.Remove(id, out var current)) current = new(id, id == defaultModel, false, false);
+            if (!known.Remove(id, out var current)) current = new(id, id == defaultModel, false, false);
             result.Add(current with { Missing = false, DisplayName = listing.DisplayNames?.GetValueOrDefault(id), EffortLevels = listing.EffortLevels?.GetValueOrDefault(id) ?? [] });
         }
         // Models the listing no longer returns are kept only when manual or marked; marked ones
         // are flagged missing, while manual ones never are because they were never expected in a
         // listing.
-        result.AddRange(marked.Values.Where(m => m.Manual || m.Marked).Select(m => m with { Missing = !m.Manual, EffortLevels = [] }));
+        result.AddRange(known.Values.Where(m => m.Manual || m.Marked).Select(m => m with { Missing = !m.Manual, EffortLevels = [] }));
         return result.ToArray();
     }
 
@@ -256,11 +256,11 @@ public sealed partial class ConnectionDirectory : ISessionProviders
         {
             var (connection, model) = RequireOffer(choice);
             var kind = ProviderCatalog.Kind(connection.Access.Preset);
-            var (key, envVisible) = ReadCredential(connection, kind);
+            var (key, usedAlternateKey) = ReadCredential(connection, kind);
             // RequiresStoredKey also holds for an environment connection whose variable is no
             // longer set, so the run can report the missing key.
             return new AgentRun(connection.Access, model.Id, model.Context) { Effort = model.ResolveEffort(choice?.Effort), Version = connection.AccessVersion,
-                Key = envVisible ? null : key, RequiresStoredKey = connection.KeySlot != null || (connection.Access.UseEnvironment && !envVisible) };
+                Key = usedAlternateKey ? null : key, RequiresStoredKey = connection.KeySlot != null || (connection.Access.UseEnvironment && !usedAlternateKey) };
         }
     }
 

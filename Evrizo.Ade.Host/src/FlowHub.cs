@@ -290,8 +290,7 @@ public sealed class FlowHub : IFlowHub, IAsyncDisposable
             var variables = BuildVariables(doc.Variables, command.Variables);
             req = new SingleNodeRequest(doc.Graph, nodeId, replay, inputs, prior ?? new Dictionary<(string, string), object?>());
 
-            var captured = handle;
-            handle.Completion = Task.Run(() => RunSingleNodeAsync(captured, req, variables));
+            handle.Completion = Task.Run(() => RunSingleNodeAsync(handle, req, variables));
         }
         Changed?.Invoke();
         return new CommandReply { FlowRun = handle.Snapshot(bp) };

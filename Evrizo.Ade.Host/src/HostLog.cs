@@ -61,11 +61,11 @@ public sealed class HostLog : IAgentDiagnostics, IDisposable
             line.Trim() switch
             {
                 "Session cancelled." => "Session cancelled.",
-                var line2 when line2.StartsWith("Cannot lock session ", StringComparison.Ordinal) =>
+                var trimmed when trimmed.StartsWith("Cannot lock session ", StringComparison.Ordinal) =>
                     "Cannot lock session [details omitted]",
-                var line2 when line2.StartsWith("Select a model with ", StringComparison.Ordinal) =>
+                var trimmed when trimmed.StartsWith("Select a model with ", StringComparison.Ordinal) =>
                     "Select a model [details omitted]",
-                var line2 when line2.StartsWith("Unrecognized command or argument",
+                var trimmed when trimmed.StartsWith("Unrecognized command or argument",
                     StringComparison.Ordinal) => "Unrecognized command or argument [details omitted]",
                 _ => "[unstructured stderr omitted]"
             }));

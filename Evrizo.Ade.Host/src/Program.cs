@@ -119,11 +119,11 @@ public partial class Program {
         // Origin header came from a browser page and is refused before the token is checked.
         if (!LocalEndpoint.AllowsHost(request.Host.Host, request.Host.Port ?? 80)
             || request.Headers.ContainsKey("Origin")) {
-          context.Response.StatusCode = 403;
+          context.Response.StatusCode = StatusCodes.Status403Forbidden;
         } else if (request.Headers.Authorization.Count != 1
             || !LocalEndpoint.AllowsBearer(
               request.Headers.Authorization[0]!, tokenBytes)) {
-          context.Response.StatusCode = 401;
+          context.Response.StatusCode = StatusCodes.Status401Unauthorized;
         } else await next(context);
       });
       var languages = Evrizo.Shared.Ade.AdeLanguage.Supported.Select(l => l.Code).ToArray();

@@ -58,22 +58,22 @@ public sealed class SessionHub: ICoordinatorHost, IAsyncDisposable
     IAgentLauncher agents, ISessionProviders providers,
     Action<string, Exception>? failure = null)
   {
-    var work = new SessionHub(root, storage, agents, providers, failure);
+    var hub = new SessionHub(root, storage, agents, providers, failure);
     var recovered = new List<SessionRuntime>();
     foreach (var saved in storage.ReadSaved())
     {
-      var runtime = work.Add(storage.OpenState(saved));
+      var runtime = hub.Add(storage.OpenState(saved));
       // Save is keyed by runtime, so it runs only after Add has put the runtime in the map.
       if (runtime.PrepareRecovery()) recovered.Add(runtime);
-      work.Save(saved);
+      hub.Save(saved);
     }
     // The catalog's default choice changes live, when a provider reports a
     // model switch or another window commits a new connection. Unlock rounds
     // follow that pointer unless this round asked for something explicit.
-    providers.Changed += work.ProvidersChanged;
+    providers.Changed += hub.ProvidersChanged;
     // Interrupted rounds resume once every saved session is registered.
     foreach (var runtime in recovered) runtime.AdvanceQueuedAsync();
-    return work;
+    return hub;
   }
 
   // The hub drives flows, so a flow keeps running with no window open at all.
@@ -279,19 +279,19 @@ public sealed class SessionHub: ICoordinatorHost, IAsyncDisposable
         {
           // Preserve both visible items: a session can finish and ask for a
           // question before the window has seen either state.
-          var absolute = new List<Attention>();
+          var attentions = new List<Attention>();
           if (s.Question is { } question)
-            absolute.Add(new(s.Project, s.Id, question.Row,
+            attentions.Add(new(s.Project, s.Id, question.Row,
               "permission")
               { FlowPath = s.FlowPath,
                 IsCoordinator = s.Role == "coordinator" });
           // A managed (delegated) session is housekeeping in the coordinator's
           // infrastructure; its end-of-turn never summons the human.
           if (!s.ManagedByCoordinator && s.Finished is { } finished)
-            absolute.Add(finished with
+            attentions.Add(finished with
               { FlowPath = s.FlowPath,
                 IsCoordinator = s.Role == "coordinator" });
-          return absolute;
+          return attentions;
         })
         .Concat(flows?.Waiting() ?? []),
         // Questions and paused flows sort ahead of finished rounds.
@@ -1099,7 +1099,7 @@ public sealed class SessionHub: ICoordinatorHost, IAsyncDisposable
   {
     while (true)
     {
-      long pulse;
+      long seen;
       lock (sync)
       {
         if ((runtime.View.FeedRevision > beforeRev || runtime.View.Error is not null)
@@ -1109,10 +1109,10 @@ public sealed class SessionHub: ICoordinatorHost, IAsyncDisposable
 
         // The revision is captured under the same lock as the check, so a change right after the
         // check wakes WaitAsync at once.
-        pulse = revision;
+        seen = revision;
       }
 
-      await WaitAsync(pulse, ct);
+      await WaitAsync(seen, ct);
     }
   }
   #endregion

@@ -298,8 +298,8 @@ public sealed class SessionRuntime
         // user message saved by the agent has the id derived from this key, the prompt was already
         // accepted, so it is replaced with a continuation instead of being sent twice.
         if (item.Key == uncertainSubmissionKey && lastSavedMessageId is not null
-            && View.AgentId is { } sealedAgent
-            && PromptIdentity.ForKey(sealedAgent, item.Key) == lastSavedMessageId)
+            && View.AgentId is { } agentId
+            && PromptIdentity.ForKey(agentId, item.Key) == lastSavedMessageId)
         {
             lock (gate)
             {
@@ -526,8 +526,8 @@ public sealed class SessionRuntime
             if ((string?)update?["sessionUpdate"] == "user_message" && (string?)update["messageId"] is { } echoed && tickets.Count > 0)
             {
                 if (!awaitingEcho.Remove(echoed)) earlyEcho.Add(echoed);
-                if (View.AgentId is { } sentAgent && lastMessage is { } current
-                    && PromptIdentity.ForKey(sentAgent, current.Key) == echoed) View.Pending.RemoveAll(item => item.Key == current.Key);
+                if (View.AgentId is { } agentId && lastMessage is { } current
+                    && PromptIdentity.ForKey(agentId, current.Key) == echoed) View.Pending.RemoveAll(item => item.Key == current.Key);
             }
             else if ((string?)update?["sessionUpdate"] == "user_message" && (string?)update["messageId"] is { } consumed)
                 awaitingEcho.Remove(consumed);
@@ -543,12 +543,12 @@ public sealed class SessionRuntime
             {
                 // The failed message is cloned under a fresh key, so the retry is a new submission
                 // and not a duplicate of the failed idempotency key.
-                var id = lastMessage is null
+                var retry = lastMessage is null
                     ? null
                     : lastMessage with { Key = Guid.NewGuid().ToString("N"), AlreadyInFeed = true };
                 // Error code -32000 is treated as access denied and also marks the connection as
                 // failed.
-                RememberFailure(id, (int?)update["error"]?["code"] == -32000);
+                RememberFailure(retry, (int?)update["error"]?["code"] == -32000);
             }
             if ((string?)message["method"] == "session/request_permission")
                 ApplyPermissionPolicy();

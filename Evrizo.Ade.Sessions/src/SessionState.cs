@@ -107,13 +107,13 @@ public sealed class SessionState
     {
         // Any import still open is closed before its directory is discarded.
         EndReplay();
-        var imported = Path.Combine(directory, "replaying");
-        FeedImport.Discard(imported);
+        var replaying = Path.Combine(directory, "replaying");
+        FeedImport.Discard(replaying);
         // Discard left something behind, or the path is a link; writing the import through it is
         // refused.
-        if (Path.Exists(imported) || new DirectoryInfo(imported).LinkTarget is not null)
+        if (Path.Exists(replaying) || new DirectoryInfo(replaying).LinkTarget is not null)
             throw new IOException(AdeText.Get("TheHistoryImportDirectoryIsIn"));
-        import = new(imported);
+        import = new(replaying);
         replay = new AcpFeed(import);
     }
 
@@ -179,7 +179,7 @@ public sealed class SessionState
                             // Cleared first, so the updates that follow go to this session's own
                             // fold again.
                             replay = null;
-                            var imported = Path.Combine(directory, "replaying");
+                            var replaying = Path.Combine(directory, "replaying");
                             var history = Path.Combine(directory, "imported");
                             // What this session already recorded follows the imported
                             // history, page by page.
@@ -188,7 +188,7 @@ public sealed class SessionState
                             import!.Complete();
                             // The import is disposed before its directory is moved, and the feed
                             // is reopened on the new path; the old feed is left as it was on disk.
-                            EndReplay(); Directory.Move(imported, history); Feed = new(history);
+                            EndReplay(); Directory.Move(replaying, history); Feed = new(history);
                             // The fold is rebuilt on the new feed, so row indices and the clock
                             // come from the imported history onward.
                             fold = OpenFeed(); View.NeedsReplay = false;

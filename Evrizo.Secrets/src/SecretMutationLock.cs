@@ -53,7 +53,6 @@ public sealed class SecretMutationLock : ISecretMutationLock
         // 5s timeout sets the deadline 5000 ms ahead.
         var deadline = Environment.TickCount64 + (long)_timeout.TotalMilliseconds;
         var delayMs = 10;
-        Exception? last = null;
         while (true)
         {
             try
@@ -79,12 +78,11 @@ public sealed class SecretMutationLock : ISecretMutationLock
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
-                last = ex;
                 // The deadline is checked only after a failed open, so at least one attempt is
                 // always made, even with a zero timeout.
                 if (Environment.TickCount64 >= deadline)
                     throw new SecretStoreException(_lockPath,
-                        $"could not acquire the secret lock within {_timeout.TotalSeconds:0.#}s", last);
+                        $"could not acquire the secret lock within {_timeout.TotalSeconds:0.#}s", ex);
                 // Backoff doubles from 10 ms and caps at 100 ms: sleeps of 10, 20, 40, 80, then
                 // 100 ms until the deadline.
                 Thread.Sleep(Math.Min(delayMs, 100));

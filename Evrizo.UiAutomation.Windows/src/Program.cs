@@ -35,7 +35,7 @@ internal class Program
                 // response written whatever the test outcome.
                 return 2;
             }
-            if (request.SchemaVersion != 2)
+            if (request.SchemaVersion != AutomationProtocol.SchemaVersion)
             {
                 Emit(AutomationInspectResponse.Fail(
                     $"unsupported schemaVersion {request.SchemaVersion} (expected 2)"));
@@ -64,7 +64,7 @@ internal class Program
             Emit(AutomationResponse.Fail("malformed automation request (invalid JSON)"));
             return 2;
         }
-        if (req.SchemaVersion != 2)
+        if (req.SchemaVersion != AutomationProtocol.SchemaVersion)
         {
             Emit(AutomationResponse.Fail(
                 $"unsupported schemaVersion {req.SchemaVersion} (expected 2)"));
@@ -82,11 +82,11 @@ internal class Program
 
         // Math.Max keeps a zero or negative TimeoutMs from creating an already-expired or invalid
         // token; it becomes 1ms.
-        using var cts2 = new CancellationTokenSource(Math.Max(1, req.TimeoutMs));
+        using var timeout = new CancellationTokenSource(Math.Max(1, req.TimeoutMs));
         try
         {
             var interp = new FlaUiInterpreter(req with { Vars = parsed.SeedVars(req.Vars) });
-            var response = await interp.RunAsync(parsed.Commands, cts2.Token);
+            var response = await interp.RunAsync(parsed.Commands, timeout.Token);
             Emit(response);
             return 0;
         }

@@ -213,7 +213,7 @@ public sealed class AgentFrameworkRunner : IAgentRunner
     {
         try
         {
-            var executor = new LocalShellExecutor(new LocalShellExecutorOptions
+            return new LocalShellExecutor(new LocalShellExecutorOptions
             {
                 Mode = options.Mode == AgentShellMode.Stateless ? ShellMode.Stateless : ShellMode.PersistentPowerShell,
                 WorkingDirectory = request.WorkingDirectory,
@@ -225,7 +225,6 @@ public sealed class AgentFrameworkRunner : IAgentRunner
                 Policy = DenyPolicy(options.DenyList),
                 AcknowledgeUnsafe = true,
             });
-            return executor;
         }
         catch (NotSupportedException ex)
         {
