@@ -57,7 +57,7 @@ public partial class MainWindow : Window
 
 	private void OnCloseClick(object? sender, RoutedEventArgs e) => Close();
 
-	// ---- Clipboard shortcuts (SU39) --------------------------------------
+	// ---- Clipboard shortcuts --------------------------------------------
 	// These live on the canvas (not behind the code pane), so we react to the
 	// bubbling keydown rather than KeyBindings — that way a TextEditor caret
 	// add/remove inside code mode keeps its own copy/paste/delete. Selection
@@ -202,7 +202,7 @@ public partial class MainWindow : Window
 		if (DataContext is not ShellViewModel shell)
 			return;
 
-		var handlers = new CompositeDisposable
+		_handlers = new CompositeDisposable
 		{
 			shell.OpenFlow.RegisterHandler(async ctx =>
 			{
@@ -255,7 +255,7 @@ public partial class MainWindow : Window
 				});
 				ctx.SetOutput(file?.TryGetLocalPath());
 			}),
-			// SU60 — the Save & Continue / Discard / Cancel prompt when closing or
+			// The Save & Continue / Discard / Cancel prompt when closing or
 			// switching flows with unsaved changes.
 			shell.ConfirmUnsaved.RegisterHandler(async ctx =>
 				ctx.SetOutput(await PromptUnsavedAsync())),
@@ -276,19 +276,17 @@ public partial class MainWindow : Window
 				await window.ShowDialog(this);
 				ctx.SetOutput(Unit.Default);
 			}),
-			// v0.58 B.1 / v0.62 B.1 — wire the editor's wizard interactions whenever the
+			// Wire the editor's wizard interactions whenever the
 			// editor changes (switching BlueGraph <-> Code mode rebuilds it).
 			shell.WhenAnyValue(s => s.Editor)
 				.Subscribe(WireEditorWizard),
 		};
-
-		_handlers = handlers;
 	}
 
 	/// <summary>
 	/// Wires <see cref="GraphEditorViewModel.ShowWizard"/> — the Node Wizard is a
 	/// modal dialog, shown here and resolved with whether a node was added.
-	/// v0.58 B.1: also wires ShowRunInputs / ShowFlowRunInputs for the run-input dialogs
+	/// Also wires ShowRunInputs / ShowFlowRunInputs for the run-input dialogs
 	/// and CanvasFocusRequested for auto-focus after Add Flow Contract.
 	/// </summary>
 	private void WireEditorWizard(GraphEditorViewModel? editor)
@@ -331,7 +329,7 @@ public partial class MainWindow : Window
 			ctx.SetOutput(await window.ShowDialog<bool>(this));
 		});
 
-		// Spec 58 §6.1: after Add Flow Contract, the canvas should be focusable so
+		// After Add Flow Contract, the canvas should be focusable so
 		// the user can select the new contract nodes immediately.
 		var canvasFocusSubscription = editor.CanvasFocusRequested.Subscribe(_ => NodeCanvas.Focus());
 
@@ -365,7 +363,7 @@ public partial class MainWindow : Window
 			return;
 		}
 
-		// SU64: a single click on the breakpoint gutter toggles the breakpoint and
+		// A single click on the breakpoint gutter toggles the breakpoint and
 		// stops the press reaching Nodify (which would start a marquee selection).
 		if (e.ClickCount == 1
 			&& e.GetCurrentPoint(NodeCanvas).Properties.IsLeftButtonPressed
@@ -406,7 +404,7 @@ public partial class MainWindow : Window
 			.OfType<NodeViewModel>()
 			.FirstOrDefault();
 
-	// ---- v0.62 B.1: close confirmation ------------------------------------
+	// ---- Close confirmation ------------------------------------------
 
 	private async void OnClosing(object? sender, WindowClosingEventArgs e)
 	{
@@ -430,7 +428,7 @@ public partial class MainWindow : Window
 	}
 
 	/// <summary>
-	/// Save &amp; Continue / Discard / Cancel (SU60). Save acts on the active flow.
+	/// Save &amp; Continue / Discard / Cancel. Save acts on the active flow.
 	/// </summary>
 	private System.Threading.Tasks.Task<SaveDiscardCancel> PromptUnsavedAsync()
 	{

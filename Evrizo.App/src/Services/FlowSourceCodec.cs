@@ -6,7 +6,7 @@ using Evrizo.Core.Serialization;
 namespace Evrizo.App.Services;
 
 /// <summary>
-/// Moves a flow between its graph and its source text (KO-U15). Given metadata, graph and
+/// Moves a flow between its graph and its source text. Given metadata, graph and
 /// variables, it produces the document later read back. It delegates to the serializer,
 /// the single home of the format.
 /// </summary>
@@ -51,7 +51,7 @@ public sealed class FlowSourceCodec
     /// <summary>
     /// Read pasted source back into the editor. <paramref name="document"/> carries
     /// the format the text is in, so "what was this saved as" has an answer. When the
-    /// text is UI-omitted (KO-S09) the graph carries no positions and
+    /// text is UI-omitted the graph carries no positions and
     /// <paramref name="laidOut"/> is set so the editor places it with layout.
     /// False with the reason when it will not read in the <i>expected</i> format,
     /// so a YAML graph never appears as JSON.

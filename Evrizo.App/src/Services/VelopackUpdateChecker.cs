@@ -3,7 +3,7 @@ using Velopack;
 namespace Evrizo.App.Services;
 
 /// <summary>
-/// The desktop <see cref="IUpdateChecker"/> (KO-U42) over Velopack. One instance is one
+/// The desktop <see cref="IUpdateChecker"/> over Velopack. One instance is one
 /// check-and-apply cycle: <see cref="CheckForUpdatesAsync"/> asks the feed for a newer
 /// release; <see cref="ApplyUpdatesAndRestart"/> then hands the downloaded package to the
 /// updater, which quits, installs, and relaunches.
