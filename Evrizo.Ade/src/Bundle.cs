@@ -63,7 +63,7 @@ static class Bundle
 		try
 		{
 			using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-			byte[] buffer = new byte[128 * 1024], seed;
+			byte[] buffer = new byte[128 * 1024];
 
 			foreach (var file in files)
 			{
@@ -74,12 +74,10 @@ static class Bundle
 				// The file's relative name plus a NUL comes first, then its 32-byte digest. The
 				// fixed digest length keeps the boundaries between entries unambiguous, and the
 				// ordinal sort makes the order repeatable.
-				seed = System.Text.Encoding.UTF8.GetBytes(file.Name + "\0");
-				hash.AppendData(seed);
+				hash.AppendData(System.Text.Encoding.UTF8.GetBytes(file.Name + "\0"));
 
 				// Copy and hash in the one read pass this file gets.
-				seed = Copy(sourcePath, copy, buffer, ct);
-				hash.AppendData(seed);
+				hash.AppendData(Copy(sourcePath, copy, buffer, ct));
 
 				if (!OperatingSystem.IsWindows())
 					File.SetUnixFileMode(copy, File.GetUnixFileMode(sourcePath));
@@ -91,14 +89,14 @@ static class Bundle
 				throw new IOException(AdeText.Get("TheBuildChangedDuringPreparation"));
 
 			// The first 24 hex characters (96 bits) are kept, which is the form IsVersion accepts.
-			string seedResult = Convert.ToHexString(hash.GetHashAndReset())[..24];
-			string destination = Path.Combine(versions, seedResult);
+			string versionName = Convert.ToHexString(hash.GetHashAndReset())[..24];
+			string destination = Path.Combine(versions, versionName);
 			// The name comes from content, so an existing directory is kept and this copy is
 			// removed by the finally block.
 			if (!Directory.Exists(destination))
 				Directory.Move(staging, destination);
 
-			AtomicJsonFile.Write(cache, new Manifest(directory, seedResult, files));
+			AtomicJsonFile.Write(cache, new Manifest(directory, versionName, files));
 			return destination;
 		}
 		finally { if (Directory.Exists(staging)) Directory.Delete(staging, true); }

@@ -78,12 +78,12 @@ internal static class Program
             .WithInterFont()
             .LogToTrace()
             .StartWithClassicDesktopLifetime(args);
-        if (options.PairedDesktop is { } codeWorkspace)
+        if (options.PairedDesktop is { } desktopPath)
         {
             // Release this folder's single-instance marker before spawning the other
             // window of the pair, or it would find this process still running.
             instance.Dispose();
-            Infrastructure.Process.DetachedProcessLauncher.Start(codeWorkspace, args, Environment.CurrentDirectory);
+            Infrastructure.Process.DetachedProcessLauncher.Start(desktopPath, args, Environment.CurrentDirectory);
         }
 
         // This is the desktop lifetime's exit code, returned after the last window closes.

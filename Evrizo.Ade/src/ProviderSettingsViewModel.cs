@@ -351,12 +351,12 @@ public sealed class ProviderSettingsViewModel : ReactiveUI.ReactiveObject, IDisp
     /// instead.
     /// </summary>
     public string CountLabel =>
-        Current is { } slot &&
+        Current is { } connection &&
             ListedCount is > 0
             ? AdeText.Format(
                 "SelectedOfTotal",
-                slot.Models.Count(m => m.Marked),
-                slot.Models.Length
+                connection.Models.Count(m => m.Marked),
+                connection.Models.Length
             )
             : ListedCount == null && Current is { Models.Length: not 0 }
                 ? AdeText.Get("ListNotRetrieved")
@@ -431,10 +431,10 @@ public sealed class ProviderSettingsViewModel : ReactiveUI.ReactiveObject, IDisp
         // Probed kinds replace catalog kinds by preset while keeping the catalog's order; presets
         // only found by the probe are dropped. ToDictionary throws if the probe returns a preset
         // twice.
-        var current = probed.ToDictionary(k => k.Preset);
+        var byPreset = probed.ToDictionary(k => k.Preset);
         catalog = kinds
             .Select(kind =>
-                current.GetValueOrDefault(kind.Preset, kind)
+                byPreset.GetValueOrDefault(kind.Preset, kind)
             )
             .ToArray();
         CatalogChanged();
@@ -487,12 +487,12 @@ public sealed class ProviderSettingsViewModel : ReactiveUI.ReactiveObject, IDisp
         if (Current is not { } connection ||
             catalog.FirstOrDefault(k =>
                 k.Preset == connection.Access.Preset
-            ) is not { } current)
+            ) is not { } kind)
             return;
         Navigate(
             connection.Id,
             new ProviderAccessForm(
-                current,
+                kind,
                 connection,
                 isolated
             )

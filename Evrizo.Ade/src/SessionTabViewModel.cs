@@ -542,12 +542,12 @@ public sealed class SessionTabViewModel : TabViewModel
                 part[^1].Index != before - 1) break;
             // The last "user", "end" or "model" row marks where the round begins. After an "end"
             // the round starts on the next row; a "user" or "model" row is itself the start.
-            var system = Array.FindLastIndex(part, row => row.Kind is "user" or "end" or "model");
+            var boundary = Array.FindLastIndex(part, row => row.Kind is "user" or "end" or "model");
             // For example, with PageSize 50 and before 120, the request covers 70..119. If row 110
             // is an "end", rows 111..119 are pushed onto the stack.
-            var start = system < 0 ? 0 : system + (part[system].Kind == "end" ? 1 : 0);
+            var start = boundary < 0 ? 0 : boundary + (part[boundary].Kind == "end" ? 1 : 0);
             parts.Push(part[start..]);
-            if (system >= 0) break;
+            if (boundary >= 0) break;
             before = offset;
         }
         // The stack pops the earliest part first, so the rows come out in index order.

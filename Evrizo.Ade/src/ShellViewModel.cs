@@ -257,9 +257,9 @@ public sealed class ShellViewModel : ReactiveObject, IDisposable
                 IEnumerable<FlowRunView> matching = latest.Flows.Where(f => AdePaths.PathComparer.Equals(f.FlowPath, flow.FlowPath));
                 // For a flow path with several runs, a paused run wins over a running one, which
                 // wins over the rest; ties go to the latest StartedAt.
-                IOrderedEnumerable<FlowRunView> pausedFirst = matching.OrderByDescending(r => r.State == "paused");
-                IOrderedEnumerable<FlowRunView> runningNext = pausedFirst.ThenByDescending(r => r.State == "running");
-                run = runningNext.ThenByDescending(r => r.StartedAt).FirstOrDefault();
+                run = matching.OrderByDescending(r => r.State == "paused")
+                    .ThenByDescending(r => r.State == "running")
+                    .ThenByDescending(r => r.StartedAt).FirstOrDefault();
             }
             SessionView? agent = Snapshot?.Sessions.FirstOrDefault(s => AdePaths.PathComparer.Equals(s.FlowPath, flow.FlowPath));
             flow.ApplyRun(run);
@@ -599,9 +599,9 @@ public sealed class ShellViewModel : ReactiveObject, IDisposable
     {
         // Open selects the settings tab synchronously before its first await, so the provider view
         // can be set up before activation finishes.
-        var tab = Open(new TabKey("settings", "settings"));
+        var opening = Open(new TabKey("settings", "settings"));
         if (ActiveTab is SettingsViewModel settings) { settings.ShowProviders = true; if (id != null) settings.ProviderSettings.Open(id); }
-        await tab;
+        await opening;
     }
 
     // ProviderSettingsViewModel's command and cancellation path, routed to the remote this

@@ -10,15 +10,15 @@ internal static class TrayAvailability
 	{
 		// Returns null off Linux or when gdbus cannot start; callers get no change events then.
 		if (!OperatingSystem.IsLinux()) return null;
-		var arguments = new ProcessStartInfo("gdbus")
+		var start = new ProcessStartInfo("gdbus")
 		{
 			RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false
 		};
 		foreach (var value in new[] { "monitor", "--session", "--dest", "org.kde.StatusNotifierWatcher" })
-			arguments.ArgumentList.Add(value);
+			start.ArgumentList.Add(value);
 		try
 		{
-			var process = Process.Start(arguments)!;
+			var process = Process.Start(start)!;
 			// Every output line counts as a change; the text is not parsed.
 			process.OutputDataReceived += (_, _) => changed();
 			process.BeginOutputReadLine();
@@ -38,20 +38,20 @@ internal static class TrayAvailability
 	{
 		// Non-Linux platforms are assumed to have a tray.
 		if (!OperatingSystem.IsLinux()) return true;
-		const string query = "org.kde.StatusNotifierWatcher";
+		const string service = "org.kde.StatusNotifierWatcher";
 		const string prop = "IsStatusNotifierHostRegistered";
 		try
 		{
-			var arguments = new ProcessStartInfo("gdbus")
+			var start = new ProcessStartInfo("gdbus")
 			{
 				RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false
 			};
 			// A two-second bus timeout bounds the wait when no watcher is running.
-			foreach (var value in new[] { "call", "--session", "--timeout", "2", "--dest", query,
+			foreach (var value in new[] { "call", "--session", "--timeout", "2", "--dest", service,
 				"--object-path", "/StatusNotifierWatcher",
-				"--method", "org.freedesktop.DBus.Properties.Get", query, prop })
-				arguments.ArgumentList.Add(value);
-			using var process = Process.Start(arguments)!;
+				"--method", "org.freedesktop.DBus.Properties.Get", service, prop })
+				start.ArgumentList.Add(value);
+			using var process = Process.Start(start)!;
 			// Drain both pipes while waiting; DBus errors can exceed a pipe's buffer.
 			var output = process.StandardOutput.ReadToEndAsync();
 			var error = process.StandardError.ReadToEndAsync();

@@ -168,9 +168,8 @@ public static class Bootstrapper
         builder.RegisterInstance<IUpdateChecker>(new VelopackUpdateChecker(UpdateFeedUrl)).SingleInstance();
         builder.RegisterType<UpdateService>().AsSelf().SingleInstance();
 
-        var container = builder.Build();
         // Disposing the container also disposes registered instances that implement IDisposable,
         // because RegisterInstance leaves them owned by it.
-        return container;
+        return builder.Build();
     }
 }

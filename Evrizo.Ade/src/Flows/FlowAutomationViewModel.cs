@@ -136,11 +136,10 @@ public sealed class FlowAutomationViewModel : ReactiveObject
             // Records compare by value, so choosing an option with the same Key and Label again is
             // a no-op and sends no duplicate save.
             if (value is null || selectedWatch == value) return;
-            var changed = value;
-            this.RaiseAndSetIfChanged(ref selectedWatch, changed);
+            this.RaiseAndSetIfChanged(ref selectedWatch, value);
             // The save is not awaited, so the setter returns at once; a failure shows up later
             // through Error.
-            if (!suppressWatch) _ = SaveWatchAsync(changed.Key);
+            if (!suppressWatch) _ = SaveWatchAsync(value.Key);
             NotifyBadge();
         }
     }

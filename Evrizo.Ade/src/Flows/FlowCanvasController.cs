@@ -256,11 +256,11 @@ public sealed class FlowCanvasController : ReactiveObject
     /// <summary>Paints the execution highlight from a run snapshot (null clears).</summary>
     public void ApplyRun(FlowRunView? run, IReadOnlySet<string> breakpoints)
     {
-        var bySnapshot = run?.Nodes.ToDictionary(n => n.NodeId, StringComparer.Ordinal);
+        var byNodeId = run?.Nodes.ToDictionary(n => n.NodeId, StringComparer.Ordinal);
         foreach (var node in Nodes)
         {
             FlowNodeSnapshot? snapshot = null;
-            bySnapshot?.TryGetValue(node.Id, out snapshot);
+            byNodeId?.TryGetValue(node.Id, out snapshot);
             // Only a run in the "paused" state marks a node, and only the node it paused on.
             var paused = run?.State == "paused" && run.PausedNodeId == node.Id;
             node.ApplyStatus(snapshot, paused, breakpoints.Contains(node.Id));

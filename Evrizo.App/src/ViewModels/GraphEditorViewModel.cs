@@ -872,14 +872,14 @@ public sealed class GraphEditorViewModel : ReactiveObject, IDisposable
             var model = Graph.Nodes.FirstOrDefault(n=>n.Id==id); if (model is null) continue;
             var p = ScopePartner(model); if (p is not null) partner[id] = p.Id;
         }
-        var orphansAreSafe = new HashSet<string>(ids, StringComparer.Ordinal);
+        var toRemove = new HashSet<string>(ids, StringComparer.Ordinal);
         var selectedFlowNodes = ids.Select(id => Graph.Nodes.FirstOrDefault(n => n.Id == id))
             .Where(node => node is not null && (_registry.IsFlowEntry(node.TypeId) || _registry.IsFlowResult(node.TypeId)))
             .Cast<NodeModel>().ToList();
         if (partner.Count > 0)
         {
-            if (await ConfirmScopeDelete.Handle(new ScopeDeleteConfirmViewModel(partner.Count))) foreach (var p in partner.Values) orphansAreSafe.Add(p);
-            else foreach (var p in partner.Keys) orphansAreSafe.Remove(p);
+            if (await ConfirmScopeDelete.Handle(new ScopeDeleteConfirmViewModel(partner.Count))) foreach (var p in partner.Values) toRemove.Add(p);
+            else foreach (var p in partner.Keys) toRemove.Remove(p);
         }
         if (selectedFlowNodes.Count > 0)
         {
@@ -887,20 +887,20 @@ public sealed class GraphEditorViewModel : ReactiveObject, IDisposable
                 .Where(node => _registry.IsFlowEntry(node.TypeId) || _registry.IsFlowResult(node.TypeId))
                 .Select(node => node.Id).ToArray();
             if (await ConfirmFlowContractDelete.Handle(new FlowContractDeleteConfirmViewModel()))
-                foreach (var id in flowIds) orphansAreSafe.Add(id);
+                foreach (var id in flowIds) toRemove.Add(id);
             else
-                foreach (var id in flowIds) orphansAreSafe.Remove(id);
+                foreach (var id in flowIds) toRemove.Remove(id);
         }
         // If every candidate was declined, only the selection is cleared, and no history entry is
         // recorded.
-        if (orphansAreSafe.Count == 0) { SelectedNodes.Clear(); return; }
-        foreach (var id in orphansAreSafe)
+        if (toRemove.Count == 0) { SelectedNodes.Clear(); return; }
+        foreach (var id in toRemove)
         {
             _debug.SetBreakpoint(id, false);
             var removed = Graph.RemoveNode(id);
-            foreach (var model in removed)
+            foreach (var edge in removed)
             {
-                var conn = Connections.FirstOrDefault(c => c.Id == model.Id);
+                var conn = Connections.FirstOrDefault(c => c.Id == edge.Id);
                 if (conn is not null) Connections.Remove(conn);
             }
             var vm = Nodes.FirstOrDefault(n => n.Id == id);
@@ -1203,14 +1203,14 @@ public sealed class GraphEditorViewModel : ReactiveObject, IDisposable
         {
             node.Status = NodeExecutionState.Success;
             node.Error = null;
-            var panel = new Dictionary<(string, string), object?>(
+            var portValues = new Dictionary<(string, string), object?>(
                 LastResult?.PortValues ?? new Dictionary<(string, string), object?>());
             foreach (var (port, values) in result.Outputs)
             {
                 if (values.Count == 0) continue;
-                panel[(node.Id, port)] = values[^1].Payload;
+                portValues[(node.Id, port)] = values[^1].Payload;
             }
-            LastResult = new ExecutionResult(ExecutionStatus.Success, panel, 0, null);
+            LastResult = new ExecutionResult(ExecutionStatus.Success, portValues, 0, null);
             RunStatus = "Ran " + node.Id;
         }
     }

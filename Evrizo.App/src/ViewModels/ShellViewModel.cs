@@ -472,10 +472,10 @@ public sealed partial class ShellViewModel : ReactiveObject, IDisposable
 
         FlowDocument parsed;
         bool flowNodes;
-        string? lossError;
-        if (!_source.TryParse(doc.Code.Text!, doc.Format, out parsed, out _, out lossError))
+        string? parseError;
+        if (!_source.TryParse(doc.Code.Text!, doc.Format, out parsed, out _, out parseError))
         {
-            doc.Code.SetError(lossError);
+            doc.Code.SetError(parseError);
             return false;
         }
         flowNodes = parsed.Graph.HasFlowNodes;
@@ -642,10 +642,10 @@ public sealed partial class ShellViewModel : ReactiveObject, IDisposable
     {
         // Each call produces an Owned instance, which the tab holds, so disposing the tab releases
         // its own editor scope.
-        var autoDisposable = _editorFactory(graph);
-        autoDisposable.Value.Hydrate();
-        autoDisposable.Value.HydrateVariables(variables);
-        return new FlowDocumentViewModel(autoDisposable, meta, path, format);
+        var editor = _editorFactory(graph);
+        editor.Value.Hydrate();
+        editor.Value.HydrateVariables(variables);
+        return new FlowDocumentViewModel(editor, meta, path, format);
     }
 
     private void AddDocument(FlowDocumentViewModel doc)
@@ -699,7 +699,7 @@ public sealed partial class ShellViewModel : ReactiveObject, IDisposable
 
         var now = _clock.GetUtcNow();
         // ModifiedAt is stamped only on the written snapshot; the document takes the same time
-        // through Stamp, and only after the write succeeds.
+        // through MarkSaved, and only after the write succeeds.
         var snapshot = doc.Snapshot() with { Metadata = doc.Metadata with { ModifiedAt = now } };
         try
         {
@@ -710,7 +710,7 @@ public sealed partial class ShellViewModel : ReactiveObject, IDisposable
             await ShowError.Handle($"Save failed: {ex.Message}");
             return false;
         }
-        // On failure Stamp is skipped, so the document keeps its old path and dirty state.
+        // On failure MarkSaved is skipped, so the document keeps its old path and dirty state.
         doc.MarkSaved(path, now);
         return true;
     }

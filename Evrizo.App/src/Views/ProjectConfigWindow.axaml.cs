@@ -26,8 +26,7 @@ public partial class ProjectConfigWindow : Window
         if (DataContext is not ProjectConfigViewModel vm) return;
         _handler = vm.ConfirmOverwrite.RegisterHandler(async ctx =>
         {
-            var confirmed = await ConfirmOverwriteAsync(ctx.Input);
-            ctx.SetOutput(confirmed);
+            ctx.SetOutput(await ConfirmOverwriteAsync(ctx.Input));
         });
     }
 
@@ -49,8 +48,8 @@ public partial class ProjectConfigWindow : Window
             HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right,
             Children =
             {
-                New("Overwrite", true),
-                New("Cancel",    false),
+                MakeButton("Overwrite", true),
+                MakeButton("Cancel",    false),
             },
         };
         dialog.Content = new StackPanel
@@ -75,7 +74,7 @@ public partial class ProjectConfigWindow : Window
         dialog.ShowDialog(this);
         return tcs.Task;
 
-        Button New(string text, bool result)
+        Button MakeButton(string text, bool result)
         {
             var b = new Button { Content = text, MinWidth = 90, Margin = new Avalonia.Thickness(4) };
             // The result is set before Close so that the Closed handler's TrySetResult(false)
