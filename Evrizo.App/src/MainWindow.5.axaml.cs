@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace Evrizo.App;
-
-public partial class MainWindow : Window
-{
-}
