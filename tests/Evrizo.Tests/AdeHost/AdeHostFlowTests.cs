@@ -129,6 +129,31 @@ public sealed class AdeHostFlowTests : IClassFixture<AdeHostFlowFixture>, IDispo
     }
 
     [Fact]
+    public async Task BreakpointsSetWhileATriggeredRunIsActiveDoNotPauseIt()
+    {
+        File.WriteAllText(Path.Combine(project, "flows", "slow.knodrflow"), """
+            schemaVersion: "0.1"
+            id: slow
+            name: Slow
+            nodes:
+              - { id: note, typeId: input.value, parameters: { value: x } }
+              - { id: wait, typeId: delay, parameters: { duration: 2s } }
+              - { id: show, typeId: output.preview }
+            connections:
+              - { id: c1, fromNode: note, fromPort: value, toNode: wait, toPort: in }
+              - { id: c2, fromNode: wait, fromPort: out, toNode: show, toPort: value }
+            """);
+        var trigger = (await CommandAsync(new(project, "flow-trigger-save") { Trigger = new("", project, "flows/slow.knodrflow", "timer") { Spec = "every 1h" } })).Trigger!;
+        await CommandAsync(new(project, "flow-trigger-run-now") { TriggerId = trigger.Id });
+
+        var running = (await UntilAsync(v => v.Flows.Any(f => f.State == "running"))).Flows.Single();
+        await CommandAsync(new(project, "flow-breakpoints") { FlowPath = "flows/slow.knodrflow", Breakpoints = ["show"] });
+        var finished = await UntilAsync(v => v.Flows.Any(f => f.RunId == running.RunId && f.State != "running"));
+
+        Assert.Equal("succeeded", finished.Flows.Single().State);
+    }
+
+    [Fact]
     public async Task ATimerTriggerFiresOnScheduleAndAFileTriggerOnAWrite()
     {
         File.WriteAllText(Path.Combine(project, "flows", "changed.knodrflow"), """
