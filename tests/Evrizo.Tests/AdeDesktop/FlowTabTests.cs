@@ -41,6 +41,18 @@ public sealed class FlowTabTests : DesktopShell
     }
 
     [AvaloniaFact]
+    public async Task AFlowFileDeletedOnDiskShowsAFaultAndSaveWritesTheFlowBack()
+    {
+        var tab = await OpenFlowAsync("greet");
+
+        File.Delete(tab.FlowPath);
+        await UntilAsync(() => tab.Fault.Length > 0);
+        await tab.SaveCommand.Execute();
+
+        Assert.Contains("id: greet", File.ReadAllText(tab.FlowPath));
+    }
+
+    [AvaloniaFact]
     public async Task ARunFromTheFlowTabFinishesWithTheNodesOutput()
     {
         var tab = await OpenFlowAsync("greet");
