@@ -10,8 +10,9 @@ namespace Evrizo.Cli.Commands;
 /// <see cref="IFlowValidator"/> (stage 2).
 /// </summary>
 /// <remarks>
-/// <b>Exit codes:</b> 0 = loaded and valid; 2 = invalid, either because the file could not be read
-/// or parsed or because the validator reported an error; 3 = the file was not found.
+/// <b>Exit codes:</b> 0 = loaded and valid; 1 = the file could not be read; 2 = invalid, either
+/// because the file could not be parsed or because the validator reported an error; 3 = the file was
+/// not found.
 /// The human summary goes to stdout; the individual diagnostics go to stderr.
 /// </remarks>
 internal sealed class ValidateCommandHandler
@@ -39,14 +40,14 @@ internal sealed class ValidateCommandHandler
         FlowDocument doc;
         try
         {
-            // Rejected content or a file that can't be read becomes exit 2.
+            // Rejected content becomes exit 2, a file that can't be read exit 1, as for run.
             doc = loader.Load(filePath);
         }
         catch (Exception ex) when (ex is FlowFormatException or IOException or UnauthorizedAccessException)
         {
             Report(io, format, valid: false, nodes: null, connections: null,
                 [new FlowDiagnostic(DiagnosticSeverity.Error, "LoadError", null, null, ex.Message)]);
-            return ExitCodes.Invalid;
+            return ex is FlowFormatException ? ExitCodes.Invalid : ExitCodes.RuntimeError;
         }
 
         IReadOnlyList<FlowDiagnostic> findings = validator.Validate(doc);
