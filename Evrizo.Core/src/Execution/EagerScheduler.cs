@@ -986,6 +986,7 @@ internal sealed partial class EagerScheduler
         // outstanding set.
         worker = Task.Run(async () =>
         {
+            SchedulerEvent? done = null;
             try
             {
                 var result = await _registry.Create(node.TypeId)
@@ -994,18 +995,20 @@ internal sealed partial class EagerScheduler
                 {
                     // A Failed result is NOT transferred: its ScopeOp (if any) is disposed here.
                     DisposeUntransferredScopeOp(result);
-                    _mailbox.Writer.TryWrite(new ActivationFaulted(id, result.Error ?? "Node reported failure.", false));
+                    done = new ActivationFaulted(id, result.Error ?? "Node reported failure.", false);
                     return;
                 }
-                _mailbox.Writer.TryWrite(new ActivationCompleted(id, result));
+                done = new ActivationCompleted(id, result);
             }
-            catch (OperationCanceledException) when (token.IsCancellationRequested) { _mailbox.Writer.TryWrite(new ActivationCanceled(id)); }
-            catch (Exception ex) { _mailbox.Writer.TryWrite(new ActivationFaulted(id, ex.Message, false)); }
+            catch (OperationCanceledException) when (token.IsCancellationRequested) { done = new ActivationCanceled(id); }
+            catch (Exception ex) { done = new ActivationFaulted(id, ex.Message, false); }
             finally
             {
                 // Every Body worker releases exactly one permit here, matching the acquire in
-                // admission or retry.
+                // admission or retry. The permit is free before the owner sees the event, so the
+                // admission pass that follows the event can take it.
                 _permits.Release(); // symmetric for success, fault, AND cancel completions
+                _mailbox.Writer.TryWrite(done!);
                 // A lock is needed because the worker finishes on a pool thread while the owner
                 // snapshots the set in SettleInFlightOnCancel.
                 lock (_outstandingWorkers) _outstandingWorkers.Remove(worker!);
