@@ -127,7 +127,6 @@ public sealed class SplitNode : INode, IDynamicOutputs
                 value = element.Clone();
                 return true;
             case PortKind.Text:
-            case PortKind.I64:
                 // JSON null becomes an empty string, and numbers, objects and arrays become their
                 // raw JSON text, for example 42 becomes "42".
                 value = element.ValueKind switch
@@ -137,6 +136,15 @@ public sealed class SplitNode : INode, IDynamicOutputs
                     _ => element.GetRawText(),
                 };
                 return true;
+            case PortKind.I64:
+                if (element.ValueKind == JsonValueKind.Number && element.TryGetInt64(out var number))
+                {
+                    value = number;
+                    return true;
+                }
+                value = null;
+                error = "must contain a JSON integer for I64";
+                return false;
             case PortKind.Binary:
                 if (element.ValueKind != JsonValueKind.String)
                 {

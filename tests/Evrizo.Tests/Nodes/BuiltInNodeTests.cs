@@ -111,13 +111,17 @@ public class BuiltInNodeTests
     public async Task SplitsJsonAndRendersAPartAsText()
     {
         var result = await Run(Graph(
-            ["v input.value value={\"user\":{\"name\":\"Ada\",\"tags\":[\"x\", \"y\"]}}",
-                "s flow.split mappings=name:Text = $.user.name\ntags:Json = $.user.tags", "t json.text render=compact"],
+            ["v input.value value={\"user\":{\"name\":\"Ada\",\"age\":36,\"tags\":[\"x\", \"y\"]}}",
+                "s flow.split mappings=name:Text = $.user.name\nage:I64 = $.user.age\ntags:Json = $.user.tags", "t json.text render=compact"],
             "v.value>s.in", "s.tags>t.in"));
 
         AssertSucceeded(result);
         Assert.Equal("Ada", result.PortValues[("s", "name")]);
+        Assert.Equal(36L, result.PortValues[("s", "age")]);
         Assert.Equal("[\"x\",\"y\"]", result.PortValues[("t", "result")]);
+
+        var notANumber = await Run(Graph(["v input.value value={\"age\":\"old\"}", "s flow.split mappings=age:I64 = $.age"], "v.value>s.in"));
+        Assert.Equal(ExecutionStatus.Failed, notANumber.Status);
     }
 
     [Fact]
