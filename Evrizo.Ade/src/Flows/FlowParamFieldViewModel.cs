@@ -98,6 +98,6 @@ public sealed class FlowParamFieldViewModel : ReactiveObject
             return p.Editor;
         if (p.Choices is { Count: > 0 })
             return ParameterEditor.Dropdown;
-        return p.Kind == PortKind.Secret ? ParameterEditor.Credential : ParameterEditor.Text;
+        return p.Kind == PortKind.Secret ? ParameterEditor.Secret : ParameterEditor.Text;
     }
 }
