@@ -26,7 +26,7 @@ public sealed class LlmNode : INode
         Inputs = new[]
         {
             new PortDescriptor("userPrompt", PortKind.Text, Required: true),
-            new PortDescriptor("systemPrompt", PortKind.Text, Required: true),
+            new PortDescriptor("systemPrompt", PortKind.Text, Required: false),
         };
         Outputs = new[]
         {

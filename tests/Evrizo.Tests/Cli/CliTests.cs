@@ -132,6 +132,7 @@ public sealed class CliTests : IDisposable
 
         Assert.StartsWith("input.manual — Manual Input [Input]", (await Run("describe-node", "input.manual")).Out);
         Assert.Contains("  - port (Text, optional, default=8080)", (await Run("describe-node", "trigger.http")).Out);
+        Assert.Contains("  - systemPrompt (Text, optional)" + Environment.NewLine + "Outputs:", (await Run("describe-node", "ai.llm")).Out);
         Assert.Contains("trigger.timer  Timer  [Triggers]", (await Run("list-nodes", "--category", "triggers")).Out);
         var unknown = await Run("describe-node", "no.such");
         Assert.Equal(1, unknown.Code);
