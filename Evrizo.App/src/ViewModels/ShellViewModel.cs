@@ -694,7 +694,7 @@ public sealed partial class ShellViewModel : ReactiveObject, IDisposable
             var (graph, variables) = doc.Editor.Graph
                 .FlattenWithVariables(doc.Snapshot(), path);
             // Install the flattened shape so the saved snapshot reflects it.
-            doc.Editor.LoadFromDocument(graph, doc.Editor.Variables);
+            doc.Editor.LoadFromDocument(graph, variables);
         }
 
         var now = _clock.GetUtcNow();
