@@ -17,9 +17,9 @@ public sealed class FlowDocumentViewModel : ReactiveObject, IDisposable
     private Owned<GraphEditorViewModel> _editor;
     private bool _isCodeMode;
     /// <summary>
-    /// Dirty state that does not come from the code buffer. It is snapshotted on entering code mode
-    /// and restored when the buffer is reloaded, so discarded buffer edits stop counting as
-    /// changes.
+    /// Dirty state that does not come from the code buffer. It is snapshotted on entering code mode,
+    /// set by canvas changes, and restored when the buffer is reloaded, so discarded buffer edits
+    /// stop counting as changes.
     /// </summary>
     private bool _dirtyWithoutBuffer;
 
@@ -195,7 +195,7 @@ public sealed class FlowDocumentViewModel : ReactiveObject, IDisposable
     private void SubscribeToEditor()
     {
         _editorSubscriptions.Disposable = new System.Reactive.Disposables.CompositeDisposable(
-            Editor.Changed.Subscribe(_ => IsDirty = true),
+            Editor.Changed.Subscribe(_ => IsDirty = _dirtyWithoutBuffer = true),
             Editor.WhenAnyValue(e => e.IsBusy).Subscribe(busy => Code.IsReadOnly = busy));
     }
 

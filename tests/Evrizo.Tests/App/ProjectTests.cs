@@ -157,5 +157,11 @@ public sealed class ProjectTests : AppTestBase
         Assert.True(doc.IsCodeMode);
         Assert.StartsWith("malformed YAML", doc.Code.Error);
         Assert.Equal(2, _shell.Editor.Graph.Nodes.Count);
+
+        await _shell.OpenByPathAsync(Example("ticket.knodrflow"));
+        await _shell.ShowCodeCommand.Execute();
+        _shell.Editor.SetNodeParameter("headline", "value", "edited on the canvas");
+        await _shell.RevertCodeCommand.Execute();
+        Assert.True(_shell.ActiveDocument!.IsDirty);
     }
 }
