@@ -194,7 +194,8 @@ public sealed partial class ShellViewModel : ReactiveObject, IDisposable
     public FlowDocumentViewModel? ActiveDocument
     {
         get => _activeDocument;
-        set => this.RaiseAndSetIfChanged(ref _activeDocument, value);
+        // The tab strip clears its selection on a Ctrl+click; a tab stays active while any is open.
+        set { if (value is not null || Documents.Count == 0) this.RaiseAndSetIfChanged(ref _activeDocument, value); }
     }
 
     // Convenience proxies for existing XAML bindings — always reflect

@@ -29,6 +29,8 @@ public sealed class EditorTests : AppTestBase
 
         Assert.Equal(2, _shell.Documents.Count);
         Assert.Equal("Ticket headline", _shell.ActiveDocument!.TabHeader);
+        _shell.ActiveDocument = null; // what the tab strip writes on a Ctrl+click of the selected tab
+        Assert.Equal("Ticket headline", _shell.ActiveDocument?.TabHeader);
         Assert.Equal(["entry", "split", "headline", "out"], editor.Nodes.Select(n => n.Id));
         Assert.Equal(editor.Graph.Connections.Select(c => c.Id), editor.Connections.Select(c => c.Id));
         Assert.Contains(editor.Connections, c => c.Source.Owner.Id == "entry" && c.Target.Owner.Id == "split");
