@@ -261,8 +261,9 @@ internal sealed partial class EagerScheduler
             AdmitReadyActivations();
             // If seeding and the first admission pass launched nothing and no work is counted, no
             // event will ever arrive, so waiting on the mailbox would hang; the run finishes here
-            // instead.
-            if (!_paused && _ledger.IsZero && !SessionContinues()) return _session ? SessionResult() : Complete(overall, ExecutionStatus.Success);
+            // instead, Failed when that pass recorded a failure.
+            if (!_paused && _ledger.IsZero && !SessionContinues())
+                return _session ? SessionResult() : Complete(overall, _outcomes.Failures.Count > 0 ? ExecutionStatus.Failed : ExecutionStatus.Success);
             while (await _mailbox.Reader.WaitToReadAsync(ct).ConfigureAwait(false))
             {
                 while (_mailbox.Reader.TryRead(out var ev))

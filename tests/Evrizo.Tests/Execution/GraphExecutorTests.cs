@@ -75,6 +75,10 @@ public class GraphExecutorTests
         Assert.Equal("f", result.FailedNodeId);
         Assert.Equal("boom", result.Error);
         Assert.DoesNotContain(events, e => e is NodeStarted { NodeId: "b" });
+
+        // A delay with nothing wired into it fails before anything else is launched.
+        var (unwired, _) = await Run(Graph(["d:delay:5ms", "end:t.upper"], "d.out>end.in"));
+        Assert.Equal(ExecutionStatus.Failed, unwired.Status);
     }
 
     [Fact]
