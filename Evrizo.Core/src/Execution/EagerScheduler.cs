@@ -1374,8 +1374,22 @@ internal sealed partial class EagerScheduler
             foreach (var node in _nodesById.Values)
             {
                 // Loopers and gathers have their own resolution paths in RetireDeadEndedInstances
-                // and ResolveGatherFailure.
-                if (node.Id == _entryNodeId || _looperNodeIds.Contains(node.Id) || _gatherMergeNodeIds.Contains(node.Id)) continue;
+                // and ResolveGatherFailure; a looper whose seed can never arrive has no instance to
+                // retire, so it is resolved here from its "in" alone.
+                if (_looperNodeIds.Contains(node.Id))
+                {
+                    foreach (var corr in _activeCorrelations[node.Id].ToList())
+                    {
+                        if (corr.TryGetFrame(node.Id, out _) || _outcomes.Has(node.Id, corr)
+                            || _loopTables[node.Id].TryGetLiveByOuter(corr, out _)
+                            || !_readiness.IsInputDeadTerminal(node.Id, "in", corr)) continue;
+                        ResolveImpossible(node.Id, corr, corr);
+                        progress = true;
+                        any = true;
+                    }
+                    continue;
+                }
+                if (node.Id == _entryNodeId || _gatherMergeNodeIds.Contains(node.Id)) continue;
                 bool isTimer = _timerNodeIds.Contains(node.Id);
                 foreach (var corr in _activeCorrelations[node.Id].ToList())
                 {

@@ -125,6 +125,17 @@ public class BuiltInNodeTests
     }
 
     [Fact]
+    public async Task ALoopOnTheBranchNotTakenIsSkippedAndTheRunEnds()
+    {
+        var result = await Run(Graph(["v input.value value=\"no\"", "if control.if operator=equals|compareTo=yes", "l control.loop n=2",
+                "body flow.split", "other flow.split", "m merge.join"],
+            "v.value>if.in", "if.true>l.in", "l.loop>body.in", "body.value>l.feedback", "l.done>m.in1", "if.false>other.in", "other.value>m.in2"));
+
+        AssertSucceeded(result);
+        Assert.Equal(["body", "l", "m"], result.SkippedNodeIds!.Order());
+    }
+
+    [Fact]
     public async Task MergeJoinsTwoBranchesInPortOrder()
     {
         var result = await Run(Graph(["a input.value value=first", "b input.value value=second", "m merge.join"],
